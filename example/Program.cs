@@ -1,0 +1,74 @@
+// The COM client's part: creates a TalmeVio class by its ProgId (or full .NET name) and makes the
+// calls that a script lists, one a line: `Method arg arg ...` ("quoted" for spaces, a byte[] argument
+// is read from a file path). Each call and its result are printed.
+// Usage: mono Example.exe <ProgId-or-type-name> <script-file>
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        if (args.Length < 2) { Console.Error.WriteLine("usage: Example <ProgId|TypeName> <script>"); return 2; }
+        Assembly lib = typeof(TalmeVio.IUtilTool).Assembly;
+        Type type = lib.GetTypes().FirstOrDefault(t => t.FullName == args[0]
+            || t.GetCustomAttribute<ProgIdAttribute>()?.Value == args[0]);
+        if (type == null) { Console.Error.WriteLine("no class " + args[0]); return 2; }
+        object obj = Activator.CreateInstance(type);
+        foreach (string raw in File.ReadAllLines(args[1]))
+        {
+            string line = raw.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            List<string> parts = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
+                .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+            string name = parts[0];
+            string[] callArgs = parts.Skip(1).ToArray();
+            MethodInfo method = type.GetMethods().FirstOrDefault(m => m.Name == name && m.GetParameters().Length == callArgs.Length);
+            PropertyInfo prop = method == null ? type.GetProperty(name) : null;
+            try
+            {
+                object result;
+                if (method != null)
+                {
+                    ParameterInfo[] ps = method.GetParameters();
+                    result = method.Invoke(obj, ps.Select((p, i) => Convert(callArgs[i], p.ParameterType)).ToArray());
+                }
+                else if (prop != null && callArgs.Length == 1) { prop.SetValue(obj, Convert(callArgs[0], prop.PropertyType)); result = "set"; }
+                else if (prop != null) result = prop.GetValue(obj);
+                else { Console.WriteLine(name + ": no such method with " + callArgs.Length + " arguments"); continue; }
+                Console.WriteLine(line + " => " + Show(result));
+            }
+            catch (TargetInvocationException e) { Console.WriteLine(line + " => exception: " + e.InnerException); }
+        }
+        return 0;
+    }
+
+    static object Convert(string text, Type type)
+    {
+        if (type == typeof(byte[])) return File.ReadAllBytes(text);
+        if (type.IsEnum) return Enum.Parse(type, text);
+        if (type == typeof(object)) return text;
+        if (type.IsArray) return text.Split(',').Select(x => Convert(x, type.GetElementType())).ToArray().CastTo(type.GetElementType());
+        return System.Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    static Array CastTo(this object[] items, Type element)
+    {
+        Array array = Array.CreateInstance(element, items.Length);
+        for (int i = 0; i < items.Length; i++) array.SetValue(items[i], i);
+        return array;
+    }
+
+    static string Show(object value)
+    {
+        if (value is byte[] bytes) return "byte[" + bytes.Length + "]";
+        if (value is string s && s.Length > 200) return s.Substring(0, 200) + "... (" + s.Length + " chars)";
+        if (value is Array a) return "[" + string.Join(", ", a.Cast<object>().Select(Show)) + "]";
+        return value == null ? "null" : value.ToString();
+    }
+}

@@ -1,0 +1,8 @@
+using Xunit;
+
+namespace TalmeVio.Tests
+{
+    public class ErrorMessageTests
+    {
+    }
+}
