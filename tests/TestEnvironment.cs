@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace TalmeVio.Tests
+{
+    // Shared test fixture: a WELTANO_HOME folder for libweltano.so made by stubs/native/make-home.sh (a small
+    // RSA CA in trust/ and ca/, devices/TV0001RSA and devices/TV0002SM2 with one PKCS#12 key pair each, PIN
+    // 123456, the user store store/my, an RSA TSA key in tsa/). Made once per test run; WELTANO_HOME is set.
+    public sealed class TestEnvironment
+    {
+        public const string Pin = "123456";
+        public const string RsaSerial = "TV0001RSA", Sm2Serial = "TV0002SM2";
+        public const string RsaCN = "TalmeVio RSA Signer", Sm2CN = "TalmeVio SM2 Signer", CaCN = "TalmeVio Test CA";
+
+        static readonly Lazy<TestEnvironment> instance = new Lazy<TestEnvironment>(() => new TestEnvironment());
+        public static TestEnvironment Instance => instance.Value;
+
+        public string Root { get; }
+        public string ProjectDir { get; }
+        public string CaCert => Path.Combine(Root, "ca", "ca.pem");
+        public string CaKey => Path.Combine(Root, "ca", "ca.key");
+        public string RsaCert => Path.Combine(Root, "ca", "rsa.pem");
+        public string RsaKey => Path.Combine(Root, "ca", "rsa.key");
+        public string Sm2Cert => Path.Combine(Root, "ca", "sm2.pem");
+        public string Sm2Key => Path.Combine(Root, "ca", "sm2.key");
+        public string TsaCert => Path.Combine(Root, "tsa", "tsa.pem");
+        public string TsaKey => Path.Combine(Root, "tsa", "tsa.key");
+
+        TestEnvironment()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (dir != null && !File.Exists(Path.Combine(dir, "stubs", "native", "make-home.sh")))
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            ProjectDir = dir ?? throw new InvalidOperationException("stubs/native/make-home.sh not found");
+            Root = Path.Combine(Path.GetTempPath(), "talmevio-home-" + Guid.NewGuid().ToString("N"));
+            Run("bash", "\"" + Path.Combine(ProjectDir, "stubs", "native", "make-home.sh") + "\" \"" + Root + "\"");
+            Environment.SetEnvironmentVariable("WELTANO_HOME", Root);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
+        }
+
+        // Names the certificate WeltanoPKISelectCert takes when several match (serial, SHA-1 thumbprint or
+        // subject CN); null clears it.
+        public static void Select(string name) => Environment.SetEnvironmentVariable("WELTANO_SELECT", name);
+
+        public static byte[] Der(string pemFile) => Convert.FromBase64String(string.Concat(Array.FindAll(
+            File.ReadAllLines(pemFile), l => !l.StartsWith("-----"))));
+
+        // Runs a program (openssl, pdfsig, ...) and returns its standard output; throws when it fails.
+        public static string Run(string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process p = Process.Start(psi))
+            {
+                string err = null;
+                p.ErrorDataReceived += (s, e) => { if (e.Data != null) err += e.Data + "\n"; };
+                p.BeginErrorReadLine();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new InvalidOperationException(file + " " + args + " failed: " + err + output);
+                return output;
+            }
+        }
+    }
+}
