@@ -1272,7 +1272,7 @@ namespace TalmeVio
                     {
                         if (item != IntPtr.Zero)
                         {
-                            Marshal.Release(item);
+                            Marshal.FreeHGlobal(item);
                         }
                     }
                 }
@@ -1282,7 +1282,7 @@ namespace TalmeVio
                     {
                         if (item != IntPtr.Zero)
                         {
-                            Marshal.Release(item);
+                            Marshal.FreeHGlobal(item);
                         }
                     }
                 }

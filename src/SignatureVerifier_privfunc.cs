@@ -651,7 +651,7 @@ namespace TalmeVio
 
             if (ret != WELTANO_PKI_SUCCESS)
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
                 log.Error("VerifyPKCS7 " + m_errmsg);
@@ -660,7 +660,7 @@ namespace TalmeVio
             //2015-4-17，出现一种情况，返回真实长度，和返回的获取编码Der长度，是差别所提交的CONTENT内容
             if (derlen > contentsBytes.Length)
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("获取Der编码长度异常");
                 log.Error("VerifyPKCS7 " + m_errmsg);
@@ -673,7 +673,6 @@ namespace TalmeVio
                 //用于判断是否是老的签名格式
                 if (!SignedDataTransform.Get().IsUseSignedDataStandardTransform())
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -686,7 +685,6 @@ namespace TalmeVio
                 bool bTransform = SignedDataTransform.Get().DoWeltanoSignedDataTransformToStandardSignedData(byteContents, derlen, out pStandardSignedData, out dwStandardSignedDataLen);
                 if (bTransform == false)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -698,7 +696,6 @@ namespace TalmeVio
                 ret = WeltanoPKIMsgSignedDataDetachedVerifyInit(hSignedData, pStandardSignedData, dwStandardSignedDataLen);
                 if (ret != WELTANO_PKI_SUCCESS)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -773,7 +770,7 @@ namespace TalmeVio
 
             if (ret != WELTANO_PKI_SUCCESS)
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("获取Der编码数据失败(" + ret + ")");
                 log.Error("VerifyPKCS7FromStream " + m_errmsg);
@@ -781,7 +778,7 @@ namespace TalmeVio
             }
             if (derlen > contentsBytes.Length)//2015-4-17，出现一种情况，返回真实长度，和返回的获取编码Der长度，是差别所提交的CONTENT内容
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("获取Der编码数据失败");
                 log.Error("VerifyPKCS7FromStream " + m_errmsg);
@@ -795,7 +792,6 @@ namespace TalmeVio
             {
                 if (!SignedDataTransform.Get().IsUseSignedDataStandardTransform())
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -808,7 +804,6 @@ namespace TalmeVio
                 bool bTransform = SignedDataTransform.Get().DoWeltanoSignedDataTransformToStandardSignedData(byteContents, derlen, out pStandardSignedData, out dwStandardSignedDataLen);
                 if (bTransform == false)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -822,7 +817,6 @@ namespace TalmeVio
 
                 if (ret != WELTANO_PKI_SUCCESS)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -833,7 +827,6 @@ namespace TalmeVio
                 SignedDataTransform.Get().DoWeltanoSignedDataTransformFreeMemory(pStandardSignedData);
             }
 
-            Marshal.Release(byteContents);
             Marshal.FreeHGlobal(byteContents);
             byteContents = IntPtr.Zero;
 
