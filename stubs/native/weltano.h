@@ -123,4 +123,12 @@ const EVP_MD *wt_md_by_hashid(int id);                 /* numbering (A): 0x2000 
 const EVP_MD *wt_md_by_digestid(int id);               /* numbering (B): 2 SHA-1 ... 25 SM3 */
 int wt_digestid_by_md(const EVP_MD *md);
 
+/* time-stamp tokens and trust (timestamp.c, certpath.c) */
+typedef struct wt_timestamp wt_timestamp;              /* handle WT_T_TIMESTAMP: an RFC 3161 token */
+wt_timestamp *wt_timestamp_new(const unsigned char *der, int len);   /* NULL if not a time-stamp token */
+int wt_timestamp_verify(wt_timestamp *ts, const unsigned char *data, int n, int level);
+                                                       /* token signature and message imprint over data;
+                                                          level >= 2 also the TSA certificate's chain; 1 or < 0 */
+X509_STORE *wt_trust_store(void);                      /* a new store of the root's trust/ certificates */
+
 #endif
