@@ -118,9 +118,17 @@ const char *wt_home(void);                             /* the root folder (WELTA
 wt_cert *wt_cert_from_x509(X509 *x, wt_keypair *kp);  /* takes an own reference to x and kp */
 void wt_cert_unref(wt_cert *c);
 void wt_keypair_unref(wt_keypair *kp);
+char *wt_name_text(X509_NAME *name, int nid);          /* first entry of nid as UTF-8 (wt_strout), or NULL */
+int wt_key_usage(X509 *x);                             /* key usage, bit n = X.509 KeyUsage bit n */
 wt_keypair *wt_find_keypair(X509 *x, const char *pwd); /* searches every device's PKCS#12 for x */
 const EVP_MD *wt_md_by_hashid(int id);                 /* numbering (A): 0x2000 SHA-1 ... 0x7000 SM3 */
 const EVP_MD *wt_md_by_digestid(int id);               /* numbering (B): 2 SHA-1 ... 25 SM3 */
 int wt_digestid_by_md(const EVP_MD *md);
+
+/* entry points used across files */
+wt_devset *WeltanoPKICryptoGetAllDevices(int type, int flag);
+int WeltanoPKICryptoFreeDevices(void *set);
+int WeltanoPKICryptoGetKeypairCount(void *dev);
+wt_keypair *WeltanoPKICryptoGetKeypair(void *dev, int index);
 
 #endif
