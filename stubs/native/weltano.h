@@ -126,6 +126,7 @@ const EVP_MD *wt_md_by_digestid(int id);               /* numbering (B): 2 SHA-1
 int wt_digestid_by_md(const EVP_MD *md);
 
 /* entry points used across files */
+int WeltanoPKIGetLastError(void);
 wt_devset *WeltanoPKICryptoGetAllDevices(int type, int flag);
 int WeltanoPKICryptoFreeDevices(void *set);
 int WeltanoPKICryptoGetKeypairCount(void *dev);
