@@ -129,6 +129,11 @@ wt_timestamp *wt_timestamp_new(const unsigned char *der, int len);   /* NULL if 
 int wt_timestamp_verify(wt_timestamp *ts, const unsigned char *data, int n, int level);
                                                        /* token signature and message imprint over data;
                                                           level >= 2 also the TSA certificate's chain; 1 or < 0 */
+int WeltanoPKIMsgFreeTimeStamp(void *ts);
 X509_STORE *wt_trust_store(void);                      /* a new store of the root's trust/ certificates */
+int wt_verify_cert(X509 *x, STACK_OF(X509) *untrusted, STACK_OF(X509_CRL) *crls, int purpose,
+                   STACK_OF(X509) **chain);            /* x against trust/, now; crls: also their check;
+                                                          purpose 0 = any; X509_V_OK or the X509_V_ERR_ code;
+                                                          *chain (if asked): the path found, leaf first */
 
 #endif

@@ -2,11 +2,13 @@
 # Stand-in CA material for the local TSA / CRL / OCSP servers (serve.py), made at run time with openssl.
 #   ca.sh init   DIR [CA.pem CA.key]  CA (given, or a new RSA one), TSA certificate, OCSP signer, openssl ca db
 #   ca.sh issue  DIR NAME CN          NAME.pem + NAME.key (RSA), signed by the CA, recorded as valid
-#   ca.sh revoke DIR NAME.pem         marks the certificate revoked (CRL and OCSP answers follow at once)
+#   ca.sh revoke DIR CERT.pem         marks the certificate revoked (CRL and OCSP answers follow at once)
+#   ca.sh valid  DIR CERT.pem         records a certificate the CA issued elsewhere as valid (OCSP: good)
 #   ca.sh start  DIR [PORT]           init if needed, start serve.py in the background, print the port
 set -euo pipefail
 cmd=$1; D=$2; shift 2
 here=$(cd "$(dirname "$0")" && pwd)
+args=(); for a in "$@"; do [ -e "$a" ] && a=$(realpath "$a"); args+=("$a"); done; set -- "${args[@]}"
 mkdir -p "$D"; cd "$D"
 leaf() { # NAME CN EXT
     openssl req -new -newkey rsa:2048 -nodes -keyout "$1.key" -subj "/C=CN/O=TalmeVio Test/CN=$2" -out "$1.csr" 2>/dev/null
@@ -49,13 +51,13 @@ issue)
     leaf "$1" "$2" "keyUsage=critical,digitalSignature,nonRepudiation"
     openssl ca -config ca.cnf -valid "$1.pem" 2>/dev/null
     ;;
-revoke)
-    openssl ca -config ca.cnf -revoke "$1" 2>/dev/null
+revoke|valid)
+    openssl ca -config ca.cnf -$cmd "$1" 2>/dev/null
     ;;
 start)
     [ -f ca.cnf ] || "$here/ca.sh" init "$D"
     rm -f port
-    nohup python3 "$here/serve.py" "$D" "${1:-0}" > server.log 2>&1 &
+    nohup python3 "$here/serve.py" "$PWD" "${1:-0}" > server.log 2>&1 &
     echo $! > server.pid
     for _ in $(seq 50); do [ -s port ] && break; sleep 0.1; done
     cat port; echo
