@@ -190,7 +190,7 @@ namespace TalmeVio
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     public delegate int SignHashCallbackDelegate(IntPtr context,
-			IntPtr certHandle, Int32 algo, IntPtr param, Byte[] hash, Int32 hashLen, out IntPtr signature, out Int32 signatureLen);
+			IntPtr certHandle, Int32 algo, IntPtr param, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 5)] Byte[] hash, Int32 hashLen, out IntPtr signature, out Int32 signatureLen);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     public delegate int SignGMDataWithSM3HashCallbackDelegate(IntPtr context,

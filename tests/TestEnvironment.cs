@@ -6,12 +6,14 @@ namespace TalmeVio.Tests
 {
     // Shared test fixture: a WELTANO_HOME folder for libweltano.so made by stubs/native/make-home.sh (a small
     // RSA CA in trust/ and ca/, devices/TV0001RSA and devices/TV0002SM2 with one PKCS#12 key pair each, PIN
-    // 123456, the user store store/my, an RSA TSA key in tsa/). Made once per test run; WELTANO_HOME is set.
+    // 123456, the user store store/my with both and an encryption certificate "TalmeVio Encryption" whose key no
+    // device holds, an RSA TSA key in tsa/). Made once per test run; WELTANO_HOME is set.
     public sealed class TestEnvironment
     {
         public const string Pin = "123456";
         public const string RsaSerial = "TV0001RSA", Sm2Serial = "TV0002SM2";
-        public const string RsaCN = "TalmeVio RSA Signer", Sm2CN = "TalmeVio SM2 Signer", CaCN = "TalmeVio Test CA";
+        public const string RsaCN = "TalmeVio RSA Signer", Sm2CN = "TalmeVio SM2 Signer", CaCN = "TalmeVio Test CA",
+            EncCN = "TalmeVio Encryption";
 
         static readonly Lazy<TestEnvironment> instance = new Lazy<TestEnvironment>(() => new TestEnvironment());
         public static TestEnvironment Instance => instance.Value;
@@ -24,6 +26,7 @@ namespace TalmeVio.Tests
         public string RsaKey => Path.Combine(Root, "ca", "rsa.key");
         public string Sm2Cert => Path.Combine(Root, "ca", "sm2.pem");
         public string Sm2Key => Path.Combine(Root, "ca", "sm2.key");
+        public string EncCert => Path.Combine(Root, "store", "my", "enc.pem");
         public string TsaCert => Path.Combine(Root, "tsa", "tsa.pem");
         public string TsaKey => Path.Combine(Root, "tsa", "tsa.key");
 

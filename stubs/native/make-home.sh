@@ -1,6 +1,7 @@
 #!/bin/bash
 # Makes a WELTANO_HOME folder for libweltano.so (stubs/native): a small RSA CA (trust/, ca/), two devices
-# with a PKCS#12 key pair each (RSA and SM2, PIN 123456), the user store store/my and an RSA TSA key (tsa/).
+# with a PKCS#12 key pair each (RSA and SM2, PIN 123456), the user store store/my (both, and an encryption
+# certificate whose key no device holds) and an RSA TSA key (tsa/).
 # Usage: make-home.sh <folder>
 set -euo pipefail
 root=${1:?usage: make-home.sh <folder>}
@@ -21,6 +22,9 @@ basicConstraints=CA:FALSE
 keyUsage=critical,digitalSignature,nonRepudiation
 subjectKeyIdentifier=hash
 authorityKeyIdentifier=keyid
+[enc]
+basicConstraints=CA:FALSE
+keyUsage=critical,keyEncipherment
 [tsa]
 basicConstraints=CA:FALSE
 keyUsage=critical,digitalSignature
@@ -43,6 +47,8 @@ o genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out ca/rsa.key
 issue ca/rsa.key "/C=CN/ST=Beijing/L=Haidian/O=TalmeVio Test/OU=Signing/CN=TalmeVio RSA Signer" leaf ca/rsa.pem -sha256
 o genpkey -algorithm SM2 -out ca/sm2.key
 issue ca/sm2.key "/C=CN/ST=Guangdong/L=Guangzhou/O=TalmeVio Test/OU=Sealing/CN=TalmeVio SM2 Signer" leaf ca/sm2.pem -sm3
+o genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out ca/enc.key
+issue ca/enc.key "/C=CN/O=TalmeVio Test/CN=TalmeVio Encryption" enc store/my/enc.pem -sha256
 o genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out tsa/tsa.key
 issue tsa/tsa.key "/C=CN/O=TalmeVio Test/CN=TalmeVio Test TSA" tsa tsa/tsa.pem -sha256
 for k in rsa:TV0001RSA sm2:TV0002SM2; do
