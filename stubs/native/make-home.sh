@@ -1,7 +1,8 @@
 #!/bin/bash
 # Makes a WELTANO_HOME folder for libweltano.so (stubs/native): a small RSA CA (trust/, ca/), two devices
 # with a PKCS#12 key pair each (RSA and SM2, PIN 123456), the user store store/my (both, and an encryption
-# certificate whose key no device holds) and an RSA TSA key (tsa/).
+# certificate whose key no device holds) and an RSA TSA key (tsa/). The PKCS#12 files use 3DES and a SHA-1 MAC
+# so that Mono can read them too.
 # Usage: make-home.sh <folder>
 set -euo pipefail
 root=${1:?usage: make-home.sh <folder>}
@@ -54,7 +55,7 @@ issue tsa/tsa.key "/C=CN/O=TalmeVio Test/CN=TalmeVio Test TSA" tsa tsa/tsa.pem -
 for k in rsa:TV0001RSA sm2:TV0002SM2; do
     name=${k%%:*} dev=devices/${k#*:}
     o pkcs12 -export -inkey ca/$name.key -in ca/$name.pem -certfile ca/ca.pem -name "$name" \
-        -passout pass:$pin -out $dev/$name.p12
+        -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass:$pin -out $dev/$name.p12
     printf 'type=5\npin=%s\nretries=6\nlabel=TalmeVio %s key\n' $pin "$name" > $dev/device.ini
     cp ca/$name.pem store/my/$name.pem
 done
