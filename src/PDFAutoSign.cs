@@ -128,6 +128,10 @@ namespace TalmeVio
             pdwEnabledOptions = 2;
         }
 
+        public void SetInterfaceSafetyOptions(int riid, int dwOptionsSetMask, int dwEnabledOptions)
+        {
+        }
+
         /// <summary>
         /// 根据签名域自动盖章
         /// </summary>

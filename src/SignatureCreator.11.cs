@@ -83,6 +83,10 @@ namespace TalmeVio
         }
 
 
+        /// <summary>
+        /// Load state of m_doc. Sealing refuses NotLoaded and LoadedFailed, and Signed is set once
+        /// the signed output has been reloaded or processed.
+        /// </summary>
         private enum PdfFileStatus
         {
             NotLoaded = 1,

@@ -10,9 +10,6 @@ using System.Runtime.InteropServices;
 
 namespace TalmeVio
 {
-    [Guid("C5820CC8-1452-4A2C-923D-501D8FA399B3")]
-    [ProgId("Weltano.SignatureCreator")]
-    [ClassInterface(ClassInterfaceType.None)]
     public partial class SignatureCreator : ISignatureCreator, IObjectSafety
     {
         public bool DoCrossPageSealProcess(int pageNum, int xPos, int yPos, int width, int height, string image)

@@ -27,18 +27,6 @@ namespace TalmeVio
 {
     public partial class SignatureCreator : ISignatureCreator, IObjectSafety
     {
-        /// <summary>
-        /// Load state of m_doc. Sealing refuses NotLoaded and LoadedFailed, and Signed is set once
-        /// the signed output has been reloaded or processed.
-        /// </summary>
-        enum PdfFileStatus
-	    {
-		        NotLoaded,
-		        Loaded,
-		        LoadedFailed,
-		        Signed,
-	    }
-
         #region Public Methods
 
         /// <summary>
@@ -499,7 +487,7 @@ namespace TalmeVio
                         m_MergesSealInfoObject.signValue = Convert.ToBase64String(sign);
 
                         //如果需要，制作合并签章基础数据
-                        if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergeSealType.NORMAL_MERGESEAL
+                        if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.Normal
                             )//普通盖章 
                         {
                             m_MergesSealInfoObject.fieldName = fieldName;
@@ -511,12 +499,12 @@ namespace TalmeVio
                             m_MergesSealInfoObject.imageWidth = width;
 
                         }
-                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergeSealType.BATCH_MERGESEAL
+                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.MultiPage
                             ) //批量盖章 
                         {
                             AddMergerSealInfosByBatchSeal(pageNum, image, xPos, yPos, width, height);
                         }
-                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergeSealType.ACROSS_MERGESEAL
+                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.CrossPage
                             ) //骑缝盖章
                         {
                             AddMergerSealInfosByAcrossPageSeal(pageNum, image, xPos, yPos, width, height);

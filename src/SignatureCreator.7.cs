@@ -1002,8 +1002,20 @@ namespace TalmeVio
         #region ObjectSafe接口实现
         public void GetInterfacceSafyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
         {
-            pdwSupportedOptions = (int)INTERFACESAFE.INTERFACESAFE_FOR_UNTRUSTED_CALLER;
-            pdwEnabledOptions = (int)INTERFACESAFE.INTERFACESAFE_FOR_UNTRUSTED_DATA;
+            pdwSupportedOptions = (int)ObjectSafeEnum.INTERFACESAFE_FOR_UNTRUSTED_CALLER;
+            pdwEnabledOptions = (int)ObjectSafeEnum.INTERFACESAFE_FOR_UNTRUSTED_DATA;
+        }
+
+        public void SetInterfaceSafetyOptions(int riid, int dwOptionsSetMask, int dwEnabledOptions)
+        {
+        }
+        enum ObjectSafeEnum
+        {
+            NONE = 0x00000000,
+            INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001,
+            INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x00000002,
+            INTERFACE_USES_DISPEX = 0x00000004,
+            INTERFACE_USES_SECURITY_MANAGER = 0x00000008
         }
         #endregion
 

@@ -563,7 +563,7 @@ namespace TalmeVio
 			if (rotation != 0 && 90 != rotation && 180 != rotation && 270 != rotation)
 			{
 				this.m_errorMsg = FormatErrorMsg.ErrorMsg("错误的旋转角度");
-				this.log.Error(this.m_errorMsg);
+				log.Error(this.m_errorMsg);
 				return false;
 			}
 			this.m_rotation = rotation;

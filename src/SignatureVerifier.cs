@@ -59,6 +59,7 @@ namespace TalmeVio
             m_hasTimeStamp = false;
             m_timeStampValid = false;
             m_timeStampToken = null;
+            m_tsaCertEncode = null;
             m_timeStampTime = null;
             m_hasRevokeInfo = false;
             m_revokeStatus = -1;
@@ -1161,6 +1162,12 @@ namespace TalmeVio
             {
                 throw new Exception(FormatErrorMsg.ErrorMsg(e.Message));
             }
+        }
+
+        //获取时间戳签名者证书的BASE-64编码内容
+        public string GetTimeStampSignCert()
+        {
+            return m_tsaCertEncode;
         }
 
         //获取OCSP的BASE-64编码

@@ -22,6 +22,7 @@ namespace TalmeVio
         private bool m_hasTimeStamp = false;
         private bool m_timeStampValid = false;
         private string m_timeStampToken;
+        private string m_tsaCertEncode;//时间戳签名者证书的BASE-64编码
         private Nullable<DateTime> m_timeStampTime = null;
         private bool m_hasRevokeInfo = false;
         private int m_revokeStatus = -1;

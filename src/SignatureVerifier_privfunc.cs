@@ -500,6 +500,7 @@ namespace TalmeVio
                         IntPtr pTsaCert = WeltanoPKIMsgTimeStampGetTSACert(hTimeStamp);
                         if (pTsaCert != IntPtr.Zero)
                         {
+                            GetTsaCertEncode(pTsaCert);
                             IntPtr tsaCertPath = IntPtr.Zero;
                             Int32 tsaPathLen = 0;
                             int tsaRes = WeltanoPKICertGetCertPath(pTsaCert, ref tsaCertPath, ref tsaPathLen);
@@ -609,6 +610,7 @@ namespace TalmeVio
             m_hasTimeStamp = false;
             m_timeStampValid = false;
             m_timeStampToken = null;
+            m_tsaCertEncode = null;
             m_timeStampTime = null;
             m_hasRevokeInfo = false;
             m_revokeStatus = -1;
@@ -1062,6 +1064,17 @@ namespace TalmeVio
             }
         }
 
+        private void GetTsaCertEncode(IntPtr hTsaCert)
+        {
+            IntPtr encString = IntPtr.Zero;
+            int encStringLen = 0;
+            if (WELTANO_PKI_SUCCESS == WeltanoPKICertGetCertEncode(hTsaCert, 3, out encString, out encStringLen))
+            {
+                m_tsaCertEncode = Marshal.PtrToStringAnsi(encString, encStringLen);
+                WeltanoPKICryptoFreeMemory(encString);
+            }
+        }
+
         private void GetSESealTimeStampAndVerify(IntPtr hSESeal)
         {
             int nTimeStampFlag = WeltanoPKISESSealHasTimeStamp(hSESeal);
@@ -1101,6 +1114,7 @@ namespace TalmeVio
                 IntPtr pTsaCert = WeltanoPKIMsgTimeStampGetTSACert(hTimeStamp);
                 if (pTsaCert != IntPtr.Zero)
                 {
+                    GetTsaCertEncode(pTsaCert);
                     IntPtr tsaCertPath = IntPtr.Zero;
                     Int32 tsaPathLen = 0;
                     int tsaRes = WeltanoPKICertGetCertPath(pTsaCert, ref tsaCertPath, ref tsaPathLen);
