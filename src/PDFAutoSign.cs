@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.IO;
 using Newtonsoft.Json;
-using TalmeVio.Interop;
-using TalmeVio.exception;
 using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;
 

@@ -1,5 +1,3 @@
-using ikvm.lang;
-using ikvm.runtime;
 using java.awt;
 using java.awt.geom;
 using java.awt.image;

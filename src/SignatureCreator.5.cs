@@ -15,7 +15,6 @@ using org.apache.pdfbox.pdmodel.interactive.digitalsignature;
 using org.apache.pdfbox.pdmodel.interactive.digitalsignature.visible;
 using org.apache.pdfbox.pdmodel.interactive.form;
 using org.apache.pdfbox.util;
-using org.apache.jempbox.xmp;
 using System.IO;
 using TalmeVio;
 using Newtonsoft.Json;
