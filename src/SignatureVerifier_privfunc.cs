@@ -653,7 +653,7 @@ namespace TalmeVio
 
             if (ret != WELTANO_PKI_SUCCESS)
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
                 log.Error("VerifyPKCS7 " + m_errmsg);
@@ -662,7 +662,7 @@ namespace TalmeVio
             //2015-4-17，出现一种情况，返回真实长度，和返回的获取编码Der长度，是差别所提交的CONTENT内容
             if (derlen > contentsBytes.Length)
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("获取Der编码长度异常");
                 log.Error("VerifyPKCS7 " + m_errmsg);
@@ -675,7 +675,6 @@ namespace TalmeVio
                 //用于判断是否是老的签名格式
                 if (!SignedDataTransform.Get().IsUseSignedDataStandardTransform())
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -688,7 +687,6 @@ namespace TalmeVio
                 bool bTransform = SignedDataTransform.Get().DoWeltanoSignedDataTransformToStandardSignedData(byteContents, derlen, out pStandardSignedData, out dwStandardSignedDataLen);
                 if (bTransform == false)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -700,7 +698,6 @@ namespace TalmeVio
                 ret = WeltanoPKIMsgSignedDataDetachedVerifyInit(hSignedData, pStandardSignedData, dwStandardSignedDataLen);
                 if (ret != WELTANO_PKI_SUCCESS)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -775,7 +772,7 @@ namespace TalmeVio
 
             if (ret != WELTANO_PKI_SUCCESS)
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("获取Der编码数据失败(" + ret + ")");
                 log.Error("VerifyPKCS7FromStream " + m_errmsg);
@@ -783,7 +780,7 @@ namespace TalmeVio
             }
             if (derlen > contentsBytes.Length)//2015-4-17，出现一种情况，返回真实长度，和返回的获取编码Der长度，是差别所提交的CONTENT内容
             {
-                Marshal.Release(byteContents);
+                Marshal.FreeHGlobal(byteContents);
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 m_errmsg = FormatErrorMsg.ErrorMsg("获取Der编码数据失败");
                 log.Error("VerifyPKCS7FromStream " + m_errmsg);
@@ -797,7 +794,6 @@ namespace TalmeVio
             {
                 if (!SignedDataTransform.Get().IsUseSignedDataStandardTransform())
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -810,7 +806,6 @@ namespace TalmeVio
                 bool bTransform = SignedDataTransform.Get().DoWeltanoSignedDataTransformToStandardSignedData(byteContents, derlen, out pStandardSignedData, out dwStandardSignedDataLen);
                 if (bTransform == false)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -824,7 +819,6 @@ namespace TalmeVio
 
                 if (ret != WELTANO_PKI_SUCCESS)
                 {
-                    Marshal.Release(byteContents);
                     Marshal.FreeHGlobal(byteContents);
                     WeltanoPKIMsgFreeSignedData(hSignedData);
                     m_errmsg = FormatErrorMsg.ErrorMsg("验证签名失败(" + ret + ")");
@@ -835,7 +829,6 @@ namespace TalmeVio
                 SignedDataTransform.Get().DoWeltanoSignedDataTransformFreeMemory(pStandardSignedData);
             }
 
-            Marshal.Release(byteContents);
             Marshal.FreeHGlobal(byteContents);
             byteContents = IntPtr.Zero;
 
