@@ -20,7 +20,6 @@ using TalmeVio;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using log4net;
-using org.apache.pdfbox.multipdf;
 
 namespace TalmeVio
 {

@@ -20,15 +20,10 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using org.apache.pdfbox;
 using org.apache.pdfbox.util;
-using org.apache.pdfbox.pdfparser;
-using org.apache.pdfbox.contentstream.@operator;
-using org.apache.pdfbox.pdmodel.graphics.blend;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using static TalmeVio.SignatureCreator;
-using static org.apache.pdfbox.filter.Filter;
 using java.text;
-using org.apache.pdfbox.pdmodel.interactive.measurement;
 
 namespace TalmeVio
 {

@@ -1,6 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using org.apache.pdfbox.pdmodel;
+using org.apache.pdfbox.pdmodel.interactive.form;
 
 namespace TalmeVio
 {
@@ -106,6 +108,77 @@ namespace TalmeVio
             {
                 WeltanoPKICryptoFreeMemory(hash);
             }
+        }
+
+        /// <summary>The signature field added last, or null when the document has none.</summary>
+        public static PDSignatureField getDocumentLastSignField(PDDocument doc)
+        {
+            java.util.List fields = doc.getSignatureFields();
+            if (fields == null || fields.size() == 0)
+                return null;
+            return (PDSignatureField)fields.get(fields.size() - 1);
+        }
+
+        /// <summary>The number of page in doc, counted from 1 (0 when it is not one of its pages).</summary>
+        public static int GetSignFieldNum(PDDocument doc, PDPage page)
+        {
+            return doc.getPages().indexOf(page) + 1;
+        }
+
+        /// <summary>
+        /// The pixels of image, 4 bytes each in the order A, R, G, B, row by row from the top: the same
+        /// bytes for the same picture however it is encoded or stored.
+        /// </summary>
+        public static byte[] getBitmapStream(java.awt.image.RenderedImage image)
+        {
+            if (image == null)
+                return null;
+            java.io.ByteArrayOutputStream encoded = new java.io.ByteArrayOutputStream();
+            if (!javax.imageio.ImageIO.write(image, "png", encoded))
+                return null;
+            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(new System.IO.MemoryStream(encoded.toByteArray())))
+            {
+                int width = bitmap.Width, height = bitmap.Height;
+                System.Drawing.Imaging.BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, width, height),
+                    System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                byte[] bgra = new byte[data.Stride * height];
+                Marshal.Copy(data.Scan0, bgra, 0, bgra.Length);
+                bitmap.UnlockBits(data);
+                byte[] argb = new byte[width * height * 4];
+                for (int y = 0; y < height; y++)
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        int s = y * data.Stride + x * 4, d = (y * width + x) * 4;
+                        argb[d] = bgra[s + 3];
+                        argb[d + 1] = bgra[s + 2];
+                        argb[d + 2] = bgra[s + 1];
+                        argb[d + 3] = bgra[s];
+                    }
+                }
+                return argb;
+            }
+        }
+
+        /// <summary>
+        /// The picture that the field's appearance shows (the first image XObject in its normal
+        /// appearance and the forms it draws), or null.
+        /// </summary>
+        public static java.awt.image.RenderedImage GetSignFieldImage(PDSignatureField signField)
+        {
+            // Walking the appearance needs PDResources.getXObjectNames()/getXObject(COSName) of
+            // stubs/pdfbox, which it does not have yet: until then no field picture is found.
+            return null;
+        }
+
+        /// <summary>
+        /// The hash text of the picture that the field shows, as the creator records it in the
+        /// merge-seal attribute (SM3HashData of getBitmapStream); "" when the field shows none.
+        /// </summary>
+        public static string GeVerifytSignFieldImageHash(PDSignatureField signField)
+        {
+            byte[] bitmap = getBitmapStream(GetSignFieldImage(signField));
+            return bitmap == null ? "" : SM3HashData(bitmap);
         }
     }
 }

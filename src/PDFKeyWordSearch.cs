@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using org.apache.pdfbox.pdmodel;
+
+namespace TalmeVio
+{
+    /// <summary>
+    /// Finds a keyword in a document, page by page: KeywordPositionList holds the hits of every page
+    /// searched so far (the page given at construction and each page set since), each page once, in
+    /// the order the pages were searched and on a page in reading order.
+    /// </summary>
+    class PDFKeyWordSearch
+    {
+        readonly PDDocument m_doc;
+        readonly string m_keyword;
+        int m_pageNumber;
+        readonly HashSet<int> m_searchedPages = new HashSet<int>();
+        readonly List<PdfPosition> m_positions = new List<PdfPosition>();
+
+        public PDFKeyWordSearch(PDDocument doc, java.lang.StringBuilder keyword, int pageNumber)
+        {
+            m_doc = doc;
+            m_keyword = keyword.ToString();
+            m_pageNumber = pageNumber;
+        }
+
+        /// <summary>The page (from 1) that KeywordPositionList searches next.</summary>
+        public void SetPageNumber(int page)
+        {
+            m_pageNumber = page;
+        }
+
+        public IList<PdfPosition> KeywordPositionList
+        {
+            get
+            {
+                if (m_searchedPages.Add(m_pageNumber))
+                    SearchPage(m_pageNumber);
+                return m_positions;
+            }
+        }
+
+        void SearchPage(int page)
+        {
+            if (string.IsNullOrEmpty(m_keyword) || page < 1 || page > m_doc.getNumberOfPages())
+                return;
+            // The text positions of a page come from stubs/pdfbox, which does not have them yet.
+            throw new NotSupportedException("text positions of a page are not available");
+        }
+    }
+}
