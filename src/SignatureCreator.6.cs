@@ -18,20 +18,12 @@ using System.Windows.Forms;
 using System.Collections;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using UtilCertPathProcessor;
 using org.apache.pdfbox;
 using org.apache.pdfbox.util;
-using org.apache.pdfbox.pdfparser;
-using ThoughtWorks.QRCode.Codec;
-using org.apache.pdfbox.contentstream.@operator;
-using org.apache.pdfbox.pdmodel.graphics.blend;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using ExternalSignature;
 using static TalmeVio.SignatureCreator;
-using static org.apache.pdfbox.filter.Filter;
 using java.text;
-using org.apache.pdfbox.pdmodel.interactive.measurement;
 
 namespace TalmeVio
 {
