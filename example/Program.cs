@@ -69,6 +69,10 @@ static class Program
         if (value is byte[] bytes) return "byte[" + bytes.Length + "]";
         if (value is string s && s.Length > 200) return s.Substring(0, 200) + "... (" + s.Length + " chars)";
         if (value is Array a) return "[" + string.Join(", ", a.Cast<object>().Select(Show)) + "]";
+        // an object the library returns (e.g. ICrossPageInfo): its properties, as a COM client reads them
+        if (value != null && value.GetType().Assembly == typeof(TalmeVio.IUtilTool).Assembly && !value.GetType().IsEnum)
+            return "{" + string.Join(" ", value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0)
+                .Select(p => p.Name + "=" + Show(p.GetValue(value)))) + "}";
         return value == null ? "null" : value.ToString();
     }
 }

@@ -111,7 +111,7 @@ namespace TalmeVio
 
                     middlePageSealBase64 = BMPToBase64(GetPercentageImageRec(bitmap, 0.2f, 0.8f));
                     endPageSealBase64 = BMPToBase64(GetPercentageImageRec(bitmap, 0.8f, 1.0f));
-                    endPageSealBase64_width = originalSignatureHeight * 0.2f;
+                    endPageSealBase64_width = originalSignatureWidth * 0.2f;
 
                     perPageSealImageWidth = (int)(originalSignatureWidth * 0.8f) / (sealImagepageCount - 2);
                 }
@@ -680,7 +680,8 @@ namespace TalmeVio
                     perCrossPageSealItem.m_yPos = yPos;
                     perCrossPageSealItem.m_QxImage = null;
                     perCrossPageSealItem.m_pageNum = pages[i];
-                    m_BathPageSeallists.Add(perCrossPageSealItem);
+                    // the signature's own field is item 0 (the page SealPosition signs); the others are copied from it
+                    m_BathPageSeallists.Insert(pages[i] == signaturePage ? 0 : m_BathPageSeallists.Count, perCrossPageSealItem);
                 }
 
                 m_bUseBatchSealAllPageSeal = true;

@@ -857,7 +857,7 @@ namespace TalmeVio
 					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.5f));
 					firstWidth = width * 0.5f;
 					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.5f, 1f));
-					lastWidth = height * 0.5f;
+					lastWidth = width * 0.5f;
 					sliceWidth = (int)(width * 0.5f);
 				}
 				if (pages > 2 & pages <= 10)
@@ -866,7 +866,7 @@ namespace TalmeVio
 					firstWidth = width * 0.3f;
 					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.3f, 0.7f));
 					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.7f, 1f));
-					lastWidth = height * 0.3f;
+					lastWidth = width * 0.3f;
 					// The middle share is divided evenly among the inner pages. For example width
 					// 200 over 5 pages gives (int)80 / 3 = 26. The override and 5 px floor below
 					// then apply.
@@ -878,7 +878,7 @@ namespace TalmeVio
 					firstWidth = width * 0.2f;
 					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.6f));
 					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.6f, 1f));
-					lastWidth = height * 0.3f;
+					lastWidth = width * 0.4f;
 					sliceWidth = (int)(width * 0.6f) / (pages - 2);
 				}
 
