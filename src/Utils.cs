@@ -92,7 +92,7 @@ namespace TalmeVio
             return sb.ToString();
         }
 
-        /// <summary>The SM3 hash of data as upper-case hex (native WELTANO_CRYPTO hash).</summary>
+        /// <summary>The SM3 hash of data as lower-case hex (native WELTANO_CRYPTO hash), as the image utility gives it.</summary>
         public static string SM3HashData(byte[] data)
         {
             IntPtr hash;
@@ -102,7 +102,7 @@ namespace TalmeVio
                 throw new Exception(FormatErrorMsg.ErrorMsg("SM3 Hash失败(" + ret + ")"));
             try
             {
-                return HexEncode(true, GetByteArray(hash, hashLen));
+                return HexEncode(false, GetByteArray(hash, hashLen));
             }
             finally
             {
