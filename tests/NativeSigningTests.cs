@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -7,7 +8,7 @@ using Xunit;
 
 namespace TalmeVio.Tests
 {
-    // stubs/native part 1: errors, certificates, stores and filters, through the library's own native declarations.
+    // stubs/native part 1: errors, certificates, stores and filters, choosing a certificate and signing with it.
     public class NativeSigningTests
     {
         static string ErrorMsg(int code)
@@ -85,6 +86,73 @@ namespace TalmeVio.Tests
             Assert.Equal(1, Match(rsa, "IssuerCN~''"));
             Assert.True(Match(rsa, "IssuerCN~'x' &&") < 0);
             Assert.True(Match(rsa, "Colour='Blue'") < 0);
+        }
+
+        static string Temp(string name) => Path.Combine(Path.GetTempPath(), "talmevio-" + Guid.NewGuid().ToString("N") + "-" + name);
+
+        // Picks the named certificate from the devices and signs a one-page PDF with text at a position.
+        static string SignPdf(string cn)
+        {
+            TestEnvironment.Instance.ToString();
+            string pdf = Temp("in.pdf"), output = Temp("out.pdf");
+            var doc = new org.apache.pdfbox.pdmodel.PDDocument();
+            doc.addPage(new org.apache.pdfbox.pdmodel.PDPage());
+            doc.save(pdf);
+            var creator = new SignatureCreator();
+            creator.SetBackGroundTextFontPath("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+            using (TestEnvironment.Select(cn))
+            {
+                string cert = creator.SelectCert("TalmeVio", 0);
+                Assert.Equal(Convert.ToBase64String(TestEnvironment.Der(cn == TestEnvironment.RsaCN ? TestEnvironment.Instance.RsaCert : TestEnvironment.Instance.Sm2Cert)), cert);
+                Assert.True(creator.SetSignCert(cert, cn == TestEnvironment.RsaCN ? "sha256" : "sm3", TestEnvironment.Pin), creator.GetErrorMsg());
+            }
+            creator.SetSignPDF(pdf, "");
+            creator.SignPosition(output, 1, 100, 100, 200, 80, "sig1", "TalmeVio");
+            Assert.True(File.Exists(output), creator.GetErrorMsg());
+            return output;
+        }
+
+        // The CMS of the file's last signature and the bytes it signs, as files for openssl.
+        static void Extract(string pdf, out string cms, out string content)
+        {
+            // copied by cp: under Mono the signing code still holds the file open (sharing violation)
+            string copy = Temp("copy.pdf");
+            TestEnvironment.Run("cp", "\"" + pdf + "\" \"" + copy + "\"");
+            byte[] d = File.ReadAllBytes(copy);
+            var m = System.Text.RegularExpressions.Regex.Matches(Encoding.ASCII.GetString(d), @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)");
+            var g = m[m.Count - 1].Groups;
+            int a = int.Parse(g[1].Value), b = int.Parse(g[2].Value), c = int.Parse(g[3].Value), e = int.Parse(g[4].Value);
+            var signedBytes = new MemoryStream();
+            signedBytes.Write(d, a, b);
+            signedBytes.Write(d, c, e);
+            string hex = Encoding.ASCII.GetString(d, a + b + 1, c - a - b - 2);
+            byte[] der = new byte[hex.Length / 2];
+            for (int i = 0; i < der.Length; i++) der[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+            int k = der[1] & 0x7f, len = der[1] < 0x80 ? der[1] + 2 : 2 + k;
+            for (int i = 0; der[1] >= 0x80 && i < k; i++) len += der[2 + i] << (8 * (k - 1 - i));
+            Array.Resize(ref der, len);
+            File.WriteAllBytes(cms = Temp("sig.p7"), der);
+            File.WriteAllBytes(content = Temp("signed.bin"), signedBytes.ToArray());
+        }
+
+        [Fact]
+        public void SignPositionWithTheSelectedRsaKeyIsValid()
+        {
+            string output = SignPdf(TestEnvironment.RsaCN);
+            string report = TestEnvironment.Run("pdfsig", "\"" + output + "\"");
+            Assert.Contains("Signer Certificate Common Name: " + TestEnvironment.RsaCN, report);
+            Assert.Contains("Signature Validation: Signature is Valid.", report);
+        }
+
+        [Fact]
+        public void SignPositionWithTheSelectedSm2KeyVerifies()
+        {
+            Extract(SignPdf(TestEnvironment.Sm2CN), out string cms, out string content);
+            TestEnvironment.Run("openssl", "cms -verify -binary -inform DER -in \"" + cms + "\" -content \"" + content +
+                "\" -CAfile \"" + TestEnvironment.Instance.CaCert + "\" -out /dev/null");
+            string dump = TestEnvironment.Run("openssl", "cms -cmsout -print -inform DER -in \"" + cms + "\"");
+            Assert.Contains("SM2-with-SM3", dump);
+            Assert.Contains("sm3", dump);
         }
     }
 }

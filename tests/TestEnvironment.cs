@@ -42,9 +42,25 @@ namespace TalmeVio.Tests
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
         }
 
-        // Names the certificate WeltanoPKISelectCert takes when several match (serial, SHA-1 thumbprint or
-        // subject CN); null clears it.
-        public static void Select(string name) => Environment.SetEnvironmentVariable("WELTANO_SELECT", name);
+        static readonly object selectLock = new object();
+
+        // Names the certificate WeltanoPKISelectCert takes when several match (device serial, SHA-1 thumbprint or
+        // subject CN) until the result is disposed; holds a lock meanwhile, as test classes run in parallel.
+        public static IDisposable Select(string name)
+        {
+            System.Threading.Monitor.Enter(selectLock);
+            Environment.SetEnvironmentVariable("WELTANO_SELECT", name);
+            return new Selection();
+        }
+
+        sealed class Selection : IDisposable
+        {
+            public void Dispose()
+            {
+                Environment.SetEnvironmentVariable("WELTANO_SELECT", null);
+                System.Threading.Monitor.Exit(selectLock);
+            }
+        }
 
         public static byte[] Der(string pemFile) => Convert.FromBase64String(string.Concat(Array.FindAll(
             File.ReadAllLines(pemFile), l => !l.StartsWith("-----"))));
