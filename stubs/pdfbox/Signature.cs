@@ -104,7 +104,7 @@ namespace org.apache.pdfbox.pdmodel.interactive.digitalsignature
     // Takes /Rect and /AP of the first signature widget of a template document into a field of another document.
     internal static class Template
     {
-        internal static void Apply(byte[] template, COSDictionary field)
+        internal static void Apply(byte[] template, COSDictionary field, bool withRect = true)
         {
             var reader = new PdfReader(template);
             PdfDictionary form = reader.Catalog.GetAsDict(PdfName.Acroform);
@@ -114,7 +114,7 @@ namespace org.apache.pdfbox.pdmodel.interactive.digitalsignature
             PdfArray kids = widget.GetAsArray(PdfName.Kids);
             if (kids != null && kids.Size > 0) widget = (PdfDictionary)PdfReader.GetPdfObject(kids[0]);
             var copies = new System.Collections.Generic.Dictionary<int, PdfObject>();
-            foreach (PdfName key in new[] { PdfName.Rect, PdfName.Ap })
+            foreach (PdfName key in withRect ? new[] { PdfName.Rect, PdfName.Ap } : new[] { PdfName.Ap })
             {
                 PdfObject v = widget.Get(key);
                 if (v != null) field.Put(key, Copy(v, copies));
