@@ -71,7 +71,7 @@ namespace TalmeVio
 			if (g_AppSupportCertTypeMap.Count == 0)
 			{
 				String filename = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-				filename += @"\WELTANO\KeyX\AppSupportCertType.ini";
+				filename = Path.Combine(filename, "WELTANO", "KeyX", "AppSupportCertType.ini");
 				LoadAppSupportCertType(filename);
 			}
 

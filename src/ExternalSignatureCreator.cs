@@ -66,6 +66,7 @@ namespace TalmeVio
 
         //SM2 DataWithSM3 签名回调函数
         private SignGMDataWithSM3HashCallbackDelegate m_signGMDataWithSM3HashCallBack;
+        private IntPtr m_signGMDataWithSM3HashCallBackContext;
 
         //签名数据类型属性及其取值
         private const Int32 SIGNEDDATA_ATTR_SIGNDATA_TYPE = 7;
@@ -609,6 +610,7 @@ namespace TalmeVio
             // `GMSignature` produces. `signHashSM3CallBack` is the only signer used on that path.
             this.m_GMSignatureFlag = flag;
             this.m_signGMDataWithSM3HashCallBack = signHashSM3CallBack;
+            this.m_signGMDataWithSM3HashCallBackContext = context;
         }
 
         //======================================================================================
@@ -912,11 +914,11 @@ namespace TalmeVio
             {
                 IntPtr oHash;
                 Int32 oHashLen;
-                // The callback is given `IntPtr.Zero` as its context and the raw SM3 digest of the
+                // The callback is given the context set with it and the raw SM3 digest of the
                 // stream. Its output buffer is later released with `WeltanoPKICryptoFreeMemory`, so
                 // it has to come from memory that routine accepts, such as
                 // `WeltanoPKICryptoAllocMemory`.
-                error = this.m_signGMDataWithSM3HashCallBack(IntPtr.Zero, hashValue2, hashLen2, out oHash, out oHashLen);
+                error = this.m_signGMDataWithSM3HashCallBack(this.m_signGMDataWithSM3HashCallBackContext, hashValue2, hashLen2, out oHash, out oHashLen);
                 if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKICryptoFreeHash(hHash);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using org.apache.pdfbox.pdmodel;
+using org.apache.pdfbox.text;
 
 namespace TalmeVio
 {
@@ -44,8 +45,28 @@ namespace TalmeVio
         {
             if (string.IsNullOrEmpty(m_keyword) || page < 1 || page > m_doc.getNumberOfPages())
                 return;
-            // The text positions of a page come from stubs/pdfbox, which does not have them yet.
-            throw new NotSupportedException("text positions of a page are not available");
+            var stripper = new Stripper(this);
+            stripper.setStartPage(page);
+            stripper.setEndPage(page);
+            stripper.getText(m_doc);
+        }
+
+        // Every place in a line where the keyword starts, at its first character.
+        sealed class Stripper : PDFTextStripper
+        {
+            readonly PDFKeyWordSearch m_search;
+
+            internal Stripper(PDFKeyWordSearch search) { m_search = search; }
+
+            protected override void writeString(string text, java.util.List textPositions)
+            {
+                string keyword = m_search.m_keyword;
+                for (int i = text.IndexOf(keyword, StringComparison.Ordinal); i >= 0; i = text.IndexOf(keyword, i + keyword.Length, StringComparison.Ordinal))
+                {
+                    var first = (TextPosition)textPositions.get(i);
+                    m_search.m_positions.Add(new PdfPosition { PageNum = getCurrentPageNo(), X = first.getXDirAdj(), Y = first.getYDirAdj() });
+                }
+            }
         }
     }
 }

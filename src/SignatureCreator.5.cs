@@ -464,7 +464,7 @@ namespace TalmeVio
                     if (m_bGMSignatureFlag)
                     {
                         //国密需要参与签名的原文以及签名和摘要的回调
-                        creator.SetUseGMsignature(m_bGMSignatureFlag, m_signGMDataWithSM3HashCallBack, IntPtr.Zero);
+                        creator.SetUseGMsignature(m_bGMSignatureFlag, m_signGMDataWithSM3HashCallBack, m_signGMDataWithSM3HashCallBackContext);
                     }
 
                     if (m_signHashCallBack != null)

@@ -342,8 +342,8 @@ namespace TalmeVio
             // the font file is missing, the document is closed before throwing.
             if(m_backGroundTextFontPath == "" || string.IsNullOrEmpty(m_backGroundTextFontPath))
             {
-                m_backGroundTextFontPath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) 
-                    + "\\weltano\\fonts\\SourceHanSansSC-Regular.ttf";
+                m_backGroundTextFontPath = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                    "weltano", "fonts", "SourceHanSansSC-Regular.ttf");
             }
             if(System.IO.File.Exists(m_backGroundTextFontPath) == false)
             {

@@ -598,10 +598,12 @@ namespace TalmeVio
 		public void SetSignGMDataWithHashSM3CallBack(System.IntPtr callbackPtr, System.IntPtr context)
 		{
 			this.m_signGMDataWithSM3HashCallBack = (SignGMDataWithSM3HashCallbackDelegate)Marshal.GetDelegateForFunctionPointer(callbackPtr, typeof(SignGMDataWithSM3HashCallbackDelegate));
+			this.m_signGMDataWithSM3HashCallBackContext = context;
 		}
 
 		public void UseGMSignature()
 		{
+			this.m_bGMSignatureFlag = true;
 		}
 
 		/// <summary>

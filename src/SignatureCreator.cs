@@ -113,6 +113,7 @@ namespace TalmeVio
         private SignDataCallbackDelegate m_signDataCallBack = null;
         private SignTbsCallbackDelegate m_signTbsCallBack = null;
         private SignGMDataWithSM3HashCallbackDelegate m_signGMDataWithSM3HashCallBack = null;
+        private IntPtr m_signGMDataWithSM3HashCallBackContext = IntPtr.Zero;
 
         private int m_bUseMergeSealModel;
         private byte[] m_MergeSealFileByte;

@@ -71,7 +71,7 @@ namespace org.apache.pdfbox.pdmodel.common
     // A list of model objects; where it stands for a COS array, adding to it adds to that array.
     public class COSArrayList : java.util.ArrayList
     {
-        private readonly COSArray array;
+        internal readonly COSArray array;
         public COSArrayList() { }
         public COSArrayList(java.util.List actualList, COSArray cosArray)
         {
@@ -128,18 +128,26 @@ namespace org.apache.pdfbox.pdmodel
             return null;
         }
 
+        // As PDFBox: the list is backed by the page's /Annots (a new array when there is none), so an add
+        // before or after setAnnotations reaches the page.
         public java.util.List getAnnotations()
         {
             var list = new java.util.ArrayList();
-            if (dict.getDictionaryObject("Annots") is COSArray a)
+            var a = dict.getDictionaryObject("Annots") as COSArray;
+            if (a != null)
                 for (int i = 0; i < a.size(); i++)
                     if (a.getObject(i) is COSDictionary d)
                         list.add(PDAnnotation.Create(d));
-            return list;
+            return new COSArrayList(list, a ?? new COSArray());
         }
 
         public void setAnnotations(java.util.List annotations)
         {
+            if (annotations is COSArrayList backed && backed.array != null)
+            {
+                dict.setItem("Annots", backed.array);
+                return;
+            }
             var a = new COSArray();
             foreach (object o in annotations) a.add(((COSObjectable)o).getCOSObject());
             dict.setItem("Annots", a);
