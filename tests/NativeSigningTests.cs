@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
 
@@ -90,8 +92,8 @@ namespace TalmeVio.Tests
 
         static string Temp(string name) => Path.Combine(Path.GetTempPath(), "talmevio-" + Guid.NewGuid().ToString("N") + "-" + name);
 
-        // Picks the named certificate from the devices and signs a one-page PDF with text at a position.
-        static string SignPdf(string cn)
+        // Signs a one-page PDF with text at a position; prepare sets the creator's certificate.
+        static string SignPdf(Action<SignatureCreator> prepare)
         {
             TestEnvironment.Instance.ToString();
             string pdf = Temp("in.pdf"), output = Temp("out.pdf");
@@ -100,17 +102,23 @@ namespace TalmeVio.Tests
             doc.save(pdf);
             var creator = new SignatureCreator();
             creator.SetBackGroundTextFontPath("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+            prepare(creator);
+            creator.SetSignPDF(pdf, "");
+            creator.SignPosition(output, 1, 100, 100, 200, 80, "sig1", "TalmeVio");
+            Assert.True(File.Exists(output), creator.GetErrorMsg());
+            return output;
+        }
+
+        // Picks the named certificate from the devices (issuer filter "TalmeVio") and binds its key.
+        static string SignPdf(string cn) => SignPdf(creator =>
+        {
             using (TestEnvironment.Select(cn))
             {
                 string cert = creator.SelectCert("TalmeVio", 0);
                 Assert.Equal(Convert.ToBase64String(TestEnvironment.Der(cn == TestEnvironment.RsaCN ? TestEnvironment.Instance.RsaCert : TestEnvironment.Instance.Sm2Cert)), cert);
                 Assert.True(creator.SetSignCert(cert, cn == TestEnvironment.RsaCN ? "sha256" : "sm3", TestEnvironment.Pin), creator.GetErrorMsg());
             }
-            creator.SetSignPDF(pdf, "");
-            creator.SignPosition(output, 1, 100, 100, 200, 80, "sig1", "TalmeVio");
-            Assert.True(File.Exists(output), creator.GetErrorMsg());
-            return output;
-        }
+        });
 
         // The CMS of the file's last signature and the bytes it signs, as files for openssl.
         static void Extract(string pdf, out string cms, out string content)
@@ -153,6 +161,31 @@ namespace TalmeVio.Tests
             string dump = TestEnvironment.Run("openssl", "cms -cmsout -print -inform DER -in \"" + cms + "\"");
             Assert.Contains("SM2-with-SM3", dump);
             Assert.Contains("sm3", dump);
+        }
+
+        [Fact]
+        public void SignCallbackSignsTheAttributesHash()
+        {
+            var key = new X509Certificate2(
+                Path.Combine(TestEnvironment.Instance.Root, "devices", TestEnvironment.RsaSerial, "rsa.p12"), TestEnvironment.Pin).GetRSAPrivateKey();
+            var calls = new List<string>();
+            SignHashCallbackDelegate callback = (IntPtr context, IntPtr cert, int algo, IntPtr param, byte[] hash, int hashLen, out IntPtr sig, out int sigLen) =>
+            {
+                calls.Add(context + " " + algo + " " + hashLen);
+                byte[] value = key.SignHash(hash, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                sig = Marshal.AllocHGlobal(value.Length);
+                Marshal.Copy(value, 0, sig, value.Length);
+                sigLen = value.Length;
+                return 1;
+            };
+            string output = SignPdf(creator =>
+            {
+                creator.SetSignCallBack(Marshal.GetFunctionPointerForDelegate(callback), (IntPtr)7);
+                Assert.True(creator.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert)), "sha256", ""), creator.GetErrorMsg());
+            });
+            GC.KeepAlive(callback);
+            Assert.Equal(new[] { "7 4 32" }, calls);
+            Assert.Contains("Signature Validation: Signature is Valid.", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
         }
     }
 }
