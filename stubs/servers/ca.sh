@@ -4,7 +4,8 @@
 #   ca.sh issue  DIR NAME CN          NAME.pem + NAME.key (RSA), signed by the CA, recorded as valid
 #   ca.sh revoke DIR CERT.pem         marks the certificate revoked (CRL and OCSP answers follow at once)
 #   ca.sh valid  DIR CERT.pem         records a certificate the CA issued elsewhere as valid (OCSP: good)
-#   ca.sh start  DIR [PORT]           init if needed, start serve.py in the background, print the port
+#   ca.sh start  DIR [PORT [PID]]     init if needed, start serve.py in the background, print the port;
+#                                     with PID it ends when that process ends
 set -euo pipefail
 cmd=$1; D=$2; shift 2
 here=$(cd "$(dirname "$0")" && pwd)
@@ -57,7 +58,7 @@ revoke|valid)
 start)
     [ -f ca.cnf ] || "$here/ca.sh" init "$D"
     rm -f port
-    nohup python3 "$here/serve.py" "$PWD" "${1:-0}" > server.log 2>&1 &
+    nohup python3 "$here/serve.py" "$PWD" "${1:-0}" ${2:-} > server.log 2>&1 &
     echo $! > server.pid
     for _ in $(seq 50); do [ -s port ] && break; sleep 0.1; done
     cat port; echo

@@ -4,9 +4,9 @@
 #   POST /tsa   RFC 3161 query    -> `openssl ts -reply`      (application/timestamp-reply)
 #   GET  /crl   the CA's CRL, DER -> `openssl ca -gencrl`     (made from index.txt on every request)
 #   POST /ocsp  OCSP request      -> `openssl ocsp -index ...` (application/ocsp-response)
-# Usage: serve.py DIR [PORT]; DIR holds what setup.sh makes; PORT 0 (default) picks a free port, written to
-# DIR/port and printed.
-import os, subprocess, sys, tempfile
+# Usage: serve.py DIR [PORT [PID]]; DIR holds what ca.sh makes; PORT 0 (default) picks a free port, written to
+# DIR/port and printed; with PID the server ends when that process has ended.
+import os, subprocess, sys, tempfile, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 D = os.path.abspath(sys.argv[1])
@@ -62,4 +62,14 @@ server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2
 with open(os.path.join(D, "port"), "w") as f:
     f.write(str(server.server_port))
 print(server.server_port, flush=True)
+
+
+def watch(pid):
+    while os.path.exists("/proc/%d" % pid):
+        time.sleep(1)
+    os._exit(0)
+
+
+if len(sys.argv) > 3:
+    threading.Thread(target=watch, args=(int(sys.argv[3]),), daemon=True).start()
 server.serve_forever()

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace TalmeVio.Tests
+{
+    // stubs/native part 2 (detached verification, time stamps, revocation), UtilTool.GetRevInfo and the local
+    // TSA/CRL/OCSP servers, through SignatureCreator and SignatureVerifier.
+    public class VerificationTests
+    {
+        static TestEnvironment Env => TestEnvironment.Instance;
+        static RevocationEnvironment Servers => RevocationEnvironment.Instance;
+        static string RsaCertB64 => Convert.ToBase64String(TestEnvironment.Der(Env.RsaCert));
+
+        static string TempFile() => Path.Combine(Env.Root, Guid.NewGuid().ToString("N") + ".pdf");
+
+        static string BlankPdf()
+        {
+            string[] objs = {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R >>",
+                "<< /Length 20 >>\nstream\n0 0 1 rg 72 72 9 9 re f\nendstream" };
+            StringBuilder pdf = new StringBuilder("%PDF-1.7\n");
+            List<int> offsets = new List<int>();
+            for (int i = 0; i < objs.Length; i++)
+            {
+                offsets.Add(pdf.Length);
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+            }
+            int xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(objs.Length + 1).Append("\n0000000000 65535 f \n");
+            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
+            pdf.Append("trailer\n<< /Size ").Append(objs.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            string path = TempFile();
+            File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+            return path;
+        }
+
+        // A blank PDF signed with the RSA device key; a time stamp from tsa, revocation info from revocation
+        // (server base URLs), when given.
+        static string Signed(string tsa, string revocation)
+        {
+            SignatureCreator creator = new SignatureCreator();
+            Assert.True(creator.SetSignCert(RsaCertB64, "sha256", TestEnvironment.Pin), creator.GetErrorMsg());
+            creator.SetSignPDF(BlankPdf(), "");
+            if (tsa != null)
+                creator.SetTSAUrl(tsa + "/tsa", "", "", "sha256");
+            if (revocation != null)
+            {
+                creator.SetCRLUrl(revocation + "/crl", "");
+                creator.SetOCSPUrl(revocation + "/ocsp", "");
+                creator.SetRevInfoIncludeFlag(true);
+            }
+            string seal;
+            using (Bitmap bmp = new Bitmap(40, 40))
+            using (MemoryStream png = new MemoryStream())
+            {
+                Graphics.FromImage(bmp).Clear(Color.Red);
+                bmp.Save(png, ImageFormat.Png);
+                seal = Convert.ToBase64String(png.ToArray());
+            }
+            Assert.True(0 == creator.SealPosition("", 1, 100, 100, 60, 60, "Sig1", seal), creator.GetErrorMsg());
+            string signed = TempFile();
+            File.WriteAllBytes(signed, Convert.FromBase64String(creator.GetLastSignPDFBase64()));
+            return signed;
+        }
+
+        static SignatureVerifier Verifier(string pdf)
+        {
+            SignatureVerifier verifier = new SignatureVerifier();
+            verifier.SetVerifyPDF(pdf, "");
+            return verifier;
+        }
+
+        [Fact]
+        public void TimeStampedSignatureWithRevocationInfoVerifiesAtEachLevelAndReportsWhatWasPut()
+        {
+            SignatureVerifier verifier = Verifier(Signed(Servers.Good, Servers.Good));
+            string today = DateTime.Now.ToString("yyyy-MM-dd");
+            for (int level = 1; level <= 4; level++)
+                Assert.True(1 == verifier.VerifySignatureByNum(1, level), level + ": " + verifier.GetErrorMsg());
+            Assert.Equal(TestEnvironment.RsaCN, verifier.GetSignName());
+            Assert.Equal(RsaCertB64, verifier.GetSignCert());
+            Assert.Equal(today, verifier.GetSignDate("yyyy-MM-dd"));
+            Assert.Equal("SHA256", verifier.GetHashAlgorithm());
+            Assert.True(verifier.hasTimestamp());
+            Assert.Equal(today, verifier.GetTimestampDate("yyyy-MM-dd"));
+            Assert.True(verifier.hasRevokeInfo());
+            Assert.Equal(1, verifier.GetRevokeStatus());
+        }
+
+        [Fact]
+        public void PlainSignatureVerifiesWithoutTimeStampOrRevocationInfo()
+        {
+            SignatureVerifier verifier = Verifier(Signed(null, null));
+            for (int level = 1; level <= 3; level++)
+                Assert.True(1 == verifier.VerifySignatureByNum(1, level), level + ": " + verifier.GetErrorMsg());
+            Assert.Equal(1, verifier.fileIntegrityVerfiy);
+            Assert.False(verifier.hasTimestamp());
+            Assert.False(verifier.hasRevokeInfo());
+            Assert.ThrowsAny<Exception>(() => verifier.GetRevokeStatus());
+        }
+
+        [Fact]
+        public void ByteChangedInsideTheSignedRangeFailsTheIntegrityCheck()
+        {
+            string pdf = Signed(null, null);
+            byte[] bytes = File.ReadAllBytes(pdf);
+            int at = Encoding.ASCII.GetString(bytes).IndexOf("9 9 re");
+            bytes[at] = (byte)'8';
+            File.WriteAllBytes(pdf, bytes);
+            SignatureVerifier verifier = Verifier(pdf);
+            Assert.Equal(0, verifier.VerifySignatureByNum(1, 1));
+            Assert.Equal(-1, verifier.fileIntegrityVerfiy);
+            Assert.Contains("-43", verifier.GetErrorMsg());
+        }
+
+        [Fact]
+        public void EmbeddedRevocationInfoOfARevokedCertificateIsReported()
+        {
+            SignatureVerifier verifier = Verifier(Signed(null, Servers.Revoked));
+            Assert.Equal(1, verifier.VerifySignatureByNum(1, 2));
+            Assert.Equal(2, verifier.GetRevokeStatus());
+            Assert.Equal(0, verifier.VerifySignatureByNum(1, 3));
+            Assert.Contains("-22", verifier.GetErrorMsg());
+            Assert.Equal(2, verifier.GetRevokeStatus());
+        }
+
+        [Theory]
+        [InlineData("crl")]
+        [InlineData("ocsp")]
+        public void RevocationFetchedOnlineReportsARevokedCertificate(string source)
+        {
+            string pdf = Signed(null, null);
+            foreach (string server in new[] { Servers.Good, Servers.Revoked })
+            {
+                SignatureVerifier verifier = Verifier(pdf);
+                verifier.setOnlineGetRevInfo(1);
+                if (source == "crl")
+                    verifier.SetCRLUrl(server + "/crl", "");
+                else
+                    verifier.SetOCSPUrl(server + "/ocsp", "");
+                bool revoked = server == Servers.Revoked;
+                Assert.Equal(revoked ? 0 : 1, verifier.VerifySignatureByNum(1, 3));
+                Assert.Equal(revoked ? 2 : 1, verifier.GetRevokeStatus());
+            }
+        }
+    }
+}
