@@ -128,12 +128,12 @@ namespace org.apache.pdfbox.pdmodel
             return null;
         }
 
-        // As PDFBox: the list stands for the page's /Annots (a new array when it has none), so adding to it after
-        // setAnnotations still reaches the page.
+        // As PDFBox: the list is backed by the page's /Annots (a new array when there is none), so an add
+        // before or after setAnnotations reaches the page.
         public java.util.List getAnnotations()
         {
             var list = new java.util.ArrayList();
-            COSArray a = dict.getDictionaryObject("Annots") as COSArray;
+            var a = dict.getDictionaryObject("Annots") as COSArray;
             if (a != null)
                 for (int i = 0; i < a.size(); i++)
                     if (a.getObject(i) is COSDictionary d)
@@ -143,7 +143,11 @@ namespace org.apache.pdfbox.pdmodel
 
         public void setAnnotations(java.util.List annotations)
         {
-            if (annotations is COSArrayList l && l.array != null) { dict.setItem("Annots", l.array); return; }
+            if (annotations is COSArrayList backed && backed.array != null)
+            {
+                dict.setItem("Annots", backed.array);
+                return;
+            }
             var a = new COSArray();
             foreach (object o in annotations) a.add(((COSObjectable)o).getCOSObject());
             dict.setItem("Annots", a);
