@@ -58,7 +58,7 @@ namespace TalmeVio
 			}
 
 			// The bytes are in the system ANSI code page.
-			byte[] aryAppSupportCertType = System.Text.Encoding.Default.GetBytes(csAppSupportCertType.ToCharArray());
+			byte[] aryAppSupportCertType = System.Text.Encoding.Default.GetBytes(csAppSupportCertType + "\0");
 			WeltanoPKICertSetAllowCertType(aryAppSupportCertType);
 		}
 

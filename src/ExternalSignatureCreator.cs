@@ -818,7 +818,7 @@ namespace TalmeVio
                 if (!string.IsNullOrEmpty(m_tsaUrl))
                 {
                     log.Info("ExternalSignatureCreator,sign,带时间戳,地址" + this.m_tsaUrl);
-                    error = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignature, System.Text.Encoding.Default.GetBytes(this.m_tsaUrl),
+                    error = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignature, System.Text.Encoding.Default.GetBytes(this.m_tsaUrl + "\0"),
                         out ptrSignData, out ptrSignDataCount);
                 }
                 else
@@ -836,7 +836,7 @@ namespace TalmeVio
                 if (!string.IsNullOrEmpty(m_tsaUrl))
                 {
                     log.Info("ExternalSignatureCreator,sign,带时间戳,地址" + m_tsaUrl);
-                    error = WeltanoPKIMsgSignedDataSignWithTimeStamp(hSignature, System.Text.Encoding.Default.GetBytes(m_tsaUrl), tempStream, tempStream.Length,
+                    error = WeltanoPKIMsgSignedDataSignWithTimeStamp(hSignature, System.Text.Encoding.Default.GetBytes(m_tsaUrl + "\0"), tempStream, tempStream.Length,
                         out ptrSignData, out ptrSignDataCount);
                 }
                 else
@@ -1115,7 +1115,7 @@ namespace TalmeVio
                 if (!string.IsNullOrEmpty(m_tsaUrl))
                 {
                     log.Info("ExternalSignatureCreator,sign,带时间戳,地址" + this.m_tsaUrl);
-                    error = WeltanoPKIMsgSignedDataSignWithTimeStamp(hSignedData,System.Text.Encoding.Default.GetBytes(this.m_tsaUrl),
+                    error = WeltanoPKIMsgSignedDataSignWithTimeStamp(hSignedData,System.Text.Encoding.Default.GetBytes(this.m_tsaUrl + "\0"),
                         outStm.toByteArray(), iFileLen, out ptrSignData, out ptrSignDataCount);
                 }
                 else
@@ -1159,7 +1159,7 @@ namespace TalmeVio
                 if (!string.IsNullOrEmpty(m_tsaUrl))
                 {
                     log.Info("ExternalSignatureCreator,sign,带时间戳,地址" + this.m_tsaUrl);
-                    error = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignedData, System.Text.Encoding.Default.GetBytes(this.m_tsaUrl), 
+                    error = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignedData, System.Text.Encoding.Default.GetBytes(this.m_tsaUrl + "\0"), 
                                                                         out ptrSignData, out ptrSignDataCount);
                 }
                 else

@@ -766,7 +766,7 @@ namespace TalmeVio
                 return IntPtr.Zero;
             }
 
-            certKeyPair = WeltanoPKICertGetCertKeyPair(certContext, 268435456, 2, (string.IsNullOrEmpty(m_defaultPassword)) ? null : System.Text.Encoding.Default.GetBytes(m_defaultPassword));
+            certKeyPair = WeltanoPKICertGetCertKeyPair(certContext, 268435456, 2, (string.IsNullOrEmpty(m_defaultPassword)) ? null : System.Text.Encoding.Default.GetBytes(m_defaultPassword + "\0"));
             if (IntPtr.Zero == certKeyPair)
             {
                 return IntPtr.Zero;

@@ -25,7 +25,7 @@ namespace TalmeVio
             {
                 return;
             }
-            byte[] byte_allowCertType = System.Text.Encoding.Default.GetBytes(allowCertType);
+            byte[] byte_allowCertType = System.Text.Encoding.Default.GetBytes(allowCertType + "\0");
             WeltanoPKICertSetAllowCertType(byte_allowCertType);
         }
         #endregion

@@ -180,8 +180,8 @@ namespace TalmeVio
                 exprCert = "(" + temStr + ")&&" + exprCert;
 
             }
-            byte[] type = Encoding.UTF8.GetBytes(allowCertType);
-            byte[] expr = Encoding.UTF8.GetBytes(exprCert);
+            byte[] type = Encoding.UTF8.GetBytes(allowCertType + "\0");
+            byte[] expr = Encoding.UTF8.GetBytes(exprCert + "\0");
             if (!m_setAllowCertType)
             {
                 Config.SetAllowCertType();

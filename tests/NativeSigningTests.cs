@@ -187,5 +187,25 @@ namespace TalmeVio.Tests
             Assert.Equal(new[] { "7 4 32" }, calls);
             Assert.Contains("Signature Validation: Signature is Valid.", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
         }
+
+        [Fact]
+        public void SelectCertKeepsToTheAllowedCertType()
+        {
+            TestEnvironment.Instance.ToString();
+            string rsa = Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert));
+            string sm2 = Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.Sm2Cert));
+            using (TestEnvironment.Select(null))
+            {
+                var creator = new SignatureCreator();
+                creator.SetAllowCertType("SM2");
+                Assert.Equal(sm2, creator.SelectCert("", 0));
+                creator.SetAllowCertType("Nobody's CA|EC");
+                Assert.Null(creator.SelectCert("", 0));
+                Assert.Contains("no matching certificate", creator.GetErrorMsg());
+                creator.SetAllowCertType("ANY");
+                Assert.Equal(rsa, creator.SelectCert("", 0));
+                Assert.Null(creator.SelectCert("Nobody", 0));
+            }
+        }
     }
 }
