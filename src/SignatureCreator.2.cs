@@ -491,7 +491,7 @@ namespace TalmeVio
         private int GeteEstimatedSize(int estimatedSize, IntPtr signCertPtr)
         {
             //检查并调整OCSP和CRL
-            byte[] byOfCert = Encoding.Default.GetBytes(m_signCertEncode);
+            byte[] byOfCert = Convert.FromBase64String(m_signCertEncode);
             System.Security.Cryptography.X509Certificates.X509Certificate2 p7signCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(byOfCert);
             //如果根证书为NETCA,将加入如下CRL和OCSP,以规避旧版本证书控件没有OCSP,CRLURL信息的问题
             if (p7signCert.Issuer.Contains("Organization ClassA CA"))

@@ -28,10 +28,10 @@ namespace TalmeVio
         public string addImageFromBase64(string fileName, string Imagebase64, int pageNumber, int x, int y,
             int w, int h)
         {
-            string dirPath = System.IO.Path.GetTempPath() + @"{EB43C3F0-1D55-4D84-BFD3-E9CA1D77FFB2}\";
+            string dirPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "{EB43C3F0-1D55-4D84-BFD3-E9CA1D77FFB2}");
             if (!Directory.Exists(dirPath))
                 Directory.CreateDirectory(dirPath);
-            dirPath = dirPath + System.IO.Path.GetRandomFileName() + ".pdf";
+            dirPath = System.IO.Path.Combine(dirPath, System.IO.Path.GetRandomFileName() + ".pdf");
             byte[] fileByte = addImage(fileName, Convert.FromBase64String(Imagebase64), pageNumber, x, y, w, h);
             if (fileByte != null)
             {
