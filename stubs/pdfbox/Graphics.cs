@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using iTextSharp.text.pdf;
 using java.io;
@@ -218,6 +219,9 @@ namespace org.apache.pdfbox.pdmodel.font
         private readonly COSDictionary dict;
         private readonly COSArray widths = new COSArray();
         private readonly HashSet<int> usedGlyphs = new HashSet<int>();
+        // As PDFBox writes it: a ToUnicode CMap of the glyphs shown, so that text can be extracted again.
+        private readonly COSStream toUnicode = new COSStream();
+        private readonly SortedDictionary<int, char> unicodes = new SortedDictionary<int, char>();
 
         private PDType0Font(byte[] ttf)
         {
@@ -256,6 +260,20 @@ namespace org.apache.pdfbox.pdmodel.font
             var descendants = new COSArray();
             descendants.add(cid);
             dict.setItem("DescendantFonts", descendants);
+            dict.setItem("ToUnicode", toUnicode);
+        }
+
+        private byte[] ToUnicodeCMap()
+        {
+            var sb = new StringBuilder("/CIDInit /ProcSet findresource begin 12 dict begin begincmap /CMapName /Adobe-Identity-UCS def /CMapType 2 def\n"
+                + "1 begincodespacerange <0000> <FFFF> endcodespacerange\n");
+            foreach (var chunk in unicodes.Select((u, i) => new { u, i }).GroupBy(x => x.i / 100))
+            {
+                sb.Append(chunk.Count()).Append(" beginbfchar\n");
+                foreach (var x in chunk) sb.Append('<').Append(x.u.Key.ToString("X4")).Append("> <").Append(((int)x.u.Value).ToString("X4")).Append(">\n");
+                sb.Append("endbfchar\n");
+            }
+            return Encoding.ASCII.GetBytes(sb.Append("endcmap CMapName currentdict /CMap defineresource pop end end\n").ToString());
         }
 
         private float Param(int key) => font.GetFontDescriptor(key, 1000);
@@ -284,6 +302,8 @@ namespace org.apache.pdfbox.pdmodel.font
                 int gid = m == null ? 0 : m[0];
                 if (usedGlyphs.Add(gid))
                 {
+                    unicodes[gid] = c;
+                    ((NewStream)toUnicode.o).Set(ToUnicodeCMap());
                     widths.Array.Add(new PdfNumber(gid));
                     widths.Array.Add(new PdfArray(new[] { (float)font.GetWidth(c) }));
                 }

@@ -1,0 +1,339 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using org.apache.pdfbox.pdmodel;
+using org.apache.pdfbox.pdmodel.interactive.form;
+using Xunit;
+
+namespace TalmeVio.Tests
+{
+    // Issue 9: SignatureCreator's single signatures, called as a COM client calls them.
+    public class SignatureCreatorTests
+    {
+        const string Font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        static readonly TestEnvironment env = TestEnvironment.Instance;
+        static readonly string dir = Directory.CreateDirectory(Path.Combine(env.Root, "creator")).FullName;
+
+        // A small PDF, 595 x 842 pages, Helvetica 14 from (72, 780) with 18 pt lines ('|' breaks a line);
+        // optionally every page rotated, and an empty signature field Sig1 at [300 100 500 180] on page 1.
+        internal static byte[] Pdf(int rotate, bool field, params string[] pages)
+        {
+            int n = 3 + 2 * pages.Length;
+            var objs = new List<string>
+            {
+                "<< /Type /Catalog /Pages 2 0 R" + (field ? " /AcroForm << /Fields [" + (n + 1) + " 0 R] >>" : "") + " >>",
+                "<< /Type /Pages /Kids [" + string.Join(" ", pages.Select((p, i) => (4 + 2 * i) + " 0 R")) + "] /Count " + pages.Length + " >>",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+            };
+            for (int i = 0; i < pages.Length; i++)
+            {
+                string text = "BT /F1 14 Tf 72 780 Td 18 TL " + string.Concat(pages[i].Split('|').Select(l => "(" + l + ") Tj T* ")) + "ET";
+                objs.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Rotate " + rotate + " /Resources << /Font << /F1 3 0 R >> >> /Contents "
+                    + (5 + 2 * i) + " 0 R" + (field && i == 0 ? " /Annots [" + (n + 1) + " 0 R]" : "") + " >>");
+                objs.Add("<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream");
+            }
+            if (field) objs.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (Sig1) /F 4 /Rect [300 100 500 180] /P 4 0 R >>");
+            var pdf = new StringBuilder("%PDF-1.7\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objs.Count; i++)
+            {
+                offsets.Add(pdf.Length);
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+            }
+            int xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(objs.Count + 1).Append("\n0000000000 65535 f \n");
+            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
+            pdf.Append("trailer\n<< /Size ").Append(objs.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(pdf.ToString());
+        }
+
+        static readonly byte[] Doc = Pdf(0, false, "Contract page one|Party A signs here: SIGN|Party B signs here: SIGN", "Page two|SIGN again here|and SIGN at the end");
+
+        // A red ring on transparent ground, PNG, as Base64.
+        static string Seal()
+        {
+            using (var bmp = new Bitmap(90, 90))
+            using (var g = Graphics.FromImage(bmp))
+            using (var ms = new MemoryStream())
+            {
+                g.Clear(Color.Transparent);
+                g.DrawEllipse(new Pen(Color.Red, 6), 5, 5, 80, 80);
+                bmp.Save(ms, ImageFormat.Png);
+                return Convert.ToBase64String(ms.ToArray());
+            }
+        }
+
+        static string Temp(string name) => Path.Combine(dir, Guid.NewGuid().ToString("N") + "-" + name);
+
+        static string Write(byte[] pdf)
+        {
+            string path = Temp("in.pdf");
+            File.WriteAllBytes(path, pdf);
+            return path;
+        }
+
+        // A creator holding the RSA device certificate (chosen by its issuer), with doc loaded.
+        static SignatureCreator Creator(byte[] doc)
+        {
+            var sc = new SignatureCreator();
+            TestEnvironment.Select(TestEnvironment.RsaCN);
+            Assert.NotNull(sc.SelectCert("TalmeVio Test CA", 0));
+            sc.SetSignPDFBytes(doc, "");
+            return sc;
+        }
+
+        // Every signature valid by poppler's pdfsig and by SignatureVerifier (certificate path included).
+        static void AssertSigned(byte[] pdf, int signatures)
+        {
+            string report = TestEnvironment.Run("pdfsig", "\"" + Write(pdf) + "\"");
+            Assert.Equal(signatures, Regex.Matches(report, "Signature is Valid").Count);
+            var verifier = new SignatureVerifier();
+            verifier.SetVerifyPDFBytes(pdf, "");
+            Assert.Equal(signatures, verifier.GetSignaturesCount());
+            Assert.True(1 == verifier.VerifyAllSignatures(2), verifier.GetErrorMsg());
+        }
+
+        // The widget rectangle of a signature field: llx, lly, urx, ury.
+        static float[] Rect(byte[] pdf, string field)
+        {
+            PDDocument doc = PDDocument.load(pdf, "");
+            foreach (PDSignatureField f in doc.getSignatureFields())
+                if (f.getPartialName() == field)
+                {
+                    var r = ((org.apache.pdfbox.pdmodel.interactive.annotation.PDAnnotation)f.getWidgets().get(0)).getRectangle();
+                    return new[] { r.getLowerLeftX(), r.getLowerLeftY(), r.getUpperRightX(), r.getUpperRightY() };
+                }
+            throw new InvalidOperationException("no field " + field);
+        }
+
+        [Fact]
+        public void SealPositionSignsAtTheGivenPlaceFromTheTopLeft()
+        {
+            SignatureCreator sc = Creator(Doc);
+            string saved = Temp("out.pdf");
+            sc.SetReason("Approval");
+            Assert.Equal(0, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal1", Seal()));
+            byte[] signedPdf = File.ReadAllBytes(saved);
+            AssertSigned(signedPdf, 1);
+            Assert.Equal(new float[] { 300, 842 - 590, 390, 842 - 500 }, Rect(signedPdf, "Signature1"));
+            // The document stays loaded as the signed file: a second seal is a second revision.
+            Assert.Equal(0, sc.SealPosition(saved + "2", 2, 100, 100, 90, 90, "Seal2", Seal()));
+            AssertSigned(File.ReadAllBytes(saved + "2"), 2);
+            // The signature data are the bytes appended to the document as it was loaded.
+            Assert.Equal(File.ReadAllBytes(saved + "2").Skip(Doc.Length), Convert.FromBase64String(sc.GetSignatureDataBase64()));
+
+            Assert.Equal(-1, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal3", Seal()));
+            Assert.Contains("保存签名的文件已存在", sc.GetErrorMsg());
+            Assert.Equal(-1, sc.SealPosition("", 3, 300, 500, 90, 90, "Seal3", Seal()));
+            Assert.Contains("Index was out of range", sc.GetErrorMsg());
+            sc.Close();
+            Assert.Equal(-2, sc.SealPosition("", 1, 300, 500, 90, 90, "Seal3", Seal()));
+            Assert.Equal("(WELTANO)SealPosition,源文件未加载成功", sc.GetErrorMsg());
+        }
+
+        [Fact]
+        public void ResultsInMemoryWithoutASavePath()
+        {
+            SignatureCreator sc = Creator(Doc);
+            Assert.Null(sc.GetSignatureDataBase64());
+            Assert.Contains("还未数字签名或签章", sc.GetErrorMsg());
+            Assert.Null(sc.GetLastSignPDFBase64());
+
+            Assert.Equal(0, sc.SealPosition("", 1, 400, 100, 90, 90, "B1", Seal()));
+            byte[] signedPdf = sc.GetLastSignBytes();
+            Assert.Equal(Convert.ToBase64String(signedPdf), sc.GetLastSignPDFBase64());
+            Assert.Equal(Doc, signedPdf.Take(Doc.Length));
+            Assert.Equal(signedPdf.Skip(Doc.Length), Convert.FromBase64String(sc.GetSignatureDataBase64()));
+            AssertSigned(signedPdf, 1);
+            sc.Close();
+            Assert.Null(sc.GetLastSignBytes());
+        }
+
+        [Fact]
+        public void LoadByPathBytesAndBase64WithAndWithoutPassword()
+        {
+            byte[] rotated = Pdf(90, false, "Rotated page");
+            var sc = new SignatureCreator();
+            sc.SetSignPDF(Write(Doc), null);
+            Assert.Equal(2, sc.GetPagesCount());
+            sc.SetSignPDFBase64(Convert.ToBase64String(rotated), "");
+            Assert.Equal(1, sc.GetPagesCount());
+            Assert.Equal(842f, sc.GetPageHeight(1));
+            Assert.Equal(595f, sc.GetPageWidth(1));
+            Assert.Equal(90, sc.GetPageRotate(0));
+            Assert.Throws<Exception>(() => sc.GetPageHeight(0));
+            Assert.Equal("(WELTANO)获取文档页面的属性页面必须大于0！", sc.GetErrorMsg());
+
+            // An encrypted copy opens with its user password only.
+            var reader = new iTextSharp.text.pdf.PdfReader(Doc);
+            var encrypted = new MemoryStream();
+            var stamper = new iTextSharp.text.pdf.PdfStamper(reader, encrypted);
+            stamper.SetEncryption(Encoding.ASCII.GetBytes("user"), Encoding.ASCII.GetBytes("owner"), 0, iTextSharp.text.pdf.PdfWriter.STANDARD_ENCRYPTION_128);
+            stamper.Close();
+            sc.SetSignPDFBytes(encrypted.ToArray(), "wrong");
+            Assert.Contains("文件加载失败", sc.GetErrorMsg());
+            Assert.Equal(-2, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
+            sc.SetSignPDFBytes(encrypted.ToArray(), "user");
+            Assert.Equal(2, sc.GetPagesCount());
+            TestEnvironment.Select(TestEnvironment.RsaCN);
+            sc.SelectCert("", 0);
+            Assert.Equal(0, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
+            var verifier = new SignatureVerifier();
+            verifier.SetVerifyPDFBytes(sc.GetLastSignBytes(), "user");
+            Assert.Equal(1, verifier.VerifyAllSignatures(2));
+
+            sc.Close();
+            Assert.Throws<Exception>(() => sc.GetPagesCount());
+        }
+
+        [Fact]
+        public void CertificateFromDeviceStoreOrCaller()
+        {
+            var sc = new SignatureCreator();
+            TestEnvironment.Select(null);
+            Assert.Null(sc.SelectCert("No Such CA|Other CA", 0));
+            Assert.Contains("no matching", sc.GetErrorMsg());
+            // The user store holds the encryption certificate too; only signing certificates are offered.
+            TestEnvironment.Select(TestEnvironment.Sm2CN);
+            string fromStore = sc.SelectCertEx("TalmeVio Test", 0);
+            Assert.Equal(TestEnvironment.Sm2CN, new X509Certificate2(Convert.FromBase64String(fromStore)).GetNameInfo(X509NameType.SimpleName, false));
+
+            string rsa = Convert.ToBase64String(TestEnvironment.Der(env.RsaCert));
+            Assert.False(sc.SetSignCert(rsa, "SHA-256", "000000"));
+            Assert.Equal("(WELTANO)Failed to WeltanoPKICertGetCertKeyPair", sc.GetErrorMsg());
+            Assert.True(sc.SetSignCert(rsa, "SHA-512", TestEnvironment.Pin));
+            sc.SetSignPDFBytes(Doc, "");
+            Assert.Equal(0, sc.SealPosition("", 1, 100, 100, 90, 90, "C1", Seal()));
+            AssertSigned(sc.GetLastSignBytes(), 1);
+            Assert.Contains("SHA-512", TestEnvironment.Run("pdfsig", "\"" + Write(sc.GetLastSignBytes()) + "\""));
+
+            // A native certificate handle: the creator takes it over and reads its encoding back.
+            byte[] der = TestEnvironment.Der(env.RsaCert);
+            IntPtr buf = Marshal.AllocHGlobal(der.Length);
+            Marshal.Copy(der, 0, buf, der.Length);
+            MethodInfo newCert = typeof(SignatureCreator).GetMethod("WeltanoPKICertNewCert", BindingFlags.NonPublic | BindingFlags.Static);
+            var handle = (IntPtr)newCert.Invoke(null, new object[] { buf, der.Length });
+            Marshal.FreeHGlobal(buf);
+            var byHandle = new SignatureCreator();
+            Assert.True(byHandle.SetSignCertHandle(handle, "SHA-256", TestEnvironment.Pin));
+            byHandle.SetSignPDFBytes(Doc, "");
+            Assert.Equal(0, byHandle.SealPosition("", 1, 100, 100, 90, 90, "H1", Seal()));
+            AssertSigned(byHandle.GetLastSignBytes(), 1);
+        }
+
+        [Fact]
+        public void SignPositionDrawsTheChosenBackgroundText()
+        {
+            SignatureCreator sc = Creator(Doc);
+            Assert.Equal(-1, sc.SignPosition("", 1, 60, 300, 240, 80, "T0", "Approved"));
+            Assert.Contains("SourceHanSansSC-Regular.ttf 字体文件失败", sc.GetErrorMsg());
+
+            sc.SetBackGroundTextFontPath(Font);
+            sc.SetBackGroundTextHorizontalAlignment(1);
+            Assert.Equal(0, sc.SignPosition("", 1, 60, 300, 240, 80, "T1", "Approved by TalmeVio"));
+            byte[] custom = sc.GetLastSignBytes();
+            AssertSigned(custom, 1);
+            Assert.Equal(new float[] { 60, 842 - 380, 300, 842 - 300 }, Rect(custom, "Signature1"));
+            Assert.Contains("Approved by", Text(custom));
+
+            // A blank text draws from the certificate: its name, and the subject parts and the time chosen.
+            sc.SetBackGroundCertSubjectOVisible(false);
+            sc.SetBackGroundCertSubjectOUVisible(false);
+            sc.SetBackGroundTextTimeVisible(false);
+            Assert.Equal(0, sc.SignPosition("", 2, 60, 300, 240, 80, "T2", ""));
+            string drawn = Text(sc.GetLastSignBytes()).Substring(Text(custom).Length);
+            Assert.Contains("ST=Beijing", drawn);
+            Assert.DoesNotContain("OU=", drawn);
+            Assert.DoesNotContain("O=TalmeVio", drawn);
+            AssertSigned(sc.GetLastSignBytes(), 2);
+        }
+
+        // The text poppler finds in the signature appearances (drawn in the order of the revisions).
+        static string Text(byte[] pdf) => Regex.Replace(TestEnvironment.Run("pdftotext", "-raw \"" + Write(pdf) + "\" -"), @"\s+", " ");
+
+        [Fact]
+        public void SignAndSealAnExistingEmptyField()
+        {
+            SignatureCreator sc = Creator(Pdf(0, true, "A form|Sig1 below"));
+            Assert.Equal(-1, sc.SealField("", "NoSuch", Seal()));
+            Assert.Equal("(WELTANO)SealField,Signature Field:NoSuch Not Found!", sc.GetErrorMsg());
+            Assert.Equal(0, sc.SealField("", "Sig1", Seal()));
+            byte[] sealedPdf = sc.GetLastSignBytes();
+            AssertSigned(sealedPdf, 1);
+            Assert.Equal(new float[] { 300, 100, 500, 180 }, Rect(sealedPdf, "Sig1"));
+
+            SignatureCreator signer = Creator(Pdf(0, true, "A form|Sig1 below"));
+            signer.SetBackGroundTextFontPath(Font);
+            Assert.Equal(0, signer.SignField("", "Sig1", "Signed in the field"));
+            AssertSigned(signer.GetLastSignBytes(), 1);
+            Assert.Contains("Signed in the field", Text(signer.GetLastSignBytes()));
+            Assert.Equal(-1, signer.SignField("", "Sig1", "again"));
+        }
+
+        [Fact]
+        public void KeywordHitsAndSealsAtThem()
+        {
+            SignatureCreator sc = Creator(Doc);
+            IKeyWordInDoc info = sc.GetKeyWordInfo("SIGN");
+            Assert.Equal(new[] { 1, 2 }, info.keywordInPage.Select(p => p.pageNum));
+            Assert.Equal(2, info.keywordInPage[1].keywords.Length);
+            // "Party B signs here: " in Helvetica 14 is 122.2 pt wide; that line's baseline is at 744.
+            Assert.Equal(72 + 122, info.keywordInPage[0].keywords[1].x);
+            Assert.Equal(842 - 744, info.keywordInPage[0].keywords[1].y);
+            Assert.Null(sc.GetKeyWordInfo("ABSENT"));
+            Assert.Equal("(WELTANO)没有找到一个符合的关键字位置信息!", sc.GetErrorMsg());
+
+            // The second hit of page 1 only (page 2 has its hits on other lines), a seal centred on its baseline.
+            Assert.Equal(0, sc.SealKeyWord("", "SIGN", 1, 1, 2, 60, 60, 10, 0, Seal()));
+            byte[] sealedPdf = sc.GetLastSignBytes();
+            AssertSigned(sealedPdf, 1);
+            Assert.Equal(new float[] { 204, 744 - 30, 264, 744 + 30 }, Rect(sealedPdf, "Signature1"));
+
+            sc.SetBackGroundTextFontPath(Font);
+            Assert.Equal(0, sc.SignKeyWord("", "SIGN", 2, -1, -1, 120, 40, 0, 0, "At the last hit"));
+            AssertSigned(sc.GetLastSignBytes(), 2);
+            Assert.Equal(-1, sc.SealKeyWord("", "ABSENT", 1, 2, 1, 60, 60, 0, 0, Seal()));
+            Assert.Equal(-1, sc.SealKeyWord("", "SIGN", 1, 3, 1, 60, 60, 0, 0, Seal()));
+            Assert.Equal("(WELTANO)关键字签章，结束页码超出文档总页数。", sc.GetErrorMsg());
+        }
+
+        [Fact]
+        public void StampAnImageWithoutSigning()
+        {
+            var sc = new SignatureCreator();
+            string path = Write(Doc);
+            byte[] png = Convert.FromBase64String(Seal());
+            byte[] stamped = sc.addImage(path, png, 2, 100, 100, 90, 90);
+            Assert.Equal(new[] { 0, 1 }, Images(stamped));
+            string file = sc.addImageFromBase64(path, Seal(), 1, 100, 100, 90, 90);
+            Assert.Equal(new[] { 1, 0 }, Images(File.ReadAllBytes(file)));
+            string all = sc.addImageFromBase64Ex(Convert.ToBase64String(Doc), Seal(), 1, 0, 400, 600, 60, 60, null);
+            Assert.Equal(new[] { 1, 1 }, Images(Convert.FromBase64String(all)));
+
+            Assert.Null(sc.addImage(path, png, 0, 100, 100, 90, 90));
+            Assert.Equal("(WELTANO)页面设置错误", sc.GetErrorMsg());
+            Assert.Null(sc.addImageFromBase64Ex(Convert.ToBase64String(Doc), Seal(), 2, 1, 400, 600, 60, 60, ""));
+            Assert.Equal("(WELTANO)addImageFromBase64Ex方法,起始或结束页面设置错误", sc.GetErrorMsg());
+            Assert.Null(sc.addImage(path, png, 1, 100, 800, 90, 90));
+            Assert.Equal("(WELTANO)addImage方法,Y坐标转换计算后小于0", sc.GetErrorMsg());
+        }
+
+        // Images drawn on each page, by poppler.
+        static int[] Images(byte[] pdf)
+        {
+            string list = TestEnvironment.Run("pdfimages", "-list \"" + Write(pdf) + "\"");
+            var counts = new int[2];
+            foreach (Match m in Regex.Matches(list, @"^\s*(\d+)\s+\d+\s+image", RegexOptions.Multiline)) counts[int.Parse(m.Groups[1].Value) - 1]++;
+            return counts;
+        }
+    }
+}
