@@ -681,6 +681,7 @@ namespace TalmeVio
                             m_seseal_signtime = searchItem.m_seseal_signtime;
 
                             rv = searchItem.m_verifyRes;
+                            TakeAttributes(searchItem);
 
                             bMergeSeal = searchItem.m_bMergeSeal;
                             strAttrJson = searchItem.m_MergeSealAttrJson;
@@ -700,7 +701,7 @@ namespace TalmeVio
                             rv = VerifyPKCS7FromStream(contentsStream, byteRange, contents, 1, signField, verifyPdf, out strAttrJson, out bMergeSeal, out bSetToCache);
                             if (bSetToCache)//如果是异常输出，结果不会被保存
                             {
-                                m_CacheVerifyResults.AddCacheItem(rv, 1, byteRange, contents, m_fileIntegrityVerfiy, m_revokeVerifyOnline, m_signCertPathBuild, m_signCertCARevokeStatus, m_tsaCertPathBuild, m_tsaCertRevokeStatus, m_tsaCertCARevokeStatus, m_ocspCertPathBuild, m_ocspCertReoveStatus, m_ocspCertCAReoveStatus, m_seseal_encode, m_subFilter_format, m_seseal_signtime, bMergeSeal, strAttrJson);
+                                KeepAttributes(m_CacheVerifyResults.AddCacheItem(rv, 1, byteRange, contents, m_fileIntegrityVerfiy, m_revokeVerifyOnline, m_signCertPathBuild, m_signCertCARevokeStatus, m_tsaCertPathBuild, m_tsaCertRevokeStatus, m_tsaCertCARevokeStatus, m_ocspCertPathBuild, m_ocspCertReoveStatus, m_ocspCertCAReoveStatus, m_seseal_encode, m_subFilter_format, m_seseal_signtime, bMergeSeal, strAttrJson));
                             }
                             
                         }
@@ -733,6 +734,7 @@ namespace TalmeVio
                                 m_subFilter_format = searchItem.m_subFilter_format;
                                 m_seseal_signtime = searchItem.m_seseal_signtime;
                                 rv = searchItem.m_verifyRes;
+                                TakeAttributes(searchItem);
 
                                 bMergeSeal = searchItem.m_bMergeSeal;
                                 strAttrJson = searchItem.m_MergeSealAttrJson;
@@ -753,7 +755,7 @@ namespace TalmeVio
                                 rv = VerifyPKCS7FromStream(contentsStream, byteRange, contents, level, signField, verifyPdf, out strAttrJson, out bMergeSeal, out bSetToCache);
                                 if (bSetToCache)//如果是异常输出，结果不会被保存
                                 {
-                                    m_CacheVerifyResults.AddCacheItem(rv, level, byteRange, contents, m_fileIntegrityVerfiy, m_revokeVerifyOnline, m_signCertPathBuild, m_signCertCARevokeStatus, m_tsaCertPathBuild, m_tsaCertRevokeStatus, m_tsaCertCARevokeStatus, m_ocspCertPathBuild, m_ocspCertReoveStatus, m_ocspCertCAReoveStatus, m_seseal_encode, m_subFilter_format, m_seseal_signtime, bMergeSeal, strAttrJson);
+                                    KeepAttributes(m_CacheVerifyResults.AddCacheItem(rv, level, byteRange, contents, m_fileIntegrityVerfiy, m_revokeVerifyOnline, m_signCertPathBuild, m_signCertCARevokeStatus, m_tsaCertPathBuild, m_tsaCertRevokeStatus, m_tsaCertCARevokeStatus, m_ocspCertPathBuild, m_ocspCertReoveStatus, m_ocspCertCAReoveStatus, m_seseal_encode, m_subFilter_format, m_seseal_signtime, bMergeSeal, strAttrJson));
                                 }
                             }
                           
@@ -826,12 +828,13 @@ namespace TalmeVio
                             m_subFilter_format = searchItem.m_subFilter_format;
                             m_seseal_signtime = searchItem.m_seseal_signtime;
                             rv = searchItem.m_verifyRes;
+                            TakeAttributes(searchItem);
                         }
                         else
                         {
                             log.Info("SignatureVerifier,VerifySignatureByNum, IsSESealSubFilter " + strSubFilter);
                             rv = VerifySESSignature(contentsStream, byteRange, contents, level);
-                            m_CacheVerifyResults.AddCacheItem(rv, level, byteRange, contents, m_fileIntegrityVerfiy, m_revokeVerifyOnline, m_signCertPathBuild, m_signCertCARevokeStatus, m_tsaCertPathBuild, m_tsaCertRevokeStatus, m_tsaCertCARevokeStatus, m_ocspCertPathBuild, m_ocspCertReoveStatus, m_ocspCertCAReoveStatus, m_seseal_encode, m_subFilter_format, m_seseal_signtime, false, "");
+                            KeepAttributes(m_CacheVerifyResults.AddCacheItem(rv, level, byteRange, contents, m_fileIntegrityVerfiy, m_revokeVerifyOnline, m_signCertPathBuild, m_signCertCARevokeStatus, m_tsaCertPathBuild, m_tsaCertRevokeStatus, m_tsaCertCARevokeStatus, m_ocspCertPathBuild, m_ocspCertReoveStatus, m_ocspCertCAReoveStatus, m_seseal_encode, m_subFilter_format, m_seseal_signtime, false, ""));
                         }
 
                         if (rv == 1)
@@ -848,7 +851,7 @@ namespace TalmeVio
                     if (rv == 1)
                     {
                         log.Info("SignatureVerifier,VerifySignatureByNum,验证成功");
-                        if (m_onlineGetRevInfo == 1)
+                        if (m_onlineGetRevInfo == 1 && m_revokeVerifyOnline == 1)
                         {
                             m_revokeStatus = 1;
                         }

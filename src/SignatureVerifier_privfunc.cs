@@ -360,6 +360,7 @@ namespace TalmeVio
                 bool getRvCode = UtilTool.GetRevInfo(pCertObj, certPath, pathLen, out tcrlp, out tcrlLen, out tcrlCount, out tocspp, out tocspLen, out tocspCount);
                 if (getRvCode == false)
                 {
+                    m_revokeVerifyOnline = 0;
                     m_errmsg = "SetVerifyOption调用GetRevInfo失败！错误码:" + getRvCode;
                     log.Error(m_errmsg);
                     return;
@@ -618,6 +619,38 @@ namespace TalmeVio
             m_seseal_signtime = DateTime.MinValue;
         }
         #endregion
+
+        //把当前签名的属性存入缓存项
+        private void KeepAttributes(SignatureFieldVerifyItemCache item)
+        {
+            if (item == null)
+            {
+                return;
+            }
+            item.m_signCertEncode = m_signCertEncode;
+            item.m_hashAlgo = m_hashAlgo;
+            item.m_hasTimeStamp = m_hasTimeStamp;
+            item.m_timeStampValid = m_timeStampValid;
+            item.m_timeStampToken = m_timeStampToken;
+            item.m_tsaCertEncode = m_tsaCertEncode;
+            item.m_timeStampTime = m_timeStampTime;
+            item.m_hasRevokeInfo = m_hasRevokeInfo;
+            item.m_revokeStatus = m_revokeStatus;
+        }
+
+        //命中缓存时恢复该签名的属性，而不是沿用上一个验证的签名的属性
+        private void TakeAttributes(SignatureFieldVerifyItemCache item)
+        {
+            m_signCertEncode = item.m_signCertEncode;
+            m_hashAlgo = item.m_hashAlgo;
+            m_hasTimeStamp = item.m_hasTimeStamp;
+            m_timeStampValid = item.m_timeStampValid;
+            m_timeStampToken = item.m_timeStampToken;
+            m_tsaCertEncode = item.m_tsaCertEncode;
+            m_timeStampTime = item.m_timeStampTime;
+            m_hasRevokeInfo = item.m_hasRevokeInfo;
+            m_revokeStatus = item.m_revokeStatus;
+        }
 
         //获取签名者证书
         private void GetSignCertFromSignData(byte[] signedBytes, COSString contents)

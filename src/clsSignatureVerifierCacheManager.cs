@@ -29,6 +29,16 @@ namespace TalmeVio
         public bool m_bMergeSeal = false;//是否是归并章
         public string m_MergeSealAttrJson = "";
         public string m_signatureValueHexString;
+        //签名属性：命中缓存时恢复，供 GetSignCert、GetHashAlgorithm、时间戳和吊销信息等函数读取
+        public string m_signCertEncode;
+        public string m_hashAlgo;
+        public bool m_hasTimeStamp;
+        public bool m_timeStampValid;
+        public string m_timeStampToken;
+        public string m_tsaCertEncode;
+        public DateTime? m_timeStampTime;
+        public bool m_hasRevokeInfo;
+        public int m_revokeStatus;
         public bool CheckHit(int verifyLevel, int[] byteRange, org.apache.pdfbox.cos.COSString signatureValue)
         {
             // A ByteRange of any length other than four never hits. A null byteRange or
@@ -74,22 +84,22 @@ namespace TalmeVio
         }
 
         /// <summary>
-        /// Stores a verification result. The call is silently ignored when the byteRange is not
-        /// exactly four values or the signature value is null, so CheckHit can rely on m_byteRange
-        /// holding four entries.
+        /// Stores a verification result and returns the stored entry. The call is silently ignored
+        /// (null) when the byteRange is not exactly four values or the signature value is null, so
+        /// CheckHit can rely on m_byteRange holding four entries.
         /// </summary>
-        public void AddCacheItem(int verifyRes, int verifyLevel, int[] byteRange, org.apache.pdfbox.cos.COSString signatureValue,
+        public SignatureFieldVerifyItemCache AddCacheItem(int verifyRes, int verifyLevel, int[] byteRange, org.apache.pdfbox.cos.COSString signatureValue,
             int fileIntegrityVerfiy, int revokeVerifyOnline, int signCertPathBuild, int signCertCARevokeStatus,
             int tsaCertPathBuild, int tsaCertRevokeStatus, int tsaCertCARevokeStatus, int ocspCertPathBuild, int ocspCertReoveStatus,
             int ocspCertCAReoveStatus, string seseal_encode, int subFilter_format,DateTime seseal_signtime, bool bMerge,string mergeJson)
         {
             if (byteRange == null || byteRange.Length != 4)
             {
-                return;
+                return null;
             }
             if (signatureValue == null)
             {
-                return;
+                return null;
             }
             SignatureFieldVerifyItemCache tempCache = new SignatureFieldVerifyItemCache();
             tempCache.m_fileIntegrityVerfiy = fileIntegrityVerfiy;
@@ -122,6 +132,7 @@ namespace TalmeVio
             // Duplicates are not detected, so adding the same key twice keeps both entries, and
             // lookups return the earlier one.
             m_signatureItemCacheList.Add(tempCache);
+            return tempCache;
         }
         /// <summary>
         /// Call this when the document changes so that stale results are not reused.
