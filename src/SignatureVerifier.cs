@@ -497,7 +497,7 @@ namespace TalmeVio
                             break;
                         }
                     }
-                    while (offsetTag < start_pos)
+                    while (pdbtagEndIndex > 0 && offsetTag < start_pos)
                     {
                         //寻找\n后面紧挨着的，4-20内的数字，也就是pdf文档在签章之前的读取大小的位置
                         if (contentsBytes[offsetTag] > 0x30 && contentsBytes[offsetTag] <= 0x39)
@@ -1319,7 +1319,7 @@ namespace TalmeVio
             SignatureCreator creator = new SignatureCreator();
             if (m_filePath != null && m_filePath.Length > 0)
             {
-                if (verifyPdf != null)
+                if (verifyPdf != null && haveLoadPDF)
                 {
                     m_bHasShareDoucument = true;
                     creator.SetDocument(m_filePath, verifyPdf, m_fileAccessPwd);
