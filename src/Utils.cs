@@ -1,7 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel;
+using org.apache.pdfbox.pdmodel.graphics;
+using org.apache.pdfbox.pdmodel.graphics.form;
+using org.apache.pdfbox.pdmodel.graphics.image;
+using org.apache.pdfbox.pdmodel.interactive.annotation;
 using org.apache.pdfbox.pdmodel.interactive.form;
 
 namespace TalmeVio
@@ -166,8 +171,28 @@ namespace TalmeVio
         /// </summary>
         public static java.awt.image.RenderedImage GetSignFieldImage(PDSignatureField signField)
         {
-            // Walking the appearance needs PDResources.getXObjectNames()/getXObject(COSName) of
-            // stubs/pdfbox, which it does not have yet: until then no field picture is found.
+            if (signField == null || signField.getWidgets().size() == 0)
+                return null;
+            COSDictionary widget = (COSDictionary)((PDAnnotationWidget)signField.getWidgets().get(0)).getCOSObject();
+            COSDictionary appearance = widget.getCOSDictionary(COSName.AP);
+            COSDictionary normal = appearance == null ? null : appearance.getDictionaryObject("N") as COSDictionary;
+            return normal == null ? null : FindImage(normal, 0);
+        }
+
+        /// <summary>The first image among the XObjects of form, depth first through the forms it draws.</summary>
+        static java.awt.image.BufferedImage FindImage(COSDictionary form, int depth)
+        {
+            if (depth > 16 || !(form.getDictionaryObject("Resources") is COSDictionary resourceDictionary))
+                return null;
+            PDResources resources = new PDResources(resourceDictionary);
+            foreach (COSName name in resources.getXObjectNames())
+            {
+                PDXObject xobject = resources.getXObject(name);
+                java.awt.image.BufferedImage image = xobject is PDImageXObject picture ? picture.getImage()
+                    : xobject is PDFormXObject inner ? FindImage(inner.getCOSObject(), depth + 1) : null;
+                if (image != null)
+                    return image;
+            }
             return null;
         }
 

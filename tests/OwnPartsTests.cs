@@ -49,24 +49,32 @@ namespace TalmeVio.Tests
         }
 
         [Fact]
-        public void SealPictureHashIsTheSameFromThePdfImageAndFromTheImageUtility() => WithSealSignValue("ImageCVProcessPath", Lib, () =>
+        public void SealPictureHashIsTheSameForTheCreatorAndForTheVerifier() => WithSealSignValue("ImageCVProcessPath", Lib, () =>
         {
             byte[] png;
-            using (var bmp = new Bitmap(5, 3, PixelFormat.Format32bppArgb))
+            using (var bmp = new Bitmap(50, 30, PixelFormat.Format32bppArgb))
             {
-                for (int x = 0; x < 5; x++)
-                    for (int y = 0; y < 3; y++)
-                        bmp.SetPixel(x, y, Color.FromArgb(x == 0 ? 0 : 200, 40 * x, 90 * y, 7));
+                for (int x = 0; x < 50; x++)
+                    for (int y = 0; y < 30; y++)
+                        bmp.SetPixel(x, y, Color.FromArgb(x < 5 ? 0 : 200, 5 * x, 8 * y, 7));
                 var ms = new MemoryStream();
                 bmp.Save(ms, ImageFormat.Png);
                 png = ms.ToArray();
             }
-            PDImageXObject image = PDImageXObject.createFromByteArray(new PDDocument(), png, "seal");
+            string seal = Convert.ToBase64String(png);
 
-            string hash = SignatureCreator.getPDImageXObjectImageHash(image, Convert.ToBase64String(png));
-
-            // One hash: the picture's pixels hashed here equal those the image utility hashed.
+            // The creator's hash: one text, so the pixels hashed here equal those the image utility hashed.
+            string hash = SignatureCreator.getPDImageXObjectImageHash(PDImageXObject.createFromByteArray(new PDDocument(), png, "seal"), seal);
             Assert.Matches("^[0-9a-f]{64}$", hash);
+
+            // The verifier's: the picture of the field in the sealed and reloaded document.
+            var creator = new SignatureCreator();
+            Assert.True(creator.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert)), "SHA-256", TestEnvironment.Pin));
+            creator.SetSignPDFBytes(SignatureCreatorTests.Pdf(0, false, "A page to seal"), "");
+            Assert.Equal(0, creator.SealPosition("", 1, 100, 100, 50, 30, "Seal1", seal));
+            java.util.List fields = PDDocument.load(creator.GetLastSignBytes(), "").getSignatureFields();
+            MethodInfo verifierHash = typeof(SignatureCreator).Assembly.GetType("TalmeVio.Utils").GetMethod("GeVerifytSignFieldImageHash");
+            Assert.Equal(hash, verifierHash.Invoke(null, new object[] { fields.get(fields.size() - 1) }));
         });
 
         static bool Transform(byte[] data, out byte[] standard)

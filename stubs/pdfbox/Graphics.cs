@@ -72,6 +72,8 @@ namespace org.apache.pdfbox.pdmodel.graphics.form
     public class PDFormXObject : PDXObject
     {
         public PDFormXObject(PDDocument doc) : this(new PDStream(doc)) { }
+        // A form read from a document, left unchanged.
+        internal PDFormXObject(COSStream stream) : base(stream) { }
         public PDFormXObject(PDStream stream) : base(stream.stream)
         {
             this.stream.Put(PdfName.TYPE, PdfName.Xobject);
@@ -101,9 +103,20 @@ namespace org.apache.pdfbox.pdmodel.graphics.image
         internal readonly int width, height;
         private readonly byte[] encoded;
 
+        // The images made here, by their stream: read back from a resource dictionary they keep their picture.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<PdfObject, PDImageXObject> made =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<PdfObject, PDImageXObject>();
+
         private PDImageXObject(COSStream stream, int width, int height, byte[] encoded) : base(stream)
         {
             this.width = width; this.height = height; this.encoded = encoded;
+        }
+
+        // The image of an image XObject stream: one made here, or one read from a document.
+        internal static PDImageXObject Of(COSStream s)
+        {
+            if (made.TryGetValue(s.o, out PDImageXObject image)) return image;
+            return new PDImageXObject(s, s.getInt(COSName.getPDFName("Width"), 0), s.getInt(COSName.getPDFName("Height"), 0), null);
         }
 
         // An RGB image XObject, Flate-compressed, with the alpha channel as its /SMask where there is one.
@@ -130,7 +143,9 @@ namespace org.apache.pdfbox.pdmodel.graphics.image
                     }
                 COSStream img = Raster(w, h, rgb, PdfName.Devicergb);
                 if (hasAlpha) img.Put(PdfName.Smask, Raster(w, h, alpha, PdfName.Devicegray).Stored);
-                return new PDImageXObject(img, w, h, bytes);
+                var image = new PDImageXObject(img, w, h, bytes);
+                made.Add(img.o, image);
+                return image;
             }
         }
 

@@ -200,7 +200,7 @@ namespace org.apache.pdfbox.pdmodel
     {
         private readonly COSDictionary dict;
         public PDResources() { dict = new COSDictionary(); dict.setDirect(true); }
-        internal PDResources(COSDictionary dict) { this.dict = dict; }
+        public PDResources(COSDictionary resourceDictionary) { dict = resourceDictionary; }
         COSBase COSObjectable.getCOSObject() => dict;
         public COSDictionary getCOSObject() => dict;
 
@@ -234,6 +234,23 @@ namespace org.apache.pdfbox.pdmodel
         public COSName add(PDExtendedGraphicsState extGState) => Add("ExtGState", "gs", extGState.getCOSObject());
         internal COSName add(font.PDFont font) => Add("Font", "F", font.getCOSObject());
         public void put(COSName name, PDXObject xobject) => Kind("XObject").setItem(name, xobject.getCOSObject());
+
+        // The names in /XObject (none when there is no /XObject), left unchanged.
+        public IEnumerable<COSName> getXObjectNames()
+        {
+            if (!(dict.getDictionaryObject("XObject") is COSDictionary d)) yield break;
+            foreach (PdfName key in new List<PdfName>(d.Dict.Keys)) yield return new COSName(key);
+        }
+
+        // The image or form XObject of that name, or null.
+        public PDXObject getXObject(COSName name)
+        {
+            if (!(dict.getDictionaryObject("XObject") is COSDictionary d) || !(d.getDictionaryObject(name) is COSStream s)) return null;
+            PdfObject subtype = PdfReader.GetPdfObject(s.Dict.Get(PdfName.Subtype));
+            if (PdfName.Image.Equals(subtype)) return graphics.image.PDImageXObject.Of(s);
+            if (PdfName.Form.Equals(subtype)) return new graphics.form.PDFormXObject(s);
+            return null;
+        }
     }
 }
 
