@@ -166,8 +166,28 @@ namespace TalmeVio
         /// </summary>
         public static java.awt.image.RenderedImage GetSignFieldImage(PDSignatureField signField)
         {
-            // Walking the appearance needs PDResources.getXObjectNames()/getXObject(COSName) of
-            // stubs/pdfbox, which it does not have yet: until then no field picture is found.
+            var widget = (org.apache.pdfbox.pdmodel.interactive.annotation.PDAnnotationWidget)signField.getWidgets().get(0);
+            var normal = widget.getAppearance()?.getNormalAppearance()?.getAppearanceStream();
+            return normal == null ? null : FirstImage(normal.getResources(), 0);
+        }
+
+        // The first image XObject of the resources, or of the forms they hold (depth first, in name order).
+        private static java.awt.image.RenderedImage FirstImage(org.apache.pdfbox.pdmodel.PDResources resources, int depth)
+        {
+            if (resources == null || depth > 8)
+                return null;
+            foreach (org.apache.pdfbox.cos.COSName name in resources.getXObjectNames())
+            {
+                var xobject = resources.getXObject(name);
+                if (xobject is org.apache.pdfbox.pdmodel.graphics.image.PDImageXObject image)
+                    return image.getImage();
+                if (xobject is org.apache.pdfbox.pdmodel.graphics.form.PDFormXObject form)
+                {
+                    java.awt.image.RenderedImage found = FirstImage(form.getResources(), depth + 1);
+                    if (found != null)
+                        return found;
+                }
+            }
             return null;
         }
 

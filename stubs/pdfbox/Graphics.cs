@@ -72,6 +72,8 @@ namespace org.apache.pdfbox.pdmodel.graphics.form
     public class PDFormXObject : PDXObject
     {
         public PDFormXObject(PDDocument doc) : this(new PDStream(doc)) { }
+        // A form XObject already in a document, taken as it is.
+        internal PDFormXObject(COSStream existing) : base(existing) { }
         public PDFormXObject(PDStream stream) : base(stream.stream)
         {
             this.stream.Put(PdfName.TYPE, PdfName.Xobject);
@@ -149,19 +151,23 @@ namespace org.apache.pdfbox.pdmodel.graphics.image
 
         public static PDImageXObject createFromByteArray(PDDocument document, byte[] byteArray, string name) => FromBytes(byteArray);
 
+        internal PDImageXObject(COSStream existing) : this(existing, 0, 0, null) { }
+
         public java.awt.image.BufferedImage getImage() => new java.awt.image.BufferedImage(encoded ?? Decode());
 
-        // The picture of an image XObject read from a file, as PNG (JPEG data as it is).
+        private static byte[] Samples(PdfStream s) => s is PrStream pr ? PdfReader.GetStreamBytes(pr) : ((NewStream)s).Plain();
+
+        // The picture of an image XObject read from a file or made here, as PNG (JPEG data as it is).
         private byte[] Decode()
         {
-            var pr = (PrStream)stream.o;
-            if (PdfName.Dctdecode.Equals(pr.Get(PdfName.Filter))) return PdfReader.GetStreamBytesRaw(pr);
-            byte[] samples = PdfReader.GetStreamBytes(pr);
+            var pr = (PdfStream)stream.o;
+            if (PdfName.Dctdecode.Equals(pr.Get(PdfName.Filter)) && pr is PrStream raw) return PdfReader.GetStreamBytesRaw(raw);
+            byte[] samples = Samples(pr);
             int w = ((PdfNumber)PdfReader.GetPdfObject(pr.Get(PdfName.Width))).IntValue;
             int h = ((PdfNumber)PdfReader.GetPdfObject(pr.Get(PdfName.Height))).IntValue;
             int n = samples.Length / (w * h);
             byte[] alpha = null;
-            if (PdfReader.GetPdfObject(pr.Get(PdfName.Smask)) is PrStream sm) alpha = PdfReader.GetStreamBytes(sm);
+            if (PdfReader.GetPdfObject(pr.Get(PdfName.Smask)) is PdfStream sm) alpha = Samples(sm);
             using (var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
             {
                 for (int y = 0; y < h; y++)

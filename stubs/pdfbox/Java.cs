@@ -5,6 +5,8 @@ using System.Collections.Generic;
 
 namespace java.lang
 {
+    public interface Iterable : IEnumerable { }
+
     public class StringBuilder
     {
         private readonly System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -119,7 +121,7 @@ namespace java.util
         public void setTimeInMillis(long millis) { time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(millis).ToLocalTime(); }
     }
 
-    public interface Collection : IEnumerable
+    public interface Collection : java.lang.Iterable
     {
         int size();
     }

@@ -234,6 +234,21 @@ namespace org.apache.pdfbox.pdmodel
         public COSName add(PDExtendedGraphicsState extGState) => Add("ExtGState", "gs", extGState.getCOSObject());
         internal COSName add(font.PDFont font) => Add("Font", "F", font.getCOSObject());
         public void put(COSName name, PDXObject xobject) => Kind("XObject").setItem(name, xobject.getCOSObject());
+
+        public java.lang.Iterable getXObjectNames()
+        {
+            var names = new java.util.ArrayList();
+            if (dict.getDictionaryObject("XObject") is COSDictionary d)
+                foreach (PdfName name in d.Dict.Keys) names.add(new COSName(name));
+            return names;
+        }
+
+        public graphics.PDXObject getXObject(COSName name)
+        {
+            if (!(dict.getDictionaryObject("XObject") is COSDictionary d) || !(d.getDictionaryObject(name) is COSStream s)) return null;
+            return PdfName.Image.Equals(s.Dict.Get(PdfName.Subtype))
+                ? new graphics.image.PDImageXObject(s) : (graphics.PDXObject)new graphics.form.PDFormXObject(s);
+        }
     }
 }
 
@@ -261,6 +276,7 @@ namespace org.apache.pdfbox.pdmodel.interactive.annotation
         public PDRectangle getRectangle() => dict.getDictionaryObject(COSName.RECT) is COSArray a ? new PDRectangle((PdfArray)a.o) : null;
         public void setRectangle(PDRectangle rectangle) => dict.Put(PdfName.Rect, rectangle.ToArray());
         public void setAppearance(PDAppearanceDictionary appearance) => dict.setItem(COSName.AP, appearance.getCOSObject());
+        public PDAppearanceDictionary getAppearance() => dict.getDictionaryObject(COSName.AP) is COSDictionary d ? new PDAppearanceDictionary(d) : null;
     }
 
     public class PDAnnotationWidget : PDAnnotation
@@ -285,6 +301,8 @@ namespace org.apache.pdfbox.pdmodel.interactive.annotation
     {
         private readonly COSDictionary dict;
         public PDAppearanceDictionary() { dict = new COSDictionary(); }
+        internal PDAppearanceDictionary(COSDictionary dict) { this.dict = dict; }
+        public PDAppearanceEntry getNormalAppearance() => dict.getDictionaryObject("N") is COSStream s ? new PDAppearanceEntry(s) : null;
         COSBase COSObjectable.getCOSObject() => dict;
         public COSDictionary getCOSObject() => dict;
         public void setNormalAppearance(PDAppearanceStream appearanceStream) => dict.setItem(COSName.getPDFName("N"), appearanceStream.getCOSObject());
@@ -293,6 +311,15 @@ namespace org.apache.pdfbox.pdmodel.interactive.annotation
     public class PDAppearanceStream : graphics.form.PDFormXObject
     {
         public PDAppearanceStream(COSStream stream) : base(new PDStream(stream)) { }
+        internal PDAppearanceStream(COSStream existing, bool asIs) : base(existing) { }
+    }
+
+    // The normal appearance of an annotation (a stream here; PDFBox also allows a dictionary of states).
+    public class PDAppearanceEntry
+    {
+        private readonly COSStream stream;
+        internal PDAppearanceEntry(COSStream stream) { this.stream = stream; }
+        public PDAppearanceStream getAppearanceStream() => new PDAppearanceStream(stream, true);
     }
 }
 
