@@ -92,6 +92,10 @@ namespace TalmeVio
                     }
                     tempitem = m_DisposableSeallists[i];
                     curpagenum = tempitem.m_pageNum;
+                    // SetRotation turns every seal of the signature, as DisposableSealSign turns the first.
+                    string itemImage = tempitem.m_QxImage;
+                    int itemX = tempitem.m_xPos, itemY = tempitem.m_yPos, itemWidth = tempitem.m_width, itemHeight = tempitem.m_height;
+                    rotation_flip(curpagenum, ref itemImage, ref itemX, ref itemY, ref itemWidth, ref itemHeight);
 
 
 
@@ -122,10 +126,10 @@ namespace TalmeVio
                     //
                     byte[] matrix = new byte[] { 1, 0, 0, 1, 0, 0 };
                     AffineTransform at = new AffineTransform((float)matrix[0], (float)matrix[1], (float)matrix[2], (float)matrix[3], (float)matrix[4], (float)matrix[5]);
-                    float sealXPos = tempitem.m_xPos;
-                    float sealYPos = tempitem.m_yPos;
-                    float sealWidth = tempitem.m_width;
-                    float sealHeight = tempitem.m_height;
+                    float sealXPos = itemX;
+                    float sealYPos = itemY;
+                    float sealWidth = itemWidth;
+                    float sealHeight = itemHeight;
                     switch (rotation1)
                     {
                         case 90:
@@ -185,8 +189,8 @@ namespace TalmeVio
                     PDRectangle BBoxRect = new PDRectangle();
                     // The BBox keeps the item's unswapped width and height, while Rect uses the
                     // swapped pair. The form matrix bridges the two.
-                    BBoxRect.setUpperRightX((float)(tempitem.m_width));
-                    BBoxRect.setUpperRightY((float)(tempitem.m_height));
+                    BBoxRect.setUpperRightX((float)(itemWidth));
+                    BBoxRect.setUpperRightY((float)(itemHeight));
                     BBoxRect.setLowerLeftY((float)(0));
                     BBoxRect.setLowerLeftX((float)(0));
                     PDFormXObject n1XObjectForm = new PDFormXObject(n1StreamForm);
@@ -227,7 +231,7 @@ namespace TalmeVio
                     PDStream n2StreamForm = new PDStream((PDDocument)this.m_doc);
                     PDResources n2StreamResources = new PDResources();
 
-                    var stream = new ByteArrayInputStream(System.Convert.FromBase64String(tempitem.m_QxImage));
+                    var stream = new ByteArrayInputStream(System.Convert.FromBase64String(itemImage));
                     // Keeps ImageIO from writing cache files, so decoding stays in memory. An
                     // undecodable image makes createFromImage fail and the method return false.
                     ImageIO.setUseCache(false);
@@ -273,7 +277,7 @@ namespace TalmeVio
                     // An image XObject fills the unit square, so cm scales it to the seal size.
                     // Example: width 120 and height 60 give "120 0 0 60 0 0 cm". The literal /gs1
                     // must match the name that add(alpha) picked in the fresh n2 resources.
-                    string commands3 = "q /gs1 gs " + tempitem.m_width + " 0 0 " + tempitem.m_height + " 0 0 cm /" + roleName2.getName() + " Do Q" + "\n";
+                    string commands3 = "q /gs1 gs " + itemWidth + " 0 0 " + itemHeight + " 0 0 cm /" + roleName2.getName() + " Do Q" + "\n";
                     string commands = "q 1 0 0 1 0 0 cm /" + roleName1.getName() + " Do Q" + "\n";
                     string commands2 = "q 1 0 0 1 0 0 cm /" + roleName.getName() + " Do Q" + "\n";
 

@@ -731,7 +731,7 @@ namespace TalmeVio
 				//所有页面使用相同的坐标位置
 				for (int i = 1; i < m_CrossPageSeallists.Count; i++)
 				{
-					m_CrossPageSeallists[i].m_xPos = (int)xPos;
+					// the strips keep their x at the right edge of their page (each strip has its own width)
 					m_CrossPageSeallists[i].m_yPos = (int)yPos;
 				}
 			}
