@@ -14,7 +14,12 @@ namespace TalmeVio.Tests
 {
     // Weltano.SignatureVerifier's jobs that VerificationTests leave out: a document with several signatures of
     // different kinds, the document before a signature, sharing the loaded document with a signer, online
-    // revocation through a proxy, and the caller's mistakes.
+    // revocation through a proxy, and the caller's mistakes. Run alone: the revocation URLs, the proxy, the transform
+    // switch and the registry are process-wide.
+    [CollectionDefinition("SignatureVerifierJobs", DisableParallelization = true)]
+    public class SignatureVerifierJobsCollection { }
+
+    [Collection("SignatureVerifierJobs")]
     public class SignatureVerifierJobsTests
     {
         static TestEnvironment Env => TestEnvironment.Instance;
@@ -182,6 +187,44 @@ namespace TalmeVio.Tests
             finally
             {
                 UtilTool.m_proxyConfig = null;
+            }
+        }
+
+        [Fact]
+        public void BerSignatureVerifiesOnlyThroughTheStandardTransform()
+        {
+            // The project's DER signature made BER: the outer SEQUENCE with an indefinite length.
+            byte[] pdf = File.ReadAllBytes(Sealed(new SignatureCreator(), TwoPagePdf(), false));
+            string text = Encoding.GetEncoding("ISO-8859-1").GetString(pdf);
+            int at = text.LastIndexOf("/Contents <") + 11, end = text.IndexOf('>', at);
+            Assert.Equal("3082", text.Substring(at, 4));
+            int derHex = 8 + 2 * Convert.ToInt32(text.Substring(at + 4, 4), 16);
+            string ber = "3080" + text.Substring(at + 8, derHex - 8) + "0000";
+            Encoding.ASCII.GetBytes(ber.PadRight(end - at, '0')).CopyTo(pdf, at);
+            string path = Temp();
+            File.WriteAllBytes(path, pdf);
+
+            var verifier = new SignatureVerifier();
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WELTANO\SealSign"))
+            {
+                object old = key.GetValue("SignedDataTransformPath");
+                key.SetValue("SignedDataTransformPath", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libweltano.so"));
+                try
+                {
+                    verifier.SetVerifyPDF(path, "");
+                    Assert.Equal(0, verifier.VerifySignatureByNum(1, 2));
+                    Assert.Contains("(-13)", verifier.GetErrorMsg());
+                    verifier.SetUseSignedDataStandardTransform(true);
+                    verifier.SetVerifyPDF(path, "");
+                    Assert.Equal(1, verifier.VerifySignatureByNum(1, 2));
+                    Assert.Equal(TestEnvironment.RsaCN, verifier.GetSignName());
+                }
+                finally
+                {
+                    verifier.SetUseSignedDataStandardTransform(false);
+                    if (old == null) key.DeleteValue("SignedDataTransformPath", false);
+                    else key.SetValue("SignedDataTransformPath", old);
+                }
             }
         }
 
