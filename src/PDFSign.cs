@@ -334,6 +334,7 @@ namespace TalmeVio
             m_renderMode = 1;
             m_visible = true;
             m_tsaURL = "";
+            m_customText = "";            // 未设置时签名无附加文字
             m_isVerifyCRL = false;
 
             m_isServer = false;
