@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace TalmeVio.Tests
+{
+    // Issue 11: PDFSign, the property-bag front end over SignatureCreator and SignatureVerifier, driven as a COM
+    // client drives it, with the RSA device key of TestEnvironment.
+    public class PDFSignTests
+    {
+        internal const long Succeeded = 0x80066600, Failed = 0x80066601;
+        static TestEnvironment Env => TestEnvironment.Instance;
+
+        internal static string Temp(string name) => Path.Combine(Env.Root, Guid.NewGuid().ToString("N") + "-" + name);
+
+        // A one-page A4 PDF; with a field name, an empty signature field of that name at [350 100 500 200].
+        internal static string Pdf(string field)
+        {
+            var objs = new List<string> {
+                "<< /Type /Catalog /Pages 2 0 R" + (field == null ? "" : " /AcroForm << /Fields [4 0 R] >>") + " >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842]" + (field == null ? "" : " /Annots [4 0 R]") + " >>" };
+            if (field != null)
+                objs.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (" + field + ") /Rect [350 100 500 200] /F 4 /P 3 0 R >>");
+            var pdf = new StringBuilder("%PDF-1.7\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objs.Count; i++)
+            {
+                offsets.Add(pdf.Length);
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+            }
+            int xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(objs.Count + 1).Append("\n0000000000 65535 f \n");
+            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
+            pdf.Append("trailer\n<< /Size ").Append(objs.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            string path = Temp("in.pdf");
+            File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+            return path;
+        }
+
+        internal static byte[] SealPicture()
+        {
+            using (var bmp = new Bitmap(60, 60))
+            using (var png = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                    g.FillEllipse(Brushes.Red, 0, 0, 59, 59);
+                bmp.Save(png, ImageFormat.Png);
+                return png.ToArray();
+            }
+        }
+
+        // pdfsig's report on the file's signatures; each must be valid.
+        internal static string AssertValidByPdfsig(string pdf, int count)
+        {
+            string info = TestEnvironment.Run("pdfsig", "\"" + pdf + "\"");
+            Assert.Equal(count, Regex.Matches(info, "Signature is Valid\\.").Count);
+            return info;
+        }
+
+        // A PDFSign that signs src into dest with the RSA device certificate it selected.
+        static PDFSign Signer(string src, string dest)
+        {
+            var sign = new PDFSign { HashAlgo = "sha256", DefaultPassword = TestEnvironment.Pin, SrcFileName = src, DestFileName = dest };
+            sign.SetAllowCertType("ANY");   // no AppSupportCertType.ini lookup
+            using (TestEnvironment.Select(TestEnvironment.RsaCN))
+                Assert.True(Succeeded == sign.SelectCert("TalmeVio", 0), sign.GetErrorMsg());
+            return sign;
+        }
+
+        [Fact]
+        public void SealAtAPositionCarriesReasonAndLocationAndVerifies()
+        {
+            string dest = Temp("position.pdf");
+            PDFSign sign = Signer(Pdf(null), dest);
+            sign.Reason = "Approval";
+            sign.Location = "Beijing";
+            sign.SetImage(SealPicture());
+            Assert.Equal(Succeeded, sign.SignPosition(1, 100, 100, 120, 120));
+            Assert.Equal("", sign.GetErrorMsg());
+
+            AssertValidByPdfsig(dest, 1);
+            // x from the left, y from the top edge (the creator's default origin): 842 - 100 - 120 = 622
+            Assert.Matches(@"/Rect\s*\[\s*100\s+622\s+220\s+742\s*\]", File.ReadAllText(dest, Encoding.ASCII));
+            var verifier = new SignatureVerifier();
+            verifier.SetVerifyPDF(dest, "");
+            Assert.Equal(1, verifier.VerifySignatureByNum(1, 3));
+            Assert.Equal("Approval", verifier.GetReason());
+            Assert.Equal("Beijing", verifier.GetLocation());
+            Assert.Equal(TestEnvironment.RsaCN, verifier.GetSignName());
+            Assert.False(verifier.hasTimestamp());
+
+            var check = new PDFSign { SrcFileName = dest };
+            Assert.Equal(Succeeded, check.Verify(verifier.GetSignFieldName(1)));
+            Assert.Equal(Failed, check.Verify("NoSuchField"));
+            Assert.Equal("没有匹配的域名", check.GetErrorMsg());
+        }
+
+        [Fact]
+        public void SealInAnExistingFieldFromBytesWithATimeStamp()
+        {
+            string dest = Temp("field.pdf");
+            PDFSign sign = Signer(null, dest);
+            sign.SrcByteArray = File.ReadAllBytes(Pdf("Approver"));
+            sign.TsaURL = RevocationEnvironment.Instance.Good + "/tsa";
+            sign.SetImage(SealPicture());
+
+            Assert.Equal(Failed, sign.SignField("Nope"));
+            Assert.Contains("Nope Not Found", sign.GetErrorMsg());
+            Assert.False(File.Exists(dest));
+
+            Assert.Equal(Succeeded, sign.SignField("Approver"));
+            Assert.Contains("Signature Field Name: Approver", AssertValidByPdfsig(dest, 1));
+            var verifier = new SignatureVerifier();
+            verifier.SetVerifyPDF(dest, "");
+            Assert.Equal(1, verifier.VerifySignatureByNum(1, 3));
+            Assert.True(verifier.hasTimestamp());
+            Assert.Equal(Succeeded, new PDFSign { SrcByteArray = File.ReadAllBytes(dest) }.VerifyAllFields());
+        }
+
+        [Fact]
+        public void MissingInputsAreReportedBeforeSigning()
+        {
+            var sign = new PDFSign { DestFileName = Temp("none.pdf") };
+            Assert.Equal(Failed, sign.SignPosition(1, 10, 10, 50, 50));
+            Assert.Equal("(WELTANO)没有设置签名证书", sign.GetErrorMsg());
+
+            sign = Signer(null, Temp("none.pdf"));
+            Assert.Equal(Failed, sign.SignField("Approver"));
+            Assert.Equal("(WELTANO)没有设置签名文件或文件流", sign.GetErrorMsg());
+            Assert.Equal(Failed, sign.SignPosition(1, 10, 10, 50, 50));
+            Assert.Equal("(WELTANO)没有设置签名文件路径或文件流", sign.GetErrorMsg());
+
+            sign.SrcFileName = Pdf(null);
+            sign.DestFileName = null;
+            Assert.Equal(Failed, sign.SignPosition(1, 10, 10, 50, 50));
+            Assert.Equal("(WELTANO)没有设置签名后的文件路径", sign.GetErrorMsg());
+
+            var empty = new PDFSign();
+            Assert.Equal(Failed, empty.VerifyAllFields());
+            Assert.Equal("(WELTANO)Not Set Signature Contents", empty.GetErrorMsg());
+        }
+
+        [Fact]
+        public void TextSignatureWithoutCustomTextNeedsOnlyTheInstalledFont()
+        {
+            // No CustomText set: the signature text is empty, and what stops it here is the font that an
+            // installation puts in the common application data folder, which this machine lacks.
+            string dest = Temp("text.pdf");
+            PDFSign sign = Signer(Pdf("Approver"), dest);
+            Assert.Equal(Failed, sign.SignField("Approver"));
+            Assert.Contains("SourceHanSansSC-Regular.ttf 字体文件失败", sign.GetErrorMsg());
+            Assert.False(File.Exists(dest));
+        }
+
+        [Fact]
+        public void IsVerifyCRLChecksTheEmbeddedRevocationInfo()
+        {
+            // signed by the creator with the revocation info of a revoked certificate put in
+            var creator = new SignatureCreator();
+            Assert.True(creator.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(Env.RsaCert)), "sha256", TestEnvironment.Pin));
+            creator.SetSignPDF(Pdf(null), "");
+            creator.SetCRLUrl(RevocationEnvironment.Instance.Revoked + "/crl", "");
+            creator.SetRevInfoIncludeFlag(true);
+            string signed = Temp("revoked.pdf");
+            Assert.Equal(0, creator.SealPosition(signed, 1, 100, 100, 60, 60, "Sig1", Convert.ToBase64String(SealPicture())));
+
+            var check = new PDFSign { SrcFileName = signed };
+            Assert.Equal(Succeeded, check.VerifyAllFields());
+            check.IsVerifyCRL = true;
+            Assert.Equal(Failed, check.VerifyAllFields());
+            Assert.Contains("-22", check.GetErrorMsg());
+            Assert.Equal(Failed, check.Verify("Signature1"));
+        }
+    }
+}
