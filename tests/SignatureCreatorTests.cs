@@ -85,8 +85,8 @@ namespace TalmeVio.Tests
         static SignatureCreator Creator(byte[] doc)
         {
             var sc = new SignatureCreator();
-            TestEnvironment.Select(TestEnvironment.RsaCN);
-            Assert.NotNull(sc.SelectCert("TalmeVio Test CA", 0));
+            using (TestEnvironment.Select(TestEnvironment.RsaCN))
+                Assert.NotNull(sc.SelectCert("TalmeVio Test CA", 0));
             sc.SetSignPDFBytes(doc, "");
             return sc;
         }
@@ -184,8 +184,8 @@ namespace TalmeVio.Tests
             Assert.Equal(-2, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
             sc.SetSignPDFBytes(encrypted.ToArray(), "user");
             Assert.Equal(2, sc.GetPagesCount());
-            TestEnvironment.Select(TestEnvironment.RsaCN);
-            sc.SelectCert("", 0);
+            using (TestEnvironment.Select(TestEnvironment.RsaCN))
+                sc.SelectCert("", 0);
             Assert.Equal(0, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
             var verifier = new SignatureVerifier();
             verifier.SetVerifyPDFBytes(sc.GetLastSignBytes(), "user");
@@ -199,12 +199,13 @@ namespace TalmeVio.Tests
         public void CertificateFromDeviceStoreOrCaller()
         {
             var sc = new SignatureCreator();
-            TestEnvironment.Select(null);
-            Assert.Null(sc.SelectCert("No Such CA|Other CA", 0));
+            using (TestEnvironment.Select(null))
+                Assert.Null(sc.SelectCert("No Such CA|Other CA", 0));
             Assert.Contains("no matching", sc.GetErrorMsg());
             // The user store holds the encryption certificate too; only signing certificates are offered.
-            TestEnvironment.Select(TestEnvironment.Sm2CN);
-            string fromStore = sc.SelectCertEx("TalmeVio Test", 0);
+            string fromStore;
+            using (TestEnvironment.Select(TestEnvironment.Sm2CN))
+                fromStore = sc.SelectCertEx("TalmeVio Test", 0);
             Assert.Equal(TestEnvironment.Sm2CN, new X509Certificate2(Convert.FromBase64String(fromStore)).GetNameInfo(X509NameType.SimpleName, false));
 
             string rsa = Convert.ToBase64String(TestEnvironment.Der(env.RsaCert));
