@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 
 namespace TalmeVio
 {
@@ -37,6 +38,12 @@ namespace TalmeVio
         [DllImport("WELTANO_UTIL.dll")]
         private static extern void weltano_data_blob_free(IntPtr blob);
 
+        [DllImport("WELTANO_CRYPTO.dll", EntryPoint = "WeltanoPKICertGetCertEncode")]
+        private static extern int GetCertEncode(IntPtr cert, int flag, out IntPtr buf, out int len);
+
+        [DllImport("WELTANO_CRYPTO.dll", EntryPoint = "WeltanoPKICryptoFreeMemory")]
+        private static extern void FreeCertEncode(IntPtr mem);
+
         [StructLayout(LayoutKind.Sequential)]
         private struct OcspRequestBlob
         {
@@ -46,7 +53,8 @@ namespace TalmeVio
 
         // Fetches the CRL and the OCSP answer of each certificate of the path (handles from
         // WeltanoPKICertGetCertPath, leaf first) that has its issuer in the path: from the signer's URLs for
-        // the leaf, from the CA's URLs above it; an empty URL is skipped. The buffers come from
+        // the leaf, from the CA's URLs above it; where a URL is not set, from the certificate's CRL
+        // distribution point and OCSP responder (authority information access), else it is skipped. The buffers come from
         // Marshal.AllocHGlobal and the caller frees them with Marshal.FreeHGlobal. False when a fetch fails.
         public static bool GetRevInfo(IntPtr hCert, IntPtr certPath, int certPathLen, out IntPtr[] crls, out int[] crlLens, out int crlCount, out IntPtr[] ocsps, out int[] ocspLens, out int ocspCount)
         {
@@ -66,6 +74,15 @@ namespace TalmeVio
                 {
                     string crlUrl = i == 0 ? m_signCertCrlUrl : m_caCertCrlUrl;
                     string ocspUrl = i == 0 ? m_signCertOcspUrl : m_caCertOcspUrl;
+                    if (string.IsNullOrEmpty(crlUrl))
+                    {
+                        crlUrl = CertUrl(path[i], "2.5.29.31", null);
+                    }
+                    if (string.IsNullOrEmpty(ocspUrl))
+                    {
+                        // access method id-ad-ocsp (1.3.6.1.5.5.7.48.1)
+                        ocspUrl = CertUrl(path[i], "1.3.6.1.5.5.7.1.1", new byte[] { 0x06, 0x08, 0x2B, 0x06, 0x01, 0x05, 0x05, 0x07, 0x30, 0x01 });
+                    }
                     if (!string.IsNullOrEmpty(crlUrl))
                     {
                         crlList.Add(HttpFetch(crlUrl, null, null));
@@ -120,6 +137,52 @@ namespace TalmeVio
                     weltano_ocsp_certid_destory(certId);
                 }
             }
+        }
+
+        // The first URI (GeneralName [6]) in the certificate's extension oid, after the bytes of after when
+        // given; null when there is none.
+        private static string CertUrl(IntPtr cert, string oid, byte[] after)
+        {
+            IntPtr buf;
+            int len;
+            if (GetCertEncode(cert, 3, out buf, out len) != 1)
+            {
+                return null;
+            }
+            string encode = Marshal.PtrToStringAnsi(buf, len);
+            FreeCertEncode(buf);
+            X509Extension ext = new X509Certificate2(Convert.FromBase64String(encode)).Extensions[oid];
+            if (ext == null)
+            {
+                return null;
+            }
+            byte[] d = ext.RawData;
+            int start = 0;
+            if (after != null)
+            {
+                start = -1;
+                for (int i = 0; i + after.Length <= d.Length && start < 0; i++)
+                {
+                    int k = 0;
+                    while (k < after.Length && d[i + k] == after[k])
+                    {
+                        k++;
+                    }
+                    start = k == after.Length ? i + k : -1;
+                }
+                if (start < 0)
+                {
+                    return null;
+                }
+            }
+            for (int i = start; i + 1 < d.Length; i++)
+            {
+                if (d[i] == 0x86 && d[i + 1] < 0x80 && i + 2 + d[i + 1] <= d.Length)
+                {
+                    return System.Text.Encoding.ASCII.GetString(d, i + 2, d[i + 1]);
+                }
+            }
+            return null;
         }
 
         // GET, or POST of body with contentType; through m_proxyConfig when set.
