@@ -7,13 +7,10 @@ using System.Text;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.graphics.image;
 using org.apache.pdfbox.pdmodel.interactive.form;
-using org.apache.pdfbox.pdmodel.common.filespecification;
-using org.apache.pdfbox.pdmodel.graphics.color;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel.interactive.annotation;
 using org.apache.pdfbox.pdmodel.graphics.form;
 using java.util;
-using java.util.stream;
 using javax.imageio;
 using System.Collections.Generic;
 using log4net;
@@ -83,6 +80,10 @@ namespace TalmeVio
         }
 
 
+        /// <summary>
+        /// Load state of m_doc. Sealing refuses NotLoaded and LoadedFailed, and Signed is set once
+        /// the signed output has been reloaded or processed.
+        /// </summary>
         private enum PdfFileStatus
         {
             NotLoaded = 1,

@@ -15,30 +15,16 @@ using org.apache.pdfbox.pdmodel.interactive.digitalsignature;
 using org.apache.pdfbox.pdmodel.interactive.digitalsignature.visible;
 using org.apache.pdfbox.pdmodel.interactive.form;
 using org.apache.pdfbox.util;
-using org.apache.jempbox.xmp;
 using System.IO;
 using TalmeVio;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using log4net;
-using org.apache.pdfbox.multipdf;
 
 namespace TalmeVio
 {
     public partial class SignatureCreator : ISignatureCreator, IObjectSafety
     {
-        /// <summary>
-        /// Load state of m_doc. Sealing refuses NotLoaded and LoadedFailed, and Signed is set once
-        /// the signed output has been reloaded or processed.
-        /// </summary>
-        enum PdfFileStatus
-	    {
-		        NotLoaded,
-		        Loaded,
-		        LoadedFailed,
-		        Signed,
-	    }
-
         #region Public Methods
 
         /// <summary>
@@ -499,7 +485,7 @@ namespace TalmeVio
                         m_MergesSealInfoObject.signValue = Convert.ToBase64String(sign);
 
                         //如果需要，制作合并签章基础数据
-                        if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergeSealType.NORMAL_MERGESEAL
+                        if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.Normal
                             )//普通盖章 
                         {
                             m_MergesSealInfoObject.fieldName = fieldName;
@@ -511,12 +497,12 @@ namespace TalmeVio
                             m_MergesSealInfoObject.imageWidth = width;
 
                         }
-                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergeSealType.BATCH_MERGESEAL
+                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.MultiPage
                             ) //批量盖章 
                         {
                             AddMergerSealInfosByBatchSeal(pageNum, image, xPos, yPos, width, height);
                         }
-                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergeSealType.ACROSS_MERGESEAL
+                        else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.CrossPage
                             ) //骑缝盖章
                         {
                             AddMergerSealInfosByAcrossPageSeal(pageNum, image, xPos, yPos, width, height);
