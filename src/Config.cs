@@ -58,7 +58,7 @@ namespace TalmeVio
 			}
 
 			// The bytes are in the system ANSI code page.
-			byte[] aryAppSupportCertType = System.Text.Encoding.Default.GetBytes(csAppSupportCertType.ToCharArray());
+			byte[] aryAppSupportCertType = System.Text.Encoding.Default.GetBytes(csAppSupportCertType + "\0");
 			WeltanoPKICertSetAllowCertType(aryAppSupportCertType);
 		}
 
@@ -71,7 +71,7 @@ namespace TalmeVio
 			if (g_AppSupportCertTypeMap.Count == 0)
 			{
 				String filename = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-				filename += @"\WELTANO\KeyX\AppSupportCertType.ini";
+				filename = Path.Combine(filename, "WELTANO", "KeyX", "AppSupportCertType.ini");
 				LoadAppSupportCertType(filename);
 			}
 

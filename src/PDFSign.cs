@@ -334,6 +334,7 @@ namespace TalmeVio
             m_renderMode = 1;
             m_visible = true;
             m_tsaURL = "";
+            m_customText = "";            // 未设置时签名无附加文字
             m_isVerifyCRL = false;
 
             m_isServer = false;
@@ -766,7 +767,7 @@ namespace TalmeVio
                 return IntPtr.Zero;
             }
 
-            certKeyPair = WeltanoPKICertGetCertKeyPair(certContext, 268435456, 2, (string.IsNullOrEmpty(m_defaultPassword)) ? null : System.Text.Encoding.Default.GetBytes(m_defaultPassword));
+            certKeyPair = WeltanoPKICertGetCertKeyPair(certContext, 268435456, 2, (string.IsNullOrEmpty(m_defaultPassword)) ? null : System.Text.Encoding.Default.GetBytes(m_defaultPassword + "\0"));
             if (IntPtr.Zero == certKeyPair)
             {
                 return IntPtr.Zero;

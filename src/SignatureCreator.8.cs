@@ -28,10 +28,10 @@ namespace TalmeVio
         public string addImageFromBase64(string fileName, string Imagebase64, int pageNumber, int x, int y,
             int w, int h)
         {
-            string dirPath = System.IO.Path.GetTempPath() + @"{EB43C3F0-1D55-4D84-BFD3-E9CA1D77FFB2}\";
+            string dirPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "{EB43C3F0-1D55-4D84-BFD3-E9CA1D77FFB2}");
             if (!Directory.Exists(dirPath))
                 Directory.CreateDirectory(dirPath);
-            dirPath = dirPath + System.IO.Path.GetRandomFileName() + ".pdf";
+            dirPath = System.IO.Path.Combine(dirPath, System.IO.Path.GetRandomFileName() + ".pdf");
             byte[] fileByte = addImage(fileName, Convert.FromBase64String(Imagebase64), pageNumber, x, y, w, h);
             if (fileByte != null)
             {
@@ -342,8 +342,8 @@ namespace TalmeVio
             // the font file is missing, the document is closed before throwing.
             if(m_backGroundTextFontPath == "" || string.IsNullOrEmpty(m_backGroundTextFontPath))
             {
-                m_backGroundTextFontPath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) 
-                    + "\\weltano\\fonts\\SourceHanSansSC-Regular.ttf";
+                m_backGroundTextFontPath = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                    "weltano", "fonts", "SourceHanSansSC-Regular.ttf");
             }
             if(System.IO.File.Exists(m_backGroundTextFontPath) == false)
             {

@@ -598,10 +598,12 @@ namespace TalmeVio
 		public void SetSignGMDataWithHashSM3CallBack(System.IntPtr callbackPtr, System.IntPtr context)
 		{
 			this.m_signGMDataWithSM3HashCallBack = (SignGMDataWithSM3HashCallbackDelegate)Marshal.GetDelegateForFunctionPointer(callbackPtr, typeof(SignGMDataWithSM3HashCallbackDelegate));
+			this.m_signGMDataWithSM3HashCallBackContext = context;
 		}
 
 		public void UseGMSignature()
 		{
+			this.m_bGMSignatureFlag = true;
 		}
 
 		/// <summary>
@@ -857,7 +859,7 @@ namespace TalmeVio
 					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.5f));
 					firstWidth = width * 0.5f;
 					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.5f, 1f));
-					lastWidth = height * 0.5f;
+					lastWidth = width * 0.5f;
 					sliceWidth = (int)(width * 0.5f);
 				}
 				if (pages > 2 & pages <= 10)
@@ -866,7 +868,7 @@ namespace TalmeVio
 					firstWidth = width * 0.3f;
 					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.3f, 0.7f));
 					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.7f, 1f));
-					lastWidth = height * 0.3f;
+					lastWidth = width * 0.3f;
 					// The middle share is divided evenly among the inner pages. For example width
 					// 200 over 5 pages gives (int)80 / 3 = 26. The override and 5 px floor below
 					// then apply.
@@ -878,7 +880,7 @@ namespace TalmeVio
 					firstWidth = width * 0.2f;
 					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.6f));
 					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.6f, 1f));
-					lastWidth = height * 0.3f;
+					lastWidth = width * 0.4f;
 					sliceWidth = (int)(width * 0.6f) / (pages - 2);
 				}
 

@@ -113,6 +113,7 @@ namespace TalmeVio
         private SignDataCallbackDelegate m_signDataCallBack = null;
         private SignTbsCallbackDelegate m_signTbsCallBack = null;
         private SignGMDataWithSM3HashCallbackDelegate m_signGMDataWithSM3HashCallBack = null;
+        private IntPtr m_signGMDataWithSM3HashCallBackContext = IntPtr.Zero;
 
         private int m_bUseMergeSealModel;
         private byte[] m_MergeSealFileByte;
@@ -179,8 +180,8 @@ namespace TalmeVio
                 exprCert = "(" + temStr + ")&&" + exprCert;
 
             }
-            byte[] type = Encoding.UTF8.GetBytes(allowCertType);
-            byte[] expr = Encoding.UTF8.GetBytes(exprCert);
+            byte[] type = Encoding.UTF8.GetBytes(allowCertType + "\0");
+            byte[] expr = Encoding.UTF8.GetBytes(exprCert + "\0");
             if (!m_setAllowCertType)
             {
                 Config.SetAllowCertType();
