@@ -56,11 +56,13 @@ namespace TalmeVio
             return pwdText.Text;
         }
 
-        // Each showing starts with an empty PIN.
+        // Each showing starts with an empty PIN and no result (Mono keeps the last one, and then OK, being
+        // no change, would not close the dialog again).
         protected override void OnVisibleChanged(EventArgs e)
         {
             if (Visible)
             {
+                DialogResult = DialogResult.None;
                 pwdText.Text = "";
                 pwdText.Focus();
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -18,14 +17,24 @@ namespace TalmeVio.Tests
             SealTests.AddDeviceSeals(TestEnvironment.Instance);
         }
 
-        // Runs act on every tick (on the UI thread) while the modal loops of run go on.
+        // Runs act on every tick (on the UI thread) while the modal loops of run go on; a dialog still up
+        // after 20 s is cancelled and fails the test.
         static T Drive<T>(Func<T> run, Action act)
         {
+            DateTime end = DateTime.Now.AddSeconds(20);
+            bool stuck = false;
             using (var timer = new Timer { Interval = 50 })
             {
-                timer.Tick += (s, e) => act();
+                timer.Tick += (s, e) =>
+                {
+                    if (DateTime.Now < end) { act(); return; }
+                    stuck = true;
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.DialogResult = DialogResult.Cancel;
+                };
                 timer.Start();
-                return run();
+                T result = run();
+                Assert.False(stuck, "a dialog did not close");
+                return result;
             }
         }
 

@@ -12,11 +12,11 @@ namespace TalmeVio.Tests
     // pictures of the test devices. Sealed PDFs come from tests/ses/make-sealed-pdf.sh (openssl, the SM2 test key).
     public class SealTests
     {
-        public static readonly Size Sm2SealSize = new Size(30, 20);
+        internal static readonly Size Sm2SealSize = new Size(30, 20);
         static readonly object seals = new object();
 
         // devices/TV0001RSA/seals/1.png (+ 1.name) and devices/TV0002SM2/seals/2.png (no name file).
-        public static void AddDeviceSeals(TestEnvironment env)
+        internal static void AddDeviceSeals(TestEnvironment env)
         {
             lock (seals)
             {
@@ -116,7 +116,8 @@ namespace TalmeVio.Tests
                 Change(pdf, "160942797465", "160942797466");   // IA5String "ByteRange" -> "BytfRange"
             var verifier = new SignatureVerifier();
             verifier.SetVerifyPDF(pdf, "");
-            Assert.Equal(expected, verifier.VerifySignatureByNum(1, 1));
+            Assert.Equal(0, verifier.VerifySignatureByNum(1, 1));
+            Assert.Contains("(" + expected + ")", verifier.GetErrorMsg());
             verifier.Close();
         }
 
