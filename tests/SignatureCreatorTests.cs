@@ -91,6 +91,8 @@ namespace TalmeVio.Tests
             return sc;
         }
 
+        static void Ok(SignatureCreator sc, int result) => Assert.True(result == 0, sc.GetErrorMsg());
+
         // Every signature valid by poppler's pdfsig and by SignatureVerifier (certificate path included).
         static void AssertSigned(byte[] pdf, int signatures)
         {
@@ -121,12 +123,12 @@ namespace TalmeVio.Tests
             SignatureCreator sc = Creator(Doc);
             string saved = Temp("out.pdf");
             sc.SetReason("Approval");
-            Assert.Equal(0, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal1", Seal()));
+            Ok(sc, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal1", Seal()));
             byte[] signedPdf = File.ReadAllBytes(saved);
             AssertSigned(signedPdf, 1);
             Assert.Equal(new float[] { 300, 842 - 590, 390, 842 - 500 }, Rect(signedPdf, "Signature1"));
             // The document stays loaded as the signed file: a second seal is a second revision.
-            Assert.Equal(0, sc.SealPosition(saved + "2", 2, 100, 100, 90, 90, "Seal2", Seal()));
+            Ok(sc, sc.SealPosition(saved + "2", 2, 100, 100, 90, 90, "Seal2", Seal()));
             AssertSigned(File.ReadAllBytes(saved + "2"), 2);
             // The signature data are the bytes appended to the document as it was loaded.
             Assert.Equal(File.ReadAllBytes(saved + "2").Skip(Doc.Length), Convert.FromBase64String(sc.GetSignatureDataBase64()));
@@ -148,7 +150,7 @@ namespace TalmeVio.Tests
             Assert.Contains("还未数字签名或签章", sc.GetErrorMsg());
             Assert.Null(sc.GetLastSignPDFBase64());
 
-            Assert.Equal(0, sc.SealPosition("", 1, 400, 100, 90, 90, "B1", Seal()));
+            Ok(sc, sc.SealPosition("", 1, 400, 100, 90, 90, "B1", Seal()));
             byte[] signedPdf = sc.GetLastSignBytes();
             Assert.Equal(Convert.ToBase64String(signedPdf), sc.GetLastSignPDFBase64());
             Assert.Equal(Doc, signedPdf.Take(Doc.Length));
@@ -186,7 +188,7 @@ namespace TalmeVio.Tests
             Assert.Equal(2, sc.GetPagesCount());
             TestEnvironment.Select(TestEnvironment.RsaCN);
             sc.SelectCert("", 0);
-            Assert.Equal(0, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
+            Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
             var verifier = new SignatureVerifier();
             verifier.SetVerifyPDFBytes(sc.GetLastSignBytes(), "user");
             Assert.Equal(1, verifier.VerifyAllSignatures(2));
@@ -212,7 +214,7 @@ namespace TalmeVio.Tests
             Assert.Equal("(WELTANO)Failed to WeltanoPKICertGetCertKeyPair", sc.GetErrorMsg());
             Assert.True(sc.SetSignCert(rsa, "SHA-512", TestEnvironment.Pin));
             sc.SetSignPDFBytes(Doc, "");
-            Assert.Equal(0, sc.SealPosition("", 1, 100, 100, 90, 90, "C1", Seal()));
+            Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "C1", Seal()));
             AssertSigned(sc.GetLastSignBytes(), 1);
             Assert.Contains("SHA-512", TestEnvironment.Run("pdfsig", "\"" + Write(sc.GetLastSignBytes()) + "\""));
 
@@ -226,7 +228,7 @@ namespace TalmeVio.Tests
             var byHandle = new SignatureCreator();
             Assert.True(byHandle.SetSignCertHandle(handle, "SHA-256", TestEnvironment.Pin));
             byHandle.SetSignPDFBytes(Doc, "");
-            Assert.Equal(0, byHandle.SealPosition("", 1, 100, 100, 90, 90, "H1", Seal()));
+            Ok(byHandle, byHandle.SealPosition("", 1, 100, 100, 90, 90, "H1", Seal()));
             AssertSigned(byHandle.GetLastSignBytes(), 1);
         }
 
@@ -239,7 +241,7 @@ namespace TalmeVio.Tests
 
             sc.SetBackGroundTextFontPath(Font);
             sc.SetBackGroundTextHorizontalAlignment(1);
-            Assert.Equal(0, sc.SignPosition("", 1, 60, 300, 240, 80, "T1", "Approved by TalmeVio"));
+            Ok(sc, sc.SignPosition("", 1, 60, 300, 240, 80, "T1", "Approved by TalmeVio"));
             byte[] custom = sc.GetLastSignBytes();
             AssertSigned(custom, 1);
             Assert.Equal(new float[] { 60, 842 - 380, 300, 842 - 300 }, Rect(custom, "Signature1"));
@@ -249,7 +251,7 @@ namespace TalmeVio.Tests
             sc.SetBackGroundCertSubjectOVisible(false);
             sc.SetBackGroundCertSubjectOUVisible(false);
             sc.SetBackGroundTextTimeVisible(false);
-            Assert.Equal(0, sc.SignPosition("", 2, 60, 300, 240, 80, "T2", ""));
+            Ok(sc, sc.SignPosition("", 2, 60, 300, 240, 80, "T2", ""));
             string drawn = Text(sc.GetLastSignBytes()).Substring(Text(custom).Length);
             Assert.Contains("ST=Beijing", drawn);
             Assert.DoesNotContain("OU=", drawn);
@@ -266,14 +268,14 @@ namespace TalmeVio.Tests
             SignatureCreator sc = Creator(Pdf(0, true, "A form|Sig1 below"));
             Assert.Equal(-1, sc.SealField("", "NoSuch", Seal()));
             Assert.Equal("(WELTANO)SealField,Signature Field:NoSuch Not Found!", sc.GetErrorMsg());
-            Assert.Equal(0, sc.SealField("", "Sig1", Seal()));
+            Ok(sc, sc.SealField("", "Sig1", Seal()));
             byte[] sealedPdf = sc.GetLastSignBytes();
             AssertSigned(sealedPdf, 1);
             Assert.Equal(new float[] { 300, 100, 500, 180 }, Rect(sealedPdf, "Sig1"));
 
             SignatureCreator signer = Creator(Pdf(0, true, "A form|Sig1 below"));
             signer.SetBackGroundTextFontPath(Font);
-            Assert.Equal(0, signer.SignField("", "Sig1", "Signed in the field"));
+            Ok(signer, signer.SignField("", "Sig1", "Signed in the field"));
             AssertSigned(signer.GetLastSignBytes(), 1);
             Assert.Contains("Signed in the field", Text(signer.GetLastSignBytes()));
             Assert.Equal(-1, signer.SignField("", "Sig1", "again"));
@@ -293,13 +295,13 @@ namespace TalmeVio.Tests
             Assert.Equal("(WELTANO)没有找到一个符合的关键字位置信息!", sc.GetErrorMsg());
 
             // The second hit of page 1 only (page 2 has its hits on other lines), a seal centred on its baseline.
-            Assert.Equal(0, sc.SealKeyWord("", "SIGN", 1, 1, 2, 60, 60, 10, 0, Seal()));
+            Ok(sc, sc.SealKeyWord("", "SIGN", 1, 1, 2, 60, 60, 10, 0, Seal()));
             byte[] sealedPdf = sc.GetLastSignBytes();
             AssertSigned(sealedPdf, 1);
             Assert.Equal(new float[] { 204, 744 - 30, 264, 744 + 30 }, Rect(sealedPdf, "Signature1"));
 
             sc.SetBackGroundTextFontPath(Font);
-            Assert.Equal(0, sc.SignKeyWord("", "SIGN", 2, -1, -1, 120, 40, 0, 0, "At the last hit"));
+            Ok(sc, sc.SignKeyWord("", "SIGN", 2, -1, -1, 120, 40, 0, 0, "At the last hit"));
             AssertSigned(sc.GetLastSignBytes(), 2);
             Assert.Equal(-1, sc.SealKeyWord("", "ABSENT", 1, 2, 1, 60, 60, 0, 0, Seal()));
             Assert.Equal(-1, sc.SealKeyWord("", "SIGN", 1, 3, 1, 60, 60, 0, 0, Seal()));
@@ -334,6 +336,200 @@ namespace TalmeVio.Tests
             var counts = new int[2];
             foreach (Match m in Regex.Matches(list, @"^\s*(\d+)\s+\d+\s+image", RegexOptions.Multiline)) counts[int.Parse(m.Groups[1].Value) - 1]++;
             return counts;
+        }
+            // Runs openssl on input bytes (its file is {0} in args) and returns what it writes to {1}.
+        static byte[] OpenSsl(string args, byte[] input)
+        {
+            string inFile = Temp("in.bin"), outFile = Temp("out.bin");
+            File.WriteAllBytes(inFile, input);
+            TestEnvironment.Run("openssl", string.Format(args, "\"" + inFile + "\"", "\"" + outFile + "\""));
+            return File.ReadAllBytes(outFile);
+        }
+
+        static int Output(byte[] data, out IntPtr signature, out int signatureLen)
+        {
+            signature = Marshal.AllocHGlobal(data.Length);
+            Marshal.Copy(data, 0, signature, data.Length);
+            signatureLen = data.Length;
+            return 1;
+        }
+
+        [Fact]
+        public void CallbacksOfTheCallerSign()
+        {
+            var contexts = new List<IntPtr>();
+            // The hash of the signed attributes, signed with the RSA key outside the library.
+            SignHashCallbackDelegate onHash = (IntPtr ctx, IntPtr cert, int algo, IntPtr param, byte[] hash, int len, out IntPtr sig, out int sigLen) =>
+            {
+                contexts.Add(ctx);
+                return Output(OpenSsl("pkeyutl -sign -inkey \"" + env.RsaKey + "\" -pkeyopt digest:sha256 -in {0} -out {1}", hash), out sig, out sigLen);
+            };
+            SignatureCreator sc = Creator(Doc);
+            sc.SetSignCallBack(Marshal.GetFunctionPointerForDelegate(onHash));
+            Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "K1", Seal()));
+            AssertSigned(sc.GetLastSignBytes(), 1);
+            sc.SetSignCallBack(Marshal.GetFunctionPointerForDelegate(onHash), (IntPtr)77);
+            Ok(sc, sc.SealPosition("", 1, 200, 100, 90, 90, "K2", Seal()));
+            AssertSigned(sc.GetLastSignBytes(), 2);
+            Assert.Equal(new[] { IntPtr.Zero, (IntPtr)77 }, contexts);
+
+            // The signed attributes themselves ("P1 original text").
+            SignTbsCallbackDelegate onTbs = (IntPtr ctx, IntPtr cert, int algo, IntPtr param, IntPtr tbs, int len, out IntPtr sig, out int sigLen) =>
+            {
+                var data = new byte[len];
+                Marshal.Copy(tbs, data, 0, len);
+                return Output(OpenSsl("dgst -sha256 -sign \"" + env.RsaKey + "\" -out {1} {0}", data), out sig, out sigLen);
+            };
+            SignatureCreator tbsSigner = Creator(Doc);
+            tbsSigner.SetSignTbsCallBack(Marshal.GetFunctionPointerForDelegate(onTbs));
+            Ok(tbsSigner, tbsSigner.SealPosition("", 1, 100, 100, 90, 90, "K3", Seal()));
+            AssertSigned(tbsSigner.GetLastSignBytes(), 1);
+
+            // A data callback is kept but signing goes on with the key on the device.
+            SignDataCallbackDelegate onData = (IntPtr cert, byte[] tbs, int len, out IntPtr sig, out int sigLen) => throw new InvalidOperationException("not called");
+            var dataSigner = new SignatureCreator();
+            dataSigner.SetSignDataCallBack(Marshal.GetFunctionPointerForDelegate(onData));
+            Assert.True(dataSigner.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(env.RsaCert)), "SHA-256", TestEnvironment.Pin));
+            dataSigner.SetSignPDFBytes(Doc, "");
+            Ok(dataSigner, dataSigner.SealPosition("", 1, 100, 100, 90, 90, "K4", Seal()));
+            AssertSigned(dataSigner.GetLastSignBytes(), 1);
+            GC.KeepAlive(onHash); GC.KeepAlive(onTbs); GC.KeepAlive(onData);
+        }
+
+        [Fact]
+        public void GMCallbackSignsTheSM3DigestOfTheDocument()
+        {
+            var sm2 = new X509Certificate2(TestEnvironment.Der(env.Sm2Cert));
+            var digests = new List<byte[]>();
+            IntPtr context = IntPtr.Zero;
+            // The callback returns the whole SM2 SignedData over the digest it is given.
+            SignGMDataWithSM3HashCallbackDelegate onDigest = (IntPtr ctx, byte[] hash, int len, out IntPtr sig, out int sigLen) =>
+            {
+                context = ctx;
+                digests.Add(hash);
+                return Output(Sm2SignedData(sm2, hash), out sig, out sigLen);
+            };
+            var sc = new SignatureCreator();
+            TestEnvironment.Select(TestEnvironment.Sm2CN);
+            Assert.NotNull(sc.SelectCert("", 0));
+            sc.SetSignPDFBytes(Doc, "");
+            sc.UseGMSignature();
+            sc.SetSignGMDataWithHashSM3CallBack(Marshal.GetFunctionPointerForDelegate(onDigest), (IntPtr)9);
+            Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "G1", Seal()));
+            File.WriteAllBytes("/tmp/j9/gm.pdf", sc.GetLastSignBytes());
+            Assert.Equal((IntPtr)9, context);
+            Assert.Equal(32, Assert.Single(digests).Length);
+            var verifier = new SignatureVerifier();
+            verifier.SetVerifyPDFBytes(sc.GetLastSignBytes(), "");
+            Assert.True(1 == verifier.VerifyAllSignatures(2), verifier.GetErrorMsg());
+            Assert.Equal(TestEnvironment.Sm2CN, verifier.GetSignName());
+            GC.KeepAlive(onDigest);
+        }
+
+        // DER: a tag and the concatenated parts.
+        static byte[] D(int tag, params byte[][] parts)
+        {
+            byte[] body = parts.SelectMany(p => p).ToArray();
+            var len = new List<byte>();
+            for (int n = body.Length; n > 0; n >>= 8) len.Insert(0, (byte)n);
+            byte[] head = body.Length < 128 ? new[] { (byte)tag, (byte)body.Length } : new[] { (byte)tag, (byte)(0x80 | len.Count) }.Concat(len).ToArray();
+            return head.Concat(body).ToArray();
+        }
+
+        static byte[] Oid(string dotted)
+        {
+            int[] arcs = dotted.Split('.').Select(int.Parse).ToArray();
+            var body = new List<byte> { (byte)(arcs[0] * 40 + arcs[1]) };
+            foreach (int arc in arcs.Skip(2))
+            {
+                var b = new List<byte> { (byte)(arc & 0x7f) };
+                for (int v = arc >> 7; v > 0; v >>= 7) b.Insert(0, (byte)(0x80 | (v & 0x7f)));
+                body.AddRange(b);
+            }
+            return D(0x06, body.ToArray());
+        }
+
+        // A detached CMS SignedData (SM3, SM2) with the given content digest, signed by the SM2 key with openssl.
+        static byte[] Sm2SignedData(X509Certificate2 cert, byte[] digest)
+        {
+            byte[] sm3 = D(0x30, Oid("1.2.156.10197.1.401")), data = Oid("1.2.840.113549.1.7.1");
+            byte[][] attrs = { D(0x30, Oid("1.2.840.113549.1.9.3"), D(0x31, data)), D(0x30, Oid("1.2.840.113549.1.9.4"), D(0x31, D(0x04, digest))) };
+            byte[] signature = OpenSsl("dgst -sm3 -sign \"" + env.Sm2Key + "\" -sigopt distid:1234567812345678 -out {1} {0}", D(0x31, attrs));
+            byte[] serial = Enumerable.Reverse(cert.GetSerialNumber()).ToArray();
+            if (serial[0] >= 0x80) serial = new byte[] { 0 }.Concat(serial).ToArray();
+            byte[] signerInfo = D(0x30, D(0x02, new byte[] { 1 }), D(0x30, cert.IssuerName.RawData, D(0x02, serial)), sm3,
+                D(0xA0, attrs), D(0x30, Oid("1.2.156.10197.1.501")), D(0x04, signature));
+            byte[] signedData = D(0x30, D(0x02, new byte[] { 1 }), D(0x31, sm3), D(0x30, data), D(0xA0, cert.RawData), D(0x31, signerInfo));
+            return D(0x30, Oid("1.2.840.113549.1.7.2"), D(0xA0, signedData));
+        }
+
+        [Fact]
+        public void TimeStampAndRevocationInfoReachTheSignature()
+        {
+            string srv = Path.Combine(dir, "servers");
+            string ca = "\"" + Path.Combine(env.ProjectDir, "stubs", "servers", "ca.sh") + "\" ";
+            TestEnvironment.Run("bash", ca + "init \"" + srv + "\" \"" + env.CaCert + "\" \"" + env.CaKey + "\"");
+            TestEnvironment.Run("bash", ca + "valid \"" + srv + "\" \"" + env.RsaCert + "\"");
+            string url = "http://127.0.0.1:" + TestEnvironment.Run("bash", ca + "start \"" + srv + "\"").Trim();
+            try
+            {
+                SignatureCreator sc = Creator(Doc);
+                sc.SetTSAUrl(url + "/tsa", "", "", "SHA-256");
+                sc.SetCRLUrl(url + "/crl", "");
+                sc.SetOCSPUrl(url + "/ocsp", "");
+                sc.SetRevInfoIncludeFlag(true);
+                Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "R1", Seal()));
+                byte[] signedPdf = sc.GetLastSignBytes();
+                AssertSigned(signedPdf, 1);
+                var verifier = new SignatureVerifier();
+                verifier.SetVerifyPDFBytes(signedPdf, "");
+                Assert.Equal(1, verifier.VerifySignatureByNum(1, 3));
+                Assert.True(verifier.hasTimestamp());
+                Assert.True(verifier.hasRevokeInfo());
+
+                sc.SetRevInfoIncludeFlag(false);
+                sc.SetTSAUrl(url + "/none", "", "", "SHA-256");
+                Assert.Equal(-1, sc.SealPosition("", 1, 200, 100, 90, 90, "R2", Seal()));
+                Assert.Equal("(WELTANO)签名失败(-14)", sc.GetErrorMsg());
+            }
+            finally
+            {
+                Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(srv, "server.pid")).Trim())).Kill();
+            }
+        }
+    }
+
+    // AppSupportCertType.ini restricts the certificates SelectCert offers by the process name. Alone, because the
+    // restriction is process-wide; the file and what was read from it are removed afterwards.
+    [CollectionDefinition("AppSupportCertType", DisableParallelization = true)]
+    public class AppSupportCertTypeCollection { }
+
+    [Collection("AppSupportCertType")]
+    public class AppSupportCertTypeTests
+    {
+        [Fact]
+        public void IniRestrictsTheCertificateTypesOfThisProcess()
+        {
+            TestEnvironment env = TestEnvironment.Instance;
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELTANO", "KeyX");
+            string ini = Path.Combine(folder, "AppSupportCertType.ini");
+            Assert.False(File.Exists(ini), "a real " + ini + " is in the way");
+            Directory.CreateDirectory(folder);
+            var map = (System.Collections.IDictionary)typeof(SignatureCreator).Assembly.GetType("TalmeVio.Config")
+                .GetField("g_AppSupportCertTypeMap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            try
+            {
+                File.WriteAllText(ini, "# certificate types per program\n" + Process.GetCurrentProcess().ProcessName + " = SM2\nother.exe = RSA\n");
+                TestEnvironment.Select(null);
+                string chosen = new SignatureCreator().SelectCert("", 0);
+                Assert.Equal(TestEnvironment.Sm2CN, new X509Certificate2(Convert.FromBase64String(chosen)).GetNameInfo(X509NameType.SimpleName, false));
+            }
+            finally
+            {
+                File.Delete(ini);
+                map.Clear();
+                new SignatureCreator().SetAllowCertType("ANY");
+            }
         }
     }
 }
