@@ -85,8 +85,8 @@ namespace TalmeVio.Tests
         static SignatureCreator Creator(byte[] doc)
         {
             var sc = new SignatureCreator();
-            TestEnvironment.Select(TestEnvironment.RsaCN);
-            Assert.NotNull(sc.SelectCert("TalmeVio Test CA", 0));
+            using (TestEnvironment.Select(TestEnvironment.RsaCN))
+                Assert.NotNull(sc.SelectCert("TalmeVio Test CA", 0));
             sc.SetSignPDFBytes(doc, "");
             return sc;
         }
@@ -186,8 +186,8 @@ namespace TalmeVio.Tests
             Assert.Equal(-2, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
             sc.SetSignPDFBytes(encrypted.ToArray(), "user");
             Assert.Equal(2, sc.GetPagesCount());
-            TestEnvironment.Select(TestEnvironment.RsaCN);
-            sc.SelectCert("", 0);
+            using (TestEnvironment.Select(TestEnvironment.RsaCN))
+                sc.SelectCert("", 0);
             Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "E1", Seal()));
             var verifier = new SignatureVerifier();
             verifier.SetVerifyPDFBytes(sc.GetLastSignBytes(), "user");
@@ -201,12 +201,13 @@ namespace TalmeVio.Tests
         public void CertificateFromDeviceStoreOrCaller()
         {
             var sc = new SignatureCreator();
-            TestEnvironment.Select(null);
-            Assert.Null(sc.SelectCert("No Such CA|Other CA", 0));
+            using (TestEnvironment.Select(null))
+                Assert.Null(sc.SelectCert("No Such CA|Other CA", 0));
             Assert.Contains("no matching", sc.GetErrorMsg());
             // The user store holds the encryption certificate too; only signing certificates are offered.
-            TestEnvironment.Select(TestEnvironment.Sm2CN);
-            string fromStore = sc.SelectCertEx("TalmeVio Test", 0);
+            string fromStore;
+            using (TestEnvironment.Select(TestEnvironment.Sm2CN))
+                fromStore = sc.SelectCertEx("TalmeVio Test", 0);
             Assert.Equal(TestEnvironment.Sm2CN, new X509Certificate2(Convert.FromBase64String(fromStore)).GetNameInfo(X509NameType.SimpleName, false));
 
             string rsa = Convert.ToBase64String(TestEnvironment.Der(env.RsaCert));
@@ -410,13 +411,12 @@ namespace TalmeVio.Tests
                 return Output(Sm2SignedData(sm2, hash), out sig, out sigLen);
             };
             var sc = new SignatureCreator();
-            TestEnvironment.Select(TestEnvironment.Sm2CN);
-            Assert.NotNull(sc.SelectCert("", 0));
+            using (TestEnvironment.Select(TestEnvironment.Sm2CN))
+                Assert.NotNull(sc.SelectCert("", 0));
             sc.SetSignPDFBytes(Doc, "");
             sc.UseGMSignature();
             sc.SetSignGMDataWithHashSM3CallBack(Marshal.GetFunctionPointerForDelegate(onDigest), (IntPtr)9);
             Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "G1", Seal()));
-            File.WriteAllBytes("/tmp/j9/gm.pdf", sc.GetLastSignBytes());
             Assert.Equal((IntPtr)9, context);
             Assert.Equal(32, Assert.Single(digests).Length);
             var verifier = new SignatureVerifier();
@@ -449,12 +449,13 @@ namespace TalmeVio.Tests
             return D(0x06, body.ToArray());
         }
 
-        // A detached CMS SignedData (SM3, SM2) with the given content digest, signed by the SM2 key with openssl.
+        // A detached CMS SignedData (SM3, SM2) with the given content digest, signed by the SM2 key with openssl
+        // (its default SM2 signer ID, which the native verifier uses too).
         static byte[] Sm2SignedData(X509Certificate2 cert, byte[] digest)
         {
             byte[] sm3 = D(0x30, Oid("1.2.156.10197.1.401")), data = Oid("1.2.840.113549.1.7.1");
             byte[][] attrs = { D(0x30, Oid("1.2.840.113549.1.9.3"), D(0x31, data)), D(0x30, Oid("1.2.840.113549.1.9.4"), D(0x31, D(0x04, digest))) };
-            byte[] signature = OpenSsl("dgst -sm3 -sign \"" + env.Sm2Key + "\" -sigopt distid:1234567812345678 -out {1} {0}", D(0x31, attrs));
+            byte[] signature = OpenSsl("dgst -sm3 -sign \"" + env.Sm2Key + "\" -out {1} {0}", D(0x31, attrs));
             byte[] serial = Enumerable.Reverse(cert.GetSerialNumber()).ToArray();
             if (serial[0] >= 0x80) serial = new byte[] { 0 }.Concat(serial).ToArray();
             byte[] signerInfo = D(0x30, D(0x02, new byte[] { 1 }), D(0x30, cert.IssuerName.RawData, D(0x02, serial)), sm3,
@@ -520,8 +521,9 @@ namespace TalmeVio.Tests
             try
             {
                 File.WriteAllText(ini, "# certificate types per program\n" + Process.GetCurrentProcess().ProcessName + " = SM2\nother.exe = RSA\n");
-                TestEnvironment.Select(null);
-                string chosen = new SignatureCreator().SelectCert("", 0);
+                string chosen;
+                using (TestEnvironment.Select(null))
+                    chosen = new SignatureCreator().SelectCert("", 0);
                 Assert.Equal(TestEnvironment.Sm2CN, new X509Certificate2(Convert.FromBase64String(chosen)).GetNameInfo(X509NameType.SimpleName, false));
             }
             finally
