@@ -187,7 +187,12 @@ namespace TalmeVio.Tests
             Assert.Equal(new[] { "7 4 32" }, calls);
             Assert.Contains("Signature Validation: Signature is Valid.", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
         }
+    }
 
+    // The allowed certificate type is process-wide: alone, with the AppSupportCertType tests.
+    [Collection("AppSupportCertType")]
+    public class AllowedCertTypeTests
+    {
         [Fact]
         public void SelectCertKeepsToTheAllowedCertType()
         {
