@@ -112,6 +112,15 @@ WT_API int WeltanoPKIGetDerEncodeLength(const unsigned char *buf, int bufLen, in
     int tag, cls;
     if (!buf || bufLen <= 0 || !derLen) return wt_fail(WT_ERR_PARAM, NULL);
     int r = ASN1_get_object(&p, &len, &tag, &cls, bufLen);
+    if (r == 0x21) {   /* BER, indefinite length: the element ends at its end-of-contents octets */
+        ASN1_TYPE *any;
+        p = buf;
+        if ((any = d2i_ASN1_TYPE(NULL, &p, bufLen)) != NULL) {
+            ASN1_TYPE_free(any);
+            *derLen = (int)(p - buf);
+            return WT_OK;
+        }
+    }
     if (r & 0x80 || r == 0x21) {
         ERR_clear_error();
         return wt_fail(WT_ERR_ENCODE, "no complete DER element");
@@ -140,6 +149,13 @@ WT_API int WeltanoPKIMsgSignedDataDetachedVerifyInit(void *h, const unsigned cha
     if (!vs || !sign || len <= 0) return wt_fail(WT_ERR_PARAM, NULL);
     if (vs->cms) return wt_fail(WT_ERR_STATE, NULL);
     vs->cms = d2i_CMS_ContentInfo(NULL, &p, len);
+    unsigned char *der = NULL;   /* DER only, as the maker's decoder: BER goes through SignedDataTransform */
+    int derLen = vs->cms ? i2d_CMS_ContentInfo(vs->cms, &der) : 0;
+    if (vs->cms && (derLen != p - sign || memcmp(der, sign, derLen) != 0)) {
+        CMS_ContentInfo_free(vs->cms);
+        vs->cms = NULL;
+    }
+    OPENSSL_free(der);
     STACK_OF(CMS_SignerInfo) *sis = vs->cms && OBJ_obj2nid(CMS_get0_type(vs->cms)) == NID_pkcs7_signed
         ? CMS_get0_SignerInfos(vs->cms) : NULL;
     if (sk_CMS_SignerInfo_num(sis) < 1) {
