@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
 
 namespace TalmeVio.Tests
 {
-    // stubs/native part 1: errors, certificates, stores and filters, through the library's own native declarations.
+    // stubs/native part 1: errors, certificates, stores and filters, choosing a certificate and signing with it.
     public class NativeSigningTests
     {
         static string ErrorMsg(int code)
@@ -85,6 +88,124 @@ namespace TalmeVio.Tests
             Assert.Equal(1, Match(rsa, "IssuerCN~''"));
             Assert.True(Match(rsa, "IssuerCN~'x' &&") < 0);
             Assert.True(Match(rsa, "Colour='Blue'") < 0);
+        }
+
+        static string Temp(string name) => Path.Combine(Path.GetTempPath(), "talmevio-" + Guid.NewGuid().ToString("N") + "-" + name);
+
+        // Signs a one-page PDF with text at a position; prepare sets the creator's certificate.
+        static string SignPdf(Action<SignatureCreator> prepare)
+        {
+            TestEnvironment.Instance.ToString();
+            string pdf = Temp("in.pdf"), output = Temp("out.pdf");
+            var doc = new org.apache.pdfbox.pdmodel.PDDocument();
+            doc.addPage(new org.apache.pdfbox.pdmodel.PDPage());
+            doc.save(pdf);
+            var creator = new SignatureCreator();
+            creator.SetBackGroundTextFontPath("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+            prepare(creator);
+            creator.SetSignPDF(pdf, "");
+            creator.SignPosition(output, 1, 100, 100, 200, 80, "sig1", "TalmeVio");
+            Assert.True(File.Exists(output), creator.GetErrorMsg());
+            return output;
+        }
+
+        // Picks the named certificate from the devices (issuer filter "TalmeVio") and binds its key.
+        static string SignPdf(string cn) => SignPdf(creator =>
+        {
+            using (TestEnvironment.Select(cn))
+            {
+                string cert = creator.SelectCert("TalmeVio", 0);
+                Assert.Equal(Convert.ToBase64String(TestEnvironment.Der(cn == TestEnvironment.RsaCN ? TestEnvironment.Instance.RsaCert : TestEnvironment.Instance.Sm2Cert)), cert);
+                Assert.True(creator.SetSignCert(cert, cn == TestEnvironment.RsaCN ? "sha256" : "sm3", TestEnvironment.Pin), creator.GetErrorMsg());
+            }
+        });
+
+        // The CMS of the file's last signature and the bytes it signs, as files for openssl.
+        static void Extract(string pdf, out string cms, out string content)
+        {
+            // copied by cp: under Mono the signing code still holds the file open (sharing violation)
+            string copy = Temp("copy.pdf");
+            TestEnvironment.Run("cp", "\"" + pdf + "\" \"" + copy + "\"");
+            byte[] d = File.ReadAllBytes(copy);
+            var m = System.Text.RegularExpressions.Regex.Matches(Encoding.ASCII.GetString(d), @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)");
+            var g = m[m.Count - 1].Groups;
+            int a = int.Parse(g[1].Value), b = int.Parse(g[2].Value), c = int.Parse(g[3].Value), e = int.Parse(g[4].Value);
+            var signedBytes = new MemoryStream();
+            signedBytes.Write(d, a, b);
+            signedBytes.Write(d, c, e);
+            string hex = Encoding.ASCII.GetString(d, a + b + 1, c - a - b - 2);
+            byte[] der = new byte[hex.Length / 2];
+            for (int i = 0; i < der.Length; i++) der[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+            int k = der[1] & 0x7f, len = der[1] < 0x80 ? der[1] + 2 : 2 + k;
+            for (int i = 0; der[1] >= 0x80 && i < k; i++) len += der[2 + i] << (8 * (k - 1 - i));
+            Array.Resize(ref der, len);
+            File.WriteAllBytes(cms = Temp("sig.p7"), der);
+            File.WriteAllBytes(content = Temp("signed.bin"), signedBytes.ToArray());
+        }
+
+        [Fact]
+        public void SignPositionWithTheSelectedRsaKeyIsValid()
+        {
+            string output = SignPdf(TestEnvironment.RsaCN);
+            string report = TestEnvironment.Run("pdfsig", "\"" + output + "\"");
+            Assert.Contains("Signer Certificate Common Name: " + TestEnvironment.RsaCN, report);
+            Assert.Contains("Signature Validation: Signature is Valid.", report);
+        }
+
+        [Fact]
+        public void SignPositionWithTheSelectedSm2KeyVerifies()
+        {
+            Extract(SignPdf(TestEnvironment.Sm2CN), out string cms, out string content);
+            TestEnvironment.Run("openssl", "cms -verify -binary -inform DER -in \"" + cms + "\" -content \"" + content +
+                "\" -CAfile \"" + TestEnvironment.Instance.CaCert + "\" -out /dev/null");
+            string dump = TestEnvironment.Run("openssl", "cms -cmsout -print -inform DER -in \"" + cms + "\"");
+            Assert.Contains("SM2-with-SM3", dump);
+            Assert.Contains("sm3", dump);
+        }
+
+        [Fact]
+        public void SignCallbackSignsTheAttributesHash()
+        {
+            var key = new X509Certificate2(
+                Path.Combine(TestEnvironment.Instance.Root, "devices", TestEnvironment.RsaSerial, "rsa.p12"), TestEnvironment.Pin).GetRSAPrivateKey();
+            var calls = new List<string>();
+            SignHashCallbackDelegate callback = (IntPtr context, IntPtr cert, int algo, IntPtr param, byte[] hash, int hashLen, out IntPtr sig, out int sigLen) =>
+            {
+                calls.Add(context + " " + algo + " " + hashLen);
+                byte[] value = key.SignHash(hash, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                sig = Marshal.AllocHGlobal(value.Length);
+                Marshal.Copy(value, 0, sig, value.Length);
+                sigLen = value.Length;
+                return 1;
+            };
+            string output = SignPdf(creator =>
+            {
+                creator.SetSignCallBack(Marshal.GetFunctionPointerForDelegate(callback), (IntPtr)7);
+                Assert.True(creator.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert)), "sha256", ""), creator.GetErrorMsg());
+            });
+            GC.KeepAlive(callback);
+            Assert.Equal(new[] { "7 4 32" }, calls);
+            Assert.Contains("Signature Validation: Signature is Valid.", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
+        }
+
+        [Fact]
+        public void SelectCertKeepsToTheAllowedCertType()
+        {
+            TestEnvironment.Instance.ToString();
+            string rsa = Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert));
+            string sm2 = Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.Sm2Cert));
+            using (TestEnvironment.Select(null))
+            {
+                var creator = new SignatureCreator();
+                creator.SetAllowCertType("SM2");
+                Assert.Equal(sm2, creator.SelectCert("", 0));
+                creator.SetAllowCertType("Nobody's CA|EC");
+                Assert.Null(creator.SelectCert("", 0));
+                Assert.Contains("no matching certificate", creator.GetErrorMsg());
+                creator.SetAllowCertType("ANY");
+                Assert.Equal(rsa, creator.SelectCert("", 0));
+                Assert.Null(creator.SelectCert("Nobody", 0));
+            }
         }
     }
 }
