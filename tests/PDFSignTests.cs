@@ -157,6 +157,18 @@ namespace TalmeVio.Tests
             Assert.Contains("SourceHanSansSC-Regular.ttf 字体文件失败", sign.GetErrorMsg());
             Assert.False(File.Exists(dest));
         }
+    }
+
+    // Signing with revocation info goes through UtilTool's static CRL/OCSP URLs, which a signing in parallel
+    // sets too: this runs alone.
+    [CollectionDefinition("Static revocation URLs", DisableParallelization = true)]
+    public class StaticRevocationUrlsCollection { }
+
+    [Collection("Static revocation URLs")]
+    public class PDFSignRevocationTests
+    {
+        static TestEnvironment Env => TestEnvironment.Instance;
+        const long Succeeded = PDFSignTests.Succeeded, Failed = PDFSignTests.Failed;
 
         [Fact]
         public void IsVerifyCRLChecksTheEmbeddedRevocationInfo()
@@ -164,11 +176,11 @@ namespace TalmeVio.Tests
             // signed by the creator with the revocation info of a revoked certificate put in
             var creator = new SignatureCreator();
             Assert.True(creator.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(Env.RsaCert)), "sha256", TestEnvironment.Pin));
-            creator.SetSignPDF(Pdf(null), "");
+            creator.SetSignPDF(PDFSignTests.Pdf(null), "");
             creator.SetCRLUrl(RevocationEnvironment.Instance.Revoked + "/crl", "");
             creator.SetRevInfoIncludeFlag(true);
-            string signed = Temp("revoked.pdf");
-            Assert.Equal(0, creator.SealPosition(signed, 1, 100, 100, 60, 60, "Sig1", Convert.ToBase64String(SealPicture())));
+            string signed = PDFSignTests.Temp("revoked.pdf");
+            Assert.Equal(0, creator.SealPosition(signed, 1, 100, 100, 60, 60, "Sig1", Convert.ToBase64String(PDFSignTests.SealPicture())));
 
             var check = new PDFSign { SrcFileName = signed };
             Assert.Equal(Succeeded, check.VerifyAllFields());

@@ -68,16 +68,11 @@ namespace TalmeVio.Tests
             return signed;
         }
 
-        // The first seal picture of the RSA device (seals/<id>.png, made here when the fixture has none).
+        // The first seal picture of the RSA device (seals/<id>.png, from the device seals of SealTests).
         static byte[] DeviceSeal()
         {
+            SealTests.AddDeviceSeals(Env);
             string dir = Path.Combine(Env.Root, "devices", TestEnvironment.RsaSerial, "seals");
-            Directory.CreateDirectory(dir);
-            if (Directory.GetFiles(dir, "*.png").Length == 0)
-            {
-                File.WriteAllBytes(Path.Combine(dir, "1.png"), Png(40, 20, Color.Red));
-                File.WriteAllText(Path.Combine(dir, "1.name"), "合同专用章");
-            }
             return File.ReadAllBytes(Directory.GetFiles(dir, "*.png").OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))).First());
         }
 
