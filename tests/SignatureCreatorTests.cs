@@ -211,8 +211,6 @@ namespace TalmeVio.Tests
             Assert.Equal(TestEnvironment.Sm2CN, new X509Certificate2(Convert.FromBase64String(fromStore)).GetNameInfo(X509NameType.SimpleName, false));
 
             string rsa = Convert.ToBase64String(TestEnvironment.Der(env.RsaCert));
-            Assert.False(sc.SetSignCert(rsa, "SHA-256", "000000"));
-            Assert.Equal("(WELTANO)Failed to WeltanoPKICertGetCertKeyPair", sc.GetErrorMsg());
             Assert.True(sc.SetSignCert(rsa, "SHA-512", TestEnvironment.Pin));
             sc.SetSignPDFBytes(Doc, "");
             Ok(sc, sc.SealPosition("", 1, 100, 100, 90, 90, "C1", Seal()));
@@ -500,14 +498,24 @@ namespace TalmeVio.Tests
         }
     }
 
-    // AppSupportCertType.ini restricts the certificates SelectCert offers by the process name. Alone, because the
-    // restriction is process-wide; the file and what was read from it are removed afterwards.
+    // Process-wide state, so alone: the allowed certificate types and the devices' PIN retry counts.
     [CollectionDefinition("AppSupportCertType", DisableParallelization = true)]
     public class AppSupportCertTypeCollection { }
 
     [Collection("AppSupportCertType")]
-    public class AppSupportCertTypeTests
+    public class SignatureCreatorProcessWideTests
     {
+        [Fact]
+        public void WrongPinBindsNoKey()
+        {
+            var sc = new SignatureCreator();
+            Assert.False(sc.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert)), "SHA-256", "000000"));
+            Assert.Equal("(WELTANO)Failed to WeltanoPKICertGetCertKeyPair", sc.GetErrorMsg());
+            Assert.True(sc.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert)), "SHA-256", TestEnvironment.Pin));
+        }
+
+        // AppSupportCertType.ini restricts the certificates SelectCert offers by the process name; the file and
+        // what was read from it are removed afterwards.
         [Fact]
         public void IniRestrictsTheCertificateTypesOfThisProcess()
         {
