@@ -28,16 +28,15 @@ static class Program
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
             string name = parts[0];
             string[] callArgs = parts.Skip(1).ToArray();
-            MethodInfo method = type.GetMethods().FirstOrDefault(m => m.Name == name && m.GetParameters().Length == callArgs.Length);
+            // the first overload whose parameters take the arguments
+            object[] values = null;
+            MethodInfo method = type.GetMethods().Where(m => m.Name == name && m.GetParameters().Length == callArgs.Length)
+                .FirstOrDefault(m => (values = TryConvert(callArgs, m.GetParameters())) != null);
             PropertyInfo prop = method == null ? type.GetProperty(name) : null;
             try
             {
                 object result;
-                if (method != null)
-                {
-                    ParameterInfo[] ps = method.GetParameters();
-                    result = method.Invoke(obj, ps.Select((p, i) => Convert(callArgs[i], p.ParameterType)).ToArray());
-                }
+                if (method != null) result = method.Invoke(obj, values);
                 else if (prop != null && callArgs.Length == 1) { prop.SetValue(obj, Convert(callArgs[0], prop.PropertyType)); result = "set"; }
                 else if (prop != null) result = prop.GetValue(obj);
                 else { Console.WriteLine(name + ": no such method with " + callArgs.Length + " arguments"); continue; }
@@ -46,6 +45,12 @@ static class Program
             catch (TargetInvocationException e) { Console.WriteLine(line + " => exception: " + e.InnerException); }
         }
         return 0;
+    }
+
+    static object[] TryConvert(string[] args, ParameterInfo[] ps)
+    {
+        try { return ps.Select((p, i) => Convert(args[i], p.ParameterType)).ToArray(); }
+        catch (Exception e) when (e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException || e is IOException) { return null; }
     }
 
     static object Convert(string text, Type type)
