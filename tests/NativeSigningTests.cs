@@ -187,6 +187,32 @@ namespace TalmeVio.Tests
             Assert.Equal(new[] { "7 4 32" }, calls);
             Assert.Contains("Signature Validation: Signature is Valid.", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
         }
+
+        [Fact]
+        public void Sm2SignCallbackSignatureVerifiesAsTheDeviceKeysDoes()
+        {
+            // the callback signs the digest it gets (Z || signed attributes) with the SM2 key, as a token would
+            SignHashCallbackDelegate callback = (IntPtr context, IntPtr cert, int algo, IntPtr param, byte[] hash, int hashLen, out IntPtr sig, out int sigLen) =>
+            {
+                string digest = Temp("digest.bin"), value = Temp("value.bin");
+                File.WriteAllBytes(digest, hash);
+                TestEnvironment.Run("openssl", "pkeyutl -sign -inkey \"" + TestEnvironment.Instance.Sm2Key + "\" -in \"" + digest + "\" -out \"" + value + "\"");
+                byte[] bytes = File.ReadAllBytes(value);
+                sig = Marshal.AllocHGlobal(bytes.Length);
+                Marshal.Copy(bytes, 0, sig, bytes.Length);
+                sigLen = bytes.Length;
+                return algo == 25 ? 1 : 0;
+            };
+            string output = SignPdf(creator =>
+            {
+                creator.SetSignCallBack(Marshal.GetFunctionPointerForDelegate(callback), IntPtr.Zero);
+                Assert.True(creator.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.Sm2Cert)), "sm3", ""), creator.GetErrorMsg());
+            });
+            GC.KeepAlive(callback);
+            Extract(output, out string cms, out string content);
+            TestEnvironment.Run("openssl", "cms -verify -binary -inform DER -in \"" + cms + "\" -content \"" + content +
+                "\" -CAfile \"" + TestEnvironment.Instance.CaCert + "\" -out /dev/null");
+        }
     }
 
     // The allowed certificate type is process-wide: alone, with the AppSupportCertType tests.

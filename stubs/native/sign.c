@@ -198,20 +198,24 @@ WT_API int WeltanoPKIMsgSignedDataSignUpdate(void *h, const unsigned char *plain
     return EVP_DigestUpdate(sd->md, plain, n) ? WT_OK : wt_fail(WT_ERR_ALGO, "digest failed");
 }
 
-/* Digest of Z (GM/T 0003, default ID 1234567812345678) for an SM2 public key, fed into ctx. */
+/* Z (GM/T 0003) of an SM2 public key, fed into ctx; with the empty signer ID that OpenSSL 3's
+   EVP_DigestSign/Verify and CMS use, so that a callback's signature verifies as a device key's does. */
 static int sm2_z(EVP_MD_CTX *ctx, EVP_PKEY *pk)
 {
-    static const unsigned char id[] = "1234567812345678", entl[2] = { 0x00, 0x80 };
-    unsigned char pub[65], buf[32];
+    static const unsigned char entl[2] = { 0x00, 0x00 };
+    unsigned char pub[65], buf[32], z[32];
+    unsigned int zlen = 0;
     size_t publen = 0;
     EC_GROUP *g = EC_GROUP_new_by_curve_name(NID_sm2);
     BIGNUM *a = BN_new(), *b = BN_new(), *x = BN_new(), *y = BN_new();
+    EVP_MD_CTX *zc = EVP_MD_CTX_new();
     int ok = g && EVP_PKEY_get_octet_string_param(pk, "encoded-pub-key", pub, sizeof pub, &publen) && publen == 65
         && EC_GROUP_get_curve(g, NULL, a, b, NULL) && EC_POINT_get_affine_coordinates(g, EC_GROUP_get0_generator(g), x, y, NULL)
-        && EVP_DigestUpdate(ctx, entl, 2) && EVP_DigestUpdate(ctx, id, 16);
+        && EVP_DigestInit_ex(zc, EVP_sm3(), NULL) && EVP_DigestUpdate(zc, entl, 2);
     BIGNUM *v[] = { a, b, x, y };
-    for (int i = 0; ok && i < 4; i++) ok = BN_bn2binpad(v[i], buf, 32) == 32 && EVP_DigestUpdate(ctx, buf, 32);
-    ok = ok && EVP_DigestUpdate(ctx, pub + 1, 64);
+    for (int i = 0; ok && i < 4; i++) ok = BN_bn2binpad(v[i], buf, 32) == 32 && EVP_DigestUpdate(zc, buf, 32);
+    ok = ok && EVP_DigestUpdate(zc, pub + 1, 64) && EVP_DigestFinal_ex(zc, z, &zlen) && EVP_DigestUpdate(ctx, z, zlen);
+    EVP_MD_CTX_free(zc);
     BN_free(a); BN_free(b); BN_free(x); BN_free(y); EC_GROUP_free(g);
     return ok;
 }
