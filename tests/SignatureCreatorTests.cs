@@ -126,7 +126,7 @@ namespace TalmeVio.Tests
             Ok(sc, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal1", Seal()));
             byte[] signedPdf = File.ReadAllBytes(saved);
             AssertSigned(signedPdf, 1);
-            Assert.Equal(new float[] { 300, 842 - 590, 390, 842 - 500 }, Rect(signedPdf, "Signature1"));
+            Assert.Equal(new float[] { 300, 842 - 590, 390, 842 - 500 }, Rect(signedPdf, "Seal1"));
             // The document stays loaded as the signed file: a second seal is a second revision.
             Ok(sc, sc.SealPosition(saved + "2", 2, 100, 100, 90, 90, "Seal2", Seal()));
             AssertSigned(File.ReadAllBytes(saved + "2"), 2);

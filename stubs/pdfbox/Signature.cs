@@ -121,6 +121,13 @@ namespace org.apache.pdfbox.pdmodel.interactive.digitalsignature
             }
         }
 
+        // The name that the template's field was given (PDVisibleSignDesigner.signatureFieldName), or null.
+        internal static string FieldName(byte[] template)
+        {
+            PdfArray fields = new PdfReader(template).Catalog.GetAsDict(PdfName.Acroform)?.GetAsArray(PdfName.Fields);
+            return fields == null || fields.Size == 0 ? null : ((PdfDictionary)PdfReader.GetPdfObject(fields[0])).GetAsString(PdfName.T)?.ToUnicodeString();
+        }
+
         // A deep copy into new objects; indirect dictionaries and streams stay indirect (shared once).
         private static PdfObject Copy(PdfObject v, System.Collections.Generic.Dictionary<int, PdfObject> copies)
         {
