@@ -716,7 +716,7 @@ namespace TalmeVio
                         }
 
                         //只取查最高级的结果集，保证查到一级就必定有下级的结果集，不会漏数据
-                        if (level > 2)
+                        if (level > 1)
                         {
                             searchItem = m_CacheVerifyResults.CheckHitCache(level, byteRange, contents);
                             if (searchItem != null)

@@ -43,10 +43,10 @@ namespace TalmeVio.Tests
 
         // A blank PDF signed with the RSA device key; a time stamp from tsa, revocation info from revocation
         // (server base URLs), when given.
-        static string Signed(string tsa, string revocation)
+        static string Signed(string tsa, string revocation, Func<SignatureCreator, bool> bind = null)
         {
             SignatureCreator creator = new SignatureCreator();
-            Assert.True(creator.SetSignCert(RsaCertB64, "sha256", TestEnvironment.Pin), creator.GetErrorMsg());
+            Assert.True(bind != null ? bind(creator) : creator.SetSignCert(RsaCertB64, "sha256", TestEnvironment.Pin), creator.GetErrorMsg());
             creator.SetSignPDF(BlankPdf(), "");
             if (tsa != null)
                 creator.SetTSAUrl(tsa + "/tsa", "", "", "sha256");
@@ -129,6 +129,35 @@ namespace TalmeVio.Tests
             Assert.Equal(0, verifier.VerifySignatureByNum(1, 3));
             Assert.Contains("-22", verifier.GetErrorMsg());
             Assert.Equal(2, verifier.GetRevokeStatus());
+        }
+
+        [Fact]
+        public void ASignerThatNoTrustedRootIssuedFailsFromLevelTwo()
+        {
+            string dir = Path.Combine(Env.Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string key = Path.Combine(dir, "k.pem"), cert = Path.Combine(dir, "c.der");
+            TestEnvironment.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=Stranger -days 2 -keyout \"" + key + "\" -outform DER -out \"" + cert + "\"");
+            // the signature value comes from the stranger's key through the hash callback
+            SignHashCallbackDelegate callback = (IntPtr context, IntPtr c, int algo, IntPtr param, byte[] hash, int hashLen, out IntPtr sig, out int sigLen) =>
+            {
+                string digest = Path.Combine(dir, "h.bin"), value = Path.Combine(dir, "s.bin");
+                File.WriteAllBytes(digest, hash);
+                TestEnvironment.Run("openssl", "pkeyutl -sign -inkey \"" + key + "\" -pkeyopt digest:sha256 -in \"" + digest + "\" -out \"" + value + "\"");
+                byte[] bytes = File.ReadAllBytes(value);
+                sig = System.Runtime.InteropServices.Marshal.AllocHGlobal(bytes.Length);
+                System.Runtime.InteropServices.Marshal.Copy(bytes, 0, sig, bytes.Length);
+                sigLen = bytes.Length;
+                return 1;
+            };
+            SignatureVerifier verifier = Verifier(Signed(null, null, creator =>
+            {
+                creator.SetSignCallBack(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(callback), IntPtr.Zero);
+                return creator.SetSignCert(Convert.ToBase64String(File.ReadAllBytes(cert)), "sha256", "");
+            }));
+            GC.KeepAlive(callback);
+            Assert.Equal(1, verifier.VerifySignatureByNum(1, 1));
+            Assert.Equal(0, verifier.VerifySignatureByNum(1, 2));
         }
 
         [Theory]
