@@ -181,49 +181,14 @@ namespace TalmeVio.Tests
             Assert.Equal("(WELTANO)SealPosition,参数image为空错误", sc.GetErrorMsg());
         }
 
-        [Fact]
-        public void MergeSealIsSignedThenAddedToTheSameDocumentAndChecked()
+        // The merge seal hashes seal pictures with the image utility named in the registry (libweltano.so here).
+        static void WithImageUtility(Action test)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WELTANO\SealSign"))
             {
                 object old = key.GetValue("ImageCVProcessPath");
                 key.SetValue("ImageCVProcessPath", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libweltano.so"));
-                try
-                {
-                    string source = Temp();
-                    File.WriteAllBytes(source, Five);
-                    // Phase one, where the key is: a cross-page seal over the document, signed with the merge attribute.
-                    SignatureCreator client = Creator(Five);
-                    Assert.True(client.UseMergeSealModel(source, true));
-                    string local = Temp();
-                    Assert.Equal(0, client.AcrossPageSeal(local, 1, 4, 0, 100, 1, Seal(120, 120), 120, 120));
-                    string info = client.GetMergeSealIncrementInfo();
-                    Assert.Contains("\"type\": 3", Encoding.UTF8.GetString(Convert.FromBase64String(info)));
-
-                    // Phase two, without the key: the same seal added to the same document from the info alone.
-                    var server = new SignatureCreator();
-                    string merged = Temp();
-                    Assert.True(server.AddMergeSealIncrementInfo(source, true, merged, info), server.GetErrorMsg());
-                    foreach (string output in new[] { local, merged })
-                    {
-                        // The signature covers the document and the closing %%EOF; the seal's place is checked by the verifier.
-                        Assert.Contains("[0 - " + Five.Length + "]", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
-                        Assert.Equal(1, Verify(output, 4));
-                    }
-
-                    // A seal moved after signing: pdfsig can't see it, the merge-seal check does.
-                    byte[] pdf = File.ReadAllBytes(merged);
-                    string text = Encoding.GetEncoding("ISO-8859-1").GetString(pdf);
-                    Match rect = new Regex(@"/Rect\s*\[\s*(\d+)").Match(text, Five.Length);
-                    int at = rect.Groups[1].Index;
-                    pdf[at] = (byte)(pdf[at] == (byte)'9' ? '8' : pdf[at] + 1);
-                    string moved = Temp();
-                    File.WriteAllBytes(moved, pdf);
-                    var verifier = new SignatureVerifier();
-                    verifier.SetVerifyPDF(moved, "");
-                    Assert.Equal(-1, verifier.VerifyAllSignatures(2));
-                    Assert.Equal("(WELTANO)验证签名失败(-44)", verifier.GetErrorMsg());
-                }
+                try { test(); }
                 finally
                 {
                     if (old == null) key.DeleteValue("ImageCVProcessPath", false);
@@ -231,5 +196,69 @@ namespace TalmeVio.Tests
                 }
             }
         }
+
+        [Fact]
+        public void MergeSealIsSignedThenAddedToTheSameDocumentAndChecked() => WithImageUtility(() =>
+        {
+            string source = Temp();
+            File.WriteAllBytes(source, Five);
+            // Phase one, where the key is: a cross-page seal over the document, signed with the merge attribute.
+            SignatureCreator client = Creator(Five);
+            Assert.True(client.UseMergeSealModel(source, true));
+            string local = Temp();
+            Assert.Equal(0, client.AcrossPageSeal(local, 1, 4, 0, 100, 1, Seal(120, 120), 120, 120));
+            string info = client.GetMergeSealIncrementInfo();
+            Assert.Contains("\"type\": 3", Encoding.UTF8.GetString(Convert.FromBase64String(info)));
+
+            // Phase two, without the key: the same seal added to the same document from the info alone.
+            var server = new SignatureCreator();
+            string merged = Temp();
+            Assert.True(server.AddMergeSealIncrementInfo(source, true, merged, info), server.GetErrorMsg());
+            foreach (string output in new[] { local, merged })
+            {
+                // The signature covers the document and the closing %%EOF; the seal's place is checked by the verifier.
+                Assert.Contains("[0 - " + Five.Length + "]", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
+                Assert.Equal(1, Verify(output, 4));
+            }
+
+            // A seal moved after signing: pdfsig can't see it, the merge-seal check does.
+            byte[] pdf = File.ReadAllBytes(merged);
+            string text = Encoding.GetEncoding("ISO-8859-1").GetString(pdf);
+            Match rect = new Regex(@"/Rect\s*\[\s*(\d+)").Match(text, Five.Length);
+            int at = rect.Groups[1].Index;
+            pdf[at] = (byte)(pdf[at] == (byte)'9' ? '8' : pdf[at] + 1);
+            string moved = Temp();
+            File.WriteAllBytes(moved, pdf);
+            var verifier = new SignatureVerifier();
+            verifier.SetVerifyPDF(moved, "");
+            Assert.Equal(-1, verifier.VerifyAllSignatures(2));
+            Assert.Equal("(WELTANO)验证签名失败(-44)", verifier.GetErrorMsg());
+        });
+
+        [Fact]
+        public void MergeSealsOfTwoSignersAreJoinedByUtilToolIntoOneDocument() => WithImageUtility(() =>
+        {
+            string source = Temp();
+            File.WriteAllBytes(source, Five);
+            var util = new UtilTool();
+            util.InitMergeSealInfo();
+            // Each signer seals the same document on its own: one seal, and a batch seal over pages 2 to 4.
+            SignatureCreator first = Creator(Five), second = Creator(Five);
+            Assert.True(first.UseMergeSealModel(source, true) && second.UseMergeSealModel(source, true));
+            Assert.Equal(0, first.SealPosition(Temp(), 1, 100, 100, 90, 90, "", Seal(90, 90)));
+            Assert.Equal(0, second.BatchSeal(Temp(), 2, 4, 2, 300, 500, 90, 90, Seal(90, 90)));
+            Assert.True(util.AddMergeSealItemInfo(first.GetMergeSealIncrementInfo()));
+            Assert.True(util.AddMergeSealItemInfo(second.GetMergeSealIncrementInfo()));
+
+            string merged = Temp();
+            Assert.True(util.AppendMergeSealSerializableInfoUsePath(source, true, util.CreateMergeSealSerializableInfo(), merged), util.GetErrorMsg());
+            string report = TestEnvironment.Run("pdfsig", "\"" + merged + "\"");
+            Assert.Equal(4, Regex.Matches(report, "Signature is Valid").Count);
+            Assert.Equal(4, Regex.Matches(report, @"Signed Ranges: \[0 - " + Five.Length + @"\]").Count);
+            var verifier = new SignatureVerifier();
+            verifier.SetVerifyPDF(merged, "");
+            Assert.Equal(1, verifier.VerifyAllSignatures(2));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, Pieces(File.ReadAllBytes(merged)).Select(p => p.page).OrderBy(p => p));
+        });
     }
 }
