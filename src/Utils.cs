@@ -1,12 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel;
-using org.apache.pdfbox.pdmodel.graphics;
-using org.apache.pdfbox.pdmodel.graphics.form;
-using org.apache.pdfbox.pdmodel.graphics.image;
-using org.apache.pdfbox.pdmodel.interactive.annotation;
 using org.apache.pdfbox.pdmodel.interactive.form;
 
 namespace TalmeVio
@@ -171,27 +166,27 @@ namespace TalmeVio
         /// </summary>
         public static java.awt.image.RenderedImage GetSignFieldImage(PDSignatureField signField)
         {
-            if (signField == null || signField.getWidgets().size() == 0)
-                return null;
-            COSDictionary widget = (COSDictionary)((PDAnnotationWidget)signField.getWidgets().get(0)).getCOSObject();
-            COSDictionary appearance = widget.getCOSDictionary(COSName.AP);
-            COSDictionary normal = appearance == null ? null : appearance.getDictionaryObject("N") as COSDictionary;
-            return normal == null ? null : FindImage(normal, 0);
+            var widget = (org.apache.pdfbox.pdmodel.interactive.annotation.PDAnnotationWidget)signField.getWidgets().get(0);
+            var normal = widget.getAppearance()?.getNormalAppearance()?.getAppearanceStream();
+            return normal == null ? null : FirstImage(normal.getResources(), 0);
         }
 
-        /// <summary>The first image among the XObjects of form, depth first through the forms it draws.</summary>
-        static java.awt.image.BufferedImage FindImage(COSDictionary form, int depth)
+        // The first image XObject of the resources, or of the forms they hold (depth first, in name order).
+        private static java.awt.image.RenderedImage FirstImage(org.apache.pdfbox.pdmodel.PDResources resources, int depth)
         {
-            if (depth > 16 || !(form.getDictionaryObject("Resources") is COSDictionary resourceDictionary))
+            if (resources == null || depth > 8)
                 return null;
-            PDResources resources = new PDResources(resourceDictionary);
-            foreach (COSName name in resources.getXObjectNames())
+            foreach (org.apache.pdfbox.cos.COSName name in resources.getXObjectNames())
             {
-                PDXObject xobject = resources.getXObject(name);
-                java.awt.image.BufferedImage image = xobject is PDImageXObject picture ? picture.getImage()
-                    : xobject is PDFormXObject inner ? FindImage(inner.getCOSObject(), depth + 1) : null;
-                if (image != null)
-                    return image;
+                var xobject = resources.getXObject(name);
+                if (xobject is org.apache.pdfbox.pdmodel.graphics.image.PDImageXObject image)
+                    return image.getImage();
+                if (xobject is org.apache.pdfbox.pdmodel.graphics.form.PDFormXObject form)
+                {
+                    java.awt.image.RenderedImage found = FirstImage(form.getResources(), depth + 1);
+                    if (found != null)
+                        return found;
+                }
             }
             return null;
         }
