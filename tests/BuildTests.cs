@@ -1,8 +1,0 @@
-using Xunit;
-
-namespace TalmeVio.Tests
-{
-    public class ErrorMessageTests
-    {
-    }
-}
