@@ -109,6 +109,11 @@ namespace TalmeVio.Tests
             Assert.Equal("", util.GetSignCertBase64Encode(signed, 2));
             Assert.Equal("", util.GetSignCertBase64Encode(signed, "nosuchfield"));
 
+            using (var picture = new Bitmap(new MemoryStream(Convert.FromBase64String(util.GetSignSealBase64(signed, "", name)))))
+            {
+                Assert.Equal(60, picture.Width);
+                Assert.Equal(Color.Red.ToArgb(), picture.GetPixel(30, 30).ToArgb());
+            }
             Assert.Equal("", util.GetSignSealBase64(signed, "", "nosuchfield"));
 
             string cleared = TempFile(".pdf");
