@@ -323,6 +323,8 @@ WT_API int WeltanoPKISelectCert(const unsigned char *type, const unsigned char *
         if (m < 0) rv = m;
         if (m != 1) continue;
         nmatch++;
+        /* a store certificate is named by the serial of the device that holds its key, too */
+        if (want && *want && !pick && !c->keypair) c->keypair = wt_find_keypair(c->x509, NULL);
         if (want && *want ? names_cert(want, c) && !pick : !pick) pick = c;
     }
     if (rv == WT_OK && pick) {
