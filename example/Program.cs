@@ -26,8 +26,11 @@ static class Program
             if (line.Length == 0 || line.StartsWith("#")) continue;
             List<string> parts = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+            // `... > file` writes the result to the file; a `@file` argument is the text of the file
+            string output = parts.Count > 2 && parts[parts.Count - 2] == ">" ? parts[parts.Count - 1] : null;
+            if (output != null) parts.RemoveRange(parts.Count - 2, 2);
             string name = parts[0];
-            string[] callArgs = parts.Skip(1).ToArray();
+            string[] callArgs = parts.Skip(1).Select(a => a.StartsWith("@") ? File.ReadAllText(a.Substring(1)).Trim() : a).ToArray();
             // the first overload whose parameters take the arguments
             object[] values = null;
             MethodInfo method = type.GetMethods().Where(m => m.Name == name && m.GetParameters().Length == callArgs.Length)
@@ -40,7 +43,9 @@ static class Program
                 else if (prop != null && callArgs.Length == 1) { prop.SetValue(obj, Convert(callArgs[0], prop.PropertyType)); result = "set"; }
                 else if (prop != null) result = prop.GetValue(obj);
                 else { Console.WriteLine(name + ": no such method with " + callArgs.Length + " arguments"); continue; }
-                Console.WriteLine(line + " => " + Show(result));
+                if (output != null && result is byte[] data) File.WriteAllBytes(output, data);
+                else if (output != null) File.WriteAllText(output, result?.ToString() ?? "");
+                Console.WriteLine(line + " => " + (output != null ? "written to " + output : Show(result)));
             }
             catch (TargetInvocationException e) { Console.WriteLine(line + " => exception: " + e.InnerException); }
         }
