@@ -38,37 +38,37 @@ namespace TalmeVio
         #region Weltano_singSeal.dll函数引入
 
         [DllImport("Weltano_SignSeal.dll")]
-        private static extern IntPtr WeltanoSealCreateHandle(IntPtr handle);
+        internal static extern IntPtr WeltanoSealCreateHandle(IntPtr handle);
 
         [DllImport("Weltano_SignSeal.dll")]
-        private static extern int WeltanoSealFreeHandle(IntPtr handle);
+        internal static extern int WeltanoSealFreeHandle(IntPtr handle);
 
         [DllImport("Weltano_SignSeal.dll")]
-        private static extern int WeltanoSealGetCount(IntPtr handle, out int sealCount);
+        internal static extern int WeltanoSealGetCount(IntPtr handle, out int sealCount);
 
         [DllImport("Weltano_SignSeal.dll")]
-        private static extern int WeltanoSealGetInfor(IntPtr handle, int index, out int sealId, out IntPtr sealName, out int sealNameLen);
+        internal static extern int WeltanoSealGetInfor(IntPtr handle, int index, out int sealId, out IntPtr sealName, out int sealNameLen);
 
         [DllImport("Weltano_SignSeal.dll")]
-        private static extern int WeltanoSealGetPicture(IntPtr handle, int sealId, out IntPtr sealPicture, out int sealPictureLen);
+        internal static extern int WeltanoSealGetPicture(IntPtr handle, int sealId, out IntPtr sealPicture, out int sealPictureLen);
 
         #endregion
 
         #region CRYPTO_BASE相关引入函数
         [DllImport("WELTANO_CRYPTO.dll")]
-        private static extern IntPtr WeltanoPKICryptoGetAllDevices(int type, int flag);
+        internal static extern IntPtr WeltanoPKICryptoGetAllDevices(int type, int flag);
 
         [DllImport("WELTANO_CRYPTO.dll")]
-        private static extern IntPtr WeltanoPKICryptoGetDevice(IntPtr hDeviceSet, int index);
+        internal static extern IntPtr WeltanoPKICryptoGetDevice(IntPtr hDeviceSet, int index);
 
         [DllImport("WELTANO_CRYPTO.dll")]
-        private static extern int WeltanoPKICryptoGetDeviceCount(IntPtr hDeviceSet);
+        internal static extern int WeltanoPKICryptoGetDeviceCount(IntPtr hDeviceSet);
 
         [DllImport("WELTANO_CRYPTO.dll")]
-        private static extern int WeltanoPKICryptoFreeDevices(IntPtr hDeviceSet);
+        internal static extern int WeltanoPKICryptoFreeDevices(IntPtr hDeviceSet);
 
         [DllImport("WELTANO_CRYPTO.dll")]
-        private static extern int WeltanoPKICryptoFreeDevice(IntPtr hDevice);
+        internal static extern int WeltanoPKICryptoFreeDevice(IntPtr hDevice);
 
         [DllImport("WELTANO_CRYPTO.dll")]
         private static extern int WeltanoPKICryptoGetType(IntPtr hDevice);

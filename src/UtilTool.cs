@@ -34,50 +34,6 @@ namespace TalmeVio
         private string m_cookie;
         private List<SignatureMergeSealConst.MergerSealInfo> m_mergeSealItems = new List<SignatureMergeSealConst.MergerSealInfo>();
 
-        /// <summary>
-        /// Device, key pair and seal calls, as PDFAutoSign declares them.
-        /// </summary>
-        private static class SealDevice
-        {
-            [DllImport("Weltano_SignSeal.dll")]
-            internal static extern IntPtr WeltanoSealCreateHandle(IntPtr handle);
-            [DllImport("Weltano_SignSeal.dll")]
-            internal static extern int WeltanoSealFreeHandle(IntPtr handle);
-            [DllImport("Weltano_SignSeal.dll")]
-            internal static extern int WeltanoSealGetCount(IntPtr handle, out int sealCount);
-            [DllImport("Weltano_SignSeal.dll")]
-            internal static extern int WeltanoSealGetInfor(IntPtr handle, int index, out int sealId, out IntPtr sealName, out int sealNameLen);
-            [DllImport("Weltano_SignSeal.dll")]
-            internal static extern int WeltanoSealGetPicture(IntPtr handle, int sealId, out IntPtr sealPicture, out int sealPictureLen);
-
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern IntPtr WeltanoPKICryptoGetAllDevices(int type, int flag);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern IntPtr WeltanoPKICryptoGetDevice(IntPtr hDeviceSet, int index);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICryptoGetDeviceCount(IntPtr hDeviceSet);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICryptoFreeDevices(IntPtr hDeviceSet);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICryptoFreeDevice(IntPtr hDevice);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICertGetCertEncode(IntPtr cert, int flag, out IntPtr buf, out int pbuflen);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICryptoGetKeypairCount(IntPtr hDevice);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern IntPtr WeltanoPKICryptoGetKeypair(IntPtr hDevice, int index);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICryptoFreeKeypair(IntPtr hKeypair);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICryptoGetCertificateCount(IntPtr hKeypair);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICryptoGetCertificate(IntPtr hKeypair, int index, out IntPtr hCertificate);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern int WeltanoPKICertFreeCert(IntPtr hCert);
-            [DllImport("WELTANO_CRYPTO.dll")]
-            internal static extern void WeltanoPKICryptoFreeMemory(IntPtr mem);
-        }
-
         #region 设备印章图片
 
         public byte[] GetImageFromDevicByCert(string Base64certEncode)
@@ -109,7 +65,7 @@ namespace TalmeVio
 
             byte[] picture = null;
             bool found = false;
-            IntPtr devices = SealDevice.WeltanoPKICryptoGetAllDevices(-1, 0);
+            IntPtr devices = PDFAutoSign.WeltanoPKICryptoGetAllDevices(-1, 0);
             if (devices == IntPtr.Zero)
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有找到设备");
@@ -117,10 +73,10 @@ namespace TalmeVio
             }
             try
             {
-                int count = SealDevice.WeltanoPKICryptoGetDeviceCount(devices);
+                int count = PDFAutoSign.WeltanoPKICryptoGetDeviceCount(devices);
                 for (int i = 0; i < count && !found; i++)
                 {
-                    IntPtr device = SealDevice.WeltanoPKICryptoGetDevice(devices, i);
+                    IntPtr device = PDFAutoSign.WeltanoPKICryptoGetDevice(devices, i);
                     if (device == IntPtr.Zero)
                     {
                         continue;
@@ -135,13 +91,13 @@ namespace TalmeVio
                     }
                     finally
                     {
-                        SealDevice.WeltanoPKICryptoFreeDevice(device);
+                        PDFAutoSign.WeltanoPKICryptoFreeDevice(device);
                     }
                 }
             }
             finally
             {
-                SealDevice.WeltanoPKICryptoFreeDevices(devices);
+                PDFAutoSign.WeltanoPKICryptoFreeDevices(devices);
             }
 
             if (!found)
@@ -194,21 +150,21 @@ namespace TalmeVio
 
         private static bool DeviceHoldsCert(IntPtr device, byte[] certDer)
         {
-            int keypairs = SealDevice.WeltanoPKICryptoGetKeypairCount(device);
+            int keypairs = PDFAutoSign.WeltanoPKICryptoGetKeypairCount(device);
             for (int k = 0; k < keypairs; k++)
             {
-                IntPtr keypair = SealDevice.WeltanoPKICryptoGetKeypair(device, k);
+                IntPtr keypair = PDFAutoSign.WeltanoPKICryptoGetKeypair(device, k);
                 if (keypair == IntPtr.Zero)
                 {
                     continue;
                 }
                 try
                 {
-                    int certs = SealDevice.WeltanoPKICryptoGetCertificateCount(keypair);
+                    int certs = PDFAutoSign.WeltanoPKICryptoGetCertificateCount(keypair);
                     for (int c = 0; c < certs; c++)
                     {
                         IntPtr cert;
-                        if (SealDevice.WeltanoPKICryptoGetCertificate(keypair, c, out cert) != 1 || cert == IntPtr.Zero)
+                        if (PDFAutoSign.WeltanoPKICryptoGetCertificate(keypair, c, out cert) != 1 || cert == IntPtr.Zero)
                         {
                             continue;
                         }
@@ -217,12 +173,12 @@ namespace TalmeVio
                             IntPtr buf;
                             int len;
                             // flag 3: base64 of the DER
-                            if (SealDevice.WeltanoPKICertGetCertEncode(cert, 3, out buf, out len) != 1)
+                            if (GetCertEncode(cert, 3, out buf, out len) != 1)
                             {
                                 continue;
                             }
                             string encode = Marshal.PtrToStringAnsi(buf, len);
-                            SealDevice.WeltanoPKICryptoFreeMemory(buf);
+                            FreeCertEncode(buf);
                             if (SameBytes(Convert.FromBase64String(encode), certDer))
                             {
                                 return true;
@@ -230,13 +186,13 @@ namespace TalmeVio
                         }
                         finally
                         {
-                            SealDevice.WeltanoPKICertFreeCert(cert);
+                            PDFAutoSign.WeltanoPKICertFreeCert(cert);
                         }
                     }
                 }
                 finally
                 {
-                    SealDevice.WeltanoPKICryptoFreeKeypair(keypair);
+                    PDFAutoSign.WeltanoPKICryptoFreeKeypair(keypair);
                 }
             }
             return false;
@@ -244,7 +200,7 @@ namespace TalmeVio
 
         private static byte[] ReadFirstSealPicture(IntPtr device)
         {
-            IntPtr handle = SealDevice.WeltanoSealCreateHandle(device);
+            IntPtr handle = PDFAutoSign.WeltanoSealCreateHandle(device);
             if (handle == IntPtr.Zero)
             {
                 return null;
@@ -252,7 +208,7 @@ namespace TalmeVio
             try
             {
                 int sealCount;
-                if (SealDevice.WeltanoSealGetCount(handle, out sealCount) != 1 || sealCount <= 0)
+                if (PDFAutoSign.WeltanoSealGetCount(handle, out sealCount) != 1 || sealCount <= 0)
                 {
                     return null;
                 }
@@ -260,8 +216,8 @@ namespace TalmeVio
                 IntPtr name;
                 IntPtr picture;
                 int pictureLen;
-                if (SealDevice.WeltanoSealGetInfor(handle, 0, out sealId, out name, out nameLen) != 1
-                    || SealDevice.WeltanoSealGetPicture(handle, sealId, out picture, out pictureLen) != 1
+                if (PDFAutoSign.WeltanoSealGetInfor(handle, 0, out sealId, out name, out nameLen) != 1
+                    || PDFAutoSign.WeltanoSealGetPicture(handle, sealId, out picture, out pictureLen) != 1
                     || pictureLen <= 0)
                 {
                     return null;
@@ -273,7 +229,7 @@ namespace TalmeVio
             }
             finally
             {
-                SealDevice.WeltanoSealFreeHandle(handle);
+                PDFAutoSign.WeltanoSealFreeHandle(handle);
             }
         }
 
