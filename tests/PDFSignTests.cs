@@ -27,19 +27,9 @@ namespace TalmeVio.Tests
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842]" + (field == null ? "" : " /Annots [4 0 R]") + " >>" };
             if (field != null)
                 objs.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (" + field + ") /Rect [350 100 500 200] /F 4 /P 3 0 R >>");
-            var pdf = new StringBuilder("%PDF-1.7\n");
-            var offsets = new List<int>();
-            for (int i = 0; i < objs.Count; i++)
-            {
-                offsets.Add(pdf.Length);
-                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append("xref\n0 ").Append(objs.Count + 1).Append("\n0000000000 65535 f \n");
-            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
-            pdf.Append("trailer\n<< /Size ").Append(objs.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            byte[] pdf = TestEnvironment.PdfOf(objs);
             string path = Temp("in.pdf");
-            File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+            File.WriteAllBytes(path, pdf);
             return path;
         }
 

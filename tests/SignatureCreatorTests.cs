@@ -42,18 +42,7 @@ namespace TalmeVio.Tests
                 objs.Add("<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream");
             }
             if (field) objs.Add("<< /Type /Annot /Subtype /Widget /FT /Sig /T (Sig1) /F 4 /Rect [300 100 500 180] /P 4 0 R >>");
-            var pdf = new StringBuilder("%PDF-1.7\n");
-            var offsets = new List<int>();
-            for (int i = 0; i < objs.Count; i++)
-            {
-                offsets.Add(pdf.Length);
-                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append("xref\n0 ").Append(objs.Count + 1).Append("\n0000000000 65535 f \n");
-            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
-            pdf.Append("trailer\n<< /Size ").Append(objs.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
-            return Encoding.ASCII.GetBytes(pdf.ToString());
+            return TestEnvironment.PdfOf(objs);
         }
 
         static readonly byte[] Doc = Pdf(0, false, "Contract page one|Party A signs here: SIGN|Party B signs here: SIGN", "Page two|SIGN again here|and SIGN at the end");

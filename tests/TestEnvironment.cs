@@ -62,6 +62,23 @@ namespace TalmeVio.Tests
             }
         }
 
+        // A PDF file of the given objects (object i + 1 is objs[i], the catalog first), with its xref table.
+        public static byte[] PdfOf(System.Collections.Generic.IList<string> objs)
+        {
+            var pdf = new System.Text.StringBuilder("%PDF-1.7\n");
+            var offsets = new System.Collections.Generic.List<int>();
+            for (int i = 0; i < objs.Count; i++)
+            {
+                offsets.Add(pdf.Length);
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
+            }
+            int xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(objs.Count + 1).Append("\n0000000000 65535 f \n");
+            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
+            pdf.Append("trailer\n<< /Size ").Append(objs.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            return System.Text.Encoding.ASCII.GetBytes(pdf.ToString());
+        }
+
         public static byte[] Der(string pemFile) => Convert.FromBase64String(string.Concat(Array.FindAll(
             File.ReadAllLines(pemFile), l => !l.StartsWith("-----"))));
 

@@ -41,19 +41,9 @@ namespace TalmeVio.Tests
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
                 "<< /Length 44 >>\nstream\nBT /F1 24 Tf 72 720 Td (Contract text) Tj ET\nendstream",
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
-            StringBuilder pdf = new StringBuilder("%PDF-1.7\n");
-            List<int> offsets = new List<int>();
-            for (int i = 0; i < objs.Length; i++)
-            {
-                offsets.Add(pdf.Length);
-                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append("xref\n0 ").Append(objs.Length + 1).Append("\n0000000000 65535 f \n");
-            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
-            pdf.Append("trailer\n<< /Size ").Append(objs.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            byte[] pdf = TestEnvironment.PdfOf(objs);
             string path = TempFile(".pdf");
-            File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+            File.WriteAllBytes(path, pdf);
             return path;
         }
 

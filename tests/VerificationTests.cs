@@ -25,19 +25,9 @@ namespace TalmeVio.Tests
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R >>",
                 "<< /Length 20 >>\nstream\n0 0 1 rg 72 72 9 9 re f\nendstream" };
-            StringBuilder pdf = new StringBuilder("%PDF-1.7\n");
-            List<int> offsets = new List<int>();
-            for (int i = 0; i < objs.Length; i++)
-            {
-                offsets.Add(pdf.Length);
-                pdf.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append("xref\n0 ").Append(objs.Length + 1).Append("\n0000000000 65535 f \n");
-            foreach (int o in offsets) pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
-            pdf.Append("trailer\n<< /Size ").Append(objs.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            byte[] pdf = TestEnvironment.PdfOf(objs);
             string path = TempFile();
-            File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+            File.WriteAllBytes(path, pdf);
             return path;
         }
 
