@@ -113,7 +113,7 @@ namespace TalmeVio
                     endPageSealBase64 = BMPToBase64(GetPercentageImageRec(bitmap, 0.8f, 1.0f));
                     endPageSealBase64_width = originalSignatureWidth * 0.2f;
 
-                    perPageSealImageWidth = (int)(originalSignatureWidth * 0.8f) / (sealImagepageCount - 2);
+                    perPageSealImageWidth = (int)(originalSignatureWidth * 0.6f) / (sealImagepageCount - 2);
                 }
                 #region 骑缝章取每页印章缩略图
 

@@ -621,16 +621,19 @@ namespace TalmeVio
 			int mediaboxWidth = (int)pdpage.getMediaBox().getWidth();
 			int mediaboxHeight = (int)pdpage.getMediaBox().getHeight();
 
+			// Rotation 0 returns before the image is decoded, so the image string comes back
+			// unchanged (an invisible seal may have none). Every other rotation returns it as PNG.
+			if (this.m_rotation == 0)
+			{
+				return;
+			}
+
 			var imageStream = new MemoryStream(Convert.FromBase64String(image));
 			Image srcImage = Image.FromStream(imageStream);
 
 			int temp;
 			switch (this.m_rotation)
 			{
-				// Rotation 0 returns before re-encoding, so the image string comes back unchanged.
-				// Every other case returns it as PNG.
-				case 0:
-					return;
 				case 90:
 					srcImage.RotateFlip(RotateFlipType.Rotate270FlipNone);
 					temp = width;
@@ -852,8 +855,8 @@ namespace TalmeVio
 				}
 
 				// The share of the image given to the first, middle and last pieces depends on the
-				// page count: halves for 2 pages, 30/40/30 percent for 3 to 10, and a 20 percent
-				// first piece beyond 10.
+				// page count: halves for 2 pages, 30/40/30 percent for 3 to 10, and 20/60/20 percent
+				// beyond 10.
 				if (pages == 2)
 				{
 					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.5f));
@@ -878,9 +881,9 @@ namespace TalmeVio
 				{
 					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.2f));
 					firstWidth = width * 0.2f;
-					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.6f));
-					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.6f, 1f));
-					lastWidth = width * 0.4f;
+					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.8f));
+					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.8f, 1f));
+					lastWidth = width * 0.2f;
 					sliceWidth = (int)(width * 0.6f) / (pages - 2);
 				}
 

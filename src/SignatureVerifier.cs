@@ -344,7 +344,7 @@ namespace TalmeVio
                         if (signature != null)
                         {
                             string filter = signature.getSubFilter();
-                            if (signature != null && (filter == "adbe.pkcs7.detached" || filter == "adbe.pkcs7.sha1" || filter == "adbe.pkcs7.sm3") || SESealManager.IsSESealSubFilter(filter))
+                            if (signature != null && (filter == "adbe.pkcs7.detached" || filter == "adbe.pkcs7.sha1" || filter == "adbe.pkcs7.sm3" || filter == "GM.sm2cms.detached") || SESealManager.IsSESealSubFilter(filter))
                             {
                                 int[] byteRange = signature.getByteRange();
                                 signatureIndexCache.Rows.Add(i, byteRange[1]);
@@ -1067,7 +1067,7 @@ namespace TalmeVio
                     DateTime now = DateTime.Now;
                     TimeSpan localZoneOffset = localZone.GetUtcOffset(now);
 
-                    DateTime signTimeLocal = m_seseal_signtime.AddHours(localZoneOffset.Hours);
+                    DateTime signTimeLocal = m_seseal_signtime.Add(localZoneOffset);
 
                     return signTimeLocal.ToString(format);
 
@@ -1136,7 +1136,7 @@ namespace TalmeVio
                 DateTime now = DateTime.Now;
                 TimeSpan localZoneOffset = localZone.GetUtcOffset(now);
 
-                DateTime signTimeLocal = m_timeStampTime.Value.AddHours(localZoneOffset.Hours);
+                DateTime signTimeLocal = m_timeStampTime.Value.Add(localZoneOffset);
 
                 return signTimeLocal.ToString(format);
             }

@@ -20,6 +20,9 @@ namespace TalmeVio.Tests
         static readonly TestEnvironment env = TestEnvironment.Instance;
         static readonly string dir = Directory.CreateDirectory(Path.Combine(env.Root, "multipage")).FullName;
         static readonly byte[] Five = SignatureCreatorTests.Pdf(0, false, "one", "two", "three", "four", "five");
+        static readonly byte[] Twelve = SignatureCreatorTests.Pdf(0, false, Enumerable.Range(1, 12).Select(i => "page " + i).ToArray());
+        // Over more than 10 pages: 20% of the seal on the first and last page, 60% shared by the ten between.
+        static readonly int[] TwelveWidths = { 24, 7, 7, 7, 7, 7, 7, 7, 7, 7, 7, 24 };
 
         // A ring on transparent ground, w x h, PNG as Base64.
         static string Seal(int w, int h)
@@ -84,6 +87,11 @@ namespace TalmeVio.Tests
             Assert.All(pieces, p => Assert.Equal(new[] { 595f, 842 - 100f, 842 - 220f }, new[] { p.rect[2], p.rect[3], p.rect[1] }));
             Assert.Equal(new[] { 16f, 16f, 16f, 36f, 36f }, pieces.Select(p => p.rect[2] - p.rect[0]).OrderBy(w => w));
 
+            sc = Creator(Twelve);
+            output = Temp();
+            Assert.Equal(0, sc.AcrossPageSeal(output, 1, -1, 0, 100, 1, Seal(120, 120), 120, 120));
+            Assert.Equal(TwelveWidths.Select(w => (float)w), Pieces(File.ReadAllBytes(output)).OrderBy(p => p.page).Select(p => p.rect[2] - p.rect[0]));
+
             sc = Creator(Five);
             Assert.Equal(-1, sc.AcrossPageSeal(Temp(), 2, 7, 0, 100, 2, Seal(120, 120), 120, 120));
             Assert.Equal("(WELTANO)骑缝章,结束页码超出文档总页数。", sc.GetErrorMsg());
@@ -116,6 +124,11 @@ namespace TalmeVio.Tests
             Assert.Equal(new[] { 72, 32, 32, 32, 72 }, strips.Select(s => s.width));
             Assert.All(strips, s => Assert.Equal(new[] { 595, 200, 120 }, new[] { s.x + s.width, s.y, s.height }));
             Assert.All(strips, s => Assert.Equal(120, new Bitmap(new MemoryStream(s.image)).Height));
+
+            // Beyond 10 pages the strips are those that AcrossPageSeal draws, cut from the picture as wide as they are drawn.
+            strips = Creator(Twelve).CrossPageSplit(1, Seal(120, 120), 1, -1, 0, 200, -1, -1);
+            Assert.Equal(TwelveWidths, strips.Select(s => s.width));
+            Assert.InRange(new Bitmap(new MemoryStream(strips[11].image)).Width, 23, 24);
 
             Assert.Null(sc.CrossPageSplit(2, Seal(240, 120), 1, -1, 0, 200, -1, -1));
             Assert.Equal("(WELTANO)暂不支持的切割类型", sc.GetErrorMsg());

@@ -64,9 +64,10 @@ namespace TalmeVio.Tests
         }
 
         [Fact]
-        public void SesSealedPdfVerifiesThroughSignatureVerifier()
+        public void SesSealedPdfVerifiesThroughSignatureVerifier() => TestEnvironment.InZone("Asia/Kolkata", () =>
         {
             var env = TestEnvironment.Instance;
+            DateTime before = DateTime.Now.AddSeconds(-1);
             string pdf = MakeSealedPdf(2, "TSA_KEY=" + env.TsaKey, "TSA_CERT=" + env.TsaCert);
             var verifier = new SignatureVerifier();
             verifier.SetVerifyPDF(pdf, "");
@@ -77,12 +78,13 @@ namespace TalmeVio.Tests
             Assert.Equal(Convert.ToBase64String(SealOf(pdf)), verifier.GetSESealEncode());
             Assert.Equal("SM3", verifier.GetHashAlgorithm());
             Assert.Equal(Convert.ToBase64String(TestEnvironment.Der(env.Sm2Cert)), verifier.GetSignCert().Replace("\r", "").Replace("\n", ""));
-            Assert.Equal(DateTime.UtcNow.Year.ToString(), verifier.GetSignDate("yyyy"));
+            // The seal's time, in a zone half an hour off the hour, is the local time of the moment sealed.
+            Assert.InRange(DateTime.Parse(verifier.GetSignDate("yyyy-MM-dd HH:mm:ss")), before, DateTime.Now);
             Assert.True(verifier.hasTimestamp());
             Assert.True(verifier.IsTimestampValid());
             Assert.NotEmpty(verifier.GetTimestampToken());
             verifier.Close();
-        }
+        });
 
         [Fact]
         public void GmT0031SealVerifiesWithoutTimeStamp()

@@ -121,6 +121,11 @@ namespace TalmeVio.Tests
             AssertSigned(File.ReadAllBytes(saved + "2"), 2);
             // The signature data are the bytes appended to the document as it was loaded.
             Assert.Equal(File.ReadAllBytes(saved + "2").Skip(Doc.Length), Convert.FromBase64String(sc.GetSignatureDataBase64()));
+            // An invisible seal needs no picture.
+            SignatureCreator hidden = Creator(Doc);
+            hidden.SetVisible(false);
+            Ok(hidden, hidden.SealPosition("", 1, 100, 100, 80, 80, "", ""));
+            AssertSigned(hidden.GetLastSignBytes(), 1);
 
             Assert.Equal(-1, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal3", Seal()));
             Assert.Contains("保存签名的文件已存在", sc.GetErrorMsg());

@@ -62,6 +62,23 @@ namespace TalmeVio.Tests
             }
         }
 
+        // Runs body with this process's local time zone set to tz (test collections run one at a time).
+        public static void InZone(string tz, Action body)
+        {
+            string old = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                body();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", old);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         // A PDF file of the given objects (object i + 1 is objs[i], the catalog first), with its xref table.
         public static byte[] PdfOf(System.Collections.Generic.IList<string> objs)
         {

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
@@ -224,6 +226,14 @@ namespace TalmeVio.Tests
             File.WriteAllText(html, string.Concat(Enumerable.Range(1, 60).Select(i => "<p>line " + i + "</p>")));
             Assert.Equal(Succeeded, util.Html2Pdf(html, pdf, font));
             Assert.Matches(@"Pages:\s+2\n", TestEnvironment.Run("pdfinfo", "\"" + pdf + "\""));
+
+            // A second font draws with its own glyphs and widths: in a monospaced one, every word of five is as wide.
+            File.WriteAllText(html, "<p>iiiii MMMMM</p>");
+            Assert.Equal(Succeeded, util.Html2Pdf(html, pdf, "/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf"));
+            var words = Regex.Matches(TestEnvironment.Run("pdftotext", "-bbox \"" + pdf + "\" -"), "xMin=\"([\\d.]+)\".*xMax=\"([\\d.]+)\"")
+                .Cast<Match>().Select(m => double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) - double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToList();
+            Assert.Equal(2, words.Count);
+            Assert.Equal(words[0], words[1], 1);
 
             Assert.Equal(Failed, util.Html2Pdf(html, pdf, "NoSuchFont.ttf"));
         }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace TalmeVio.Tests
@@ -67,27 +69,50 @@ namespace TalmeVio.Tests
             return verifier;
         }
 
+        // Signed and read in a zone half an hour off the hour: the dates are the local time of the moment.
         [Fact]
-        public void TimeStampedSignatureWithRevocationInfoVerifiesAtEachLevelAndReportsWhatWasPut()
+        public void TimeStampedSignatureWithRevocationInfoVerifiesAtEachLevelAndReportsWhatWasPut() => TestEnvironment.InZone("Asia/Kolkata", () =>
         {
+            DateTime before = DateTime.Now.AddSeconds(-1);
             SignatureVerifier verifier = Verifier(Signed(Servers.Good, Servers.Good));
-            string today = DateTime.Now.ToString("yyyy-MM-dd");
             for (int level = 1; level <= 4; level++)
                 Assert.True(1 == verifier.VerifySignatureByNum(1, level), level + ": " + verifier.GetErrorMsg());
             Assert.Equal(TestEnvironment.RsaCN, verifier.GetSignName());
             Assert.Equal(RsaCertB64, verifier.GetSignCert());
-            Assert.Equal(today, verifier.GetSignDate("yyyy-MM-dd"));
+            Assert.InRange(DateTime.Parse(verifier.GetSignDate("yyyy-MM-dd HH:mm:ss")), before, DateTime.Now);
             Assert.Equal("SHA256", verifier.GetHashAlgorithm());
             Assert.True(verifier.hasTimestamp());
-            Assert.Equal(today, verifier.GetTimestampDate("yyyy-MM-dd"));
+            Assert.InRange(DateTime.Parse(verifier.GetTimestampDate("yyyy-MM-dd HH:mm:ss")), before, DateTime.Now);
             Assert.True(verifier.hasRevokeInfo());
             Assert.Equal(1, verifier.GetRevokeStatus());
+        });
+
+        // The last signature of pdf signed again by openssl under another /SubFilter (padded to the old name's length).
+        static string WithSubFilter(string pdf, string subFilter)
+        {
+            var latin1 = Encoding.GetEncoding("ISO-8859-1");
+            byte[] bytes = File.ReadAllBytes(pdf);
+            string text = latin1.GetString(bytes);
+            const string adbe = "/adbe.pkcs7.detached";
+            latin1.GetBytes(("/" + subFilter).PadRight(adbe.Length)).CopyTo(bytes, text.LastIndexOf(adbe));
+            GroupCollection range = Regex.Match(text.Substring(text.LastIndexOf("/ByteRange")), @"\[\s*0\s+(\d+)\s+(\d+)\s+(\d+)").Groups;
+            int b = int.Parse(range[1].Value), c = int.Parse(range[2].Value), d = int.Parse(range[3].Value);
+            string data = TempFile(), cms = TempFile();
+            File.WriteAllBytes(data, bytes.Take(b).Concat(bytes.Skip(c).Take(d)).ToArray());
+            TestEnvironment.Run("openssl", $"cms -sign -binary -md sha256 -outform DER -in \"{data}\" -signer \"{Env.RsaCert}\" -inkey \"{Env.RsaKey}\" -out \"{cms}\"");
+            latin1.GetBytes(BitConverter.ToString(File.ReadAllBytes(cms)).Replace("-", "").PadRight(c - b - 2, '0')).CopyTo(bytes, b + 1);
+            File.WriteAllBytes(pdf, bytes);
+            return pdf;
         }
 
-        [Fact]
-        public void PlainSignatureVerifiesWithoutTimeStampOrRevocationInfo()
+        [Theory]
+        [InlineData("adbe.pkcs7.detached")]
+        [InlineData("GM.sm2cms.detached")]
+        public void PlainSignatureVerifiesWithoutTimeStampOrRevocationInfo(string subFilter)
         {
-            SignatureVerifier verifier = Verifier(Signed(null, null));
+            string pdf = Signed(null, null);
+            SignatureVerifier verifier = Verifier(subFilter == "adbe.pkcs7.detached" ? pdf : WithSubFilter(pdf, subFilter));
+            Assert.Equal(1, verifier.GetSignaturesCount());
             for (int level = 1; level <= 3; level++)
                 Assert.True(1 == verifier.VerifySignatureByNum(1, level), level + ": " + verifier.GetErrorMsg());
             Assert.Equal(1, verifier.fileIntegrityVerfiy);

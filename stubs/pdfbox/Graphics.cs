@@ -231,7 +231,7 @@ namespace org.apache.pdfbox.pdmodel.font
 
         private PDType0Font(byte[] ttf)
         {
-            font = BaseFont.CreateFont("font.ttf", BaseFont.IDENTITY_H, BaseFont.NOT_EMBEDDED, true, ttf, null);
+            font = BaseFont.CreateFont("font.ttf", BaseFont.IDENTITY_H, BaseFont.NOT_EMBEDDED, false, ttf, null);
             var fd = new COSDictionary();
             fd.Put(PdfName.TYPE, PdfName.Fontdescriptor);
             fd.Put(PdfName.Fontname, new PdfName("EmbeddedFont"));

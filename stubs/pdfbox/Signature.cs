@@ -74,7 +74,8 @@ namespace org.apache.pdfbox.pdmodel.interactive.digitalsignature
         {
             string m = dict.GetText(PdfName.M);
             if (m == null) return null;
-            DateTime t = PdfDate.Decode(m);
+            // iTextSharp's decoder gives the moment in UTC, though it marks the result local.
+            DateTime t = DateTime.SpecifyKind(PdfDate.Decode(m), DateTimeKind.Utc).ToLocalTime();
             var cal = java.util.Calendar.getInstance();
             cal.time = t;
             return cal;
