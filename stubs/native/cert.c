@@ -68,13 +68,6 @@ WT_API wt_cert *WeltanoPKICertNewCert(const unsigned char *data, int len)
     return c;
 }
 
-WT_API wt_cert *weltano_cert_new(const unsigned char *data, int len, void *errctx)
-{
-    return WeltanoPKICertNewCert(data, len);
-}
-
-WT_API void weltano_cert_free(void *cert) { wt_cert_unref(wt_check(cert, WT_T_CERT)); }
-
 WT_API int WeltanoPKICertFreeCert(void *cert)
 {
     wt_cert *c = wt_check(cert, WT_T_CERT);

@@ -232,14 +232,6 @@ WT_API int WeltanoPKICryptoGetType(void *dev)
     return d ? d->type : wt_fail(WT_ERR_HANDLE, "not a device");
 }
 
-WT_API int WeltanoPKICryptoGetSerialNumber(void *dev, char **sn)
-{
-    wt_device *d = wt_check(dev, WT_T_DEVICE);
-    if (!d || !sn) return wt_fail(WT_ERR_HANDLE, "not a device");
-    *sn = wt_strout(d->serial);
-    return WT_OK;
-}
-
 WT_API int WeltanoPKICryptoGetPwdRetryNum(void *dev, int type, int *retries)
 {
     wt_device *d = wt_check(dev, WT_T_DEVICE);
@@ -257,19 +249,6 @@ WT_API int WeltanoPKICryptoVerifyPwd(void *dev, int type, const unsigned char *p
     free(p);
     if (retries) *retries = d->retries;
     return rv;
-}
-
-/* type -1 = any; sn NULL = the first device of that type. */
-WT_API int WeltanoPKICryptoFindDevice(int type, const unsigned char *sn, int flag, wt_device **dev)
-{
-    char *want = wt_cstr(sn);
-    wt_devset *s = devices_list(type);
-    *dev = NULL;
-    for (int i = 0; i < s->n && !*dev; i++)
-        if (!want || !*want || !strcmp(want, s->items[i]->serial)) { *dev = s->items[i]; (*dev)->h.refs++; }
-    WeltanoPKICryptoFreeDevices(s);
-    free(want);
-    return *dev ? WT_OK : wt_fail(WT_ERR_NOTFOUND, "no such device");
 }
 
 WT_API int WeltanoPKICryptoGetKeypairCount(void *dev)
@@ -293,28 +272,6 @@ WT_API wt_keypair *WeltanoPKICryptoGetKeypair(void *dev, int index)
     for (int i = 0; i < n; i++) free(files[i]);
     free(files);
     return kp;
-}
-
-/* The key pair named label (PKCS#12 file name without .p12) on device sn, opened with pwd. */
-WT_API int WeltanoPKICryptoFindKeypairEx(int devType, const unsigned char *sn, int flag, const unsigned char *pwd,
-                                         int keyPairType, const unsigned char *label, wt_keypair **kp)
-{
-    wt_device *d;
-    *kp = NULL;
-    if (WeltanoPKICryptoFindDevice(devType, sn, flag, &d) != WT_OK) return WT_ERR_NOTFOUND;
-    char *p = wt_cstr(pwd), *l = wt_cstr(label), **files;
-    int rv = p ? device_check_pin(d, p) : WT_OK;
-    int n = device_p12s(d, &files);
-    for (int i = 0; i < n; i++) {
-        const char *base = strrchr(files[i], '/') + 1;
-        if (rv == WT_OK && !*kp && (!l || !*l || (!strncmp(base, l, strlen(l)) && !strcmp(base + strlen(l), ".p12"))))
-            *kp = keypair_load(d, files[i], d->pin);
-        free(files[i]);
-    }
-    free(files); free(p); free(l);
-    device_free(d);
-    if (rv == WT_OK && !*kp) rv = wt_fail(WT_ERR_NOTFOUND, "no such key pair");
-    return rv;
 }
 
 WT_API int WeltanoPKICryptoFreeKeypair(void *keypair)

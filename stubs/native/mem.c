@@ -1,5 +1,4 @@
-/* Stand-in for the memory, error and blob entry points of WELTANO_CRYPTO/WELTANO_UTIL (group G1) and the
-   WELTANO_UTIL time getters. */
+/* Stand-in for the memory, error and blob entry points of WELTANO_CRYPTO/WELTANO_UTIL (group G1). */
 #include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -95,19 +94,6 @@ const char *wt_home(void)
     return h && *h ? h : "/var/lib/weltano";
 }
 
-int wt_time_set(wt_time *t, const ASN1_TIME *a)
-{
-    memset(t, 0, sizeof *t);
-    t->magic = WT_T_TIME;
-    if (!a || !ASN1_TIME_to_tm(a, &t->tm)) return 0;
-    const char *s = (const char *)ASN1_STRING_get0_data(a), *dot = strchr(s, '.');
-    if (dot) {
-        long scale = 100000000;
-        for (dot++; *dot >= '0' && *dot <= '9' && scale; dot++, scale /= 10) t->ns += (*dot - '0') * scale;
-    }
-    return 1;
-}
-
 WT_API void WeltanoPKICryptoFreeMemory(void *p) { free(p); }
 WT_API void *WeltanoPKICryptoAllocMemory(int n) { return malloc(n > 0 ? n : 1); }
 WT_API int WeltanoPKIGetLastError(void) { return last_code; }
@@ -125,23 +111,9 @@ WT_API char *WeltanoPKIGetErrorMsg(int code)
     return wt_strout(buf);
 }
 
-WT_API char *WeltanoPKIGetErrorMessage(void) { return WeltanoPKIGetErrorMsg(last_code); }
-
-WT_API void *weltano_err_ctx_new(void) { return wt_alloc(sizeof(int)); }
-WT_API void weltano_err_ctx_free(void *ctx) { free(ctx); }
-
 WT_API void weltano_data_blob_free(wt_blob *b)
 {
     if (!b) return;
     free(b->data);
     free(b);
 }
-
-static wt_time *tm_of(void *t) { return wt_check(t, WT_T_TIME); }
-WT_API int weltano_time_getyear(void *t) { return tm_of(t) ? tm_of(t)->tm.tm_year + 1900 : -1; }
-WT_API int weltano_time_getmonth(void *t) { return tm_of(t) ? tm_of(t)->tm.tm_mon + 1 : -1; }
-WT_API int weltano_time_getday(void *t) { return tm_of(t) ? tm_of(t)->tm.tm_mday : -1; }
-WT_API int weltano_time_gethour(void *t) { return tm_of(t) ? tm_of(t)->tm.tm_hour : -1; }
-WT_API int weltano_time_getminute(void *t) { return tm_of(t) ? tm_of(t)->tm.tm_min : -1; }
-WT_API int weltano_time_getsecond(void *t) { return tm_of(t) ? tm_of(t)->tm.tm_sec : -1; }
-WT_API int64_t weltano_time_getns(void *t) { return tm_of(t) ? tm_of(t)->ns : -1; }

@@ -350,5 +350,3 @@ WT_API int WeltanoPKIUIDisplayCert(void *parent, void *cert)
     X509_print_fp(stderr, c->x509);
     return WT_OK;
 }
-
-WT_API void *WeltanoPKICertToMsCertContext(void *cert) { return NULL; }

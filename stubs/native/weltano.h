@@ -5,7 +5,6 @@
 
 #include <stdint.h>
 #include <stddef.h>
-#include <time.h>
 #include <openssl/evp.h>
 #include <openssl/x509.h>
 #include <openssl/cms.h>
@@ -98,11 +97,6 @@ typedef struct {
     void *vstate;
     void (*vstate_free)(void *);
 } wt_signeddata;
-
-/* Time object (CRL thisUpdate/nextUpdate ...), read by the weltano_time_* getters; owned by its parent. */
-typedef struct { uint32_t magic; struct tm tm; long ns; } wt_time;
-#define WT_T_TIME 0x5743ff01
-int wt_time_set(wt_time *t, const ASN1_TIME *a);       /* fills t from a; 1 or 0 */
 
 /* helpers (mem.c) */
 void wt_set_error(int code, const char *fmt, ...);
