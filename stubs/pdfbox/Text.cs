@@ -8,10 +8,8 @@ namespace org.apache.pdfbox.text
     // One character: X from the left and Y (its baseline) from the top of the page, in points.
     public class TextPosition
     {
-        private readonly string unicode;
         private readonly float x, y;
-        internal TextPosition(string unicode, float x, float y) { this.unicode = unicode; this.x = x; this.y = y; }
-        public string getUnicode() => unicode;
+        internal TextPosition(float x, float y) { this.x = x; this.y = y; }
         public float getXDirAdj() => x;
         public float getYDirAdj() => y;
     }
@@ -43,7 +41,7 @@ namespace org.apache.pdfbox.text
                         baseline = l.StartBaseLine.Y;
                         line.Append(l.Value);
                         foreach (char c in l.Value)
-                            positions.add(new TextPosition(c.ToString(), (float)l.StartBaseLine.X, (float)(page.Height - l.StartBaseLine.Y)));
+                            positions.add(new TextPosition((float)l.StartBaseLine.X, (float)(page.Height - l.StartBaseLine.Y)));
                     }
                     Flush(text, line, ref positions);
                 }
