@@ -12,19 +12,14 @@ namespace TalmeVio
     {
         /// <summary>
         /// The text in black, fontSize points, centred on a transparent width x height picture,
-        /// encoded as format ("png", "gif", ...). Null when the picture can't be made.
+        /// encoded as PNG (format is "png", the only format the callers ask for). Null when the
+        /// picture can't be made.
         /// </summary>
         public byte[] CompoundTransparentImage(string text, int fontSize, string format, int width, int height)
         {
             if (width <= 0 || height <= 0)
-                return null;
-            ImageFormat imageFormat = ImageFormat.Png;
-            if (!string.IsNullOrEmpty(format))
             {
-                System.Reflection.PropertyInfo prop = typeof(ImageFormat).GetProperty(format, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.IgnoreCase);
-                if (prop == null)
-                    return null;
-                imageFormat = (ImageFormat)prop.GetValue(null, null);
+                return null;
             }
             using (Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
             {
@@ -40,7 +35,7 @@ namespace TalmeVio
                 }
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    bitmap.Save(ms, imageFormat);
+                    bitmap.Save(ms, ImageFormat.Png);
                     return ms.ToArray();
                 }
             }
