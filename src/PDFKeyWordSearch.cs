@@ -12,11 +12,11 @@ namespace TalmeVio
     /// </summary>
     class PDFKeyWordSearch
     {
-        readonly PDDocument m_doc;
-        readonly string m_keyword;
-        int m_pageNumber;
-        readonly HashSet<int> m_searchedPages = new HashSet<int>();
-        readonly List<PdfPosition> m_positions = new List<PdfPosition>();
+        private readonly PDDocument m_doc;
+        private readonly string m_keyword;
+        private int m_pageNumber;
+        private readonly HashSet<int> m_searchedPages = new HashSet<int>();
+        private readonly List<PdfPosition> m_positions = new List<PdfPosition>();
 
         public PDFKeyWordSearch(PDDocument doc, java.lang.StringBuilder keyword, int pageNumber)
         {
@@ -41,7 +41,7 @@ namespace TalmeVio
             }
         }
 
-        void SearchPage(int page)
+        private void SearchPage(int page)
         {
             if (string.IsNullOrEmpty(m_keyword) || page < 1 || page > m_doc.getNumberOfPages())
                 return;
@@ -52,11 +52,11 @@ namespace TalmeVio
         }
 
         // Every place in a line where the keyword starts, at its first character.
-        sealed class Stripper : PDFTextStripper
+        private class Stripper : PDFTextStripper
         {
-            readonly PDFKeyWordSearch m_search;
+            private readonly PDFKeyWordSearch m_search;
 
-            internal Stripper(PDFKeyWordSearch search) { m_search = search; }
+            public Stripper(PDFKeyWordSearch search) { m_search = search; }
 
             protected override void writeString(string text, java.util.List textPositions)
             {

@@ -63,7 +63,9 @@ namespace TalmeVio
             standardLen = 0;
             IntPtr funcaddr = GetExport("WeltanoSignedDataTransformToStandardSignedData");
             if (funcaddr == IntPtr.Zero)
+            {
                 return false;
+            }
 
             _dllWeltanoSignedDataTransformToStandardSignedData func = (_dllWeltanoSignedDataTransformToStandardSignedData)Marshal.GetDelegateForFunctionPointer(funcaddr, typeof(_dllWeltanoSignedDataTransformToStandardSignedData));
             if (func(data, dataLen, out standard, out standardLen) == 0 || standard == IntPtr.Zero)
@@ -79,7 +81,9 @@ namespace TalmeVio
         {
             IntPtr funcaddr = GetExport("WeltanoSignedDataTransformFreeMemory");
             if (funcaddr == IntPtr.Zero)
+            {
                 return;
+            }
 
             _dllWeltanoSignedDataTransformFreeMemory func = (_dllWeltanoSignedDataTransformFreeMemory)Marshal.GetDelegateForFunctionPointer(funcaddr, typeof(_dllWeltanoSignedDataTransformFreeMemory));
             func(mem);
@@ -88,10 +92,14 @@ namespace TalmeVio
         IntPtr GetExport(string name)
         {
             if (m_hModule == IntPtr.Zero && !string.IsNullOrEmpty(m_dllPath))
+            {
                 m_hModule = LoadLibraryEx(m_dllPath, 0, WITH_ALTERED_SEARCH_PATH);
+            }
 
             if (m_hModule == IntPtr.Zero)
+            {
                 return IntPtr.Zero;
+            }
 
             return GetProcAddress(m_hModule, name);
         }

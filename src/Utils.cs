@@ -25,7 +25,9 @@ namespace TalmeVio
         public static byte[] GetByteArray(IntPtr p, int len)
         {
             if (p == IntPtr.Zero || len <= 0)
+            {
                 return new byte[0];
+            }
             byte[] bytes = new byte[len];
             Marshal.Copy(p, bytes, 0, len);
             return bytes;
@@ -35,7 +37,9 @@ namespace TalmeVio
         public static string GetUtf8String(IntPtr p)
         {
             if (p == IntPtr.Zero)
+            {
                 return "";
+            }
             int len = 0;
             while (Marshal.ReadByte(p, len) != 0)
                 len++;
@@ -46,7 +50,9 @@ namespace TalmeVio
         public static byte[] Utf8Encode(string s)
         {
             if (s == null)
+            {
                 return null;
+            }
             int count = Encoding.UTF8.GetByteCount(s);
             byte[] bytes = new byte[count + 1];
             Encoding.UTF8.GetBytes(s, 0, s.Length, bytes, 0);
@@ -99,7 +105,9 @@ namespace TalmeVio
             int hashLen;
             int ret = WeltanoPKICryptoHash(HASH_ALGO_SM3, data, data.Length, out hash, out hashLen);
             if (ret != 1)
+            {
                 throw new Exception(FormatErrorMsg.ErrorMsg("SM3 Hash失败(" + ret + ")"));
+            }
             try
             {
                 return HexEncode(false, GetByteArray(hash, hashLen));
@@ -115,7 +123,9 @@ namespace TalmeVio
         {
             java.util.List fields = doc.getSignatureFields();
             if (fields == null || fields.size() == 0)
+            {
                 return null;
+            }
             return (PDSignatureField)fields.get(fields.size() - 1);
         }
 
@@ -132,10 +142,14 @@ namespace TalmeVio
         public static byte[] getBitmapStream(java.awt.image.RenderedImage image)
         {
             if (image == null)
+            {
                 return null;
+            }
             java.io.ByteArrayOutputStream encoded = new java.io.ByteArrayOutputStream();
             if (!javax.imageio.ImageIO.write(image, "png", encoded))
+            {
                 return null;
+            }
             using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(new System.IO.MemoryStream(encoded.toByteArray())))
             {
                 int width = bitmap.Width, height = bitmap.Height;
@@ -175,17 +189,23 @@ namespace TalmeVio
         private static java.awt.image.RenderedImage FirstImage(org.apache.pdfbox.pdmodel.PDResources resources, int depth)
         {
             if (resources == null || depth > 8)
+            {
                 return null;
+            }
             foreach (org.apache.pdfbox.cos.COSName name in resources.getXObjectNames())
             {
                 var xobject = resources.getXObject(name);
                 if (xobject is org.apache.pdfbox.pdmodel.graphics.image.PDImageXObject image)
+                {
                     return image.getImage();
+                }
                 if (xobject is org.apache.pdfbox.pdmodel.graphics.form.PDFormXObject form)
                 {
                     java.awt.image.RenderedImage found = FirstImage(form.getResources(), depth + 1);
                     if (found != null)
+                    {
                         return found;
+                    }
                 }
             }
             return null;
