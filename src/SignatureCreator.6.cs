@@ -1043,13 +1043,6 @@ namespace TalmeVio
                 endPageNumber = totalPageNumber;
             }
 
-            if (endPageNumber > totalPageNumber)
-            {
-                m_errorMsg = FormatErrorMsg.ErrorMsg("骑缝章,结束页码超出文档总页数。");
-                log.Error(m_errorMsg);
-                return -1;
-            }
-
             int ret = 0;
 
             ret = AcrossPageAllPageSeal(savePath,

@@ -680,7 +680,7 @@ namespace TalmeVio
                     perCrossPageSealItem.m_yPos = yPos;
                     perCrossPageSealItem.m_QxImage = null;
                     perCrossPageSealItem.m_pageNum = pages[i];
-                    // the signature's own field is item 0 (the page SealPosition signs); the others are copied from it
+                    // Item 0 is the signature page, which SealPosition signs; the other pages follow in the list's order.
                     m_BathPageSeallists.Insert(pages[i] == signaturePage ? 0 : m_BathPageSeallists.Count, perCrossPageSealItem);
                 }
 

@@ -734,7 +734,7 @@ namespace TalmeVio
 				//所有页面使用相同的坐标位置
 				for (int i = 1; i < m_CrossPageSeallists.Count; i++)
 				{
-					// the strips keep their x at the right edge of their page (each strip has its own width)
+					// Only y is set: each strip's x is at the right edge of its page, for its own width.
 					m_CrossPageSeallists[i].m_yPos = (int)yPos;
 				}
 			}

@@ -700,7 +700,6 @@ namespace TalmeVio
         {
             log.Info("SetSignPDF,文件路径:" + path);
             m_fileAccessPwd = pwd;
-            m_filePath = path;
             // Reset first so a failed load never leaves the Loaded status of an earlier document.
             m_fileStatus = PdfFileStatus.NotLoaded;
             m_signaturedPDFpath = "";
@@ -722,7 +721,6 @@ namespace TalmeVio
         {
             log.Info("SetDocument,文件路径:" + path);
             m_fileAccessPwd = pwd;
-            m_filePath = path;
             // Marked Loaded without inspecting pdfDoc. The caller must pass an opened document.
             m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = "";

@@ -638,7 +638,7 @@ namespace TalmeVio
             item.m_revokeStatus = m_revokeStatus;
         }
 
-        //命中缓存时恢复该签名的属性，而不是沿用上一个验证的签名的属性
+        //命中缓存时恢复该签名自己的属性
         private void TakeAttributes(SignatureFieldVerifyItemCache item)
         {
             m_signCertEncode = item.m_signCertEncode;

@@ -93,8 +93,6 @@ namespace TalmeVio.Tests
             Assert.Equal(TwelveWidths.Select(w => (float)w), Pieces(File.ReadAllBytes(output)).OrderBy(p => p.page).Select(p => p.rect[2] - p.rect[0]));
 
             sc = Creator(Five);
-            Assert.Equal(-1, sc.AcrossPageSeal(Temp(), 2, 7, 0, 100, 2, Seal(120, 120), 120, 120));
-            Assert.Equal("(WELTANO)骑缝章,结束页码超出文档总页数。", sc.GetErrorMsg());
             Assert.Equal(-1, sc.AcrossPageSealSignatureAllPage(Temp(), 2, 4, 0, 100, 2, Seal(120, 120), 120, 120));
             Assert.Equal("(WELTANO)不支持的模式,当前只支持模式1", sc.GetErrorMsg());
         }

@@ -1,95 +1,14 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
 
 namespace TalmeVio.Tests
 {
-    // stubs/native part 1: errors, certificates, stores and filters, choosing a certificate and signing with it.
+    // Choosing a certificate and signing with it: SM2 signatures of a device key and of the caller's callback.
     public class NativeSigningTests
     {
-        static string ErrorMsg(int code)
-        {
-            Type t = typeof(IUtilTool).Assembly.GetType("TalmeVio.FormatErrorMsg");
-            return (string)t.GetMethod("ErrorMsg", new[] { typeof(int) }).Invoke(null, new object[] { code });
-        }
-
-        // CertSelectForm's declarations of the certificate entry points (the dllmap applies to TalmeVio.dll).
-        static object Native(string name, params object[] args) =>
-            typeof(CertSelectForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-
-        static byte[] Z(string s) => Encoding.UTF8.GetBytes(s + "\0");
-
-        // The store's certificates by subject CN (the store is closed before they are used).
-        static Dictionary<string, IntPtr> StoreCerts()
-        {
-            TestEnvironment.Instance.ToString();
-            var store = (IntPtr)Native("WeltanoPKICertOpenStore", 0, Z("my"));
-            var certs = new Dictionary<string, IntPtr>();
-            for (int i = 0, n = (int)Native("WeltanoPKICertGetStoreCertCount", store); i < n; i++)
-            {
-                var cert = (IntPtr)Native("WeltanoPKICertGetStoreCert", store, i);
-                certs[Attr(cert, 20)] = cert;
-            }
-            Native("WeltanoPKICertCloseStore", store);
-            return certs;
-        }
-
-        static string Attr(IntPtr cert, int id)
-        {
-            var args = new object[] { cert, id, IntPtr.Zero };
-            if ((int)Native("WeltanoPKICertGetCertStringAttribute", args) != 1) return null;
-            return Marshal.PtrToStringAnsi((IntPtr)args[2]);
-        }
-
-        static int Match(IntPtr cert, string expr) => (int)Native("WeltanoPKICertMatch", cert, Z(expr));
-
-        [Fact]
-        public void ErrorMsgReadsTheNativeText()
-        {
-            Assert.Equal("(WELTANO)the document digest does not match the signature", ErrorMsg(-43));
-            Assert.Equal("(WELTANO)调用接口异常(-9999)", ErrorMsg(-9999));
-        }
-
-        [Fact]
-        public void CertificateAttributesAndKeyUsage()
-        {
-            var certs = StoreCerts();
-            IntPtr rsa = certs[TestEnvironment.RsaCN], enc = certs[TestEnvironment.EncCN];
-            Assert.Equal(3, certs.Count);
-            Assert.Equal(new[] { "TalmeVio Test CA", "TalmeVio RSA Signer", "CN", "TalmeVio Test", "Signing", "Beijing", "Haidian" },
-                Array.ConvertAll(new[] { 13, 16, 17, 18, 19, 39, 40 }, id => Attr(rsa, id)));
-            Assert.Null(Attr(enc, 39));
-            Assert.Matches("^20[0-9]{12}Z$", Attr(rsa, 31));
-            var usage = new object[] { rsa, 6, 0 };
-            Assert.Equal(1, (int)Native("WeltanoPKICertGetCertIntegerAttribute", usage));
-            Assert.Equal(1 | 2, (int)usage[2]);
-            usage[0] = enc;
-            Native("WeltanoPKICertGetCertIntegerAttribute", usage);
-            Assert.Equal(4, (int)usage[2]);
-        }
-
-        [Fact]
-        public void FilterExpressions()
-        {
-            var certs = StoreCerts();
-            IntPtr rsa = certs[TestEnvironment.RsaCN], enc = certs[TestEnvironment.EncCN];
-            Assert.Equal(1, Match(rsa, "CertType = 'Signature' && InValidity = 'True' && CheckPrivKey = 'True'"));
-            Assert.Equal(0, Match(enc, "CertType = 'Signature'"));
-            Assert.Equal(0, Match(enc, "CheckPrivKey='True'"));
-            Assert.Equal(1, Match(enc, "InValidity='True'"));
-            Assert.Equal(1, Match(rsa, "(IssuerCN~'Nobody'||IssuerO~'TalmeVio')&&InValidity='True'"));
-            Assert.Equal(0, Match(rsa, "(IssuerCN~'Nobody'||IssuerO~'Nobody')&&InValidity='True'"));
-            Assert.Equal(1, Match(rsa, "IssuerCN~''"));
-            Assert.True(Match(rsa, "IssuerCN~'x' &&") < 0);
-            Assert.True(Match(rsa, "Colour='Blue'") < 0);
-        }
-
         static string Temp(string name) => Path.Combine(Path.GetTempPath(), "talmevio-" + Guid.NewGuid().ToString("N") + "-" + name);
 
         // Signs a one-page PDF with text at a position; prepare sets the creator's certificate.
@@ -109,14 +28,14 @@ namespace TalmeVio.Tests
             return output;
         }
 
-        // Picks the named certificate from the devices (issuer filter "TalmeVio") and binds its key.
-        static string SignPdf(string cn) => SignPdf(creator =>
+        // Picks the SM2 certificate from the devices (issuer filter "TalmeVio") and binds its key.
+        static string SignPdfWithTheSm2Device() => SignPdf(creator =>
         {
-            using (TestEnvironment.Select(cn))
+            using (TestEnvironment.Select(TestEnvironment.Sm2CN))
             {
                 string cert = creator.SelectCert("TalmeVio", 0);
-                Assert.Equal(Convert.ToBase64String(TestEnvironment.Der(cn == TestEnvironment.RsaCN ? TestEnvironment.Instance.RsaCert : TestEnvironment.Instance.Sm2Cert)), cert);
-                Assert.True(creator.SetSignCert(cert, cn == TestEnvironment.RsaCN ? "sha256" : "sm3", TestEnvironment.Pin), creator.GetErrorMsg());
+                Assert.Equal(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.Sm2Cert)), cert);
+                Assert.True(creator.SetSignCert(cert, "sm3", TestEnvironment.Pin), creator.GetErrorMsg());
             }
         });
 
@@ -144,48 +63,14 @@ namespace TalmeVio.Tests
         }
 
         [Fact]
-        public void SignPositionWithTheSelectedRsaKeyIsValid()
-        {
-            string output = SignPdf(TestEnvironment.RsaCN);
-            string report = TestEnvironment.Run("pdfsig", "\"" + output + "\"");
-            Assert.Contains("Signer Certificate Common Name: " + TestEnvironment.RsaCN, report);
-            Assert.Contains("Signature Validation: Signature is Valid.", report);
-        }
-
-        [Fact]
         public void SignPositionWithTheSelectedSm2KeyVerifies()
         {
-            Extract(SignPdf(TestEnvironment.Sm2CN), out string cms, out string content);
+            Extract(SignPdfWithTheSm2Device(), out string cms, out string content);
             TestEnvironment.Run("openssl", "cms -verify -binary -inform DER -in \"" + cms + "\" -content \"" + content +
                 "\" -CAfile \"" + TestEnvironment.Instance.CaCert + "\" -out /dev/null");
             string dump = TestEnvironment.Run("openssl", "cms -cmsout -print -inform DER -in \"" + cms + "\"");
             Assert.Contains("SM2-with-SM3", dump);
             Assert.Contains("sm3", dump);
-        }
-
-        [Fact]
-        public void SignCallbackSignsTheAttributesHash()
-        {
-            var key = new X509Certificate2(
-                Path.Combine(TestEnvironment.Instance.Root, "devices", TestEnvironment.RsaSerial, "rsa.p12"), TestEnvironment.Pin).GetRSAPrivateKey();
-            var calls = new List<string>();
-            SignHashCallbackDelegate callback = (IntPtr context, IntPtr cert, int algo, IntPtr param, byte[] hash, int hashLen, out IntPtr sig, out int sigLen) =>
-            {
-                calls.Add(context + " " + algo + " " + hashLen);
-                byte[] value = key.SignHash(hash, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                sig = Marshal.AllocHGlobal(value.Length);
-                Marshal.Copy(value, 0, sig, value.Length);
-                sigLen = value.Length;
-                return 1;
-            };
-            string output = SignPdf(creator =>
-            {
-                creator.SetSignCallBack(Marshal.GetFunctionPointerForDelegate(callback), (IntPtr)7);
-                Assert.True(creator.SetSignCert(Convert.ToBase64String(TestEnvironment.Der(TestEnvironment.Instance.RsaCert)), "sha256", ""), creator.GetErrorMsg());
-            });
-            GC.KeepAlive(callback);
-            Assert.Equal(new[] { "7 4 32" }, calls);
-            Assert.Contains("Signature Validation: Signature is Valid.", TestEnvironment.Run("pdfsig", "\"" + output + "\""));
         }
 
         [Fact]

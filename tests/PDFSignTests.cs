@@ -139,13 +139,22 @@ namespace TalmeVio.Tests
         [Fact]
         public void TextSignatureWithoutCustomTextNeedsOnlyTheInstalledFont()
         {
-            // No CustomText set: the signature text is empty, and what stops it here is the font that an
-            // installation puts in the common application data folder, which this machine lacks.
+            // No CustomText set: the signature text is empty, and it draws with the font that an installation
+            // puts in the common application data folder; without that font, the font is the error.
             string dest = Temp("text.pdf");
             PDFSign sign = Signer(Pdf("Approver"), dest);
-            Assert.Equal(Failed, sign.SignField("Approver"));
-            Assert.Contains("SourceHanSansSC-Regular.ttf 字体文件失败", sign.GetErrorMsg());
-            Assert.False(File.Exists(dest));
+            long result = sign.SignField("Approver");
+            if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "weltano", "fonts", "SourceHanSansSC-Regular.ttf")))
+            {
+                Assert.True(Succeeded == result, sign.GetErrorMsg());
+                AssertValidByPdfsig(dest, 1);
+            }
+            else
+            {
+                Assert.Equal(Failed, result);
+                Assert.Contains("SourceHanSansSC-Regular.ttf 字体文件失败", sign.GetErrorMsg());
+                Assert.False(File.Exists(dest));
+            }
         }
     }
 

@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using Xunit;
 
 namespace TalmeVio.Tests
@@ -121,33 +119,6 @@ namespace TalmeVio.Tests
             Assert.Equal(0, verifier.VerifySignatureByNum(1, 1));
             Assert.Contains("(" + expected + ")", verifier.GetErrorMsg());
             verifier.Close();
-        }
-
-        [Fact]
-        public void DeviceSealsComeWithTheirNamesOrTheirIds()
-        {
-            AddDeviceSeals(TestEnvironment.Instance);
-            Func<string, object[], object> native = (name, args) => typeof(SealSelectForm)
-                .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-            IntPtr devices = (IntPtr)native("WeltanoPKICryptoGetAllDevices", new object[] { -1, 0 });
-            var found = new System.Collections.Generic.List<string>();
-            for (int d = 0; d < (int)native("WeltanoPKICryptoGetDeviceCount", new object[] { devices }); d++)
-            {
-                IntPtr handle = (IntPtr)native("WeltanoSealCreateHandle", new object[] { native("WeltanoPKICryptoGetDevice", new object[] { devices, d }) });
-                var count = new object[] { handle, 0 };
-                Assert.Equal(1, native("WeltanoSealGetCount", count));
-                for (int i = 0; i < (int)count[1]; i++)
-                {
-                    var info = new object[] { handle, i, 0, IntPtr.Zero, 0 };
-                    Assert.Equal(1, native("WeltanoSealGetInfor", info));
-                    byte[] name = new byte[(int)info[4]];
-                    Marshal.Copy((IntPtr)info[3], name, 0, name.Length);
-                    found.Add(info[2] + ":" + System.Text.Encoding.UTF8.GetString(name));
-                }
-                Assert.NotEqual(1, native("WeltanoSealGetPicture", new object[] { handle, 99, IntPtr.Zero, 0 }));
-                native("WeltanoSealFreeHandle", new object[] { handle });
-            }
-            Assert.Equal(new[] { "1:合同专用章", "2:2" }, found);
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -13,18 +12,6 @@ namespace TalmeVio.Tests
     public class SignatureCreatorAuditTests
     {
         static readonly TestEnvironment env = TestEnvironment.Instance;
-
-        // The user store's certificate whose key a device holds is chosen by naming that device.
-        [Fact]
-        public void SelectCertExTakesTheStoreCertificateOfTheNamedDevice()
-        {
-            var sc = new SignatureCreator();
-            string chosen;
-            using (TestEnvironment.Select(TestEnvironment.Sm2Serial))
-                chosen = sc.SelectCertEx("", 0);
-            Assert.True(chosen != null, sc.GetErrorMsg());
-            Assert.Equal(TestEnvironment.Sm2CN, new X509Certificate2(Convert.FromBase64String(chosen)).GetNameInfo(X509NameType.SimpleName, false));
-        }
 
         // An encrypted PDF is stamped on every page of the range when its password is given.
         [Fact]

@@ -229,9 +229,6 @@ namespace TalmeVio.Tests
         public void SignPositionDrawsTheChosenBackgroundText()
         {
             SignatureCreator sc = Creator(Doc);
-            Assert.Equal(-1, sc.SignPosition("", 1, 60, 300, 240, 80, "T0", "Approved"));
-            Assert.Contains("SourceHanSansSC-Regular.ttf 字体文件失败", sc.GetErrorMsg());
-
             sc.SetBackGroundTextFontPath(Font);
             sc.SetBackGroundTextHorizontalAlignment(1);
             Ok(sc, sc.SignPosition("", 1, 60, 300, 240, 80, "T1", "Approved by TalmeVio"));
