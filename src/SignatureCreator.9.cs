@@ -617,16 +617,16 @@ namespace TalmeVio
 				return;
 			}
 
-			PDPage pdpage = this.m_doc.getPage(pageNum - 1);
-			int mediaboxWidth = (int)pdpage.getMediaBox().getWidth();
-			int mediaboxHeight = (int)pdpage.getMediaBox().getHeight();
-
 			// Rotation 0 returns before the image is decoded, so the image string comes back
 			// unchanged (an invisible seal may have none). Every other rotation returns it as PNG.
 			if (this.m_rotation == 0)
 			{
 				return;
 			}
+
+			PDPage pdpage = this.m_doc.getPage(pageNum - 1);
+			int mediaboxWidth = (int)pdpage.getMediaBox().getWidth();
+			int mediaboxHeight = (int)pdpage.getMediaBox().getHeight();
 
 			var imageStream = new MemoryStream(Convert.FromBase64String(image));
 			Image srcImage = Image.FromStream(imageStream);
