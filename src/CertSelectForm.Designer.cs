@@ -10,6 +10,11 @@ namespace TalmeVio
             {
                 components.Dispose();
             }
+            // Without OK no handle has passed to the caller, so all of them are freed here.
+            if (disposing && m_selIndex == -1)
+            {
+                m_certs.ForEach(cert => WeltanoPKICertFreeCert(cert));
+            }
             base.Dispose(disposing);
         }
 

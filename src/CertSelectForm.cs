@@ -77,6 +77,10 @@ namespace TalmeVio
                     m_certs.Add(cert);
                     AddToLstView(cert);
                 }
+                else
+                {
+                    WeltanoPKICertFreeCert(cert);
+                }
             }
             certLstView.EndUpdate();
 

@@ -78,6 +78,15 @@ namespace TalmeVio
             {
                 components.Dispose();
             }
+            // The set and, without OK, every seal's device are released here; with OK the selected
+            // seal's device stays with the caller and OkBtn_Click has released the others.
+            if (disposing && m_devices != IntPtr.Zero)
+            {
+                if (DialogResult != DialogResult.OK)
+                    foreach (IntPtr device in new HashSet<IntPtr>(m_images.ConvertAll(image => (IntPtr)image.Tag)))
+                        WeltanoPKICryptoFreeDevice(device);
+                WeltanoPKICryptoFreeDevices(m_devices);
+            }
             base.Dispose(disposing);
         }
 
@@ -211,12 +220,19 @@ namespace TalmeVio
             for (int i = 0; i < num; i++)
             {
                 IntPtr device = WeltanoPKICryptoGetDevice(m_devices, i);
+                int imageCount = m_images.Count;
                 if (VerifyFeiTianDev(device) == false)
+                {
+                    WeltanoPKICryptoFreeDevice(device);
                     return;
+                }
 
                 IntPtr handle = WeltanoSealCreateHandle(device);
                 if (handle == IntPtr.Zero)
+                {
+                    WeltanoPKICryptoFreeDevice(device);
                     return;
+                }
 
                 int sealCount = 0;
                 // The seal functions return 1 on success. Any other result skips that device's
@@ -252,9 +268,11 @@ namespace TalmeVio
                     }
                 }
 
-                // Only the seal handle is released here. The device handle stays open for
-                // OkBtn_Click.
+                // The seal handle is released here. The device handle stays open for OkBtn_Click
+                // when it gave a seal image.
                 WeltanoSealFreeHandle(handle);
+                if (m_images.Count == imageCount)
+                    WeltanoPKICryptoFreeDevice(device);
             }
         }
 
@@ -369,7 +387,10 @@ namespace TalmeVio
                 {
                     DialogResult result = pwdForm.ShowDialog();
                     if (result == DialogResult.Cancel)
+                    {
+                        pwdForm.Dispose();
                         return false;
+                    }
 
                     if (result == DialogResult.OK)
                     {
@@ -393,7 +414,7 @@ namespace TalmeVio
                     }
                 }
 
-                pwdForm.Close();
+                pwdForm.Dispose();
             }
 
             return true;
