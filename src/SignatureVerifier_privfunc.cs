@@ -727,7 +727,9 @@ namespace TalmeVio
                     return ret;
                 }
 
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 hSignedData = WeltanoPKIMsgNewSignedData(0);
+                SetVerifyOption(hSignedData, verifyLevel);
                 ret = WeltanoPKIMsgSignedDataDetachedVerifyInit(hSignedData, pStandardSignedData, dwStandardSignedDataLen);
                 if (ret != WELTANO_PKI_SUCCESS)
                 {
@@ -846,6 +848,7 @@ namespace TalmeVio
                     return ret;
                 }
 
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 hSignedData = WeltanoPKIMsgNewSignedData(0);
                 SetVerifyOption(hSignedData, verifyLevel);
                 ret = WeltanoPKIMsgSignedDataDetachedVerifyInit(hSignedData, pStandardSignedData, dwStandardSignedDataLen);

@@ -191,7 +191,7 @@ namespace TalmeVio.Tests
         }
 
         [Fact]
-        public void BerSignatureVerifiesOnlyThroughTheStandardTransform()
+        public void BerSignatureVerifiesOnlyThroughTheStandardTransformAtTheLevelAsked()
         {
             // The project's DER signature made BER: the outer SEQUENCE with an indefinite length.
             byte[] pdf = File.ReadAllBytes(Sealed(new SignatureCreator(), TwoPagePdf(), false));
@@ -203,6 +203,16 @@ namespace TalmeVio.Tests
             Encoding.ASCII.GetBytes(ber.PadRight(end - at, '0')).CopyTo(pdf, at);
             string path = Temp();
             File.WriteAllBytes(path, pdf);
+
+            // The byte-array verification (adbe.pkcs7.sha1): a stranger's BER signature over the SHA-1 of the ranges.
+            string strangerKey = Temp(), strangerCert = Temp(), hash = Temp(), cms = Temp(), sha1 = Temp();
+            TestEnvironment.Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -subj /CN=Stranger -days 2 -keyout \"{strangerKey}\" -out \"{strangerCert}\"");
+            Encoding.ASCII.GetBytes("/adbe.pkcs7.sha1    ").CopyTo(pdf, text.LastIndexOf("/adbe.pkcs7.detached"));
+            File.WriteAllBytes(hash, System.Security.Cryptography.SHA1.Create().ComputeHash(pdf.Take(at - 1).Concat(pdf.Skip(end + 1)).ToArray()));
+            TestEnvironment.Run("openssl", $"cms -sign -binary -md sha256 -outform DER -in \"{hash}\" -signer \"{strangerCert}\" -inkey \"{strangerKey}\" -out \"{cms}\"");
+            ber = "3080" + BitConverter.ToString(File.ReadAllBytes(cms)).Replace("-", "").Substring(8) + "0000";
+            Encoding.ASCII.GetBytes(ber.PadRight(end - at, '0')).CopyTo(pdf, at);
+            File.WriteAllBytes(sha1, pdf);
 
             var verifier = new SignatureVerifier();
             using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WELTANO\SealSign"))
@@ -218,6 +228,9 @@ namespace TalmeVio.Tests
                     verifier.SetVerifyPDF(path, "");
                     Assert.Equal(1, verifier.VerifySignatureByNum(1, 2));
                     Assert.Equal(TestEnvironment.RsaCN, verifier.GetSignName());
+                    verifier.SetVerifyPDF(sha1, "");
+                    Assert.Equal(1, verifier.VerifySignatureByNum(1, 1));
+                    Assert.Equal(0, verifier.VerifySignatureByNum(1, 2));
                 }
                 finally
                 {
