@@ -812,7 +812,7 @@ namespace TalmeVio
 
                         m_fileIntegrityVerfiy = 0;
 
-                        SignatureFieldVerifyItemCache searchItem = m_CacheVerifyResults.CheckHitCache(1, byteRange, contents);
+                        SignatureFieldVerifyItemCache searchItem = m_CacheVerifyResults.CheckHitCache(level, byteRange, contents);
                         if (searchItem != null)
                         {
                             m_fileIntegrityVerfiy = searchItem.m_fileIntegrityVerfiy;
