@@ -256,7 +256,7 @@ namespace TalmeVio
                 m_creater.SetTSAUrl(this.m_tsaURL, this.m_tsaUserName, this.m_tsaUserPwd, m_tsaHashAlgo);
             }
 
-            var random = "weltano_" + DateTime.Now.ToString();
+            var random = "weltano_" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
             UtilTool util = new UtilTool();
             //通过证书找到盖章图像印章,转化的base64字符串

@@ -565,7 +565,7 @@ namespace TalmeVio
                 m_creater.SetTSAUrl(m_tsaURL, "", "", "");
             }
 
-            string signatureFieldName = "zentra_" + System.DateTime.Now.ToString();
+            string signatureFieldName = string.IsNullOrEmpty(m_newFieldName) ? "zentra_" + System.DateTime.Now.ToString("yyyyMMddHHmmssfff") : m_newFieldName;
 
             if (!string.IsNullOrEmpty(m_imageCode))
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace TalmeVio.Tests
@@ -93,12 +95,22 @@ cp ca.pem ""$root/trust/seal-ca.pem""
             Assert.Equal("(WELTANO)No Source File", auto.GetErrorMsg());
 
             auto.SetSignParameter("sha256", PDFSignTests.Pdf(null), dest, 1, true);
-            Assert.Equal(Succeeded, auto.AutoSignPosition(0, 1, 100, 100, 120, 120));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");   // dates with periods
+            try
+            {
+                Assert.Equal(Succeeded, auto.AutoSignPosition(0, 1, 100, 100, 120, 120));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             PDFSignTests.AssertValidByPdfsig(dest, 1);
             string text = File.ReadAllText(dest, System.Text.Encoding.ASCII);
             Assert.Matches(@"/Rect\s*\[\s*100\s+622\s+220\s+742\s*\]", text);
             Assert.Matches(@"/Subtype\s*/Image[^>]*/Width 60\b|/Width 60\b[^>]*/Subtype\s*/Image", text);   // the device's picture
             SignatureVerifier verifier = Verified(dest);
+            Assert.DoesNotContain(".", verifier.GetSignFieldName(1));   // a period is a level of the field hierarchy
             Assert.False(verifier.hasTimestamp());
             Assert.False(verifier.hasRevokeInfo());
         }

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace TalmeVio.Tests
@@ -89,6 +91,34 @@ namespace TalmeVio.Tests
             Assert.Equal(Succeeded, check.Verify(verifier.GetSignFieldName(1)));
             Assert.Equal(Failed, check.Verify("NoSuchField"));
             Assert.Equal("没有匹配的域名", check.GetErrorMsg());
+        }
+
+        [Fact]
+        public void SignPositionNamesTheFieldAsSetElseWithoutPeriods()
+        {
+            // NewFieldName names the new field; else the made name holds no period (a level of the field
+            // hierarchy), whatever the culture's date format.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                foreach (string name in new[] { "Approval", null })
+                {
+                    string dest = Temp("named.pdf");
+                    PDFSign sign = Signer(Pdf(null), dest);
+                    sign.NewFieldName = name;
+                    sign.SetImage(SealPicture());
+                    Assert.Equal(Succeeded, sign.SignPosition(1, 100, 100, 120, 120));
+                    var verifier = new SignatureVerifier();
+                    verifier.SetVerifyPDF(dest, "");
+                    string field = verifier.GetSignFieldName(1);
+                    Assert.True(name == null ? !field.Contains(".") : field == name, field);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
