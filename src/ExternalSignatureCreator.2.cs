@@ -160,21 +160,33 @@ namespace TalmeVio
             {
                 pwd = Utils.Utf8Encode(m_signCertPwd);
                 if (pwd == null)
+                {
+                    WeltanoPKIMsgFreeSignedData(hSignedData);
                     throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("签名失败,编码口令数据失败!"));
+                }
             }
             // A null password is passed when none is set, so the native side is not handed an
             // empty encoded string.
             ret = WeltanoPKIMsgSignedDataSetSignCert(hSignedData, m_signCert, String.IsNullOrEmpty(m_signCertPwd) ? null : pwd);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名证书失败(" + ret + ")"));
+            }
             // Integer attributes 7 and 2 are set to 4 and 1 before the hash choice; their meaning
             // lives in the native library.
             ret = WeltanoPKIMsgSignedDataSetIntegerAttribute(hSignedData, 7, 0, 4);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名属性失败(" + ret + ")"));
+            }
             ret = WeltanoPKIMsgSignedDataSetIntegerAttribute(hSignedData, 2, 0, 1);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名属性失败(" + ret + ")"));
+            }
                 // set signAlgo
             int nHashAlgo = -1;
             // Matching is case-insensitive and accepts both the dashed and undashed spellings,
@@ -200,7 +212,10 @@ namespace TalmeVio
             log.Info($"ExternalSignatureCreator,sign, WeltanoPKIMsgSignedDataSetIntegerAttribute{nHashAlgo}" );
             ret = WeltanoPKIMsgSignedDataSetIntegerAttribute(hSignedData, 3, 0, nHashAlgo);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名属性失败(" + ret + ")"));
+            }
             // When revocation data is requested but none can be gathered, signing stops rather
             // than producing a signature without it.
             if (m_revInfoIsIncluded)
@@ -255,7 +270,7 @@ namespace TalmeVio
             // signature is finalised.
             if (!String.IsNullOrEmpty(m_tsaUrl))
             {	log.Info($"ExternalSignatureCreator,sign,带时间戳,地址{m_tsaUrl}");
-                ret = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignedData, System.Text.Encoding.Default.GetBytes(m_tsaUrl), out sigData, out sigDataLen);
+                ret = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignedData, System.Text.Encoding.Default.GetBytes(m_tsaUrl + "\0"), out sigData, out sigDataLen);
             }
             else
                 ret = WeltanoPKIMsgSignedDataSignFinal(hSignedData, out sigData, out sigDataLen);
@@ -303,17 +318,29 @@ namespace TalmeVio
             {
                 pwd = Utils.Utf8Encode(m_signCertPwd);
                 if (pwd == null)
+                {
+                    WeltanoPKIMsgFreeSignedData(hSignedData);
                     throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("签名失败,编码口令数据失败!"));
+                }
             }
             ret = WeltanoPKIMsgSignedDataSetSignCert(hSignedData, m_signCert, String.IsNullOrEmpty(m_signCertPwd) ? null : pwd);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名证书失败(" + ret + ")"));
+            }
             ret = WeltanoPKIMsgSignedDataSetIntegerAttribute(hSignedData, 7, 0, 4);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名属性失败(" + ret + ")"));
+            }
             ret = WeltanoPKIMsgSignedDataSetIntegerAttribute(hSignedData, 2, 0, 1);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名属性失败(" + ret + ")"));
+            }
                 // set signAlgo
             int nHashAlgo = -1;
             String hashAlgo = m_signHashAlgo.ToLower();
@@ -337,7 +364,10 @@ namespace TalmeVio
             log.Info($"ExternalSignatureCreator,sign, WeltanoPKIMsgSignedDataSetIntegerAttribute{nHashAlgo}");
             ret = WeltanoPKIMsgSignedDataSetIntegerAttribute(hSignedData, 3, 0, nHashAlgo);
             if (ret != 1)
+            {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置签名属性失败(" + ret + ")"));
+            }
             if(m_revInfoIsIncluded)
             {
                 log.Info("ExternalSignatureCreator,sign,设置完包含吊销信息");
@@ -378,7 +408,7 @@ namespace TalmeVio
             if (!String.IsNullOrEmpty(m_tsaUrl))
             {
                 log.Info($"ExternalSignatureCreator,sign,带时间戳,地址{m_tsaUrl}");
-                ret = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignedData, System.Text.Encoding.Default.GetBytes(m_tsaUrl), out sigData, out sigDataLen);
+                ret = WeltanoPKIMsgSignedDataSignWithTimeStampFinal(hSignedData, System.Text.Encoding.Default.GetBytes(m_tsaUrl + "\0"), out sigData, out sigDataLen);
             }
             else
                 ret = WeltanoPKIMsgSignedDataSignFinal(hSignedData, out sigData, out sigDataLen);
@@ -459,7 +489,7 @@ namespace TalmeVio
                     foreach (IntPtr crl in crls)
                     {
                         if (crl != IntPtr.Zero)
-                            Marshal.Release(crl);
+                            Marshal.FreeHGlobal(crl);
                     }
                 }
                 if (cnt2 > 0)
@@ -467,7 +497,7 @@ namespace TalmeVio
                     foreach (IntPtr ocsp in ocsps)
                     {
                         if (ocsp != IntPtr.Zero)
-                            Marshal.Release(ocsp);
+                            Marshal.FreeHGlobal(ocsp);
                     }
                 }
             }

@@ -13,7 +13,7 @@ namespace TalmeVio
             IntPtr certHandle,
             int algo,
             IntPtr param,
-            byte[] hash,
+            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 5)] byte[] hash,
             int hashLen,
             out IntPtr signature,
             out int signatureLen);
@@ -24,7 +24,7 @@ namespace TalmeVio
             IntPtr certHandle,
             int algo,
             IntPtr param,
-            byte[] hash,
+            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 5)] byte[] hash,
             int hashLen,
             out IntPtr signature,
             out int signatureLen);
