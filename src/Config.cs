@@ -138,10 +138,9 @@ namespace TalmeVio
 							key = key.Trim();
 							val = val.Trim();
 
-							if (key.Length > 2 && val.Length > 2)
+							// A repeated key keeps its first value; reading goes on.
+							if (key.Length > 2 && val.Length > 2 && !g_AppSupportCertTypeMap.ContainsKey(key))
 							{
-								// A duplicate key makes Add throw. The empty catch then stops
-								// reading and keeps the earlier entries.
 								g_AppSupportCertTypeMap.Add(key, val);
 							}
 						}

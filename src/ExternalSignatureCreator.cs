@@ -655,6 +655,7 @@ namespace TalmeVio
                 bPwd = Utils.Utf8Encode(this.m_signCertPwd);
                 if (bPwd == null)
                 {
+                    WeltanoPKIMsgFreeSignedData(hSignature);
                     throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("签名失败,编码口令数据失败!"));
                 }
@@ -666,6 +667,7 @@ namespace TalmeVio
                 error = WeltanoPKIMsgSignedDataSetSignTbsCallback(hSignature, m_signTbsCallBack, IntPtr.Zero);
                 if (error != 1)
                 {
+                    WeltanoPKIMsgFreeSignedData(hSignature);
                     throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置P1原文签名回调失败(" + error + ")"));
                 }
@@ -676,6 +678,7 @@ namespace TalmeVio
                 error = WeltanoPKIMsgSignedDataSetSignCallback(hSignature, m_signHashCallBack, m_signHashCallBackContext);
                 if (error != 1)
                 {
+                    WeltanoPKIMsgFreeSignedData(hSignature);
                     throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置SignHash签名回调失败(" + error + ")"));
                 }
@@ -687,6 +690,7 @@ namespace TalmeVio
                 hSignature, m_signCert, this.m_signCertPwd == null ? null : bPwd);
             if (error != 1)
             {
+                WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置签名证书失败(" + error + ")"));
             }
@@ -697,6 +701,7 @@ namespace TalmeVio
                 SIGNEDDATA_SIGNDATA_TYPE_P1);
             if (error != 1)
             {
+                WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置签名属性失败(" + error + ")"));
             }
@@ -707,6 +712,7 @@ namespace TalmeVio
                 (int)PKIConstants.NBOOL.TRUE);
             if (error != 1)
             {
+                WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
                        FormatErrorMsg.ErrorMsg("设置签名属性失败(" + error + ")"));
             }
@@ -751,6 +757,7 @@ namespace TalmeVio
                     iSignHashAlgo);
             if (error != 1)
             {
+                WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
                       FormatErrorMsg.ErrorMsg("设置签名属性失败(" + error + ")"));
             }
@@ -981,6 +988,7 @@ namespace TalmeVio
                 error = WeltanoPKIMsgSignedDataSetSignCallback(hSignedData, m_signHashCallBack, m_signHashCallBackContext);
                 if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
+                    WeltanoPKIMsgFreeSignedData(hSignedData);
                     throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置签名证书失败(" + error + ")"));
                 }
@@ -990,6 +998,7 @@ namespace TalmeVio
                 error = WeltanoPKIMsgSignedDataSetSignTbsCallback(hSignedData, m_signTbsCallBack, IntPtr.Zero);
                 if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
+                    WeltanoPKIMsgFreeSignedData(hSignedData);
                     throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置P1原文签名回调失败(" + error + ")"));
                 }
@@ -1000,6 +1009,7 @@ namespace TalmeVio
                 bPwd = Utils.Utf8Encode(this.m_signCertPwd);
                 if (bPwd == null)
                 {
+                    WeltanoPKIMsgFreeSignedData(hSignedData);
                     throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("签名失败,编码口令数据失败!"));
                 }
@@ -1010,6 +1020,7 @@ namespace TalmeVio
                 hSignedData, m_signCert, this.m_signCertPwd == null ? null : bPwd);
             if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置签名证书失败(" + error + ")"));
             }
@@ -1022,6 +1033,7 @@ namespace TalmeVio
                 SIGNEDDATA_SIGNDATA_TYPE_P1);
             if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置签名属性失败(" + error + ")"));
             }
@@ -1032,6 +1044,7 @@ namespace TalmeVio
                     (int)PKIConstants.NBOOL.TRUE);
             if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(
                         FormatErrorMsg.ErrorMsg("设置签名属性失败(" + error + ")"));
             }
@@ -1077,6 +1090,7 @@ namespace TalmeVio
                     iSignHashAlgo);
             if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
+                WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(
                        FormatErrorMsg.ErrorMsg("设置签名属性失败(" + error + ")"));
             }

@@ -328,6 +328,10 @@ namespace TalmeVio
         /// <param name="allowCertType"></param>
         public void SetAllowCertType(string allowCertType)
         {
+            if (m_creater == null)
+            {
+                m_creater = new SignatureCreator();
+            }
             m_creater.SetAllowCertType(allowCertType);
         }
     }

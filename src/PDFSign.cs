@@ -762,6 +762,7 @@ namespace TalmeVio
 
             // 3.证书编码转证书上下文
             certContext = WeltanoPKICertNewCert(memPtr, (int)certDerInBuf.Length);
+            Marshal.FreeHGlobal(memPtr);
             if (certContext == IntPtr.Zero)
             {
                 return IntPtr.Zero;
@@ -770,11 +771,13 @@ namespace TalmeVio
             certKeyPair = WeltanoPKICertGetCertKeyPair(certContext, 268435456, 2, (string.IsNullOrEmpty(m_defaultPassword)) ? null : System.Text.Encoding.Default.GetBytes(m_defaultPassword + "\0"));
             if (IntPtr.Zero == certKeyPair)
             {
+                WeltanoPKICertFreeCert(certContext);
                 return IntPtr.Zero;
             }
             ret = WeltanoPKICertSetCertKeyPair(certContext, certKeyPair);
             if (1 != ret)
             {
+                WeltanoPKICertFreeCert(certContext);
                 return IntPtr.Zero;
             }
 
