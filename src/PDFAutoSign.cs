@@ -256,7 +256,7 @@ namespace TalmeVio
                 m_creater.SetTSAUrl(this.m_tsaURL, this.m_tsaUserName, this.m_tsaUserPwd, m_tsaHashAlgo);
             }
 
-            var random = "weltano_" + DateTime.Now.ToString();
+            var random = "weltano_" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
             UtilTool util = new UtilTool();
             //通过证书找到盖章图像印章,转化的base64字符串
@@ -328,6 +328,10 @@ namespace TalmeVio
         /// <param name="allowCertType"></param>
         public void SetAllowCertType(string allowCertType)
         {
+            if (m_creater == null)
+            {
+                m_creater = new SignatureCreator();
+            }
             m_creater.SetAllowCertType(allowCertType);
         }
     }
