@@ -363,6 +363,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             this.m_signaturedPDFpath = savePath;
             // Refuses to overwrite an existing output file. An empty path selects Base64 output
             // instead.

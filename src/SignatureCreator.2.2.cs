@@ -47,6 +47,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             // An existing output file is never overwritten. An empty path skips this check and

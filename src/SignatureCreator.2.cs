@@ -437,6 +437,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             // This is stored before the existence check. An empty path skips the check and leads
             // GetSignatureDataBase64 to use the Base64 copy.
             m_signaturedPDFpath = savePath;

@@ -55,6 +55,9 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
         }
 
         m_signedBase64 = null; // 每次签名结束后，都需要保证m_signedBase64属性置空，否则后续生成的签名结果还是会返回
+        if (m_fileStatus == PdfFileStatus.Signed) {
+            m_fileStatus = PdfFileStatus.Loaded;
+        }
         m_signaturedPDFpath = savePath;
 
         // Merge-seal generate mode skips both branches. Merge-seal sign mode starts a fresh
@@ -571,6 +574,9 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
         }
 
         m_signedBase64 = null;
+        if (m_fileStatus == PdfFileStatus.Signed) {
+            m_fileStatus = PdfFileStatus.Loaded;
+        }
         m_signaturedPDFpath = savePath;
 
         if (!string.IsNullOrEmpty(savePath) && System.IO.File.Exists(savePath)) {

@@ -50,6 +50,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             // An existing output file is never overwritten. An empty savePath selects base64
@@ -498,6 +500,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             if (savePath.Length > 0 && System.IO.File.Exists(savePath))

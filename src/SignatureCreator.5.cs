@@ -45,6 +45,8 @@ namespace TalmeVio
                 System.GC.Collect();
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             //签章输出文件路存
             m_signaturedPDFpath = savePath;
 
@@ -722,6 +724,8 @@ namespace TalmeVio
                 System.GC.Collect();
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             //签章输出文件路存
             m_signaturedPDFpath = savePath;
 

@@ -444,6 +444,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             if (savePath.Length > 0 && File.Exists(savePath) == true)

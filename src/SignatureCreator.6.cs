@@ -61,6 +61,8 @@ namespace TalmeVio
             // The previous Base64 result is cleared first, so a failed call never leaves an
             // earlier output readable. The save path is recorded even when validation fails below.
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             // An existing output file is never overwritten. An empty savePath selects Base64
@@ -504,6 +506,8 @@ namespace TalmeVio
             // Same output convention as SealField: an empty savePath means Base64 output. A null
             // savePath is not accepted here because .Length is read directly.
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             if (savePath.Length > 0 && System.IO.File.Exists(savePath))

@@ -129,6 +129,7 @@ namespace TalmeVio.Tests
 
             Assert.Equal(-1, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal3", Seal()));
             Assert.Contains("保存签名的文件已存在", sc.GetErrorMsg());
+            Assert.Null(sc.GetSignatureDataBase64());
             Assert.Equal(-1, sc.SealPosition("", 3, 300, 500, 90, 90, "Seal3", Seal()));
             Assert.Contains("Index was out of range", sc.GetErrorMsg());
             sc.Close();
@@ -150,6 +151,10 @@ namespace TalmeVio.Tests
             Assert.Equal(Doc, signedPdf.Take(Doc.Length));
             Assert.Equal(signedPdf.Skip(Doc.Length), Convert.FromBase64String(sc.GetSignatureDataBase64()));
             AssertSigned(signedPdf, 1);
+            // A call refused for an existing output file leaves no result that seems its own.
+            Assert.Equal(-1, sc.SignPosition(Write(Doc), 1, 60, 300, 240, 80, "B2", "Again"));
+            Assert.Null(sc.GetLastSignBytes());
+            Assert.Null(sc.GetSignatureDataBase64());
             sc.Close();
             Assert.Null(sc.GetLastSignBytes());
         }
