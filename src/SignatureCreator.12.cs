@@ -336,6 +336,8 @@ namespace TalmeVio
         /// The initializer's document is replaced by null in the constructor.
         /// </summary>
         private org.apache.pdfbox.pdmodel.PDDocument m_doc = new PDDocument();
+        // True while m_doc is the caller's document from SetDocument, which the caller closes.
+        private bool m_bDocOwnedByCaller = false;
         private PdfFileStatus m_fileStatus = PdfFileStatus.NotLoaded;
 
         private string m_backGroundText = "";
@@ -386,7 +388,7 @@ namespace TalmeVio
         }
 
         /// <summary>
-        /// The finalizer releases the native certificate handle and the loaded PDF document, in
+        /// The finalizer releases the native certificate handle and the PDF document it loaded, in
         /// case Close was never called.
         /// </summary>
         ~SignatureCreator()
@@ -533,6 +535,7 @@ namespace TalmeVio
             CloseDocument();
 
             m_doc = pdfDoc;
+            m_bDocOwnedByCaller = true;
         }
 
         //设置数字签名所需信息 参数均为base64编码字符串
@@ -751,6 +754,9 @@ namespace TalmeVio
         {
             //输出需要关闭
             m_fileStatus = PdfFileStatus.NotLoaded;
+            // A document from SetDocument is only let go; its caller closes it.
+            if (m_bDocOwnedByCaller)
+                m_doc = null;
             CloseDocument();
 
             // Merge-seal state is cleared together with the document, so a following document does
@@ -767,6 +773,7 @@ namespace TalmeVio
                 m_doc = null;
                 GC.Collect();
             }
+            m_bDocOwnedByCaller = false;
         }
 
         public int GetPagesCount()

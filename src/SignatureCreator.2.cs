@@ -193,6 +193,9 @@ namespace TalmeVio
         {
             // The status is reset first, so the getters report no signed document from now on.
             m_fileStatus = PdfFileStatus.NotLoaded;
+            // A document from SetDocument is only let go; its caller closes it.
+            if (m_bDocOwnedByCaller)
+                m_doc = null;
             CloseDocument();
             ResetMergeSealInfo();
 
@@ -211,6 +214,7 @@ namespace TalmeVio
                 m_doc = null;
                 GC.Collect();
             }
+            m_bDocOwnedByCaller = false;
 
         }
 

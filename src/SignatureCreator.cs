@@ -79,6 +79,8 @@ namespace TalmeVio
         private long m_sourcePDFLength = 0L;
 
         private PDDocument m_doc = new PDDocument();
+        // True while m_doc is the caller's document from SetDocument, which the caller closes.
+        private bool m_bDocOwnedByCaller = false;
         private PdfFileStatus m_fileStatus = PdfFileStatus.NotLoaded;
 
         private string m_signaturedPDFpath = "";
@@ -732,6 +734,7 @@ namespace TalmeVio
             // and not on pdfDoc.
             CloseDocument();
             m_doc = pdfDoc;
+            m_bDocOwnedByCaller = true;
         }
 
         public void SetSignPDFBase64(string pdfBase64, string pwd)

@@ -194,6 +194,13 @@ namespace TalmeVio.Tests
 
             sc.Close();
             Assert.Throws<Exception>(() => sc.GetPagesCount());
+
+            // A document the caller passes in stays the caller's: closing the creator leaves it open.
+            PDDocument own = PDDocument.load(Doc, "");
+            sc.SetDocument(Write(Doc), own, "");
+            Assert.Equal(2, sc.GetPagesCount());
+            sc.Close();
+            own.save(Temp("own.pdf"));
         }
 
         [Fact]
