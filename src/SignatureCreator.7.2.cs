@@ -770,7 +770,7 @@ namespace TalmeVio
                     float tmpMaxTextWidth;
                     int tmpMaxFontHeight;
                     calculateText(fontLoad, m_backGroundRightSideTextFontSize, m_backGroundText, (int)imageSpaceWidth, (int)imageSpaceHeight, out listRow, out calcOneCharWidth1, out tmpMaxTextWidth, out tmpMaxFontHeight);
-                    render_text(cs, fontLoad, m_backGroundRightSideTextFontSize, width, height, calcOneCharWidth1, listRow, textSpaceWidth);
+                    render_text(cs, fontLoad, m_backGroundRightSideTextFontSize, imageSpaceWidth, imageSpaceHeight, calcOneCharWidth1, listRow, textSpaceWidth);
                 }
             }
 

@@ -726,7 +726,7 @@ namespace TalmeVio
                         float maxTextWidth = 0;
                         int tempMaxTextWidth = 0;
                         calculateText(fontLoad, m_backGroundRightSideTextFontSize, m_backGroundText, (int)textAreaWidth, (int)(height- fontLeftSideHeight), out listRow, out minFontHeight, out maxTextWidth, out tempMaxTextWidth);    //加权处理
-                        render_text(cs, fontLoad, m_backGroundRightSideTextFontSize, width, height, minFontHeight, listRow, fontLeftSideWidth);
+                        render_text(cs, fontLoad, m_backGroundRightSideTextFontSize, textAreaWidth, height- fontLeftSideHeight, minFontHeight, listRow, fontLeftSideWidth);
                     }
             }
             // The text object must be ended and the stream closed before the document is saved, or

@@ -259,6 +259,19 @@ namespace TalmeVio.Tests
             Assert.DoesNotContain("OU=", drawn);
             Assert.DoesNotContain("O=TalmeVio", drawn);
             AssertSigned(sc.GetLastSignBytes(), 2);
+
+            // Without auto-fit, custom text keeps to the area right of the width share: centred, it
+            // lies between 60 + 120 and the box's right edge at 300.
+            SignatureCreator narrowed = Creator(Doc);
+            narrowed.SetBackGroundTextFontPath(Font);
+            narrowed.SetBackGroundAutoFixTextFontSize(false);
+            narrowed.SetBackGroundTextWidthPercentage(0.5f);
+            narrowed.SetBackGroundTextHorizontalAlignment(2);
+            Ok(narrowed, narrowed.SignPosition("", 1, 60, 300, 240, 80, "T3", "Approved"));
+            Match word = Regex.Match(TestEnvironment.Run("pdftotext", "-bbox \"" + Write(narrowed.GetLastSignBytes()) + "\" -"),
+                "xMin=\"([0-9.]+)\"[^>]*xMax=\"([0-9.]+)\"[^>]*>Approved<");
+            Assert.InRange(double.Parse(word.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 180, 300);
+            Assert.InRange(double.Parse(word.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 180, 300);
         }
 
         // The text poppler finds in the signature appearances (drawn in the order of the revisions).
