@@ -479,7 +479,7 @@ namespace TalmeVio
                     return false;
                 }
 
-                CreateMergerSealInfo_SealPostion();
+                bOk = CreateMergerSealInfo_SealPostion();
                 if (!bOk)
                 {
                     return false;
@@ -536,7 +536,7 @@ namespace TalmeVio
                     return false;
                 }
 
-                CreateMergerSealInfo_SealPostion();
+                bOk = CreateMergerSealInfo_SealPostion();
                 if (!bOk)
                 {
                     return false;

@@ -108,9 +108,9 @@ namespace TalmeVio
 
                 //写入文件后再去获取才能判断对位置是否完全正确
                 //创建自定义印章信息
-                CreateMergerSealInfo_SealPostion();
+                bModifyFile = CreateMergerSealInfo_SealPostion();
 
-                // bModifyFile is already known to be true here, so this second check never fails.
+                // bModifyFile now holds whether the merge-seal info was created.
                 bool ret = bModifyFile;
                 //是否修改成功
                 if (ret == false)
@@ -188,7 +188,7 @@ namespace TalmeVio
 
                 //写入文件后再去获取才能判断对位置是否完全正确
                 //创建自定义印章信息
-                CreateMergerSealInfo_SealPostion();
+                bModifyFile = CreateMergerSealInfo_SealPostion();
 
                 bool ret = bModifyFile;
                 //是否修改成功
