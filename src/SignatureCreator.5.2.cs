@@ -233,9 +233,9 @@ namespace TalmeVio
                     {
                         sigOpts.setVisualSignature(visibleSigProperties.getVisibleSignature());
                     }
-                    // The properties were built with page(1), so this sets the zero-based page
-                    // index 0.
-                    sigOpts.setPage(visibleSigProperties.getPage() - 1);
+                    // The options name the page that holds the field's widget (0-based), so the
+                    // widget is not attached to the first page as well.
+                    sigOpts.setPage(m_doc.getPages().indexOf(((PDAnnotationWidget)m_doc.getDocumentCatalog().getAcroForm().getField(fieldName).getWidgets().get(0)).getPage()));
 
                 }
 

@@ -160,8 +160,7 @@ namespace TalmeVio
                     signatureProperties = new PDVisibleSigProperties();
 
                     signatureProperties.signerName(signerName_);
-                    // page(1) is one-based; it becomes page index 0 through setPage(getPage() - 1)
-                    // further down.
+                    // page(1) is one-based; the options take the field's own page further down.
                     signatureProperties.signerLocation(m_location).signatureReason(m_reason).page(1);
                     signatureProperties.visualSignEnabled(m_visible).setPdVisibleSignature(visibleSignDesigner);
 
@@ -249,7 +248,9 @@ namespace TalmeVio
                         signatureOptions.setVisualSignature(signatureProperties.getVisibleSignature());
                     }
 
-                    signatureOptions.setPage(signatureProperties.getPage() - 1);
+                    // The options name the page that holds the field's widget (0-based), so the
+                    // widget is not attached to the first page as well.
+                    signatureOptions.setPage(m_doc.getPages().indexOf(((PDAnnotationWidget)m_doc.getDocumentCatalog().getAcroForm().getField(fieldName).getWidgets().get(0)).getPage()));
                 }
 
 
