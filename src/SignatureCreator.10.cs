@@ -490,7 +490,7 @@ namespace TalmeVio
                         PDRectangle canvasRectangle = null;
                         Rectangle2D visualSignatureBox = new Rectangle2D.Float(firstxPos,firstyPos,firstwidth,firstheight);
                         canvasRectangle = createSignatureRectangle(m_doc, firstpageNum, visualSignatureBox);
-                        signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, firstpageNum, canvasRectangle, firstimage, firstxPos, firstxPos));
+                        signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, firstpageNum, canvasRectangle, firstimage, firstxPos, firstyPos));
                         log.Info("DisposableSealSign,调用背景文字绘制结束");
                     }
                     else

@@ -199,7 +199,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                     Rectangle2D.Float f = new Rectangle2D.Float(xPos, yPos, width, height);
                     rect = createSignatureRectangle(m_doc, pageNum, f);
 
-                    signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, pageNum, rect, image, xPos, xPos));
+                    signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, pageNum, rect, image, xPos, yPos));
 
                     log.Info("SealPosition,调用背景文字绘制结束");
                 }

@@ -250,7 +250,7 @@ namespace TalmeVio
 
                         signatureOptions.setVisualSignature(
                             createVisualSignatureTemplate(m_doc, pageNum, rect,
-                                    image, xPos, xPos));
+                                    image, xPos, yPos));
 
                         log.Info("SealPosition,调用背景文字绘制结束");
                     }
