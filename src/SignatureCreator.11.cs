@@ -640,6 +640,7 @@ namespace TalmeVio
             IntPtr pString = weltano_asn1_string_new(json, json.Length);
             int type = 9;
             byte[] cretValue = base_weltano_asn1_mem_encode(type, pString);
+            weltano_asn1_value_free(type, pString);
             if (cretValue == null || cretValue.Length <= 0)
             {
                 return null;

@@ -161,6 +161,9 @@ namespace TalmeVio
         [DllImport("WELTANO_ASN1.dll", CharSet = CharSet.Unicode)]
         internal static extern IntPtr weltano_asn1_string_new(byte[] buf, int bufLen);
 
+        [DllImport("WELTANO_ASN1.dll", CharSet = CharSet.Unicode)]
+        internal static extern void weltano_asn1_value_free(int type, IntPtr value);
+
         [DllImport("WELTANO_UTIL.dll", CharSet = CharSet.Unicode)]
         internal static extern void weltano_data_blob_free(IntPtr blob);
 

@@ -599,7 +599,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
             return -1;
         }
 
-        PDSignatureField signField = (PDSignatureField)acroForm.getField(fieldName);
+        PDSignatureField signField = acroForm.getField(fieldName) as PDSignatureField;
         if (signField == null) {
             m_errorMsg = FormatErrorMsg.ErrorMsg("查找签名域" + fieldName + "失败");
             log.Error(m_errorMsg);

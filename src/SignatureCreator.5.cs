@@ -754,7 +754,7 @@ namespace TalmeVio
                 return -1;
             }
 
-            PDSignatureField signatureField = (PDSignatureField)acroForm.getField(fieldName);
+            PDSignatureField signatureField = acroForm.getField(fieldName) as PDSignatureField;
             if (signatureField == null)
             {
                 m_errorMsg = FormatErrorMsg.ErrorMsg("查找签名域" + fieldName + "失败");

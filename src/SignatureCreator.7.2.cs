@@ -782,6 +782,7 @@ namespace TalmeVio
 
             java.io.ByteArrayOutputStream baos = new java.io.ByteArrayOutputStream();
             doc.save(baos);
+            doc.close();
             return new java.io.ByteArrayInputStream(baos.toByteArray());
 
         }

@@ -735,6 +735,7 @@ namespace TalmeVio
             cs.close();
             ByteArrayOutputStream baos = new ByteArrayOutputStream();
             doc.save(baos);
+            doc.close();
             return new ByteArrayInputStream(baos.toByteArray());
         }
 

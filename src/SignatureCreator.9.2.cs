@@ -301,10 +301,11 @@ namespace TalmeVio
         /// </summary>
         internal static byte[] DoEncodeSetOf(byte[] json)
         {
-            // The native string created here is never released in this method.
+            // The native string created here is released once it is encoded.
             IntPtr pValue = weltano_asn1_string_new(json, json.Length);
             int type = 9;
             byte[] encoder = base_weltano_asn1_mem_encode(type, pValue);
+            weltano_asn1_value_free(type, pValue);
 
             if (encoder == null || encoder.Length <= 0)
             {

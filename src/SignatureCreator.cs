@@ -567,6 +567,11 @@ namespace TalmeVio
 			Byte[] buf,
 			int bufLen
 			);
+        [DllImport("WELTANO_ASN1.dll", CharSet = CharSet.Unicode, EntryPoint = "weltano_asn1_value_free")]
+        internal extern static void weltano_asn1_value_free(
+			int type,
+			IntPtr value
+			);
         [DllImport("WELTANO_UTIL.dll", CharSet = CharSet.Unicode, EntryPoint = "weltano_data_blob_free")]
         internal extern static void weltano_data_blob_free(
 			IntPtr blob
