@@ -363,6 +363,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             this.m_signaturedPDFpath = savePath;
             // Refuses to overwrite an existing output file. An empty path selects Base64 output
             // instead.
@@ -488,7 +490,7 @@ namespace TalmeVio
                         PDRectangle canvasRectangle = null;
                         Rectangle2D visualSignatureBox = new Rectangle2D.Float(firstxPos,firstyPos,firstwidth,firstheight);
                         canvasRectangle = createSignatureRectangle(m_doc, firstpageNum, visualSignatureBox);
-                        signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, firstpageNum, canvasRectangle, firstimage, firstxPos, firstxPos));
+                        signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, firstpageNum, canvasRectangle, firstimage, firstxPos, firstyPos));
                         log.Info("DisposableSealSign,调用背景文字绘制结束");
                     }
                     else

@@ -193,6 +193,9 @@ namespace TalmeVio
         {
             // The status is reset first, so the getters report no signed document from now on.
             m_fileStatus = PdfFileStatus.NotLoaded;
+            // A document from SetDocument is only let go; its caller closes it.
+            if (m_bDocOwnedByCaller)
+                m_doc = null;
             CloseDocument();
             ResetMergeSealInfo();
 
@@ -211,6 +214,7 @@ namespace TalmeVio
                 m_doc = null;
                 GC.Collect();
             }
+            m_bDocOwnedByCaller = false;
 
         }
 
@@ -437,6 +441,8 @@ namespace TalmeVio
             }
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             // This is stored before the existence check. An empty path skips the check and leads
             // GetSignatureDataBase64 to use the Base64 copy.
             m_signaturedPDFpath = savePath;

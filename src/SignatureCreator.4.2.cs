@@ -55,6 +55,9 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
         }
 
         m_signedBase64 = null; // 每次签名结束后，都需要保证m_signedBase64属性置空，否则后续生成的签名结果还是会返回
+        if (m_fileStatus == PdfFileStatus.Signed) {
+            m_fileStatus = PdfFileStatus.Loaded;
+        }
         m_signaturedPDFpath = savePath;
 
         // Merge-seal generate mode skips both branches. Merge-seal sign mode starts a fresh
@@ -196,7 +199,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                     Rectangle2D.Float f = new Rectangle2D.Float(xPos, yPos, width, height);
                     rect = createSignatureRectangle(m_doc, pageNum, f);
 
-                    signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, pageNum, rect, image, xPos, xPos));
+                    signatureOptions.setVisualSignature(createVisualSignatureTemplate(m_doc, pageNum, rect, image, xPos, yPos));
 
                     log.Info("SealPosition,调用背景文字绘制结束");
                 }
@@ -571,6 +574,9 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
         }
 
         m_signedBase64 = null;
+        if (m_fileStatus == PdfFileStatus.Signed) {
+            m_fileStatus = PdfFileStatus.Loaded;
+        }
         m_signaturedPDFpath = savePath;
 
         if (!string.IsNullOrEmpty(savePath) && System.IO.File.Exists(savePath)) {
@@ -593,7 +599,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
             return -1;
         }
 
-        PDSignatureField signField = (PDSignatureField)acroForm.getField(fieldName);
+        PDSignatureField signField = acroForm.getField(fieldName) as PDSignatureField;
         if (signField == null) {
             m_errorMsg = FormatErrorMsg.ErrorMsg("查找签名域" + fieldName + "失败");
             log.Error(m_errorMsg);

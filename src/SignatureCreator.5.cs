@@ -45,6 +45,8 @@ namespace TalmeVio
                 System.GC.Collect();
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             //签章输出文件路存
             m_signaturedPDFpath = savePath;
 
@@ -248,7 +250,7 @@ namespace TalmeVio
 
                         signatureOptions.setVisualSignature(
                             createVisualSignatureTemplate(m_doc, pageNum, rect,
-                                    image, xPos, xPos));
+                                    image, xPos, yPos));
 
                         log.Info("SealPosition,调用背景文字绘制结束");
                     }
@@ -722,6 +724,8 @@ namespace TalmeVio
                 System.GC.Collect();
 
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             //签章输出文件路存
             m_signaturedPDFpath = savePath;
 
@@ -750,7 +754,7 @@ namespace TalmeVio
                 return -1;
             }
 
-            PDSignatureField signatureField = (PDSignatureField)acroForm.getField(fieldName);
+            PDSignatureField signatureField = acroForm.getField(fieldName) as PDSignatureField;
             if (signatureField == null)
             {
                 m_errorMsg = FormatErrorMsg.ErrorMsg("查找签名域" + fieldName + "失败");

@@ -61,6 +61,8 @@ namespace TalmeVio
             // The previous Base64 result is cleared first, so a failed call never leaves an
             // earlier output readable. The save path is recorded even when validation fails below.
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             // An existing output file is never overwritten. An empty savePath selects Base64
@@ -158,8 +160,7 @@ namespace TalmeVio
                     signatureProperties = new PDVisibleSigProperties();
 
                     signatureProperties.signerName(signerName_);
-                    // page(1) is one-based; it becomes page index 0 through setPage(getPage() - 1)
-                    // further down.
+                    // page(1) is one-based; the options take the field's own page further down.
                     signatureProperties.signerLocation(m_location).signatureReason(m_reason).page(1);
                     signatureProperties.visualSignEnabled(m_visible).setPdVisibleSignature(visibleSignDesigner);
 
@@ -247,7 +248,9 @@ namespace TalmeVio
                         signatureOptions.setVisualSignature(signatureProperties.getVisibleSignature());
                     }
 
-                    signatureOptions.setPage(signatureProperties.getPage() - 1);
+                    // The options name the page that holds the field's widget (0-based), so the
+                    // widget is not attached to the first page as well.
+                    signatureOptions.setPage(m_doc.getPages().indexOf(((PDAnnotationWidget)m_doc.getDocumentCatalog().getAcroForm().getField(fieldName).getWidgets().get(0)).getPage()));
                 }
 
 
@@ -504,6 +507,8 @@ namespace TalmeVio
             // Same output convention as SealField: an empty savePath means Base64 output. A null
             // savePath is not accepted here because .Length is read directly.
             m_signedBase64 = null;
+            if (m_fileStatus == PdfFileStatus.Signed)
+                m_fileStatus = PdfFileStatus.Loaded;
             m_signaturedPDFpath = savePath;
 
             if (savePath.Length > 0 && System.IO.File.Exists(savePath))

@@ -108,9 +108,9 @@ namespace TalmeVio
 
                 //写入文件后再去获取才能判断对位置是否完全正确
                 //创建自定义印章信息
-                CreateMergerSealInfo_SealPostion();
+                bModifyFile = CreateMergerSealInfo_SealPostion();
 
-                // bModifyFile is already known to be true here, so this second check never fails.
+                // bModifyFile now holds whether the merge-seal info was created.
                 bool ret = bModifyFile;
                 //是否修改成功
                 if (ret == false)
@@ -188,7 +188,7 @@ namespace TalmeVio
 
                 //写入文件后再去获取才能判断对位置是否完全正确
                 //创建自定义印章信息
-                CreateMergerSealInfo_SealPostion();
+                bModifyFile = CreateMergerSealInfo_SealPostion();
 
                 bool ret = bModifyFile;
                 //是否修改成功
@@ -301,10 +301,11 @@ namespace TalmeVio
         /// </summary>
         internal static byte[] DoEncodeSetOf(byte[] json)
         {
-            // The native string created here is never released in this method.
+            // The native string created here is released once it is encoded.
             IntPtr pValue = weltano_asn1_string_new(json, json.Length);
             int type = 9;
             byte[] encoder = base_weltano_asn1_mem_encode(type, pValue);
+            weltano_asn1_value_free(type, pValue);
 
             if (encoder == null || encoder.Length <= 0)
             {

@@ -79,6 +79,8 @@ namespace TalmeVio
         private long m_sourcePDFLength = 0L;
 
         private PDDocument m_doc = new PDDocument();
+        // True while m_doc is the caller's document from SetDocument, which the caller closes.
+        private bool m_bDocOwnedByCaller = false;
         private PdfFileStatus m_fileStatus = PdfFileStatus.NotLoaded;
 
         private string m_signaturedPDFpath = "";
@@ -565,6 +567,11 @@ namespace TalmeVio
 			Byte[] buf,
 			int bufLen
 			);
+        [DllImport("WELTANO_ASN1.dll", CharSet = CharSet.Unicode, EntryPoint = "weltano_asn1_value_free")]
+        internal extern static void weltano_asn1_value_free(
+			int type,
+			IntPtr value
+			);
         [DllImport("WELTANO_UTIL.dll", CharSet = CharSet.Unicode, EntryPoint = "weltano_data_blob_free")]
         internal extern static void weltano_data_blob_free(
 			IntPtr blob
@@ -732,6 +739,7 @@ namespace TalmeVio
             // and not on pdfDoc.
             CloseDocument();
             m_doc = pdfDoc;
+            m_bDocOwnedByCaller = true;
         }
 
         public void SetSignPDFBase64(string pdfBase64, string pwd)

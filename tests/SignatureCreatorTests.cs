@@ -129,6 +129,7 @@ namespace TalmeVio.Tests
 
             Assert.Equal(-1, sc.SealPosition(saved, 1, 300, 500, 90, 90, "Seal3", Seal()));
             Assert.Contains("保存签名的文件已存在", sc.GetErrorMsg());
+            Assert.Null(sc.GetSignatureDataBase64());
             Assert.Equal(-1, sc.SealPosition("", 3, 300, 500, 90, 90, "Seal3", Seal()));
             Assert.Contains("Index was out of range", sc.GetErrorMsg());
             sc.Close();
@@ -150,6 +151,10 @@ namespace TalmeVio.Tests
             Assert.Equal(Doc, signedPdf.Take(Doc.Length));
             Assert.Equal(signedPdf.Skip(Doc.Length), Convert.FromBase64String(sc.GetSignatureDataBase64()));
             AssertSigned(signedPdf, 1);
+            // A call refused for an existing output file leaves no result that seems its own.
+            Assert.Equal(-1, sc.SignPosition(Write(Doc), 1, 60, 300, 240, 80, "B2", "Again"));
+            Assert.Null(sc.GetLastSignBytes());
+            Assert.Null(sc.GetSignatureDataBase64());
             sc.Close();
             Assert.Null(sc.GetLastSignBytes());
         }
@@ -189,6 +194,13 @@ namespace TalmeVio.Tests
 
             sc.Close();
             Assert.Throws<Exception>(() => sc.GetPagesCount());
+
+            // A document the caller passes in stays the caller's: closing the creator leaves it open.
+            PDDocument own = PDDocument.load(Doc, "");
+            sc.SetDocument(Write(Doc), own, "");
+            Assert.Equal(2, sc.GetPagesCount());
+            sc.Close();
+            own.save(Temp("own.pdf"));
         }
 
         [Fact]
@@ -247,6 +259,19 @@ namespace TalmeVio.Tests
             Assert.DoesNotContain("OU=", drawn);
             Assert.DoesNotContain("O=TalmeVio", drawn);
             AssertSigned(sc.GetLastSignBytes(), 2);
+
+            // Without auto-fit, custom text keeps to the area right of the width share: centred, it
+            // lies between 60 + 120 and the box's right edge at 300.
+            SignatureCreator narrowed = Creator(Doc);
+            narrowed.SetBackGroundTextFontPath(Font);
+            narrowed.SetBackGroundAutoFixTextFontSize(false);
+            narrowed.SetBackGroundTextWidthPercentage(0.5f);
+            narrowed.SetBackGroundTextHorizontalAlignment(2);
+            Ok(narrowed, narrowed.SignPosition("", 1, 60, 300, 240, 80, "T3", "Approved"));
+            Match word = Regex.Match(TestEnvironment.Run("pdftotext", "-bbox \"" + Write(narrowed.GetLastSignBytes()) + "\" -"),
+                "xMin=\"([0-9.]+)\"[^>]*xMax=\"([0-9.]+)\"[^>]*>Approved<");
+            Assert.InRange(double.Parse(word.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 180, 300);
+            Assert.InRange(double.Parse(word.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 180, 300);
         }
 
         // The text poppler finds in the signature appearances (drawn in the order of the revisions).
