@@ -287,10 +287,10 @@ namespace TalmeVio
 
 
 
-                    // If the AcroForm has no /DR, getItem on null throws and the method returns
-                    // false. A missing /XObject entry in DR only skips the registration.
+                    // A missing /DR, or a missing /XObject entry in DR, only skips the
+                    // registration.
                     COSDictionary acroFormDR_COSDictionary = this.m_doc.getDocumentCatalog().getAcroForm().getCOSObject().getCOSDictionary(COSName.DR);
-                    COSDictionary XObjectDictionary = (COSDictionary)(object)acroFormDR_COSDictionary.getItem(COSName.XOBJECT);
+                    COSDictionary XObjectDictionary = acroFormDR_COSDictionary == null ? null : (COSDictionary)(object)acroFormDR_COSDictionary.getItem(COSName.XOBJECT);
                     if (XObjectDictionary != null)
                     {
                         XObjectDictionary.setItem(tempitem.m_innerFormName, (COSBase)tempitem.m_innerForm.getCOSObject());

@@ -536,7 +536,7 @@ namespace TalmeVio
                         // FRM is also registered in the AcroForm's /DR XObject dictionary, but
                         // only when that dictionary already exists.
                         COSDictionary _acroFormRes = m_doc.getDocumentCatalog().getAcroForm().getCOSObject().getCOSDictionary(COSName.DR);
-                        COSDictionary _xObjString = (COSDictionary)_acroFormRes.getItem(COSName.XOBJECT);
+                        COSDictionary _xObjString = _acroFormRes == null ? null : (COSDictionary)_acroFormRes.getItem(COSName.XOBJECT);
                         if (_xObjString != null) {
                             _xObjString.setItem(FName, n2FormXObject.getCOSObject());
                         }

@@ -324,10 +324,9 @@ namespace TalmeVio
                         }
                         // The inner form is also published in the AcroForm default resources under
                         // the same name. This only happens when DR already has an XObject
-                        // dictionary. If DR is missing, the lookup throws and the method returns
-                        // false.
+                        // dictionary; a missing DR only skips the registration.
                         COSDictionary acroformdr = m_doc.getDocumentCatalog().getAcroForm().getCOSObject().getCOSDictionary(COSName.DR);
-                        COSDictionary acroformdr_xobject = (COSDictionary)acroformdr.getItem(COSName.XOBJECT);
+                        COSDictionary acroformdr_xobject = acroformdr == null ? null : (COSDictionary)acroformdr.getItem(COSName.XOBJECT);
                         if (acroformdr_xobject != null)
                         {
                             acroformdr_xobject.setItem(itemOfSignLists.m_innerFormName, itemOfSignLists.m_innerForm.getCOSObject());

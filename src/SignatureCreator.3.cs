@@ -268,7 +268,7 @@ namespace TalmeVio
                         COSDictionary defaultResources = m_doc.getDocumentCatalog().getAcroForm().getCOSObject().getCOSDictionary(COSName.DR);
                         // FRM is added to the default resources only when an XObject dictionary
                         // already exists there; none is created.
-                        COSDictionary xObjects = (COSDictionary)defaultResources.getItem(COSName.XOBJECT);
+                        COSDictionary xObjects = defaultResources == null ? null : (COSDictionary)defaultResources.getItem(COSName.XOBJECT);
                         if (xObjects != null)
                         {
                             xObjects.setItem(frmName, (COSBase)((PDXObject)frmForm).getCOSObject());

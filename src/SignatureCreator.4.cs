@@ -310,7 +310,7 @@ namespace TalmeVio
                         }
 
                         org.apache.pdfbox.cos.COSDictionary cosDR = m_doc.getDocumentCatalog().getAcroForm().getCOSObject().getCOSDictionary(org.apache.pdfbox.cos.COSName.DR);
-                        org.apache.pdfbox.cos.COSDictionary drForm = (org.apache.pdfbox.cos.COSDictionary)cosDR.getItem(org.apache.pdfbox.cos.COSName.XOBJECT);
+                        org.apache.pdfbox.cos.COSDictionary drForm = cosDR == null ? null : (org.apache.pdfbox.cos.COSDictionary)cosDR.getItem(org.apache.pdfbox.cos.COSName.XOBJECT);
                         if (drForm != null)
                         {
                             //as is existed before 拷贝的是我自定义的干净的结构

@@ -95,6 +95,13 @@ namespace TalmeVio.Tests
             sc = Creator(Five);
             Assert.Equal(-1, sc.AcrossPageSealSignatureAllPage(Temp(), 2, 4, 0, 100, 2, Seal(120, 120), 120, 120));
             Assert.Equal("(WELTANO)不支持的模式,当前只支持模式1", sc.GetErrorMsg());
+
+            // An invisible signature leaves the new form without default resources: the strips are drawn all the same.
+            sc = Creator(Five);
+            sc.SetVisible(false);
+            output = Temp();
+            Assert.Equal(0, sc.AcrossPageSeal(output, 1, -1, 0, 100, 1, Seal(120, 120), 120, 120));
+            Assert.Equal(1, Verify(output, 5));
         }
 
         [Fact]
@@ -190,6 +197,14 @@ namespace TalmeVio.Tests
             sc.ClearDisposablePageSealInfo();
             Assert.Equal(-1, sc.DisposableSealSign(Temp()));
             Assert.Equal("(WELTANO)SealPosition,参数image为空错误", sc.GetErrorMsg());
+
+            // An invisible first seal leaves the new form without default resources: the others are drawn all the same.
+            sc = Creator(Five);
+            sc.SetVisible(false);
+            sc.AddDisposablePageSealInfo(1, 50, 100, 120, 60, seal);
+            sc.AddDisposablePageSealInfo(3, 50, 100, 120, 60, seal);
+            Assert.Equal(0, sc.DisposableSealSign(output + "3"));
+            Assert.Equal(1, Verify(output + "3", 2));
         }
 
         // The merge seal hashes seal pictures with the image utility named in the registry (libweltano.so here).
