@@ -77,7 +77,7 @@ namespace TalmeVio
                     firstPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.0f, (float)0.5f));// 截取2份
                     firstWidth = originalSignatureWidth * 0.5f;
                     lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.5f, (float)1.0f));
-                    lastWidth = originalSignatureHeight * 0.5f;
+                    lastWidth = originalSignatureWidth * 0.5f;
                     per = (int)(originalSignatureWidth * 0.5f);
                 }
                 if ((partCount > 2) && (partCount <= 10))
@@ -86,16 +86,16 @@ namespace TalmeVio
                     firstWidth = originalSignatureWidth * 0.3f;                                    //骑缝章实际印章宽度(中间部分保留与原有一致宽度)
                     secondPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.3f, (float)0.7f));
                     lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.7f, (float)1.0f));
-                    lastWidth = originalSignatureHeight * 0.3f;
+                    lastWidth = originalSignatureWidth * 0.3f;
                     per = (int)(originalSignatureWidth * 0.4f) / (partCount - 2);
                 }
                 if (partCount > 10)
                 {
                     firstPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.0f, (float)0.2f));// 截取10以上分之1份
                     firstWidth = originalSignatureWidth * 0.2f;
-                    secondPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.2f, (float)0.6f));
-                    lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.6f, (float)1.0f));
-                    lastWidth = originalSignatureHeight * 0.3f;
+                    secondPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.2f, (float)0.8f));
+                    lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.8f, (float)1.0f));
+                    lastWidth = originalSignatureWidth * 0.2f;
                     per = (int)(originalSignatureWidth * 0.6f) / (partCount - 2);
                 }
 
@@ -230,7 +230,7 @@ namespace TalmeVio
                 firstPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.0f, (float)0.5f));// 截取2份
                 firstWidth = originalSignatureWidth * 0.5f;
                 lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.5f, (float)1.0f));
-                lastWidth = originalSignatureHeight * 0.5f;
+                lastWidth = originalSignatureWidth * 0.5f;
                 per = (int)(originalSignatureWidth * 0.5f);
             }
             if ((partCount > 2) && (partCount <= 10))
@@ -239,16 +239,16 @@ namespace TalmeVio
                 firstWidth = originalSignatureWidth * 0.3f;//骑缝章实际印章宽度(中间部分保留与原有一致宽度)
                 secondPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.3f, (float)0.7f));
                 lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.7f, (float)1.0f));
-                lastWidth = originalSignatureHeight * 0.3f;
+                lastWidth = originalSignatureWidth * 0.3f;
                 per = (int)(originalSignatureWidth * 0.4f) / (partCount - 2);
             }
             if (partCount > 10)
             {
                 firstPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.0f, (float)0.2f));// 截取10以上分之1份
                 firstWidth = originalSignatureWidth * 0.2f;
-                secondPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.2f, (float)0.6f));
-                lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.6f, (float)1.0f));
-                lastWidth = originalSignatureHeight * 0.3f;
+                secondPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.2f, (float)0.8f));
+                lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.8f, (float)1.0f));
+                lastWidth = originalSignatureWidth * 0.2f;
                 per = (int)(originalSignatureWidth * 0.6f) / (partCount - 2);
             }
 

@@ -243,7 +243,7 @@ namespace TalmeVio
                 firstPageSealBase64_width = originalSignatureWidth * 0.5f;
 
                 endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.5f, 1.0f));
-                endPageSealBase64_width = originalSignatureHeight * 0.5f;
+                endPageSealBase64_width = originalSignatureWidth * 0.5f;
 
                 perPageSealImageWidth = (int)(originalSignatureWidth * 0.5f);
             }
@@ -256,7 +256,7 @@ namespace TalmeVio
 
                 middlePageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.3f, 0.7f));
                 endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.7f, 1.0f));
-                endPageSealBase64_width = originalSignatureHeight * 0.3f;
+                endPageSealBase64_width = originalSignatureWidth * 0.3f;
 
                 // 印章图片中的骑缝章长度总长度40%，但是不能少于20
                 perPageSealImageWidth = (int)(originalSignatureWidth * 0.4f) / (sealImagepageCount - 2);
@@ -268,9 +268,9 @@ namespace TalmeVio
                 firstPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0f, 0.2f));
                 firstPageSealBase64_width = originalSignatureWidth * 0.2f;
 
-                middlePageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.2f, 0.6f));
-                endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.6f, 1.0f));
-                endPageSealBase64_width = originalSignatureHeight * 0.3f;
+                middlePageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.2f, 0.8f));
+                endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.8f, 1.0f));
+                endPageSealBase64_width = originalSignatureWidth * 0.2f;
 
                 perPageSealImageWidth = (int)(originalSignatureWidth * 0.6f) / (sealImagepageCount - 2);
             }
