@@ -127,7 +127,7 @@ namespace TalmeVio
                 if (partCount > 2)
                 {
                     Image[] imageArray = GetImagePartition(partCount - 2, secondPage);
-                    if (m_acrossPageMinWidth > 5)
+                    if (m_acrossPageMinWidth > 5 && per < m_acrossPageMinWidth)
                     {
                         per = m_acrossPageMinWidth;
                     }
@@ -288,7 +288,7 @@ namespace TalmeVio
                     log.Error(m_errorMsg);
                     return -1;
                 }
-                if (m_acrossPageMinWidth > 5)
+                if (m_acrossPageMinWidth > 5 && per < m_acrossPageMinWidth)
                 {
                     per = m_acrossPageMinWidth;
                 }

@@ -145,7 +145,7 @@ namespace TalmeVio
 
                     // 切割后印章缩略图
                     System.Drawing.Image[] segmentedImageArr = GetImagePartition(sealImagepageCount - 2, middlePageSealBase64);
-                    if (m_acrossPageMinWidth > 5)
+                    if (m_acrossPageMinWidth > 5 && perPageSealImageWidth < m_acrossPageMinWidth)
                     {
                         perPageSealImageWidth = m_acrossPageMinWidth;
                     }
@@ -320,7 +320,7 @@ namespace TalmeVio
 
                     return -1;
                 }
-                if (m_acrossPageMinWidth > 5)
+                if (m_acrossPageMinWidth > 5 && perPageSealImageWidth < m_acrossPageMinWidth)
                 {
                     perPageSealImageWidth = m_acrossPageMinWidth;
                 }

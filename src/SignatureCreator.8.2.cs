@@ -98,9 +98,9 @@ namespace TalmeVio
             // px image over 4 pages gives 75. Division by zero occurs when num is 0.
             int nScale = image.Width / num;
 
-            // A configured minimum width above 5 replaces the computed share outright, even when
-            // the share is larger. Strips are never narrower than 5 px.
-            if (m_acrossPageMinWidth > 5)
+            // A configured minimum width above 5 raises a smaller computed share to it. Strips are
+            // never narrower than 5 px.
+            if (m_acrossPageMinWidth > 5 && nScale < m_acrossPageMinWidth)
                 nScale = m_acrossPageMinWidth;
             if (nScale < 5)
                 nScale = 5;

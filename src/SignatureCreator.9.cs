@@ -134,10 +134,10 @@ namespace TalmeVio
 			int globeWidth = sourceImage.Width;
 			int globeHeight = sourceImage.Height;
 			// num must be at least 1. Strip width is an even share, for example a 300 px image
-			// over 3 pages gives 100 px. A configured m_acrossPageMinWidth above 5 replaces it,
+			// over 3 pages gives 100 px. A configured m_acrossPageMinWidth above 5 raises a smaller one,
 			// and nothing is ever narrower than 5 px.
 			int width = sourceImage.Width / num;
-			if (m_acrossPageMinWidth > 5)
+			if (m_acrossPageMinWidth > 5 && width < m_acrossPageMinWidth)
 			{
 				width = m_acrossPageMinWidth;
 			}
@@ -917,7 +917,7 @@ namespace TalmeVio
 					//如果不是2页
 					//分割legth - 2个图片
 					Image[] imgs = GetImagePartition(pages - 2, sliceName);
-					if (m_acrossPageMinWidth > 5)
+					if (m_acrossPageMinWidth > 5 && sliceWidth < m_acrossPageMinWidth)
 					{
 						sliceWidth = m_acrossPageMinWidth;
 					}

@@ -109,14 +109,19 @@ namespace TalmeVio.Tests
         {
             SignatureCreator sc = Creator(Five);
             sc.SetOriginalPointLocation(1);
-            sc.SetAcrossPageMinWidth(10);
+            sc.SetAcrossPageMinWidth(30);
             string output = Temp();
-            // With the origin at the bottom, y 742 is 100 from the top; the middle strips are 10 wide.
+            // With the origin at the bottom, y 742 is 100 from the top; the middle strips are 30 wide, the minimum, not 24.
             Assert.Equal(0, sc.AcrossPageSealSignatureAllPage(output, 2, 5, 0, 742, 1, Seal(120, 120), 120, 120));
             var pieces = Pieces(File.ReadAllBytes(output));
             Assert.Equal(new[] { 2, 3, 4, 5 }, pieces.Select(p => p.page).OrderBy(p => p));
             Assert.All(pieces, p => Assert.Equal(new[] { 595f, 742f }, new[] { p.rect[2], p.rect[3] }));
-            Assert.Equal(new[] { 10f, 10f, 36f, 36f }, pieces.Select(p => p.rect[2] - p.rect[0]).OrderBy(w => w));
+            Assert.Equal(new[] { 30f, 30f, 36f, 36f }, pieces.Select(p => p.rect[2] - p.rect[0]).OrderBy(w => w));
+            // A minimum below their share (48 / 2) leaves them as wide as their share.
+            sc = Creator(Five);
+            sc.SetAcrossPageMinWidth(10);
+            Assert.Equal(0, sc.AcrossPageSeal(output + "2", 2, 5, 0, 100, 2, Seal(120, 120), 120, 120));
+            Assert.Equal(new[] { 24f, 24f, 36f, 36f }, Pieces(File.ReadAllBytes(output + "2")).Select(p => p.rect[2] - p.rect[0]).OrderBy(w => w));
         }
 
         [Fact]
@@ -134,6 +139,12 @@ namespace TalmeVio.Tests
             strips = Creator(Twelve).CrossPageSplit(1, Seal(120, 120), 1, -1, 0, 200, -1, -1);
             Assert.Equal(TwelveWidths, strips.Select(s => s.width));
             Assert.InRange(new Bitmap(new MemoryStream(strips[11].image)).Width, 23, 24);
+
+            // A minimum below the middle strips' share leaves them as wide as their share: 48 / 2 drawn, the 47 px cut in two.
+            sc.SetAcrossPageMinWidth(10);
+            strips = sc.CrossPageSplit(1, Seal(120, 120), 1, 4, 0, 200, -1, -1);
+            Assert.Equal(new[] { 36, 24, 24, 36 }, strips.Select(s => s.width));
+            Assert.Equal(new[] { 23, 24 }, strips.Skip(1).Take(2).Select(s => new Bitmap(new MemoryStream(s.image)).Width));
 
             Assert.Null(sc.CrossPageSplit(2, Seal(240, 120), 1, -1, 0, 200, -1, -1));
             Assert.Equal("(WELTANO)暂不支持的切割类型", sc.GetErrorMsg());
