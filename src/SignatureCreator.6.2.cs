@@ -630,7 +630,7 @@ namespace TalmeVio
                     item.m_yPos = yPos;
                     item.m_QxImage = null;
                     item.m_pageNum = pages[i];
-                    m_BathPageSeallists.Add(item);
+                    m_BathPageSeallists.Insert(pages[i] == signaturePage ? 0 : m_BathPageSeallists.Count, item);
                 }
 
                 //调用
@@ -675,12 +675,12 @@ namespace TalmeVio
                     item.m_yPos = yPos;
                     item.m_QxImage = null;
                     item.m_pageNum = i;
-                    m_BathPageSeallists.Add(item);
+                    m_BathPageSeallists.Insert(i == signaturePage ? 0 : m_BathPageSeallists.Count, item);
                 }
 
                 //调用
                 m_bUseBatchSealAllPageSeal = true;//执行批量盖章
-                int roItem = SealPosition(savePath, startPage, xPos, yPos, width, height, "", image);
+                int roItem = SealPosition(savePath, signaturePage, xPos, yPos, width, height, "", image);
                 m_bUseBatchSealAllPageSeal = false;
 
                 if (roItem != 0)

@@ -786,7 +786,7 @@ namespace TalmeVio
                     perCrossPageSealItem.m_yPos = yPos;
                     perCrossPageSealItem.m_QxImage = null;
                     perCrossPageSealItem.m_pageNum = i;
-                    m_BathPageSeallists.Add(perCrossPageSealItem);
+                    m_BathPageSeallists.Insert(i == signaturePage ? 0 : m_BathPageSeallists.Count, perCrossPageSealItem);
                    
                 }
 
@@ -813,7 +813,7 @@ namespace TalmeVio
 
                 m_bUseBatchSealAllPageSeal = true;
                 //对签章页面进行签章 ,签完章 生成m_doc
-                int ret = SealPosition(savePath, startPage,
+                int ret = SealPosition(savePath, signaturePage,
                     xPos, yPos, width, height, "", image);
                 m_bUseBatchSealAllPageSeal = false;
                 if (ret != 0)

@@ -165,6 +165,10 @@ namespace TalmeVio.Tests
             sc = Creator(Five);
             Assert.Equal(0, sc.BatchSeal(output + "2", 2, 4, 2, 50, 60, 80, 80, Seal(80, 80)));
             Assert.Equal(new[] { 2, 3, 4 }, Pieces(File.ReadAllBytes(output + "2")).Select(p => p.page).OrderBy(p => p));
+            // The signature's own field (the first) on the signature page, here the end page.
+            sc = Creator(Five);
+            Assert.Equal(0, sc.BatchSeal(output + "3", 2, 4, 4, 50, 60, 80, 80, Seal(80, 80)));
+            Assert.Equal(new[] { 4, 2, 3 }, Pieces(File.ReadAllBytes(output + "3")).Select(p => p.page));
             // The seal must land on every page.
             Assert.Equal(-1, sc.BatchSeal(Temp(), 2, 4, 2, 600, 60, 80, 80, Seal(80, 80)));
             Assert.Equal("(WELTANO)盖章位置超出页面范围，请重新定位，超出的页面为:2, 3, 4...", sc.GetErrorMsg());
