@@ -583,11 +583,11 @@ namespace TalmeVio
 
             }
 
-            // endPage -1 means the last page of the document.
+            // A negative endPage counts from the last page; -1 means the last page of the document.
             int actualEndpage = endPage;
-            if (endPage == -1)
+            if (endPage < 0)
             {
-                actualEndpage = this.GetPagesCount();
+                actualEndpage = this.GetPagesCount() - System.Math.Abs(endPage) + 1;
             }
 
 

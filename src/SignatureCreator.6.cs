@@ -609,11 +609,11 @@ namespace TalmeVio
 
             int tmpPaegEnd = endPage;
 
-            if (endPage == -1)
+            if (endPage < 0)
             {
                 // This substitution is used only for the range checks below. The loop later
                 // resolves negative pages itself.
-                tmpPaegEnd = GetPagesCount();
+                tmpPaegEnd = GetPagesCount() - Math.Abs(endPage) + 1;
             }
 
 

@@ -296,6 +296,9 @@ namespace TalmeVio.Tests
             Assert.Equal(-1, sc.SealKeyWord("", "ABSENT", 1, 2, 1, 60, 60, 0, 0, Seal()));
             Assert.Equal(-1, sc.SealKeyWord("", "SIGN", 1, 3, 1, 60, 60, 0, 0, Seal()));
             Assert.Equal("(WELTANO)关键字签章，结束页码超出文档总页数。", sc.GetErrorMsg());
+            // A negative end page counts from the last: -2 is page 1 of 2.
+            Ok(sc, sc.SealKeyWord("", "SIGN", 1, -2, 1, 60, 60, 0, 0, Seal()));
+            AssertSigned(sc.GetLastSignBytes(), 3);
         }
 
         [Fact]
