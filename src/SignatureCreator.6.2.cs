@@ -917,7 +917,7 @@ namespace TalmeVio
                 
                 if (iRotation > 0)
                 {
-                    clx.AffineTransform imgTransform = new clx.AffineTransform(w, 0, 0, h, y+h, x);
+                    clx.AffineTransform imgTransform = new clx.AffineTransform(h, 0, 0, w, y+h, x);
 
                     switch (page.getRotation())
                     {

@@ -98,7 +98,7 @@ namespace TalmeVio
                     // orientation.
                     if (rotationAngle > 0)
                     {
-                        AffineTransform matrix = new AffineTransform(Convert.ToSingle(width), 0, 0, Convert.ToSingle(height), yPos + height, xPos);
+                        AffineTransform matrix = new AffineTransform(Convert.ToSingle(height), 0, 0, Convert.ToSingle(width), yPos + height, xPos);
                         switch (page.getRotation())
                         {
                             case 90:
@@ -919,8 +919,8 @@ namespace TalmeVio
                 int rotationAngle = page.getRotation();//为页面的旋转角度
                 if (rotationAngle > 0)
                 {
-                    // Here the scale terms are (height, width), the reverse of
-                    // addImageFromBase64Ex, before the quarter-turn rotation is applied.
+                    // Here the scale terms are (height, width), as in addImageFromBase64Ex,
+                    // before the quarter-turn rotation is applied.
                     AffineTransform matrix = new AffineTransform(height, 0, 0, width, yPos + height, xPos);
                     switch (page.getRotation())
                     {

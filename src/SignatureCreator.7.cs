@@ -1066,7 +1066,7 @@ namespace TalmeVio
                 log.Info("addImage,drawImage开始");
                 if (rotateAngle > 0)
                 {
-                    AffineTransform transform = new java.awt.geom.AffineTransform(w, 0, 0, h, y + h, x);
+                    AffineTransform transform = new java.awt.geom.AffineTransform(h, 0, 0, w, y + h, x);
                     // https://stackoverflow.com/questions/32713707/pdfbox2-0-rotated-transparent-png-by-affinetransform
                     switch (page.getRotation())
                     {

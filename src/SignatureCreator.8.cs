@@ -105,7 +105,7 @@ namespace TalmeVio
                         // half or three-quarter turn to match the page rotation. yPos is not
                         // flipped against the page height here, so the range checks below do not
                         // apply.
-                        java.awt.geom.AffineTransform transform = new java.awt.geom.AffineTransform(width, 0, 0, height, yPos + height, xPos);
+                        java.awt.geom.AffineTransform transform = new java.awt.geom.AffineTransform(height, 0, 0, width, yPos + height, xPos);
                         // transform use reverse of non-stroking space orientation
                         switch (curPage.getRotation())
                         {

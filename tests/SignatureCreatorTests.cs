@@ -320,6 +320,23 @@ namespace TalmeVio.Tests
             Assert.Equal("(WELTANO)addImageFromBase64Ex方法,起始或结束页面设置错误", sc.GetErrorMsg());
             Assert.Null(sc.addImage(path, png, 1, 100, 800, 90, 90));
             Assert.Equal("(WELTANO)addImage方法,Y坐标转换计算后小于0", sc.GetErrorMsg());
+
+            // On a page turned a quarter, a picture 90 x 45 is drawn 90 x 45 as the page is seen: 72 ppi both ways.
+            byte[] wide;
+            using (var bmp = new Bitmap(90, 45))
+            using (var ms = new MemoryStream())
+            {
+                bmp.Save(ms, ImageFormat.Png);
+                wide = ms.ToArray();
+            }
+            byte[] turned = Pdf(90, false, "turned");
+            string Ppi(byte[] pdf)
+            {
+                Match m = Regex.Match(TestEnvironment.Run("pdfimages", "-list \"" + Write(pdf) + "\""), @"image\s+(?:\S+\s+){9}(\d+)\s+(\d+)");
+                return m.Groups[1].Value + " " + m.Groups[2].Value;
+            }
+            Assert.Equal("72 72", Ppi(sc.addImage(Write(turned), wide, 1, 100, 100, 90, 45)));
+            Assert.Equal("72 72", Ppi(Convert.FromBase64String(sc.addImageFromBase64Ex(Convert.ToBase64String(turned), Convert.ToBase64String(wide), 1, 0, 100, 100, 90, 45, ""))));
         }
 
         // Images drawn on each page, by poppler.
