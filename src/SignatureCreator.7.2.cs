@@ -158,8 +158,9 @@ namespace TalmeVio
 
                     if (bytes != null)
                     {
-                        // The reloaded document replaces `doc`; the finally block closes whichever
-                        // instance is current.
+                        // The reloaded document replaces `doc`, which is closed first; the finally
+                        // block closes whichever instance is current.
+                        doc.close();
                         doc = PDDocument.load(bytes);
                     }
 

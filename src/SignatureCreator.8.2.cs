@@ -699,9 +699,7 @@ namespace TalmeVio
             }
             MemoryStream Ms = new MemoryStream();
             ImageRotate.Save(Ms, ImageFormat.Png);
-            // GetBuffer returns the whole internal buffer, which can be longer than the written
-            // PNG data, so the Base64 text may end with zero bytes.
-            image = Convert.ToBase64String(Ms.GetBuffer());
+            image = Convert.ToBase64String(Ms.ToArray());
             Ms.Close();
         }
 

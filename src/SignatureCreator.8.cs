@@ -153,7 +153,10 @@ namespace TalmeVio
                     fileByte = baos.toByteArray();
                     baos.close();
                     if (fileByte != null)
+                    {
+                        document.close();
                         document = PDDocument.load(fileByte, password);//continue to pad img to next page.
+                    }
                     else
                     {
                         this.m_errorMsg = FormatErrorMsg.ErrorMsg("addImageFromBase64Ex方法，在第" + (i + 1) + "页增加图片出错");

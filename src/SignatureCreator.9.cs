@@ -663,7 +663,7 @@ namespace TalmeVio
 
 			MemoryStream ms = new MemoryStream();
 			srcImage.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-			image = Convert.ToBase64String(ms.GetBuffer());
+			image = Convert.ToBase64String(ms.ToArray());
 			ms.Close();
 
 			return;
