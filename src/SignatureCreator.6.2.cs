@@ -77,7 +77,7 @@ namespace TalmeVio
                     firstPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.0f, (float)0.5f));// 截取2份
                     firstWidth = originalSignatureWidth * 0.5f;
                     lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.5f, (float)1.0f));
-                    lastWidth = originalSignatureHeight * 0.5f;
+                    lastWidth = originalSignatureWidth * 0.5f;
                     per = (int)(originalSignatureWidth * 0.5f);
                 }
                 if ((partCount > 2) && (partCount <= 10))
@@ -86,16 +86,16 @@ namespace TalmeVio
                     firstWidth = originalSignatureWidth * 0.3f;                                    //骑缝章实际印章宽度(中间部分保留与原有一致宽度)
                     secondPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.3f, (float)0.7f));
                     lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.7f, (float)1.0f));
-                    lastWidth = originalSignatureHeight * 0.3f;
+                    lastWidth = originalSignatureWidth * 0.3f;
                     per = (int)(originalSignatureWidth * 0.4f) / (partCount - 2);
                 }
                 if (partCount > 10)
                 {
                     firstPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.0f, (float)0.2f));// 截取10以上分之1份
                     firstWidth = originalSignatureWidth * 0.2f;
-                    secondPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.2f, (float)0.6f));
-                    lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.6f, (float)1.0f));
-                    lastWidth = originalSignatureHeight * 0.3f;
+                    secondPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.2f, (float)0.8f));
+                    lastPage = BMPToBase64(GetPercentageImageRec(bi1, (float)0.8f, (float)1.0f));
+                    lastWidth = originalSignatureWidth * 0.2f;
                     per = (int)(originalSignatureWidth * 0.6f) / (partCount - 2);
                 }
 
@@ -127,7 +127,7 @@ namespace TalmeVio
                 if (partCount > 2)
                 {
                     Image[] imageArray = GetImagePartition(partCount - 2, secondPage);
-                    if (m_acrossPageMinWidth > 5)
+                    if (m_acrossPageMinWidth > 5 && per < m_acrossPageMinWidth)
                     {
                         per = m_acrossPageMinWidth;
                     }
@@ -230,7 +230,7 @@ namespace TalmeVio
                 firstPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.0f, (float)0.5f));// 截取2份
                 firstWidth = originalSignatureWidth * 0.5f;
                 lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.5f, (float)1.0f));
-                lastWidth = originalSignatureHeight * 0.5f;
+                lastWidth = originalSignatureWidth * 0.5f;
                 per = (int)(originalSignatureWidth * 0.5f);
             }
             if ((partCount > 2) && (partCount <= 10))
@@ -239,16 +239,16 @@ namespace TalmeVio
                 firstWidth = originalSignatureWidth * 0.3f;//骑缝章实际印章宽度(中间部分保留与原有一致宽度)
                 secondPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.3f, (float)0.7f));
                 lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.7f, (float)1.0f));
-                lastWidth = originalSignatureHeight * 0.3f;
+                lastWidth = originalSignatureWidth * 0.3f;
                 per = (int)(originalSignatureWidth * 0.4f) / (partCount - 2);
             }
             if (partCount > 10)
             {
                 firstPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.0f, (float)0.2f));// 截取10以上分之1份
                 firstWidth = originalSignatureWidth * 0.2f;
-                secondPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.2f, (float)0.6f));
-                lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.6f, (float)1.0f));
-                lastWidth = originalSignatureHeight * 0.3f;
+                secondPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.2f, (float)0.8f));
+                lastPage = BMPToBase64(GetPercentageImageRec(new Bitmap(image), (float)0.8f, (float)1.0f));
+                lastWidth = originalSignatureWidth * 0.2f;
                 per = (int)(originalSignatureWidth * 0.6f) / (partCount - 2);
             }
 
@@ -288,7 +288,7 @@ namespace TalmeVio
                     log.Error(m_errorMsg);
                     return -1;
                 }
-                if (m_acrossPageMinWidth > 5)
+                if (m_acrossPageMinWidth > 5 && per < m_acrossPageMinWidth)
                 {
                     per = m_acrossPageMinWidth;
                 }
@@ -632,7 +632,7 @@ namespace TalmeVio
                     item.m_yPos = yPos;
                     item.m_QxImage = null;
                     item.m_pageNum = pages[i];
-                    m_BathPageSeallists.Add(item);
+                    m_BathPageSeallists.Insert(pages[i] == signaturePage ? 0 : m_BathPageSeallists.Count, item);
                 }
 
                 //调用
@@ -677,12 +677,12 @@ namespace TalmeVio
                     item.m_yPos = yPos;
                     item.m_QxImage = null;
                     item.m_pageNum = i;
-                    m_BathPageSeallists.Add(item);
+                    m_BathPageSeallists.Insert(i == signaturePage ? 0 : m_BathPageSeallists.Count, item);
                 }
 
                 //调用
                 m_bUseBatchSealAllPageSeal = true;//执行批量盖章
-                int roItem = SealPosition(savePath, startPage, xPos, yPos, width, height, "", image);
+                int roItem = SealPosition(savePath, signaturePage, xPos, yPos, width, height, "", image);
                 m_bUseBatchSealAllPageSeal = false;
 
                 if (roItem != 0)
@@ -919,7 +919,7 @@ namespace TalmeVio
                 
                 if (iRotation > 0)
                 {
-                    clx.AffineTransform imgTransform = new clx.AffineTransform(w, 0, 0, h, y+h, x);
+                    clx.AffineTransform imgTransform = new clx.AffineTransform(h, 0, 0, w, y+h, x);
 
                     switch (page.getRotation())
                     {

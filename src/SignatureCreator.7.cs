@@ -145,7 +145,7 @@ namespace TalmeVio
 
                     // 切割后印章缩略图
                     System.Drawing.Image[] segmentedImageArr = GetImagePartition(sealImagepageCount - 2, middlePageSealBase64);
-                    if (m_acrossPageMinWidth > 5)
+                    if (m_acrossPageMinWidth > 5 && perPageSealImageWidth < m_acrossPageMinWidth)
                     {
                         perPageSealImageWidth = m_acrossPageMinWidth;
                     }
@@ -243,7 +243,7 @@ namespace TalmeVio
                 firstPageSealBase64_width = originalSignatureWidth * 0.5f;
 
                 endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.5f, 1.0f));
-                endPageSealBase64_width = originalSignatureHeight * 0.5f;
+                endPageSealBase64_width = originalSignatureWidth * 0.5f;
 
                 perPageSealImageWidth = (int)(originalSignatureWidth * 0.5f);
             }
@@ -256,7 +256,7 @@ namespace TalmeVio
 
                 middlePageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.3f, 0.7f));
                 endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.7f, 1.0f));
-                endPageSealBase64_width = originalSignatureHeight * 0.3f;
+                endPageSealBase64_width = originalSignatureWidth * 0.3f;
 
                 // 印章图片中的骑缝章长度总长度40%，但是不能少于20
                 perPageSealImageWidth = (int)(originalSignatureWidth * 0.4f) / (sealImagepageCount - 2);
@@ -268,9 +268,9 @@ namespace TalmeVio
                 firstPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0f, 0.2f));
                 firstPageSealBase64_width = originalSignatureWidth * 0.2f;
 
-                middlePageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.2f, 0.6f));
-                endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.6f, 1.0f));
-                endPageSealBase64_width = originalSignatureHeight * 0.3f;
+                middlePageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.2f, 0.8f));
+                endPageSealBase64 = BMPToBase64(GetPercentageImageRec(new Bitmap(sealImage), 0.8f, 1.0f));
+                endPageSealBase64_width = originalSignatureWidth * 0.2f;
 
                 perPageSealImageWidth = (int)(originalSignatureWidth * 0.6f) / (sealImagepageCount - 2);
             }
@@ -320,7 +320,7 @@ namespace TalmeVio
 
                     return -1;
                 }
-                if (m_acrossPageMinWidth > 5)
+                if (m_acrossPageMinWidth > 5 && perPageSealImageWidth < m_acrossPageMinWidth)
                 {
                     perPageSealImageWidth = m_acrossPageMinWidth;
                 }
@@ -788,7 +788,7 @@ namespace TalmeVio
                     perCrossPageSealItem.m_yPos = yPos;
                     perCrossPageSealItem.m_QxImage = null;
                     perCrossPageSealItem.m_pageNum = i;
-                    m_BathPageSeallists.Add(perCrossPageSealItem);
+                    m_BathPageSeallists.Insert(i == signaturePage ? 0 : m_BathPageSeallists.Count, perCrossPageSealItem);
                    
                 }
 
@@ -815,7 +815,7 @@ namespace TalmeVio
 
                 m_bUseBatchSealAllPageSeal = true;
                 //对签章页面进行签章 ,签完章 生成m_doc
-                int ret = SealPosition(savePath, startPage,
+                int ret = SealPosition(savePath, signaturePage,
                     xPos, yPos, width, height, "", image);
                 m_bUseBatchSealAllPageSeal = false;
                 if (ret != 0)
@@ -1068,7 +1068,7 @@ namespace TalmeVio
                 log.Info("addImage,drawImage开始");
                 if (rotateAngle > 0)
                 {
-                    AffineTransform transform = new java.awt.geom.AffineTransform(w, 0, 0, h, y + h, x);
+                    AffineTransform transform = new java.awt.geom.AffineTransform(h, 0, 0, w, y + h, x);
                     // https://stackoverflow.com/questions/32713707/pdfbox2-0-rotated-transparent-png-by-affinetransform
                     switch (page.getRotation())
                     {

@@ -95,6 +95,13 @@ namespace TalmeVio.Tests
             sc = Creator(Five);
             Assert.Equal(-1, sc.AcrossPageSealSignatureAllPage(Temp(), 2, 4, 0, 100, 2, Seal(120, 120), 120, 120));
             Assert.Equal("(WELTANO)不支持的模式,当前只支持模式1", sc.GetErrorMsg());
+
+            // An invisible signature leaves the new form without default resources: the strips are drawn all the same.
+            sc = Creator(Five);
+            sc.SetVisible(false);
+            output = Temp();
+            Assert.Equal(0, sc.AcrossPageSeal(output, 1, -1, 0, 100, 1, Seal(120, 120), 120, 120));
+            Assert.Equal(1, Verify(output, 5));
         }
 
         [Fact]
@@ -102,14 +109,19 @@ namespace TalmeVio.Tests
         {
             SignatureCreator sc = Creator(Five);
             sc.SetOriginalPointLocation(1);
-            sc.SetAcrossPageMinWidth(10);
+            sc.SetAcrossPageMinWidth(30);
             string output = Temp();
-            // With the origin at the bottom, y 742 is 100 from the top; the middle strips are 10 wide.
+            // With the origin at the bottom, y 742 is 100 from the top; the middle strips are 30 wide, the minimum, not 24.
             Assert.Equal(0, sc.AcrossPageSealSignatureAllPage(output, 2, 5, 0, 742, 1, Seal(120, 120), 120, 120));
             var pieces = Pieces(File.ReadAllBytes(output));
             Assert.Equal(new[] { 2, 3, 4, 5 }, pieces.Select(p => p.page).OrderBy(p => p));
             Assert.All(pieces, p => Assert.Equal(new[] { 595f, 742f }, new[] { p.rect[2], p.rect[3] }));
-            Assert.Equal(new[] { 10f, 10f, 36f, 36f }, pieces.Select(p => p.rect[2] - p.rect[0]).OrderBy(w => w));
+            Assert.Equal(new[] { 30f, 30f, 36f, 36f }, pieces.Select(p => p.rect[2] - p.rect[0]).OrderBy(w => w));
+            // A minimum below their share (48 / 2) leaves them as wide as their share.
+            sc = Creator(Five);
+            sc.SetAcrossPageMinWidth(10);
+            Assert.Equal(0, sc.AcrossPageSeal(output + "2", 2, 5, 0, 100, 2, Seal(120, 120), 120, 120));
+            Assert.Equal(new[] { 24f, 24f, 36f, 36f }, Pieces(File.ReadAllBytes(output + "2")).Select(p => p.rect[2] - p.rect[0]).OrderBy(w => w));
         }
 
         [Fact]
@@ -127,6 +139,12 @@ namespace TalmeVio.Tests
             strips = Creator(Twelve).CrossPageSplit(1, Seal(120, 120), 1, -1, 0, 200, -1, -1);
             Assert.Equal(TwelveWidths, strips.Select(s => s.width));
             Assert.InRange(new Bitmap(new MemoryStream(strips[11].image)).Width, 23, 24);
+
+            // A minimum below the middle strips' share leaves them as wide as their share: 48 / 2 drawn, the 47 px cut in two.
+            sc.SetAcrossPageMinWidth(10);
+            strips = sc.CrossPageSplit(1, Seal(120, 120), 1, 4, 0, 200, -1, -1);
+            Assert.Equal(new[] { 36, 24, 24, 36 }, strips.Select(s => s.width));
+            Assert.Equal(new[] { 23, 24 }, strips.Skip(1).Take(2).Select(s => new Bitmap(new MemoryStream(s.image)).Width));
 
             Assert.Null(sc.CrossPageSplit(2, Seal(240, 120), 1, -1, 0, 200, -1, -1));
             Assert.Equal("(WELTANO)暂不支持的切割类型", sc.GetErrorMsg());
@@ -147,6 +165,10 @@ namespace TalmeVio.Tests
             sc = Creator(Five);
             Assert.Equal(0, sc.BatchSeal(output + "2", 2, 4, 2, 50, 60, 80, 80, Seal(80, 80)));
             Assert.Equal(new[] { 2, 3, 4 }, Pieces(File.ReadAllBytes(output + "2")).Select(p => p.page).OrderBy(p => p));
+            // The signature's own field (the first) on the signature page, here the end page.
+            sc = Creator(Five);
+            Assert.Equal(0, sc.BatchSeal(output + "3", 2, 4, 4, 50, 60, 80, 80, Seal(80, 80)));
+            Assert.Equal(new[] { 4, 2, 3 }, Pieces(File.ReadAllBytes(output + "3")).Select(p => p.page));
             // The seal must land on every page.
             Assert.Equal(-1, sc.BatchSeal(Temp(), 2, 4, 2, 600, 60, 80, 80, Seal(80, 80)));
             Assert.Equal("(WELTANO)盖章位置超出页面范围，请重新定位，超出的页面为:2, 3, 4...", sc.GetErrorMsg());
@@ -190,6 +212,14 @@ namespace TalmeVio.Tests
             sc.ClearDisposablePageSealInfo();
             Assert.Equal(-1, sc.DisposableSealSign(Temp()));
             Assert.Equal("(WELTANO)SealPosition,参数image为空错误", sc.GetErrorMsg());
+
+            // An invisible first seal leaves the new form without default resources: the others are drawn all the same.
+            sc = Creator(Five);
+            sc.SetVisible(false);
+            sc.AddDisposablePageSealInfo(1, 50, 100, 120, 60, seal);
+            sc.AddDisposablePageSealInfo(3, 50, 100, 120, 60, seal);
+            Assert.Equal(0, sc.DisposableSealSign(output + "3"));
+            Assert.Equal(1, Verify(output + "3", 2));
         }
 
         // The merge seal hashes seal pictures with the image utility named in the registry (libweltano.so here).
