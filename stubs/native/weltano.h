@@ -44,7 +44,7 @@ enum {
 
 typedef struct { uint32_t magic; int refs; } wt_hdr;
 
-/* Data blob as the C# mirror reads it (SignatureCreator.11.cs): { data, int32 length }. */
+/* Data blob as the C# mirror reads it (SignatureCreator.MergeSeals.cs): { data, int32 length }. */
 typedef struct { unsigned char *data; int32_t length; } wt_blob;
 
 typedef struct wt_keypair wt_keypair;
