@@ -665,7 +665,7 @@ namespace TalmeVio
             if (m_signTbsCallBack != null)
             {
                 error = WeltanoPKIMsgSignedDataSetSignTbsCallback(hSignature, m_signTbsCallBack, IntPtr.Zero);
-                if (error != 1)
+                if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKIMsgFreeSignedData(hSignature);
                     throw new java.security.GeneralSecurityException(
@@ -676,7 +676,7 @@ namespace TalmeVio
             if (m_signHashCallBack != null)  //设置签名回调，调用外部的签名设备
             {
                 error = WeltanoPKIMsgSignedDataSetSignCallback(hSignature, m_signHashCallBack, m_signHashCallBackContext);
-                if (error != 1)
+                if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKIMsgFreeSignedData(hSignature);
                     throw new java.security.GeneralSecurityException(
@@ -688,7 +688,7 @@ namespace TalmeVio
             // both cases and UTF-8 bytes otherwise.
             error = WeltanoPKIMsgSignedDataSetSignCert(
                 hSignature, m_signCert, this.m_signCertPwd == null ? null : bPwd);
-            if (error != 1)
+            if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
                 WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
@@ -699,7 +699,7 @@ namespace TalmeVio
                 SIGNEDDATA_ATTR_SIGNDATA_TYPE,
                 0,
                 SIGNEDDATA_SIGNDATA_TYPE_P1);
-            if (error != 1)
+            if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
                 WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
@@ -710,7 +710,7 @@ namespace TalmeVio
                 (int)PKIConstants.WELTANO_SIGNEDDATA_ATTR.WELTANO_SIGNEDDATA_ATTR_ATTACHMENT,
                 0,
                 (int)PKIConstants.NBOOL.TRUE);
-            if (error != 1)
+            if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
                 WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
@@ -755,7 +755,7 @@ namespace TalmeVio
                     (int)PKIConstants.WELTANO_SIGNEDDATA_ATTR.WELTANO_SIGNEDDATA_ATTR_DATASIGN_ALGO,
                     0,
                     iSignHashAlgo);
-            if (error != 1)
+            if (error != (Int32)PKIConstants.NRET.NRET_OK)
             {
                 WeltanoPKIMsgFreeSignedData(hSignature);
                 throw new java.security.GeneralSecurityException(
@@ -798,14 +798,14 @@ namespace TalmeVio
             if (m_signTbsCallBack == null)
             {
                 error = WeltanoPKIMsgSignedDataSignInit(hSignature, out ptrSignData, out ptrSignDataCount);
-                if (error != 1)
+                if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKIMsgFreeSignedData(hSignature);
                     this.m_errmsg = "签名失败(" + error + ")";
                     throw new java.security.GeneralSecurityException(this.m_errmsg);
                 }
                 error = WeltanoPKIMsgSignedDataSignUpdate(hSignature, fileStream, fileStream.Length, out ptrSignData, out ptrSignDataCount);
-                if (error != 1)
+                if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKIMsgFreeSignedData(hSignature);
                     this.m_errmsg = "签名失败(" + error + ")";
@@ -813,7 +813,7 @@ namespace TalmeVio
                     throw new java.security.GeneralSecurityException(this.m_errmsg);
                 }
                 error = WeltanoPKIMsgSignedDataSignUpdate(hSignature, tbs, tbs.Length, out ptrSignData, out ptrSignDataCount);
-                if (error != 1)
+                if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKIMsgFreeSignedData(hSignature);
                     this.m_errmsg = "签名失败(" + error + ")";
@@ -857,7 +857,7 @@ namespace TalmeVio
             WeltanoPKIMsgFreeSignedData(hSignature);
             // A zero or negative output length counts as failure even when the call returned
             // success, so an empty signature is never returned.
-            if (error != 1 || ptrSignDataCount <= 0)
+            if (error != (Int32)PKIConstants.NRET.NRET_OK || ptrSignDataCount <= 0)
             {
                 this.m_errmsg = "签名失败(" + error + ")";
                 log.Error("ExternalSignatureCreator,sign " + this.m_errmsg);

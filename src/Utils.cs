@@ -104,7 +104,7 @@ namespace TalmeVio
             IntPtr hash;
             int hashLen;
             int ret = WeltanoPKICryptoHash(HASH_ALGO_SM3, data, data.Length, out hash, out hashLen);
-            if (ret != 1)
+            if (ret != (int)PKIConstants.NRET.NRET_OK)
             {
                 throw new Exception(FormatErrorMsg.ErrorMsg("SM3 Hash失败(" + ret + ")"));
             }
