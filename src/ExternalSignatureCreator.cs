@@ -881,15 +881,15 @@ namespace TalmeVio
         {
             // Content is hashed in 8192-byte chunks until `read` returns 0 or less. An empty
             // stream yields the SM3 digest of zero bytes.
-            byte[] bTemp = new byte[8192];
+            byte[] buffer = new byte[8192];
             int read;
             Int32 error;
             //创建SM3的hash
             IntPtr hHash = WeltanoPKICryptoGetHashHandle(HASH_ALGO_SM3);
             //计算文章HASH
-            while ((read = @is.read(bTemp, 0, bTemp.Length)) > 0)
+            while ((read = @is.read(buffer, 0, buffer.Length)) > 0)
             {
-                error = WeltanoPKICryptoHashUpdate(hHash, bTemp, read);
+                error = WeltanoPKICryptoHashUpdate(hHash, buffer, read);
                 if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKICryptoFreeHash(hHash);
@@ -910,22 +910,19 @@ namespace TalmeVio
                 throw new java.security.GeneralSecurityException(this.m_errmsg);
             }
             //copy该HASH结果，并释放相应内存
-            byte[] hashValue2 = new byte[valueLen];
-            // Length of the digest passed to the callback; always equal to the length `HashFinal`
-            // reported.
-            int hashLen2 = valueLen;
-            Marshal.Copy(hashValue, hashValue2, 0, valueLen);
+            byte[] hash = new byte[valueLen];
+            Marshal.Copy(hashValue, hash, 0, valueLen);
             WeltanoPKICryptoFreeMemory(hashValue);
             //对之前HASH结果在进行签名
             if (this.m_signGMDataWithSM3HashCallBack != null)
             {
-                IntPtr oHash;
-                Int32 oHashLen;
+                IntPtr ptrSignature;
+                Int32 signatureLen;
                 // The callback is given the context set with it and the raw SM3 digest of the
                 // stream. Its output buffer is later released with `WeltanoPKICryptoFreeMemory`, so
                 // it has to come from memory that routine accepts, such as
                 // `WeltanoPKICryptoAllocMemory`.
-                error = this.m_signGMDataWithSM3HashCallBack(this.m_signGMDataWithSM3HashCallBackContext, hashValue2, hashLen2, out oHash, out oHashLen);
+                error = this.m_signGMDataWithSM3HashCallBack(this.m_signGMDataWithSM3HashCallBackContext, hash, valueLen, out ptrSignature, out signatureLen);
                 if (error != (Int32)PKIConstants.NRET.NRET_OK)
                 {
                     WeltanoPKICryptoFreeHash(hHash);
@@ -934,12 +931,12 @@ namespace TalmeVio
                     throw new java.security.GeneralSecurityException(this.m_errmsg);
                 }
 
-                byte[] tmpHash = new byte[oHashLen];
+                byte[] signature = new byte[signatureLen];
                 //拷贝结果并返回
-                Marshal.Copy(oHash, tmpHash, 0, oHashLen);
-                WeltanoPKICryptoFreeMemory(oHash);
-                log.Info("ExternalSignatureCreator,CallBackSignature,返回签名结果" + Convert.ToBase64String(tmpHash));
-                return tmpHash;
+                Marshal.Copy(ptrSignature, signature, 0, signatureLen);
+                WeltanoPKICryptoFreeMemory(ptrSignature);
+                log.Info("ExternalSignatureCreator,CallBackSignature,返回签名结果" + Convert.ToBase64String(signature));
+                return signature;
             }
 
             // Without an SM3 callback, no signature is produced and null is returned to the
@@ -1241,10 +1238,10 @@ namespace TalmeVio
 
             try
             {
-                bool GetRevInfo = UtilTool.GetRevInfo(hCert, certPath, pathlen,
+                bool gotRevInfo = UtilTool.GetRevInfo(hCert, certPath, pathlen,
                     out crlList, out crlLenList, out crlCount,
                     out ocspList, out ocspLen, out ocspCount);
-                if (!GetRevInfo)
+                if (!gotRevInfo)
                 {
                     log.Error(FormatErrorMsg.ErrorMsg("SetRevInfoIncluded,GetRevInfo失败"));
                     return false;
