@@ -189,14 +189,14 @@ namespace TalmeVio
             }
 
             //根据文档获取第几页
-            int iSelPageNo = Utils.GetSignFieldNum(doc, page);
+            int iSelPageNo = Utils.GetPageNum(doc, page);
 
             org.apache.pdfbox.pdmodel.common.PDRectangle rect = widget.getRectangle();
             int x = (int)rect.getLowerLeftX();
             int y = (int)rect.getLowerLeftY();
             int x1 = (int)rect.getUpperRightX();
             int y1 = (int)rect.getUpperRightY();
-            string signFieldImageHash = Utils.GeVerifytSignFieldImageHash(signField);
+            string signFieldImageHash = Utils.GetSignFieldImageHash(signField);
 
             if (signFieldImageHash == null || signFieldImageHash.Length <= 0)
             {

@@ -130,7 +130,7 @@ namespace TalmeVio
         }
 
         /// <summary>The number of page in doc, counted from 1 (0 when it is not one of its pages).</summary>
-        public static int GetSignFieldNum(PDDocument doc, PDPage page)
+        public static int GetPageNum(PDDocument doc, PDPage page)
         {
             return doc.getPages().indexOf(page) + 1;
         }
@@ -215,7 +215,7 @@ namespace TalmeVio
         /// The hash text of the picture that the field shows, as the creator records it in the
         /// merge-seal attribute (SM3HashData of getBitmapStream); "" when the field shows none.
         /// </summary>
-        public static string GeVerifytSignFieldImageHash(PDSignatureField signField)
+        public static string GetSignFieldImageHash(PDSignatureField signField)
         {
             byte[] bitmap = getBitmapStream(GetSignFieldImage(signField));
             return bitmap == null ? "" : SM3HashData(bitmap);

@@ -56,7 +56,7 @@ namespace TalmeVio.Tests
             creator.SetSignPDFBytes(SignatureCreatorTests.Pdf(0, false, "A page to seal"), "");
             Assert.Equal(0, creator.SealPosition("", 1, 100, 100, 50, 30, "Seal1", seal));
             java.util.List fields = PDDocument.load(creator.GetLastSignBytes(), "").getSignatureFields();
-            MethodInfo verifierHash = typeof(SignatureCreator).Assembly.GetType("TalmeVio.Utils").GetMethod("GeVerifytSignFieldImageHash");
+            MethodInfo verifierHash = typeof(SignatureCreator).Assembly.GetType("TalmeVio.Utils").GetMethod("GetSignFieldImageHash");
             Assert.Equal(hash, verifierHash.Invoke(null, new object[] { fields.get(fields.size() - 1) }));
         });
     }
