@@ -1,4 +1,3 @@
-using log4net;
 using Microsoft.Win32;
 using System;
 using System.Runtime.InteropServices;
