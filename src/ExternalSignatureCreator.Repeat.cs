@@ -230,8 +230,8 @@ namespace TalmeVio
             }
             // Seal attributes must be added before SignInit, since signed attributes are fixed
             // once signing begins.
-            bool isSetSuccess0 = SignatureCreator.addMergeSealSignAttr(hSignedData, doc, signSealAtt);
-            if (!isSetSuccess0)
+            bool isSealAttrSet = SignatureCreator.addMergeSealSignAttr(hSignedData, doc, signSealAtt);
+            if (!isSealAttrSet)
             {
                 WeltanoPKIMsgFreeSignedData(hSignedData);
                 throw new java.security.GeneralSecurityException(FormatErrorMsg.ErrorMsg("设置并行签章的签名属性失败"));
@@ -255,7 +255,7 @@ namespace TalmeVio
                 throw new java.security.GeneralSecurityException(m_errmsg);
             }
             // add eof, otherwise adbe acrobat couldn't identify
-            byte[] eof = { (byte)0x25, (byte)0x25, (byte)0x45, (byte)0x4f, (byte)0x46, (byte)0x0A };
+            byte[] eof = { 0x25, 0x25, 0x45, 0x4f, 0x46, 0x0A };
             // These bytes are hashed after the file, so the signed content is the file followed by
             // this marker, and a verifier must see the same bytes.
             ret = WeltanoPKIMsgSignedDataSignUpdate(hSignedData, eof, eof.Length, out sigData, out sigDataLen);
@@ -434,8 +434,8 @@ namespace TalmeVio
         private bool SetRevInfoIncluded(IntPtr hSignedData,IntPtr hCert)
         {
             IntPtr certPath = IntPtr.Zero;
-            int cnt = 0;
-            int ret = WeltanoPKICertGetCertPath(hCert, ref certPath, ref cnt);
+            int pathLen = 0;
+            int ret = WeltanoPKICertGetCertPath(hCert, ref certPath, ref pathLen);
             if (ret != 1)
             {
                 log.Error(FormatErrorMsg.ErrorMsg("SetRevInfoIncluded,证书吊销检查失败！WeltanoPKICertGetCertPath返回错误码："+ret));
@@ -444,24 +444,24 @@ namespace TalmeVio
 
             IntPtr[] crls = null;
             int[] crlsLens = null;
-            int cnt1 = 0;
+            int crlCount = 0;
             IntPtr[] ocsps = null;
             int[] ocspsLens = null;
-            int cnt2 = 0;
-            bool boolRt = false;
+            int ocspCount = 0;
+            bool gotRevInfo = false;
             try
             {
-                boolRt = UtilTool.GetRevInfo(hCert, certPath, cnt, out crls, out crlsLens, out cnt1, out ocsps, out ocspsLens, out cnt2);
-                if (!boolRt)
+                gotRevInfo = UtilTool.GetRevInfo(hCert, certPath, pathLen, out crls, out crlsLens, out crlCount, out ocsps, out ocspsLens, out ocspCount);
+                if (!gotRevInfo)
                 {
                     log.Error(FormatErrorMsg.ErrorMsg("SetRevInfoIncluded,GetRevInfo失败"));
                     return false;
                 }
                 // Finding no CRL or OCSP data at all counts as failure, even though GetRevInfo
                 // succeeded.
-                if (cnt1 > 0 || cnt2 > 0)
+                if (crlCount > 0 || ocspCount > 0)
                 {
-                    ret = WeltanoPKIMsgSignedDataSetAdbeRevocationInfoArchival(hSignedData, 0, crls, crlsLens, cnt1, ocsps, ocspsLens, cnt2);
+                    ret = WeltanoPKIMsgSignedDataSetAdbeRevocationInfoArchival(hSignedData, 0, crls, crlsLens, crlCount, ocsps, ocspsLens, ocspCount);
                     if (ret != 1)
                     {
                         log.Error(FormatErrorMsg.ErrorMsg("SetRevInfoIncluded,WeltanoPKIMsgSignedDataSetAdbeRevocationInfoArchival失败，错误码："+ret));
@@ -481,10 +481,10 @@ namespace TalmeVio
             {
                 // The path is freed in finally so every return and exception path releases it,
                 // using the count returned with it.
-                WeltanoPKICertFreeCertPath(certPath, cnt);
+                WeltanoPKICertFreeCertPath(certPath, pathLen);
                 // The arrays are walked only when a count is positive, because they stay null if
                 // GetRevInfo never filled them.
-                if (cnt1 > 0)
+                if (crlCount > 0)
                 {
                     foreach (IntPtr crl in crls)
                     {
@@ -492,7 +492,7 @@ namespace TalmeVio
                             Marshal.FreeHGlobal(crl);
                     }
                 }
-                if (cnt2 > 0)
+                if (ocspCount > 0)
                 {
                     foreach (IntPtr ocsp in ocsps)
                     {
