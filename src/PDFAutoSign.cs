@@ -13,10 +13,10 @@ namespace TalmeVio
     [ProgId("Weltano.PDFAutoSign")]
     public class PDFAutoSign : IPDFAutoSign, IObjectSafety
     {
-        private const long SignSucceeded = 2147902976L;
-        private const long SignFailed = 2147902977L;
-        private const long SignFilePathError = 2147902979L;
-        private const long SignImageError = 2147902988L;
+        private const long SignSucceeded = ErrorCodes.ERRCODE_SUCCEEDED;
+        private const long SignFailed = ErrorCodes.ERRCODE_FAILED;
+        private const long SignFilePathError = ErrorCodes.ERRCODE_NOFILENAME;
+        private const long SignImageError = ErrorCodes.ERRCODE_NOIMAGE;
 
         string m_errmsg;
 

@@ -380,10 +380,10 @@ namespace TalmeVio
             m_signCertBased64Encode = m_creater.SelectCertEx(issuerName, flags);
             if (m_signCertBased64Encode != null)
             {
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             m_errmsg = m_creater.GetErrorMsg();
-            return 2147902977L;
+            return ErrorCodes.ERRCODE_FAILED;
         }
 
         /// <summary>
@@ -400,10 +400,10 @@ namespace TalmeVio
             m_signCertBased64Encode = m_creater.SelectCert(issuerName, flags);
             if (m_signCertBased64Encode != null)
             {
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             m_errmsg = m_creater.GetErrorMsg();
-            return 2147902977L;
+            return ErrorCodes.ERRCODE_FAILED;
         }
 
         /// <summary>
@@ -420,19 +420,19 @@ namespace TalmeVio
             if (string.IsNullOrEmpty(fieldName))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("无效的参数-fieldName");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_signCertBased64Encode))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名证书");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_destFileName))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置保存签名后的文件路径");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_srcFileName))
@@ -440,7 +440,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名文件或文件流");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -478,20 +478,20 @@ namespace TalmeVio
                 if(m_creater.SealField(m_destFileName, fieldName, m_imageCode)!=0)
                 {
                     m_errmsg = m_creater.GetErrorMsg();
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
 
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
 
             }
             else if (m_creater.SignField(m_destFileName, fieldName, m_customText) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             ClearErrorMsg();
-            return 2147902976L;
+            return ErrorCodes.ERRCODE_SUCCEEDED;
         }
 
         /// <summary>
@@ -512,19 +512,19 @@ namespace TalmeVio
             if (pageNum < 0 || width <= 0 || height <= 0)
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("无效的参数--pageNum");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_signCertBased64Encode))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名证书");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_destFileName))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名后的文件路径");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_srcFileName))
@@ -532,7 +532,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名文件路径或文件流");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -573,20 +573,20 @@ namespace TalmeVio
                     signatureFieldName, m_imageCode) != 0)
                 {
                     m_errmsg = m_creater.GetErrorMsg();
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
 
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             else if (m_creater.SignPosition(m_destFileName, pageNum, xPos, yPos, width, height,
                 signatureFieldName, m_customText) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             ClearErrorMsg();
-            return 2147902976L;
+            return ErrorCodes.ERRCODE_SUCCEEDED;
         }
 
         /// <summary>
@@ -603,7 +603,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("没有设置验证的文件路径或文件流");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -630,7 +630,7 @@ namespace TalmeVio
                             if (1 != verify.VerifySignatureByNum(i, 3))
                             {
                                 m_errmsg = verify.GetErrorMsg();
-                                return 2147902977L;
+                                return ErrorCodes.ERRCODE_FAILED;
                             }
                         }
                         else
@@ -638,22 +638,22 @@ namespace TalmeVio
                             if (1 != verify.VerifySignatureByNum(i, 2))
                             {
                                 m_errmsg = verify.GetErrorMsg();
-                                return 2147902977L;
+                                return ErrorCodes.ERRCODE_FAILED;
                             }
                         }
 
-                        return 2147902976L;
+                        return ErrorCodes.ERRCODE_SUCCEEDED;
                     }
                 }
             }
             catch (Exception)
             {
                 m_errmsg = verify.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             m_errmsg = "没有匹配的域名";
-            return 2147902977L;
+            return ErrorCodes.ERRCODE_FAILED;
         }
 
         /// <summary>
@@ -669,7 +669,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("Not Set Signature Contents");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -704,16 +704,16 @@ namespace TalmeVio
                     if (1 != retval)
                     {
                         m_errmsg = verify.GetErrorMsg();
-                        return 2147902977L;
+                        return ErrorCodes.ERRCODE_FAILED;
                     }
                 }
 
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             catch (Exception)
             {
                 m_errmsg = verify.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
         }
 
