@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using System.Runtime.InteropServices;
 
 // PDF签名控件
@@ -20,11 +19,11 @@ namespace TalmeVio
         #region 成员变量
 
         private string m_errmsg;                          // 错误信息
-        private bool m_isCernterOrigin;                   // 章印图像的中心点是否为矩形区域的中心点
+        private bool m_isCenterOrigin;                    // 章印图像的中心点是否为矩形区域的中心点
         private string m_hashAlgo;                        // Hash算法
         private string m_newFieldName;                    // 新域名
         private string m_signCertBased64Encode;           // Base64编码的
-        private Byte[] m_srcByteArray;                    // 未签名的PDF电子文Eng
+        private Byte[] m_srcByteArray;                    // 未签名的PDF电子文档
         private string m_srcFileName;                     // 未签名的PDF电子文档路径
         private string m_destFileName;                    // 已签名的文档存储路径
         private string m_defaultPassword;                 // 证书私钥的密码
@@ -127,8 +126,8 @@ namespace TalmeVio
         /// </summary>
         public bool IsCenterOrigin
         {
-            get { return m_isCernterOrigin; }
-            set { m_isCernterOrigin = value; }
+            get { return m_isCenterOrigin; }
+            set { m_isCenterOrigin = value; }
         }
 
         /// <summary>
@@ -322,7 +321,7 @@ namespace TalmeVio
         /// </summary>
         public PDFSign()
         {
-            m_isCernterOrigin = false;       // 印章图像的中心点不是矩形区域的中心
+            m_isCenterOrigin = false;        // 印章图像的中心点不是矩形区域的中心
 
             m_newFieldName = null;           // 如果不设，系统自动产生签名方的文件名
 
@@ -761,7 +760,7 @@ namespace TalmeVio
             Marshal.Copy(certDerInBuf, 0, memPtr, certDerInBuf.Length);
 
             // 3.证书编码转证书上下文
-            certContext = WeltanoPKICertNewCert(memPtr, (int)certDerInBuf.Length);
+            certContext = WeltanoPKICertNewCert(memPtr, certDerInBuf.Length);
             Marshal.FreeHGlobal(memPtr);
             if (certContext == IntPtr.Zero)
             {
