@@ -1,10 +1,5 @@
 using System;
-using System.Drawing;
 using System.Runtime.InteropServices;
-using System.IO;
-using Newtonsoft.Json;
-using System.Drawing.Imaging;
-using System.Runtime.CompilerServices;
 
 namespace TalmeVio
 {
@@ -35,7 +30,7 @@ namespace TalmeVio
 
         SignatureCreator m_creater;
 
-        #region Weltano_singSeal.dll函数引入
+        #region Weltano_SignSeal.dll函数引入
 
         [DllImport("Weltano_SignSeal.dll")]
         internal static extern IntPtr WeltanoSealCreateHandle(IntPtr handle);
@@ -110,7 +105,7 @@ namespace TalmeVio
             m_hashAlgo = "";
             m_srcFile = "";
             m_destFile = "";
-            m_renderMode = (int)0;
+            m_renderMode = 0;
             m_isBGImage = true;
             m_tsaURL = "";
             m_tsaUserName = "";
