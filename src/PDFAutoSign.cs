@@ -176,15 +176,15 @@ namespace TalmeVio
 
             UtilTool util = new UtilTool();
             //通过证书找到盖章图像印章,转化的base64字符串
-            string imgjsonstr = util.GetBase64ImgFrmDevByCert(encCert);
-            if (String.IsNullOrEmpty(imgjsonstr))
+            string sealImageBase64 = util.GetBase64ImgFrmDevByCert(encCert);
+            if (String.IsNullOrEmpty(sealImageBase64))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("Failed To Get Image From Device By Certificate");
                 return SignImageError;
             }
 
             //自动签章
-            if (m_creater.SealField(m_destFile, fieldName, imgjsonstr) != 0)
+            if (m_creater.SealField(m_destFile, fieldName, sealImageBase64) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
                 return SignFailed;
@@ -251,19 +251,19 @@ namespace TalmeVio
                 m_creater.SetTSAUrl(this.m_tsaURL, this.m_tsaUserName, this.m_tsaUserPwd, m_tsaHashAlgo);
             }
 
-            var random = "weltano_" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
+            var signatureFieldName = "weltano_" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
             UtilTool util = new UtilTool();
             //通过证书找到盖章图像印章,转化的base64字符串
-            string imgjsonstr = util.GetBase64ImgFrmDevByCert(encCert);
-            if (String.IsNullOrEmpty(imgjsonstr))
+            string sealImageBase64 = util.GetBase64ImgFrmDevByCert(encCert);
+            if (String.IsNullOrEmpty(sealImageBase64))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("Failed To Get Image From Device By Certificate");
                 return SignImageError;
             }
 
             //盖章
-            if (m_creater.SealPosition(m_destFile, pageNum, xPos, yPos, width, height, random, imgjsonstr) != 0)
+            if (m_creater.SealPosition(m_destFile, pageNum, xPos, yPos, width, height, signatureFieldName, sealImageBase64) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
                 return SignFailed;
