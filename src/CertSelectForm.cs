@@ -212,9 +212,7 @@ namespace TalmeVio
 
             UTF8Encoding encode = new UTF8Encoding();
 
-            string unstr = encode.GetString(utf8);
-
-            return unstr;
+            return encode.GetString(utf8);
         }
 
         static DateTime GetDateTime(IntPtr str)
@@ -228,34 +226,32 @@ namespace TalmeVio
                 return DateTime.MinValue;
             }
 
-            char[] utf8 = new char[len];
+            char[] chars = new char[len];
             int i;
             for (i = 0; i < len - 1; ++i)
             {
-                utf8[i] = (char)(Marshal.ReadByte(str, i));
-                if ((utf8[i] > '9') || (utf8[i] < '0'))
+                chars[i] = (char)(Marshal.ReadByte(str, i));
+                if ((chars[i] > '9') || (chars[i] < '0'))
                 {
                     return DateTime.MinValue;
                 }
             }
-            utf8[len - 1] = (char)(Marshal.ReadByte(str, len - 1));
-            if (utf8[len - 1] != 'Z')
+            chars[len - 1] = (char)(Marshal.ReadByte(str, len - 1));
+            if (chars[len - 1] != 'Z')
             {
                 return DateTime.MinValue;
             }
 
-            int year = Convert.ToInt32(new string(utf8, 0, 4), 10);
-            int month = Convert.ToInt32(new string(utf8, 4, 2), 10);
-            int day = Convert.ToInt32(new string(utf8, 6, 2), 10);
-            int hour = Convert.ToInt32(new string(utf8, 8, 2), 10);
-            int minute = Convert.ToInt32(new string(utf8, 10, 2), 10);
-            int second = Convert.ToInt32(new string(utf8, 12, 2), 10);
+            int year = Convert.ToInt32(new string(chars, 0, 4), 10);
+            int month = Convert.ToInt32(new string(chars, 4, 2), 10);
+            int day = Convert.ToInt32(new string(chars, 6, 2), 10);
+            int hour = Convert.ToInt32(new string(chars, 8, 2), 10);
+            int minute = Convert.ToInt32(new string(chars, 10, 2), 10);
+            int second = Convert.ToInt32(new string(chars, 12, 2), 10);
 
             // Only the digits are checked, so a value such as month 13 makes this constructor
             // throw.
-            DateTime time = new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc);
-
-            return time;
+            return new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc);
         }
 
         private void OKBtn_Click(object sender, EventArgs e)
