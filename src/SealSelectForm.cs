@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Drawing;
-using System.ComponentModel;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
@@ -216,8 +215,8 @@ namespace TalmeVio
             if (m_devices == IntPtr.Zero)
                 return;
 
-            int num = WeltanoPKICryptoGetDeviceCount(m_devices);
-            for (int i = 0; i < num; i++)
+            int deviceCount = WeltanoPKICryptoGetDeviceCount(m_devices);
+            for (int i = 0; i < deviceCount; i++)
             {
                 IntPtr device = WeltanoPKICryptoGetDevice(m_devices, i);
                 int imageCount = m_images.Count;
@@ -251,8 +250,8 @@ namespace TalmeVio
                             if (1 == WeltanoSealGetPicture(handle, sealId, out sealPicture, out sealPictureLen))
                             {
                                 Byte[] png = new Byte[sealPictureLen];
-                                for (int i1 = 0; i1 < sealPictureLen; i1++)
-                                    png[i1] = Marshal.ReadByte(sealPicture, i1);
+                                for (int j = 0; j < sealPictureLen; j++)
+                                    png[j] = Marshal.ReadByte(sealPicture, j);
 
                                 // The stream is left open because Image.FromStream needs it for as
                                 // long as the image lives.
