@@ -22,7 +22,7 @@ namespace TalmeVio
         private bool m_isCenterOrigin;                    // 章印图像的中心点是否为矩形区域的中心点
         private string m_hashAlgo;                        // Hash算法
         private string m_newFieldName;                    // 新域名
-        private string m_signCertBased64Encode;           // Base64编码的
+        private string m_signCertBased64Encode;           // Base64编码的签名证书
         private Byte[] m_srcByteArray;                    // 未签名的PDF电子文档
         private string m_srcFileName;                     // 未签名的PDF电子文档路径
         private string m_destFileName;                    // 已签名的文档存储路径
