@@ -1,10 +1,5 @@
 using System;
-using System.Drawing;
 using System.Runtime.InteropServices;
-using System.IO;
-using Newtonsoft.Json;
-using System.Drawing.Imaging;
-using System.Runtime.CompilerServices;
 
 namespace TalmeVio
 {
@@ -13,10 +8,10 @@ namespace TalmeVio
     [ProgId("Weltano.PDFAutoSign")]
     public class PDFAutoSign : IPDFAutoSign, IObjectSafety
     {
-        private const long SignSucceeded = 2147902976L;
-        private const long SignFailed = 2147902977L;
-        private const long SignFilePathError = 2147902979L;
-        private const long SignImageError = 2147902988L;
+        private const long SignSucceeded = ErrorCodes.ERRCODE_SUCCEEDED;
+        private const long SignFailed = ErrorCodes.ERRCODE_FAILED;
+        private const long SignFilePathError = ErrorCodes.ERRCODE_NOFILENAME;
+        private const long SignImageError = ErrorCodes.ERRCODE_NOIMAGE;
 
         string m_errmsg;
 
@@ -35,7 +30,7 @@ namespace TalmeVio
 
         SignatureCreator m_creater;
 
-        #region Weltano_singSeal.dll函数引入
+        #region Weltano_SignSeal.dll函数引入
 
         [DllImport("Weltano_SignSeal.dll")]
         internal static extern IntPtr WeltanoSealCreateHandle(IntPtr handle);
@@ -110,7 +105,7 @@ namespace TalmeVio
             m_hashAlgo = "";
             m_srcFile = "";
             m_destFile = "";
-            m_renderMode = (int)0;
+            m_renderMode = 0;
             m_isBGImage = true;
             m_tsaURL = "";
             m_tsaUserName = "";
@@ -181,15 +176,15 @@ namespace TalmeVio
 
             UtilTool util = new UtilTool();
             //通过证书找到盖章图像印章,转化的base64字符串
-            string imgjsonstr = util.GetBase64ImgFrmDevByCert(encCert);
-            if (String.IsNullOrEmpty(imgjsonstr))
+            string sealImageBase64 = util.GetBase64ImgFrmDevByCert(encCert);
+            if (String.IsNullOrEmpty(sealImageBase64))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("Failed To Get Image From Device By Certificate");
                 return SignImageError;
             }
 
             //自动签章
-            if (m_creater.SealField(m_destFile, fieldName, imgjsonstr) != 0)
+            if (m_creater.SealField(m_destFile, fieldName, sealImageBase64) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
                 return SignFailed;
@@ -256,19 +251,19 @@ namespace TalmeVio
                 m_creater.SetTSAUrl(this.m_tsaURL, this.m_tsaUserName, this.m_tsaUserPwd, m_tsaHashAlgo);
             }
 
-            var random = "weltano_" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
+            var signatureFieldName = "weltano_" + DateTime.Now.ToString("yyyyMMddHHmmssfff");
 
             UtilTool util = new UtilTool();
             //通过证书找到盖章图像印章,转化的base64字符串
-            string imgjsonstr = util.GetBase64ImgFrmDevByCert(encCert);
-            if (String.IsNullOrEmpty(imgjsonstr))
+            string sealImageBase64 = util.GetBase64ImgFrmDevByCert(encCert);
+            if (String.IsNullOrEmpty(sealImageBase64))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("Failed To Get Image From Device By Certificate");
                 return SignImageError;
             }
 
             //盖章
-            if (m_creater.SealPosition(m_destFile, pageNum, xPos, yPos, width, height, random, imgjsonstr) != 0)
+            if (m_creater.SealPosition(m_destFile, pageNum, xPos, yPos, width, height, signatureFieldName, sealImageBase64) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
                 return SignFailed;

@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using System.Runtime.InteropServices;
 
 // PDF签名控件
@@ -20,11 +19,11 @@ namespace TalmeVio
         #region 成员变量
 
         private string m_errmsg;                          // 错误信息
-        private bool m_isCernterOrigin;                   // 章印图像的中心点是否为矩形区域的中心点
+        private bool m_isCenterOrigin;                    // 章印图像的中心点是否为矩形区域的中心点
         private string m_hashAlgo;                        // Hash算法
         private string m_newFieldName;                    // 新域名
-        private string m_signCertBased64Encode;           // Base64编码的
-        private Byte[] m_srcByteArray;                    // 未签名的PDF电子文Eng
+        private string m_signCertBased64Encode;           // Base64编码的签名证书
+        private Byte[] m_srcByteArray;                    // 未签名的PDF电子文档
         private string m_srcFileName;                     // 未签名的PDF电子文档路径
         private string m_destFileName;                    // 已签名的文档存储路径
         private string m_defaultPassword;                 // 证书私钥的密码
@@ -127,8 +126,8 @@ namespace TalmeVio
         /// </summary>
         public bool IsCenterOrigin
         {
-            get { return m_isCernterOrigin; }
-            set { m_isCernterOrigin = value; }
+            get { return m_isCenterOrigin; }
+            set { m_isCenterOrigin = value; }
         }
 
         /// <summary>
@@ -322,7 +321,7 @@ namespace TalmeVio
         /// </summary>
         public PDFSign()
         {
-            m_isCernterOrigin = false;       // 印章图像的中心点不是矩形区域的中心
+            m_isCenterOrigin = false;        // 印章图像的中心点不是矩形区域的中心
 
             m_newFieldName = null;           // 如果不设，系统自动产生签名方的文件名
 
@@ -380,10 +379,10 @@ namespace TalmeVio
             m_signCertBased64Encode = m_creater.SelectCertEx(issuerName, flags);
             if (m_signCertBased64Encode != null)
             {
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             m_errmsg = m_creater.GetErrorMsg();
-            return 2147902977L;
+            return ErrorCodes.ERRCODE_FAILED;
         }
 
         /// <summary>
@@ -400,10 +399,10 @@ namespace TalmeVio
             m_signCertBased64Encode = m_creater.SelectCert(issuerName, flags);
             if (m_signCertBased64Encode != null)
             {
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             m_errmsg = m_creater.GetErrorMsg();
-            return 2147902977L;
+            return ErrorCodes.ERRCODE_FAILED;
         }
 
         /// <summary>
@@ -420,19 +419,19 @@ namespace TalmeVio
             if (string.IsNullOrEmpty(fieldName))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("无效的参数-fieldName");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_signCertBased64Encode))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名证书");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_destFileName))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置保存签名后的文件路径");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_srcFileName))
@@ -440,7 +439,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名文件或文件流");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -478,20 +477,20 @@ namespace TalmeVio
                 if(m_creater.SealField(m_destFileName, fieldName, m_imageCode)!=0)
                 {
                     m_errmsg = m_creater.GetErrorMsg();
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
 
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
 
             }
             else if (m_creater.SignField(m_destFileName, fieldName, m_customText) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             ClearErrorMsg();
-            return 2147902976L;
+            return ErrorCodes.ERRCODE_SUCCEEDED;
         }
 
         /// <summary>
@@ -512,19 +511,19 @@ namespace TalmeVio
             if (pageNum < 0 || width <= 0 || height <= 0)
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("无效的参数--pageNum");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_signCertBased64Encode))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名证书");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_destFileName))
             {
                 m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名后的文件路径");
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             if (string.IsNullOrEmpty(m_srcFileName))
@@ -532,7 +531,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("没有设置签名文件路径或文件流");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -573,20 +572,20 @@ namespace TalmeVio
                     signatureFieldName, m_imageCode) != 0)
                 {
                     m_errmsg = m_creater.GetErrorMsg();
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
 
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             else if (m_creater.SignPosition(m_destFileName, pageNum, xPos, yPos, width, height,
                 signatureFieldName, m_customText) != 0)
             {
                 m_errmsg = m_creater.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             ClearErrorMsg();
-            return 2147902976L;
+            return ErrorCodes.ERRCODE_SUCCEEDED;
         }
 
         /// <summary>
@@ -603,7 +602,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("没有设置验证的文件路径或文件流");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -630,7 +629,7 @@ namespace TalmeVio
                             if (1 != verify.VerifySignatureByNum(i, 3))
                             {
                                 m_errmsg = verify.GetErrorMsg();
-                                return 2147902977L;
+                                return ErrorCodes.ERRCODE_FAILED;
                             }
                         }
                         else
@@ -638,22 +637,22 @@ namespace TalmeVio
                             if (1 != verify.VerifySignatureByNum(i, 2))
                             {
                                 m_errmsg = verify.GetErrorMsg();
-                                return 2147902977L;
+                                return ErrorCodes.ERRCODE_FAILED;
                             }
                         }
 
-                        return 2147902976L;
+                        return ErrorCodes.ERRCODE_SUCCEEDED;
                     }
                 }
             }
             catch (Exception)
             {
                 m_errmsg = verify.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
 
             m_errmsg = "没有匹配的域名";
-            return 2147902977L;
+            return ErrorCodes.ERRCODE_FAILED;
         }
 
         /// <summary>
@@ -669,7 +668,7 @@ namespace TalmeVio
                 if (m_srcByteArray == null || m_srcByteArray.Length == 0)
                 {
                     m_errmsg = FormatErrorMsg.ErrorMsg("Not Set Signature Contents");
-                    return 2147902977L;
+                    return ErrorCodes.ERRCODE_FAILED;
                 }
             }
 
@@ -704,16 +703,16 @@ namespace TalmeVio
                     if (1 != retval)
                     {
                         m_errmsg = verify.GetErrorMsg();
-                        return 2147902977L;
+                        return ErrorCodes.ERRCODE_FAILED;
                     }
                 }
 
-                return 2147902976L;
+                return ErrorCodes.ERRCODE_SUCCEEDED;
             }
             catch (Exception)
             {
                 m_errmsg = verify.GetErrorMsg();
-                return 2147902977L;
+                return ErrorCodes.ERRCODE_FAILED;
             }
         }
 
@@ -761,7 +760,7 @@ namespace TalmeVio
             Marshal.Copy(certDerInBuf, 0, memPtr, certDerInBuf.Length);
 
             // 3.证书编码转证书上下文
-            certContext = WeltanoPKICertNewCert(memPtr, (int)certDerInBuf.Length);
+            certContext = WeltanoPKICertNewCert(memPtr, certDerInBuf.Length);
             Marshal.FreeHGlobal(memPtr);
             if (certContext == IntPtr.Zero)
             {
