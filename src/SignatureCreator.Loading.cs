@@ -532,7 +532,7 @@ namespace TalmeVio
             // The revocation lookup needs the chain from this call. A result other than 1 returns
             // -1, which callers must tell apart from a size.
             int certPathResult = WeltanoPKICertGetCertPath(signCertPtr, ref pointerBuf, ref bufCnt);
-            if (certPathResult != 1)
+            if (certPathResult != CryptoSuccess)
             {
                 m_errorMsg = "证书链构建失败！";
                 return (-1);

@@ -13,8 +13,7 @@ namespace TalmeVio
     public partial class SignatureCreator :ISignatureCreator, IObjectSafety
     {
         /// <summary>
-        /// Native calls report success as 1. Some checks below compare against the literal 1
-        /// instead of this constant, so the two must change together.
+        /// Native calls report success as 1.
         /// </summary>
         public const int CryptoSuccess = 1;
 
@@ -198,7 +197,7 @@ namespace TalmeVio
                 IntPtr certBuf = IntPtr.Zero;
                 int certBufLen = 0;
                 // A success code that still yields a zero handle is treated as a failure.
-                if (m_signCertPtr != IntPtr.Zero && 1 == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
+                if (m_signCertPtr != IntPtr.Zero && CryptoSuccess == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
                 {
                     // With an explicit length, exactly certBufLen bytes are read and no terminator
                     // is needed. m_signCertEncode changes only on success.
@@ -227,7 +226,7 @@ namespace TalmeVio
             {
                 IntPtr certBuf = IntPtr.Zero;
                 int certBufLen = 0;
-                if (1 == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
+                if (CryptoSuccess == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
                 {
                     m_signCertEncode = Marshal.PtrToStringAnsi(certBuf, certBufLen);
                     log.Info("SignatureCreator,GetCertEncodeFromHandle,signCertEncode" + m_signCertEncode);
