@@ -1,10 +1,6 @@
-using java.awt;
 using java.awt.geom;
-using java.awt.image;
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 
 namespace TalmeVio
 {

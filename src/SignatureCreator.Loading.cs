@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.common;
