@@ -10,7 +10,6 @@ using javax.imageio;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.common;
-using org.apache.pdfbox.pdmodel.graphics;
 using org.apache.pdfbox.pdmodel.graphics.form;
 using org.apache.pdfbox.pdmodel.graphics.image;
 using org.apache.pdfbox.pdmodel.graphics.state;
@@ -48,7 +47,7 @@ namespace TalmeVio
                 init_generatePartialName(partialNames);
 
                 PDSignatureField signField = (PDSignatureField)fieldsList.get(lastIndex);
-                COSDictionary signFieldDict = ((PDField)signField).getCOSObject();
+                COSDictionary signFieldDict = signField.getCOSObject();
                 COSDictionary signatureDict = signFieldDict.getCOSDictionary(COSName.V);
                 COSDictionary pageDict = signFieldDict.getCOSDictionary(COSName.P);
                 COSArray rectArray = signFieldDict.getCOSArray(COSName.RECT);
@@ -100,11 +99,11 @@ namespace TalmeVio
                         log.Error(m_errorMsg);
                         return false;
                     }
-                    ((PDField)newField).setPartialName(generatePartialName(partialNames));
-                    COSDictionary newFieldDict = ((PDField)newField).getCOSObject();
+                    newField.setPartialName(generatePartialName(partialNames));
+                    COSDictionary newFieldDict = newField.getCOSObject();
                     // Every new field points at the same /V dictionary, so all of them share the
                     // one signature value.
-                    newFieldDict.setItem(COSName.V, (COSBase)signatureDict);
+                    newFieldDict.setItem(COSName.V, signatureDict);
 
                     PDPage page = m_doc.getPage(itemPageNum - 1);
                     int rotation = page.getRotation();
@@ -168,7 +167,7 @@ namespace TalmeVio
                     // because the original was drawn for that page's rotation.
                     if (rotation == firstRotation)
                     {
-                        newFieldDict.setItem(COSName.AP, (COSBase)appearanceDict);
+                        newFieldDict.setItem(COSName.AP, appearanceDict);
                     }
                     else
                     {
@@ -183,16 +182,16 @@ namespace TalmeVio
                         bbox.setLowerLeftX(0f);
 
                         PDFormXObject apForm = new PDFormXObject(apStream);
-                        ((COSBase)apResources.getCOSObject()).setDirect(true);
+                        apResources.getCOSObject().setDirect(true);
                         apForm.setResources(apResources);
                         apForm.setBBox(bbox);
                         apForm.setFormType(1);
 
                         PDAppearanceDictionary appearance = new PDAppearanceDictionary();
-                        ((COSBase)appearance.getCOSObject()).setDirect(true);
-                        PDAppearanceStream normalAppearance = new PDAppearanceStream(((PDXObject)apForm).getCOSObject());
+                        appearance.getCOSObject().setDirect(true);
+                        PDAppearanceStream normalAppearance = new PDAppearanceStream(apForm.getCOSObject());
                         appearance.setNormalAppearance(normalAppearance);
-                        newFieldDict.setItem(COSName.AP, (COSBase)appearance.getCOSObject());
+                        newFieldDict.setItem(COSName.AP, appearance.getCOSObject());
 
                         PDStream frmStream = new PDStream(m_doc);
                         PDResources frmResources = new PDResources();
@@ -200,9 +199,9 @@ namespace TalmeVio
                         frmForm.setResources(frmResources);
                         frmForm.setBBox(bbox);
                         frmForm.setFormType(1);
-                        ((COSBase)((PDXObject)frmForm).getCOSObject()).setDirect(false);
-                        ((COSBase)apResources.getCOSObject()).setDirect(true);
-                        COSName frmName = apResources.add((PDXObject)frmForm, "FRM");
+                        frmForm.getCOSObject().setDirect(false);
+                        apResources.getCOSObject().setDirect(true);
+                        COSName frmName = apResources.add(frmForm, "FRM");
 
                         PDStream imageStream = new PDStream(m_doc);
                         PDResources imageResources = new PDResources();
@@ -228,31 +227,31 @@ namespace TalmeVio
                         // The image content below names this state "/gs1". That depends on it
                         // being the first ExtGState added to these fresh resources.
                         imageResources.add(graphicsState);
-                        ((COSBase)imageResources.getCOSObject()).setDirect(true);
+                        imageResources.getCOSObject().setDirect(true);
 
                         COSName n2Name = COSName.getPDFName("n2");
-                        frmResources.put(n2Name, (PDXObject)imageForm);
-                        COSName imageName = imageResources.add((PDXObject)sealImage, "img");
+                        frmResources.put(n2Name, imageForm);
+                        COSName imageName = imageResources.add(sealImage, "img");
 
                         PDFormXObject n0Form = new PDFormXObject(m_doc);
                         n0Form.setBBox(bbox);
                         n0Form.setResources(new PDResources());
                         n0Form.setFormType(1);
-                        frmResources.put(COSName.getPDFName("n0"), (PDXObject)n0Form);
+                        frmResources.put(COSName.getPDFName("n0"), n0Form);
 
                         // A single array is shared by all these dictionaries and by the page
                         // itself.
                         COSArray procSet = new COSArray();
-                        procSet.add((COSBase)COSName.getPDFName("PDF"));
-                        procSet.add((COSBase)COSName.getPDFName("Text"));
-                        procSet.add((COSBase)COSName.getPDFName("ImageB"));
-                        procSet.add((COSBase)COSName.getPDFName("ImageC"));
-                        procSet.add((COSBase)COSName.getPDFName("ImageI"));
-                        frmForm.getResources().getCOSObject().setItem(COSName.PROC_SET, (COSBase)procSet);
-                        page.getCOSObject().setItem(COSName.PROC_SET, (COSBase)procSet);
-                        frmResources.getCOSObject().setItem(COSName.PROC_SET, (COSBase)procSet);
-                        imageResources.getCOSObject().setItem(COSName.PROC_SET, (COSBase)procSet);
-                        apResources.getCOSObject().setItem(COSName.PROC_SET, (COSBase)procSet);
+                        procSet.add(COSName.getPDFName("PDF"));
+                        procSet.add(COSName.getPDFName("Text"));
+                        procSet.add(COSName.getPDFName("ImageB"));
+                        procSet.add(COSName.getPDFName("ImageC"));
+                        procSet.add(COSName.getPDFName("ImageI"));
+                        frmForm.getResources().getCOSObject().setItem(COSName.PROC_SET, procSet);
+                        page.getCOSObject().setItem(COSName.PROC_SET, procSet);
+                        frmResources.getCOSObject().setItem(COSName.PROC_SET, procSet);
+                        imageResources.getCOSObject().setItem(COSName.PROC_SET, procSet);
+                        apResources.getCOSObject().setItem(COSName.PROC_SET, procSet);
 
                         // The cm operator scales the unit-square image to the box. For width 80
                         // and height 200 it reads "80 0 0 200 0 0 cm".
@@ -271,11 +270,11 @@ namespace TalmeVio
                         COSDictionary xObjects = defaultResources == null ? null : (COSDictionary)defaultResources.getItem(COSName.XOBJECT);
                         if (xObjects != null)
                         {
-                            xObjects.setItem(frmName, (COSBase)((PDXObject)frmForm).getCOSObject());
+                            xObjects.setItem(frmName, frmForm.getCOSObject());
                         }
                     }
 
-                    PDAnnotationWidget widget = (PDAnnotationWidget)((PDField)newField).getWidgets().get(0);
+                    PDAnnotationWidget widget = (PDAnnotationWidget)newField.getWidgets().get(0);
                     if (widget == null)
                     {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("DoBatchSealAllPageSealProcess ,aWidget==null");
@@ -289,7 +288,7 @@ namespace TalmeVio
                     annotations.add(widget);
                     // Marks the page so an incremental save writes it out again.
                     page.getCOSObject().setNeedToBeUpdated(true);
-                    ((PDAnnotation)widget).setPage(page);
+                    widget.setPage(page);
                     fieldsList.add(newField);
 
                     if (IsMergeSealSignModel())
@@ -304,7 +303,7 @@ namespace TalmeVio
                 }
 
                 // Must run after the loop so the form's field list includes every added field.
-                m_doc.getDocumentCatalog().getAcroForm().setFields((java.util.List)fieldsList);
+                m_doc.getDocumentCatalog().getAcroForm().setFields(fieldsList);
                 if (m_BathPageSeallists.Count > 1000)
                 {
                     GC.Collect();

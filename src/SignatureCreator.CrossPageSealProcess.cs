@@ -204,8 +204,8 @@ namespace TalmeVio
                             //dest.0.n0.FRM   是innerform resource form
                             org.apache.pdfbox.pdmodel.PDResources  innerResource0 = new org.apache.pdfbox.pdmodel.PDResources();
                             org.apache.pdfbox.pdmodel.common.PDRectangle rectP = new org.apache.pdfbox.pdmodel.common.PDRectangle();
-                            rectP.setUpperRightX((float)itemSeal.m_width);
-                            rectP.setUpperRightY((float)itemSeal.m_height);
+                            rectP.setUpperRightX(itemSeal.m_width);
+                            rectP.setUpperRightY(itemSeal.m_height);
                             rectP.setLowerLeftY(0);
                             rectP.setLowerLeftX(0);
 

@@ -601,7 +601,7 @@ namespace TalmeVio
             // document's fields. The document must have an AcroForm.
             COSArray fieldsList = new COSArray(initialCapacity);
             fieldsList.addAll(array);
-            m_doc.getDocumentCatalog().getAcroForm().getCOSObject().setItem(COSName.FIELDS, (COSBase)fieldsList);
+            m_doc.getDocumentCatalog().getAcroForm().getCOSObject().setItem(COSName.FIELDS, fieldsList);
 
             return new COSArrayList(fields, fieldsList);
         }
