@@ -117,7 +117,7 @@ namespace TalmeVio
                     if (!string.IsNullOrEmpty(m_signaturedPDFpath) && File.Exists(m_signaturedPDFpath))
                     {
                         FileInfo f = new FileInfo(m_signaturedPDFpath);
-                        Int64 fbyte = f.Length;
+                        Int64 signedLength = f.Length;
                         using (System.IO.FileStream FStream = new System.IO.FileStream(m_signaturedPDFpath, System.IO.FileMode.Open,
                             System.IO.FileAccess.Read))
                         {
@@ -125,7 +125,7 @@ namespace TalmeVio
                             // source length. The save appends to the original bytes, so the tail
                             // is the new revision. Example: a 100000-byte source saved as 131072
                             // bytes gives 31072 bytes here.
-                            Int64 newBlen = fbyte - m_sourcePDFLength;
+                            Int64 newBlen = signedLength - m_sourcePDFLength;
                             if (newBlen <= 0)
                             {
                                 m_errorMsg = "GetSignatureDataBase64,读取签章的签名数据失败(5)!";
@@ -136,8 +136,8 @@ namespace TalmeVio
                             // Reading starts exactly at the old end of file, so the returned bytes
                             // hold no part of the source document.
                             FStream.Seek(m_sourcePDFLength, System.IO.SeekOrigin.Begin);
-                            int j = FStream.Read(tmpBytes, 0, (int)(newBlen));
-                            if (j != newBlen)
+                            int bytesRead = FStream.Read(tmpBytes, 0, (int)(newBlen));
+                            if (bytesRead != newBlen)
                             {
                                 m_errorMsg = "GetSignatureDataBase64,读取签章的签名数据失败(5)!";
                                 log.Error(m_errorMsg);
@@ -163,9 +163,9 @@ namespace TalmeVio
                             // The in-memory path uses the same rule as the file path: the bytes
                             // after the source length are returned.
                             Int64 newBlen = pdfByte.LongLength - m_sourcePDFLength;
-                            byte[] @sbyte = new byte[newBlen];
-                            Array.Copy(pdfByte, m_sourcePDFLength, @sbyte, 0, newBlen);
-                            return Convert.ToBase64String(@sbyte);
+                            byte[] signatureData = new byte[newBlen];
+                            Array.Copy(pdfByte, m_sourcePDFLength, signatureData, 0, newBlen);
+                            return Convert.ToBase64String(signatureData);
                         }
                     }
                 }

@@ -153,24 +153,24 @@ namespace TalmeVio
             {
                 // Empty segments, as from "A||B" or a trailing '|', still produce clauses with an
                 // empty name.
-                string[] iss = issuersName.Split('|');
-                string temStr = "";
-                int temIss = iss.Length;
-                foreach (string str in iss)
+                string[] issuers = issuersName.Split('|');
+                string issuerClauses = "";
+                int issuersLeft = issuers.Length;
+                foreach (string str in issuers)
                 {
-                    // temIss counts down so that only the last issuer leaves off the trailing
+                    // issuersLeft counts down so that only the last issuer leaves off the trailing
                     // "||". Each name is matched against both issuer CN and issuer O, and all are
                     // ORed together.
-                    temIss--;
-                    if (temIss != 0)
+                    issuersLeft--;
+                    if (issuersLeft != 0)
                     {
-                        temStr += "IssuerCN~'" + str + "'||";
-                        temStr += "IssuerO~'" + str + "'||";
+                        issuerClauses += "IssuerCN~'" + str + "'||";
+                        issuerClauses += "IssuerO~'" + str + "'||";
                     }
                     else
                     {
-                        temStr += "IssuerCN~'" + str + "'||";
-                        temStr += "IssuerO~'" + str + "'";
+                        issuerClauses += "IssuerCN~'" + str + "'||";
+                        issuerClauses += "IssuerO~'" + str + "'";
 
                     }
 
@@ -178,7 +178,7 @@ namespace TalmeVio
                 // Example: issuersName "A|B" gives
                 // "(IssuerCN~'A'||IssuerO~'A'||IssuerCN~'B'||IssuerO~'B')&&InValidity='True' &&
                 // CheckPrivKey='True'".
-                exprCert = "(" + temStr + ")&&" + exprCert;
+                exprCert = "(" + issuerClauses + ")&&" + exprCert;
 
             }
             byte[] type = Encoding.UTF8.GetBytes(allowCertType + "\0");
