@@ -29,16 +29,16 @@ namespace TalmeVio
 
                 // The last field in the list is taken as the main signature. If it is not a
                 // PDSignatureField, the cast throws and the catch below returns false.
-                int fieldCount = fieldsList.size() - 1;
+                int lastIndex = fieldsList.size() - 1;
                 HashSet<string> fullSet = new HashSet<string>();
                 init_generatePartialName(fullSet);
        
-                org.apache.pdfbox.pdmodel.interactive.form.PDSignatureField signField = (org.apache.pdfbox.pdmodel.interactive.form.PDSignatureField)fieldsList.get(fieldCount);
+                org.apache.pdfbox.pdmodel.interactive.form.PDSignatureField signField = (org.apache.pdfbox.pdmodel.interactive.form.PDSignatureField)fieldsList.get(lastIndex);
                 org.apache.pdfbox.cos.COSDictionary sigDictionary = signField.getCOSObject();
                 // Every new field gets this same V dictionary, so all seam pieces refer to the one
                 // signature value.
                 org.apache.pdfbox.cos.COSDictionary signDict = sigDictionary.getCOSDictionary(org.apache.pdfbox.cos.COSName.V);
-                org.apache.pdfbox.cos.COSDictionary v1 = sigDictionary.getCOSDictionary(org.apache.pdfbox.cos.COSName.P);
+                org.apache.pdfbox.cos.COSDictionary pageDict = sigDictionary.getCOSDictionary(org.apache.pdfbox.cos.COSName.P);
                 org.apache.pdfbox.cos.COSArray pageRectArray = sigDictionary.getCOSArray(org.apache.pdfbox.cos.COSName.RECT);
 
                 if (signField == null)
@@ -50,7 +50,7 @@ namespace TalmeVio
 
 
                 // V, P and Rect must all exist on the main field. Otherwise no piece is created.
-                if (sigDictionary == null || signDict == null || v1 == null || pageRectArray == null)
+                if (sigDictionary == null || signDict == null || pageDict == null || pageRectArray == null)
                 {
                     m_errorMsg = FormatErrorMsg.ErrorMsg("DoCrossPageSealProcess ,signField == null");
                     log.Error(m_errorMsg);
@@ -242,7 +242,7 @@ namespace TalmeVio
                             itemSeal.m_innerFormName = refN;
                             ////dest.0.n0.n对应源头n0.n0.n2包括图片和darken操作
                             org.apache.pdfbox.pdmodel.common.PDStream formStream2 = new org.apache.pdfbox.pdmodel.common.PDStream(m_doc);
-                            org.apache.pdfbox.pdmodel.PDResources ptcr2 = new org.apache.pdfbox.pdmodel.PDResources();
+                            org.apache.pdfbox.pdmodel.PDResources imageResources = new org.apache.pdfbox.pdmodel.PDResources();
 
                             java.io.InputStream pdImageStream = new java.io.ByteArrayInputStream(itemSeal.m_QxImage);
                             // Keeps ImageIO from using a disk cache file while decoding the byte
@@ -257,7 +257,7 @@ namespace TalmeVio
                             //Jar外面用rect2会异常报错，里面用rectP或者rect2都会不同影响，所以保险起见都用内部设置。             
                             imageForm.setBBox(rectP);
                             imageForm.setMatrix(affineTransform);
-                            imageForm.setResources(ptcr2);
+                            imageForm.setResources(imageResources);
 
                             imageForm.setFormType(1);
 
@@ -265,19 +265,19 @@ namespace TalmeVio
                             org.apache.pdfbox.cos.COSDictionary extGStateRes = new org.apache.pdfbox.cos.COSDictionary();
                             extGStateRes.setName(org.apache.pdfbox.cos.COSName.BM, "Darken");//AND Darken ,Multiply ,HardLight , OVerlay
                             org.apache.pdfbox.pdmodel.graphics.state.PDExtendedGraphicsState pdEx = new org.apache.pdfbox.pdmodel.graphics.state.PDExtendedGraphicsState(extGStateRes);
-                            ptcr2.add(pdEx);
-                            ptcr2.getCOSObject().setDirect(true);
+                            imageResources.add(pdEx);
+                            imageResources.getCOSObject().setDirect(true);
 
                             org.apache.pdfbox.cos.COSName imageFormName = org.apache.pdfbox.cos.COSName.getPDFName("n2");
                             innerResource1.put(imageFormName, imageForm);
 
-                            org.apache.pdfbox.cos.COSName imageRef = ptcr2.add(pdImage, "img");
-                            org.apache.pdfbox.pdmodel.graphics.form.PDFormXObject xobject3 = new org.apache.pdfbox.pdmodel.graphics.form.PDFormXObject(m_doc);
-                            xobject3.setBBox(rectP);
-                            xobject3.setResources(new org.apache.pdfbox.pdmodel.PDResources());
-                            xobject3.setFormType(1);
+                            org.apache.pdfbox.cos.COSName imageRef = imageResources.add(pdImage, "img");
+                            org.apache.pdfbox.pdmodel.graphics.form.PDFormXObject n0Form = new org.apache.pdfbox.pdmodel.graphics.form.PDFormXObject(m_doc);
+                            n0Form.setBBox(rectP);
+                            n0Form.setResources(new org.apache.pdfbox.pdmodel.PDResources());
+                            n0Form.setFormType(1);
 
-                            innerResource1.put(org.apache.pdfbox.cos.COSName.getPDFName("n0"), xobject3);
+                            innerResource1.put(org.apache.pdfbox.cos.COSName.getPDFName("n0"), n0Form);
                             // One array object is shared by five dictionaries, the page included.
                             // Changing it later changes all of them.
                             org.apache.pdfbox.cos.COSArray procSetArray = new org.apache.pdfbox.cos.COSArray();
@@ -289,7 +289,7 @@ namespace TalmeVio
                             innerForm.getResources().getCOSObject().setItem(org.apache.pdfbox.cos.COSName.PROC_SET, procSetArray);
                             curpage.getCOSObject().setItem(org.apache.pdfbox.cos.COSName.PROC_SET, procSetArray);
                             innerResource1.getCOSObject().setItem(org.apache.pdfbox.cos.COSName.PROC_SET, procSetArray);
-                            ptcr2.getCOSObject().setItem(org.apache.pdfbox.cos.COSName.PROC_SET, procSetArray);
+                            imageResources.getCOSObject().setItem(org.apache.pdfbox.cos.COSName.PROC_SET, procSetArray);
                             innerResource0.getCOSObject().setItem(org.apache.pdfbox.cos.COSName.PROC_SET, procSetArray);
 
                             // The image XObject spans a unit square, so cm scales it to m_width by
@@ -322,10 +322,10 @@ namespace TalmeVio
                         }
                         // Writing the list back puts it on the page. The add below then also
                         // reaches a page that had no /Annots array before.
-                        var lis = curpage.getAnnotations();
-                        curpage.setAnnotations(lis);
+                        var annotations = curpage.getAnnotations();
+                        curpage.setAnnotations(annotations);
 
-                        lis.add(aWidget);
+                        annotations.add(aWidget);
 
                         // Marks the page so an incremental save writes the changed Annots and
                         // ProcSet.
