@@ -618,7 +618,7 @@ namespace TalmeVio
             {
                 nameSet.Add(field.getPartialName());
             }
-            generatePartialName_index = 1;
+            m_partialNameIndex = 1;
         }
 
         private string generatePartialName(HashSet<string> nameSet)
@@ -627,11 +627,11 @@ namespace TalmeVio
             int i;
             // Resumes from the last index found instead of from 1. Example: with Signature1 and
             // Signature2 taken this returns Signature3, and the next call returns Signature4.
-            for (i = generatePartialName_index; nameSet.Contains(PartialName + i.ToString()); ++i)
+            for (i = m_partialNameIndex; nameSet.Contains(PartialName + i.ToString()); ++i)
             {
                 ;
             }
-            generatePartialName_index = i;
+            m_partialNameIndex = i;
 
             // The new name is added to the set, so later calls never hand it out again.
             nameSet.Add(PartialName + i.ToString());

@@ -631,7 +631,7 @@ namespace TalmeVio
             GC.Collect();
         }
 
-        private  int generatePartialName_index = 1;
+        private int m_partialNameIndex = 1;
 
         #region interface for unity 
 
