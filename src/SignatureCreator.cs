@@ -695,11 +695,7 @@ namespace TalmeVio
             m_signCertPwd = pwd;
             // A false result leaves the handle stored, and m_signCertEncode keeps whatever value
             // it had before.
-            bool ok = GetCertEncodeFromHandle();
-            if (ok)
-                return true;
-            else
-                return false;
+            return GetCertEncodeFromHandle();
         }
 
         public void SetSignPDF(string path, string pwd)
