@@ -151,7 +151,7 @@ namespace TalmeVio
             IntPtr certChainPath = IntPtr.Zero;
             int certChainCount = 0;
             int ret = WeltanoPKICertGetCertPath(signCertPtr, ref certChainPath, ref certChainCount);
-            if (ret != 1)
+            if (ret != CryptoSuccess)
             {
                 m_errorMsg = "证书链构建失败！";
                 return -1;
@@ -246,8 +246,8 @@ namespace TalmeVio
                 // In merge-seal mode, the first page's seal is recorded first, flagged true. Each
                 // copied page is recorded later with false.
                 if (IsMergeSealSignModel()) {
-                    bool bool111 = AddMergeSealSignAttrItemWithBatchSealItem(pageNum, image, signField, true);
-                    if (!bool111)
+                    bool isAdded = AddMergeSealSignAttrItemWithBatchSealItem(pageNum, image, signField, true);
+                    if (!isAdded)
                     {
                         m_errorMsg =
                             FormatErrorMsg.ErrorMsg("getPDImageXObjectImageHash ,aWidget==null");
@@ -559,8 +559,8 @@ namespace TalmeVio
                     }
                     if (IsMergeSealSignModel())
                     {
-                        bool bool112 = AddMergeSealSignAttrItemWithBatchSealItem(crossPageNum, image, newField, false);
-                        if (!bool112)
+                        bool isAdded = AddMergeSealSignAttrItemWithBatchSealItem(crossPageNum, image, newField, false);
+                        if (!isAdded)
                         {
                             m_errorMsg =
                                 FormatErrorMsg.ErrorMsg("getPDImageXObjectImageHash ,aWidget==null");
