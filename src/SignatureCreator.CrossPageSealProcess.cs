@@ -73,7 +73,6 @@ namespace TalmeVio
                     }
                 }
 
-                int srcPageCount = m_doc.getPages().getCount();
                 org.apache.pdfbox.pdmodel.interactive.form.PDAcroForm pdAcroForm = m_doc.getDocumentCatalog().getAcroForm();
 
                 org.apache.pdfbox.pdmodel.interactive.form.PDSignatureField newField = null;
@@ -117,7 +116,6 @@ namespace TalmeVio
                         dictionary.setItem(org.apache.pdfbox.cos.COSName.V, signDict);
 
                         float H = curpage.getMediaBox().getHeight();
-                        float W = curpage.getMediaBox().getWidth();
                         int intPageRotation = curpage.getRotation();
 
                         // Identity matrix, used unchanged for rotation 0 and for any value not
