@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.common;
@@ -118,7 +117,7 @@ namespace TalmeVio
                     if (!string.IsNullOrEmpty(m_signaturedPDFpath) && File.Exists(m_signaturedPDFpath))
                     {
                         FileInfo f = new FileInfo(m_signaturedPDFpath);
-                        Int64 fbyte = f.Length;
+                        Int64 signedLength = f.Length;
                         using (System.IO.FileStream FStream = new System.IO.FileStream(m_signaturedPDFpath, System.IO.FileMode.Open,
                             System.IO.FileAccess.Read))
                         {
@@ -126,7 +125,7 @@ namespace TalmeVio
                             // source length. The save appends to the original bytes, so the tail
                             // is the new revision. Example: a 100000-byte source saved as 131072
                             // bytes gives 31072 bytes here.
-                            Int64 newBlen = fbyte - m_sourcePDFLength;
+                            Int64 newBlen = signedLength - m_sourcePDFLength;
                             if (newBlen <= 0)
                             {
                                 m_errorMsg = "GetSignatureDataBase64,读取签章的签名数据失败(5)!";
@@ -137,8 +136,8 @@ namespace TalmeVio
                             // Reading starts exactly at the old end of file, so the returned bytes
                             // hold no part of the source document.
                             FStream.Seek(m_sourcePDFLength, System.IO.SeekOrigin.Begin);
-                            int j = FStream.Read(tmpBytes, 0, (int)(newBlen));
-                            if (j != newBlen)
+                            int bytesRead = FStream.Read(tmpBytes, 0, (int)(newBlen));
+                            if (bytesRead != newBlen)
                             {
                                 m_errorMsg = "GetSignatureDataBase64,读取签章的签名数据失败(5)!";
                                 log.Error(m_errorMsg);
@@ -164,9 +163,9 @@ namespace TalmeVio
                             // The in-memory path uses the same rule as the file path: the bytes
                             // after the source length are returned.
                             Int64 newBlen = pdfByte.LongLength - m_sourcePDFLength;
-                            byte[] @sbyte = new byte[newBlen];
-                            Array.Copy(pdfByte, m_sourcePDFLength, @sbyte, 0, newBlen);
-                            return Convert.ToBase64String(@sbyte);
+                            byte[] signatureData = new byte[newBlen];
+                            Array.Copy(pdfByte, m_sourcePDFLength, signatureData, 0, newBlen);
+                            return Convert.ToBase64String(signatureData);
                         }
                     }
                 }
@@ -532,7 +531,7 @@ namespace TalmeVio
             // The revocation lookup needs the chain from this call. A result other than 1 returns
             // -1, which callers must tell apart from a size.
             int certPathResult = WeltanoPKICertGetCertPath(signCertPtr, ref pointerBuf, ref bufCnt);
-            if (certPathResult != 1)
+            if (certPathResult != CryptoSuccess)
             {
                 m_errorMsg = "证书链构建失败！";
                 return (-1);
@@ -602,7 +601,7 @@ namespace TalmeVio
             // document's fields. The document must have an AcroForm.
             COSArray fieldsList = new COSArray(initialCapacity);
             fieldsList.addAll(array);
-            m_doc.getDocumentCatalog().getAcroForm().getCOSObject().setItem(COSName.FIELDS, (COSBase)fieldsList);
+            m_doc.getDocumentCatalog().getAcroForm().getCOSObject().setItem(COSName.FIELDS, fieldsList);
 
             return new COSArrayList(fields, fieldsList);
         }
@@ -619,7 +618,7 @@ namespace TalmeVio
             {
                 nameSet.Add(field.getPartialName());
             }
-            generatePartialName_index = 1;
+            m_partialNameIndex = 1;
         }
 
         private string generatePartialName(HashSet<string> nameSet)
@@ -628,11 +627,11 @@ namespace TalmeVio
             int i;
             // Resumes from the last index found instead of from 1. Example: with Signature1 and
             // Signature2 taken this returns Signature3, and the next call returns Signature4.
-            for (i = generatePartialName_index; nameSet.Contains(PartialName + i.ToString()); ++i)
+            for (i = m_partialNameIndex; nameSet.Contains(PartialName + i.ToString()); ++i)
             {
                 ;
             }
-            generatePartialName_index = i;
+            m_partialNameIndex = i;
 
             // The new name is added to the set, so later calls never hand it out again.
             nameSet.Add(PartialName + i.ToString());

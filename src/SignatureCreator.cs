@@ -13,8 +13,7 @@ namespace TalmeVio
     public partial class SignatureCreator :ISignatureCreator, IObjectSafety
     {
         /// <summary>
-        /// Native calls report success as 1. Some checks below compare against the literal 1
-        /// instead of this constant, so the two must change together.
+        /// Native calls report success as 1.
         /// </summary>
         public const int CryptoSuccess = 1;
 
@@ -154,24 +153,24 @@ namespace TalmeVio
             {
                 // Empty segments, as from "A||B" or a trailing '|', still produce clauses with an
                 // empty name.
-                string[] iss = issuersName.Split('|');
-                string temStr = "";
-                int temIss = iss.Length;
-                foreach (string str in iss)
+                string[] issuers = issuersName.Split('|');
+                string issuerClauses = "";
+                int issuersLeft = issuers.Length;
+                foreach (string str in issuers)
                 {
-                    // temIss counts down so that only the last issuer leaves off the trailing
+                    // issuersLeft counts down so that only the last issuer leaves off the trailing
                     // "||". Each name is matched against both issuer CN and issuer O, and all are
                     // ORed together.
-                    temIss--;
-                    if (temIss != 0)
+                    issuersLeft--;
+                    if (issuersLeft != 0)
                     {
-                        temStr += "IssuerCN~'" + str + "'||";
-                        temStr += "IssuerO~'" + str + "'||";
+                        issuerClauses += "IssuerCN~'" + str + "'||";
+                        issuerClauses += "IssuerO~'" + str + "'||";
                     }
                     else
                     {
-                        temStr += "IssuerCN~'" + str + "'||";
-                        temStr += "IssuerO~'" + str + "'";
+                        issuerClauses += "IssuerCN~'" + str + "'||";
+                        issuerClauses += "IssuerO~'" + str + "'";
 
                     }
 
@@ -179,7 +178,7 @@ namespace TalmeVio
                 // Example: issuersName "A|B" gives
                 // "(IssuerCN~'A'||IssuerO~'A'||IssuerCN~'B'||IssuerO~'B')&&InValidity='True' &&
                 // CheckPrivKey='True'".
-                exprCert = "(" + temStr + ")&&" + exprCert;
+                exprCert = "(" + issuerClauses + ")&&" + exprCert;
 
             }
             byte[] type = Encoding.UTF8.GetBytes(allowCertType + "\0");
@@ -198,7 +197,7 @@ namespace TalmeVio
                 IntPtr certBuf = IntPtr.Zero;
                 int certBufLen = 0;
                 // A success code that still yields a zero handle is treated as a failure.
-                if (m_signCertPtr != IntPtr.Zero && 1 == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
+                if (m_signCertPtr != IntPtr.Zero && CryptoSuccess == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
                 {
                     // With an explicit length, exactly certBufLen bytes are read and no terminator
                     // is needed. m_signCertEncode changes only on success.
@@ -227,7 +226,7 @@ namespace TalmeVio
             {
                 IntPtr certBuf = IntPtr.Zero;
                 int certBufLen = 0;
-                if (1 == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
+                if (CryptoSuccess == WeltanoPKICertGetCertEncode(m_signCertPtr, 3, out certBuf, out certBufLen))
                 {
                     m_signCertEncode = Marshal.PtrToStringAnsi(certBuf, certBufLen);
                     log.Info("SignatureCreator,GetCertEncodeFromHandle,signCertEncode" + m_signCertEncode);
@@ -632,7 +631,7 @@ namespace TalmeVio
             GC.Collect();
         }
 
-        private  int generatePartialName_index = 1;
+        private int m_partialNameIndex = 1;
 
         #region interface for unity 
 
@@ -696,11 +695,7 @@ namespace TalmeVio
             m_signCertPwd = pwd;
             // A false result leaves the handle stored, and m_signCertEncode keeps whatever value
             // it had before.
-            bool ok = GetCertEncodeFromHandle();
-            if (ok)
-                return true;
-            else
-                return false;
+            return GetCertEncodeFromHandle();
         }
 
         public void SetSignPDF(string path, string pwd)
