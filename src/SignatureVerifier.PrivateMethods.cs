@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Runtime.InteropServices;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel.interactive.form;
