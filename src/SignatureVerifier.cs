@@ -710,7 +710,7 @@ namespace TalmeVio
                         {
                             m_fileIntegrityVerfiy = -1;
                         }
-                        if (rv == 1)
+                        if (rv == WELTANO_PKI_SUCCESS)
                         {
                             m_fileIntegrityVerfiy = 1;
                         }
@@ -782,7 +782,7 @@ namespace TalmeVio
                         int hashValueLen = 0;
                         int retVal;
                         retVal = WeltanoPKICryptoHash(8192, signedBytes, signedBytes.Length, out hashValue, out hashValueLen);
-                        if (1 != retVal)
+                        if (WELTANO_PKI_SUCCESS != retVal)
                         {
                             m_errmsg = FormatErrorMsg.ErrorMsg("CryptoHash签名失败！");
                             log.Error("SignatureVerifier,VerifySignatureByNum" + m_errmsg);
@@ -800,7 +800,7 @@ namespace TalmeVio
                         {
                             m_fileIntegrityVerfiy = -1;
                         }
-                        if (rv == 1)
+                        if (rv == WELTANO_PKI_SUCCESS)
                         {
                             m_fileIntegrityVerfiy = 1;
                         }
@@ -837,7 +837,7 @@ namespace TalmeVio
                             KeepAttributes(m_CacheVerifyResults.AddCacheItem(rv, level, byteRange, contents, m_fileIntegrityVerfiy, m_revokeVerifyOnline, m_signCertPathBuild, m_signCertCARevokeStatus, m_tsaCertPathBuild, m_tsaCertRevokeStatus, m_tsaCertCARevokeStatus, m_ocspCertPathBuild, m_ocspCertReoveStatus, m_ocspCertCAReoveStatus, m_seseal_encode, m_subFilter_format, m_seseal_signtime, false, ""));
                         }
 
-                        if (rv == 1)
+                        if (rv == WELTANO_PKI_SUCCESS)
                         {
                             m_fileIntegrityVerfiy = 1;
                         }
@@ -848,7 +848,7 @@ namespace TalmeVio
                         log.Error("SignatureVerifier,VerifySignatureByNum" + m_errmsg);
                         return 0;
                     }
-                    if (rv == 1)
+                    if (rv == WELTANO_PKI_SUCCESS)
                     {
                         log.Info("SignatureVerifier,VerifySignatureByNum,验证成功");
                         if (m_onlineGetRevInfo == 1 && m_revokeVerifyOnline == 1)
