@@ -368,9 +368,9 @@ namespace TalmeVio
                 {
                     for (int i = 0; i < tcrlCount; i++)
                     {
-                        byte[] crlBytes = new byte[(int)tcrlLen[i]];
-                        Marshal.Copy(tcrlp[i], crlBytes, 0, (int)tcrlLen[i]);
-                        int AddCRLRes = WeltanoPKIMsgSignedDataAddCRL(hSignedData, crlBytes, (int)tcrlLen[i]);
+                        byte[] crlBytes = new byte[tcrlLen[i]];
+                        Marshal.Copy(tcrlp[i], crlBytes, 0, tcrlLen[i]);
+                        int AddCRLRes = WeltanoPKIMsgSignedDataAddCRL(hSignedData, crlBytes, tcrlLen[i]);
                         if (AddCRLRes != WELTANO_PKI_SUCCESS)
                         {
                             throw new Exception("签名不包含吊销信息，在线获取吊销信息，添加CRL信息错误！");
@@ -381,9 +381,9 @@ namespace TalmeVio
                 {
                     for (int i = 0; i < tocspCount; i++)
                     {
-                        byte[] ocspBytes = new byte[(int)tocspLen[i]];
-                        Marshal.Copy(tocspp[i], ocspBytes, 0, (int)tocspLen[i]);
-                        int AddOCSPRes = WeltanoPKIMsgSignedDataAddOCSP(hSignedData, 0, IntPtr.Zero, ocspBytes, (int)tocspLen[i]);
+                        byte[] ocspBytes = new byte[tocspLen[i]];
+                        Marshal.Copy(tocspp[i], ocspBytes, 0, tocspLen[i]);
+                        int AddOCSPRes = WeltanoPKIMsgSignedDataAddOCSP(hSignedData, 0, IntPtr.Zero, ocspBytes, tocspLen[i]);
                         if (AddOCSPRes != WELTANO_PKI_SUCCESS)
                         {
                             throw new Exception("签名不包含吊销信息，在线获取吊销信息，添加OCSP信息错误！");

@@ -481,7 +481,7 @@ namespace TalmeVio
 
                     int offsetTag = 0;
                     int pdbtagEndIndex = 0;
-                    int start_pos = Convert.ToInt32(byteRange[2].ToString());
+                    int start_pos = byteRange[2];
                     if (start_pos < 0)
                     {
                         start_pos = 0;
