@@ -55,11 +55,11 @@ namespace TalmeVio
             }
         }
 
-        private int getSignatureCount(IntPtr hSignedData)
+        private int getSignedAttributeCount(IntPtr hSignedData)
         {
             Int32 ret;
             Int32 value;
-            ret = WeltanoPKIMsgSignedDataGetIntegerAttribute(hSignedData, SignedDataAttributeSignerCount, 0, out value);
+            ret = WeltanoPKIMsgSignedDataGetIntegerAttribute(hSignedData, SignedDataAttributeSignedAttrCount, 0, out value);
             if (ret != WELTANO_PKI_SUCCESS)
             {
                 throw new Exception("获取签名属性个数失败(" + ret + ")");
@@ -67,7 +67,7 @@ namespace TalmeVio
             return value;
         }
 
-        public const int SignedDataAttributeSignerCount = 20;
+        public const int SignedDataAttributeSignedAttrCount = 20;
         public const int CryptoSuccess = 1;
 
         //解析签名属性setof类型的元素
@@ -127,9 +127,9 @@ namespace TalmeVio
             }
 
 
-            int nSigCount = getSignatureCount(hSignedData);
+            int nAttrCount = getSignedAttributeCount(hSignedData);
             int idx = 0;
-            if (nSigCount <= 0)
+            if (nAttrCount <= 0)
             {
                 json = "";
                 return false;
@@ -137,7 +137,7 @@ namespace TalmeVio
             string attrType = "";
             byte[] attrValue = null;
             string szOIDMergeSeal = "1.3.6.1.4.1.18760.1004.2";
-            for (idx = 0; idx < nSigCount; idx++)
+            for (idx = 0; idx < nAttrCount; idx++)
             {
                 GetSignedAttribute(hSignedData, 0, idx, out attrType, out attrValue);
                 if (attrType == szOIDMergeSeal)
