@@ -1028,9 +1028,7 @@ namespace TalmeVio
                 }
             }
 
-            int millisecond = ms;
-
-            return new DateTime(year, month, day, hour, min, sec, millisecond, DateTimeKind.Utc);
+            return new DateTime(year, month, day, hour, min, sec, ms, DateTimeKind.Utc);
         }
 
         private void GetSESealSignTime(IntPtr hSESeal)
@@ -1217,12 +1215,12 @@ namespace TalmeVio
         {
             m_hashAlgo = "";
             //获取签名算法
-            int ret1;
+            int ret;
             int signalgo;
-            ret1 = WeltanoPKISESSealGetSignAlgorithm(hSESeal, out signalgo);
-            if (ret1 != WELTANO_PKI_SUCCESS)
+            ret = WeltanoPKISESSealGetSignAlgorithm(hSESeal, out signalgo);
+            if (ret != WELTANO_PKI_SUCCESS)
             {
-                log.Info("GetSESealHashAlgo,获取签名算法失败:" + ret1);
+                log.Info("GetSESealHashAlgo,获取签名算法失败:" + ret);
                 return -1;
             }
             //获取hash算法

@@ -487,11 +487,11 @@ namespace TalmeVio
                         start_pos = 0;
                         return null;
                     }
-                    byte[] pdv = { 0x25, 0x25, 0x45, 0x4F, 0x46 };
+                    byte[] eofMarker = { 0x25, 0x25, 0x45, 0x4F, 0x46 };
                     offsetTag = start_pos;
                     for (; offsetTag - 2 > 0; offsetTag--)
                     {
-                        if (pdv[4] == contentsBytes[offsetTag] && pdv[3] == contentsBytes[offsetTag - 1] && pdv[2] == contentsBytes[offsetTag - 2] && pdv[1] == contentsBytes[offsetTag - 3] && pdv[0] == contentsBytes[offsetTag - 4])
+                        if (eofMarker[4] == contentsBytes[offsetTag] && eofMarker[3] == contentsBytes[offsetTag - 1] && eofMarker[2] == contentsBytes[offsetTag - 2] && eofMarker[1] == contentsBytes[offsetTag - 3] && eofMarker[0] == contentsBytes[offsetTag - 4])
                         {
                             pdbtagEndIndex = offsetTag;//这里是%%EOF标签的末尾
                             break;
