@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Runtime.InteropServices;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel.interactive.form;
@@ -56,11 +55,11 @@ namespace TalmeVio
             }
         }
 
-        private int getSignatureCount(IntPtr hSignedData)
+        private int getSignedAttributeCount(IntPtr hSignedData)
         {
             Int32 ret;
             Int32 value;
-            ret = WeltanoPKIMsgSignedDataGetIntegerAttribute(hSignedData, SignedDataAttributeSignerCount, 0, out value);
+            ret = WeltanoPKIMsgSignedDataGetIntegerAttribute(hSignedData, SignedDataAttributeSignedAttrCount, 0, out value);
             if (ret != WELTANO_PKI_SUCCESS)
             {
                 throw new Exception("获取签名属性个数失败(" + ret + ")");
@@ -68,7 +67,7 @@ namespace TalmeVio
             return value;
         }
 
-        public const int SignedDataAttributeSignerCount = 20;
+        public const int SignedDataAttributeSignedAttrCount = 20;
         public const int CryptoSuccess = 1;
 
         //解析签名属性setof类型的元素
@@ -128,9 +127,9 @@ namespace TalmeVio
             }
 
 
-            int nSigCount = getSignatureCount(hSignedData);
+            int nAttrCount = getSignedAttributeCount(hSignedData);
             int idx = 0;
-            if (nSigCount <= 0)
+            if (nAttrCount <= 0)
             {
                 json = "";
                 return false;
@@ -138,7 +137,7 @@ namespace TalmeVio
             string attrType = "";
             byte[] attrValue = null;
             string szOIDMergeSeal = "1.3.6.1.4.1.18760.1004.2";
-            for (idx = 0; idx < nSigCount; idx++)
+            for (idx = 0; idx < nAttrCount; idx++)
             {
                 GetSignedAttribute(hSignedData, 0, idx, out attrType, out attrValue);
                 if (attrType == szOIDMergeSeal)
@@ -369,9 +368,9 @@ namespace TalmeVio
                 {
                     for (int i = 0; i < tcrlCount; i++)
                     {
-                        byte[] crlBytes = new byte[(int)tcrlLen[i]];
-                        Marshal.Copy(tcrlp[i], crlBytes, 0, (int)tcrlLen[i]);
-                        int AddCRLRes = WeltanoPKIMsgSignedDataAddCRL(hSignedData, crlBytes, (int)tcrlLen[i]);
+                        byte[] crlBytes = new byte[tcrlLen[i]];
+                        Marshal.Copy(tcrlp[i], crlBytes, 0, tcrlLen[i]);
+                        int AddCRLRes = WeltanoPKIMsgSignedDataAddCRL(hSignedData, crlBytes, tcrlLen[i]);
                         if (AddCRLRes != WELTANO_PKI_SUCCESS)
                         {
                             throw new Exception("签名不包含吊销信息，在线获取吊销信息，添加CRL信息错误！");
@@ -382,9 +381,9 @@ namespace TalmeVio
                 {
                     for (int i = 0; i < tocspCount; i++)
                     {
-                        byte[] ocspBytes = new byte[(int)tocspLen[i]];
-                        Marshal.Copy(tocspp[i], ocspBytes, 0, (int)tocspLen[i]);
-                        int AddOCSPRes = WeltanoPKIMsgSignedDataAddOCSP(hSignedData, 0, IntPtr.Zero, ocspBytes, (int)tocspLen[i]);
+                        byte[] ocspBytes = new byte[tocspLen[i]];
+                        Marshal.Copy(tocspp[i], ocspBytes, 0, tocspLen[i]);
+                        int AddOCSPRes = WeltanoPKIMsgSignedDataAddOCSP(hSignedData, 0, IntPtr.Zero, ocspBytes, tocspLen[i]);
                         if (AddOCSPRes != WELTANO_PKI_SUCCESS)
                         {
                             throw new Exception("签名不包含吊销信息，在线获取吊销信息，添加OCSP信息错误！");
@@ -1029,9 +1028,7 @@ namespace TalmeVio
                 }
             }
 
-            int millisecond = ms;
-
-            return new DateTime(year, month, day, hour, min, sec, millisecond, DateTimeKind.Utc);
+            return new DateTime(year, month, day, hour, min, sec, ms, DateTimeKind.Utc);
         }
 
         private void GetSESealSignTime(IntPtr hSESeal)
@@ -1218,12 +1215,12 @@ namespace TalmeVio
         {
             m_hashAlgo = "";
             //获取签名算法
-            int ret1;
+            int ret;
             int signalgo;
-            ret1 = WeltanoPKISESSealGetSignAlgorithm(hSESeal, out signalgo);
-            if (ret1 != WELTANO_PKI_SUCCESS)
+            ret = WeltanoPKISESSealGetSignAlgorithm(hSESeal, out signalgo);
+            if (ret != WELTANO_PKI_SUCCESS)
             {
-                log.Info("GetSESealHashAlgo,获取签名算法失败:" + ret1);
+                log.Info("GetSESealHashAlgo,获取签名算法失败:" + ret);
                 return -1;
             }
             //获取hash算法
