@@ -494,7 +494,7 @@ namespace TalmeVio
                         log.Info(rightSideText);
                     }
 
-                    IntPtr ptrValue = (IntPtr)0;     //证书内容，开辟内存
+                    IntPtr ptrValue = IntPtr.Zero;     //证书内容，开辟内存
 
                     string certInfo_C = "";
                     string certInfo_ST = "";
@@ -512,7 +512,7 @@ namespace TalmeVio
                     // A return value of 1 means success, and the returned string is then freed
                     // with WeltanoPKICryptoFreeMemory. On any other value the field stays empty
                     // and is left out of the DN line. The blocks below follow the same pattern.
-                    if (rv == 1)    //WELTANO_CRYPTO_SUCCESS
+                    if (rv == CryptoSuccess)
                     {
                         string temp = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Unicode.GetBytes(System.Runtime.InteropServices.Marshal.PtrToStringUni(ptrValue)));
                         // Splitting on the NUL character keeps only the text before the first NUL.
@@ -527,7 +527,7 @@ namespace TalmeVio
 
                     attr = 39;              //取证书内容——ST= //定义在netca内，需要的可以查询
                     rv = WeltanoPKICertGetCertStringAttribute(certHandle, attr, out ptrValue);
-                    if (rv == 1)    //WELTANO_CRYPTO_SUCCESS
+                    if (rv == CryptoSuccess)
                     {
                         string temp = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Unicode.GetBytes(System.Runtime.InteropServices.Marshal.PtrToStringUni(ptrValue)));
                         certInfo_ST = temp.Split(new char[1])[0];
@@ -542,7 +542,7 @@ namespace TalmeVio
 
                     attr = 40;          //取证书内容——L= //定义在netca内，需要的可以查询 
                     rv = WeltanoPKICertGetCertStringAttribute(certHandle, attr, out ptrValue);
-                    if (rv == 1)    //WELTANO_CRYPTO_SUCCESS
+                    if (rv == CryptoSuccess)
                     {
                         string temp = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Unicode.GetBytes(System.Runtime.InteropServices.Marshal.PtrToStringUni(ptrValue)));
                         certInfo_L = temp.Split(new char[1])[0];
@@ -557,7 +557,7 @@ namespace TalmeVio
 
                     attr = 18;          //取证书内容——O=  //定义在netca内，需要的可以查询
                     rv = WeltanoPKICertGetCertStringAttribute(certHandle, attr, out ptrValue);
-                    if (rv == 1)    //WELTANO_CRYPTO_SUCCESS
+                    if (rv == CryptoSuccess)
                     {
                         string temp = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Unicode.GetBytes(System.Runtime.InteropServices.Marshal.PtrToStringUni(ptrValue)));
                         certInfo_O = temp.Split(new char[1])[0];
@@ -572,7 +572,7 @@ namespace TalmeVio
 
                     attr = 19;          // 取证书内容——OU=  //定义在netca内，需要的可以查询
                     rv = WeltanoPKICertGetCertStringAttribute(certHandle, attr, out ptrValue);
-                    if (rv == 1)    //WELTANO_CRYPTO_SUCCESS
+                    if (rv == CryptoSuccess)
                     {
                         string temp = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Unicode.GetBytes(System.Runtime.InteropServices.Marshal.PtrToStringUni(ptrValue)));
                         certInfo_OU = temp.Split(new char[1])[0];
@@ -586,7 +586,7 @@ namespace TalmeVio
 
                     attr = 20;              //取证书内容——CN=  //定义在netca内，需要的可以查询
                     rv = WeltanoPKICertGetCertStringAttribute(certHandle, attr, out ptrValue);
-                    if (rv == 1)    //WELTANO_CRYPTO_SUCCESS
+                    if (rv == CryptoSuccess)
                     {
                         string temp = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Unicode.GetBytes(System.Runtime.InteropServices.Marshal.PtrToStringUni(ptrValue)));
                         certInfo_CN = temp.Split(new char[1])[0];

@@ -534,7 +534,7 @@ namespace TalmeVio
                     // Each subject attribute is fetched by a numeric id. A return of 1 is success;
                     // any other value leaves the field empty and only logs it.
                     int certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
-                    if (certRet == 1)//GLBArg.PKI_SUCCESS     
+                    if (certRet == CryptoSuccess)
                     {
                         // The native UTF-16 read is converted to bytes and decoded as UTF-8, and
                         // the result is cut at the first NUL. The native memory must be freed with
@@ -552,7 +552,7 @@ namespace TalmeVio
                     status = 39;
                     certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
 
-                    if (certRet == 1)  //GLBArg.PKI_SUCCESS     
+                    if (certRet == CryptoSuccess)
                     {
                         provinceName = Encoding.UTF8.GetString(Encoding.Unicode.GetBytes(Marshal.PtrToStringUni(ptrAttr))).Split('\0')[0];
                         WeltanoPKICryptoFreeMemory(ptrAttr);
@@ -567,7 +567,7 @@ namespace TalmeVio
                     status = 40;
                     certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
 
-                    if (certRet == 1)  //GLBArg.PKI_SUCCESS     
+                    if (certRet == CryptoSuccess)
                     {
                         cityName = Encoding.UTF8.GetString(Encoding.Unicode.GetBytes(Marshal.PtrToStringUni(ptrAttr))).Split('\0')[0];
                         WeltanoPKICryptoFreeMemory(ptrAttr);
@@ -582,7 +582,7 @@ namespace TalmeVio
                     status = 18;
                     certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
 
-                    if (certRet == 1)  //GLBArg.PKI_SUCCESS     
+                    if (certRet == CryptoSuccess)
                     {
                         orgName = Encoding.UTF8.GetString(Encoding.Unicode.GetBytes(Marshal.PtrToStringUni(ptrAttr))).Split('\0')[0];
                         WeltanoPKICryptoFreeMemory(ptrAttr);
@@ -597,7 +597,7 @@ namespace TalmeVio
                     status = 19;
                     certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
 
-                    if (certRet == 1)  //GLBArg.PKI_SUCCESS     
+                    if (certRet == CryptoSuccess)
                     {
                         ouName = Encoding.UTF8.GetString(Encoding.Unicode.GetBytes(Marshal.PtrToStringUni(ptrAttr))).Split('\0')[0];
                         WeltanoPKICryptoFreeMemory(ptrAttr);
@@ -612,7 +612,7 @@ namespace TalmeVio
                     status = 20;
                     certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
 
-                    if (certRet == 1)  //GLBArg.PKI_SUCCESS     
+                    if (certRet == CryptoSuccess)
                     {
                         cnName = Encoding.UTF8.GetString(Encoding.Unicode.GetBytes(Marshal.PtrToStringUni(ptrAttr))).Split('\0')[0];
                         WeltanoPKICryptoFreeMemory(ptrAttr);
