@@ -250,11 +250,11 @@ namespace TalmeVio
         private void render_text(PDPageContentStream cs, PDFont fontLoad, int fontSize, float width, float height, float fontHeight, List<string> textRows, float tx)
         {
             cs.setFont(fontLoad, fontSize);
-            float border_size_percent = fontHeight * m_border_size_ratio;
+            float rowGap = fontHeight * m_border_size_ratio;
             // ty is the baseline of the first row, placed so that the whole block, gaps included,
             // is centred vertically. Example: height 100, row height 10, 3 rows, gap 5: block 40,
             // top margin 30, ty = 100 - 30 - 10 = 60.
-            float ty = height - (height - fontHeight * textRows.Count - border_size_percent * (textRows.Count - 1)) / 2 - fontHeight;
+            float ty = height - (height - fontHeight * textRows.Count - rowGap * (textRows.Count - 1)) / 2 - fontHeight;
             // A block taller than the area would start near or below the bottom edge. It is pinned
             // to y = 2 instead, and lower rows can then fall outside the area.
             if (ty < 1)
@@ -265,17 +265,17 @@ namespace TalmeVio
             // The offset comes from the widest row, so all rows share one left edge and the block
             // is aligned as a whole. Widths come from the GetTextWidth estimate, not from font
             // metrics.
-            float full_text_width = GetBackGroundTextHorizontalAlignment(width, GetMaxTextWidth(textRows,fontSize));        //加权处理
+            float alignmentOffset = GetBackGroundTextHorizontalAlignment(width, GetMaxTextWidth(textRows,fontSize));        //加权处理
             // This must run inside beginText/endText. The caller opens the text object before the
             // first call and closes it after the last.
-            cs.setTextMatrix(org.apache.pdfbox.util.Matrix.getTranslateInstance(tx + full_text_width, ty));
+            cs.setTextMatrix(org.apache.pdfbox.util.Matrix.getTranslateInstance(tx + alignmentOffset, ty));
             for (int i = 0; i < textRows.Count; i++)
             {
                 // Rows containing "\r\n" are neither drawn nor given a line advance.
                 if (!textRows[i].Contains("\r\n"))
                 {
                     cs.showText(textRows[i]);
-                    cs.newLineAtOffset(0, -fontHeight-border_size_percent);
+                    cs.newLineAtOffset(0, -fontHeight-rowGap);
                 }
             }
 
@@ -422,11 +422,11 @@ namespace TalmeVio
                     }
                     else
                     {
-                        float maxTextWidth = 0;
-                        int tempMaxTextWidth = 0;
+                        float oneCharWidth = 0;
+                        int maxTextWidth = 0;
                         // The return value is ignored here, so text that does not fit is drawn as
                         // one unwrapped row at the configured size.
-                        calculateText(fontLoad, m_backGroundTextFontSize, certCN, (int)width, (int)height, out listRow, out minFontHeight, out maxTextWidth, out tempMaxTextWidth);
+                        calculateText(fontLoad, m_backGroundTextFontSize, certCN, (int)width, (int)height, out listRow, out minFontHeight, out oneCharWidth, out maxTextWidth);
                         render_text(cs, fontLoad, m_backGroundTextFontSize, width, height, minFontHeight, listRow, 0);
                     }
                 }
@@ -451,10 +451,10 @@ namespace TalmeVio
                     }
                     else
                     {
-                        float maxTextWidth4SignAndOther = 0;
-                        int tempMaxTextWidth4SignAndOther = 0;
+                        float oneCharWidth = 0;
+                        int maxTextWidth = 0;
                         calculateText(fontLoad, m_backGroundLeftSideTextFontSize, certCN, (int)(width * 0.5), (int)height, out listRow, out minFontHeight4SignAndOther, 
-                            out maxTextWidth4SignAndOther, out tempMaxTextWidth4SignAndOther);    //加权处理
+                            out oneCharWidth, out maxTextWidth);    //加权处理
                         render_text(cs, fontLoad, m_backGroundLeftSideTextFontSize, (int)(width * 0.5), height, minFontHeight4SignAndOther, listRow, 0);
                     }
                     log.Info("CN=" + certCN);
@@ -483,13 +483,13 @@ namespace TalmeVio
                     }
 
 
-                    bool flag = false;
+                    bool rightSideHasText = false;
                     string rightSideText = "";
 
                     if (m_signerNameVisible)
                     {
                         rightSideText += "数字签名者: " + certCN;            //拼接到界面显示的信息
-                        flag = true;
+                        rightSideHasText = true;
 
                         log.Info(rightSideText);
                     }
@@ -503,7 +503,7 @@ namespace TalmeVio
                     string certInfo_OU = "";
                     string certInfo_CN = "";
 
-                    string Dn_C = "";
+                    string subjectDn = "";
 
                     int rv = 0;
 
@@ -612,60 +612,60 @@ namespace TalmeVio
                         (m_certSubjectOUVisisble && certInfo_OU.Length > 0) ||
                         (m_certSubjectCNVisisble && certInfo_CN.Length > 0))
                     {
-                        // flag records whether a line already exists, so "\r\n" goes only between
-                        // lines and never at the start.
-                        if (flag)
+                        // rightSideHasText records whether a line already exists, so "\r\n" goes
+                        // only between lines and never at the start.
+                        if (rightSideHasText)
                             rightSideText += "\r\n";
                         rightSideText += "DN: ";
                         bool previousOneVisible = false;
                         if (m_certSubjectCVisisble && certInfo_C.Length > 0)        //如果界面设置了显示，并且值不为空
                         {
-                            Dn_C += "C=" + certInfo_C;
+                            subjectDn += "C=" + certInfo_C;
                             previousOneVisible = true;
                             log.Info("C=" + certInfo_C);
                         }
                         if (m_certSubjectSTVisisble && certInfo_ST.Length > 0)      //如果界面设置了显示，并且值不为空
                         {
                             if (previousOneVisible)
-                                Dn_C += ", ";         //如果不是第一次追加，在前面增加一个标记
-                            Dn_C += "ST=" + certInfo_ST;
+                                subjectDn += ", ";         //如果不是第一次追加，在前面增加一个标记
+                            subjectDn += "ST=" + certInfo_ST;
                             previousOneVisible = true;
                             log.Info("ST=" + certInfo_ST);
                         }
                         if (m_certSubjectLVisisble && certInfo_L.Length > 0)     //如果界面设置了显示，并且值不为空
                         {
                             if (previousOneVisible)
-                                Dn_C += ", ";         //如果不是第一次追加，在前面增加一个标记
-                            Dn_C += "L=" + certInfo_L;
+                                subjectDn += ", ";         //如果不是第一次追加，在前面增加一个标记
+                            subjectDn += "L=" + certInfo_L;
                             log.Info("L=" + certInfo_L);
                             previousOneVisible = true;
                         }
                         if (m_certSubjectOVisisble && certInfo_O.Length > 0)        //如果界面设置了显示，并且值不为空
                         {
                             if (previousOneVisible)
-                                Dn_C += ", ";         //如果不是第一次追加，在前面增加一个标记
-                            Dn_C += "O=" + certInfo_O;
+                                subjectDn += ", ";         //如果不是第一次追加，在前面增加一个标记
+                            subjectDn += "O=" + certInfo_O;
                             log.Info("O=" + certInfo_O);
                             previousOneVisible = true;
                         }
                         if (m_certSubjectOUVisisble && certInfo_OU.Length > 0)      //如果界面设置了显示，并且值不为空
                         {
                             if (previousOneVisible)
-                                Dn_C += ", ";         //如果不是第一次追加，在前面增加一个标记
-                            Dn_C += "OU=" + certInfo_OU;
+                                subjectDn += ", ";         //如果不是第一次追加，在前面增加一个标记
+                            subjectDn += "OU=" + certInfo_OU;
                             previousOneVisible = true;
                             log.Info("OU=" + certInfo_OU);
                         }
                         if (m_certSubjectCNVisisble && certInfo_CN.Length > 0)      //如果界面设置了显示，并且值不为空
                         {
                             if (previousOneVisible)
-                                Dn_C += ", ";         //如果不是第一次追加，在前面增加一个标记
-                            Dn_C += "CN=" + certInfo_CN;
+                                subjectDn += ", ";         //如果不是第一次追加，在前面增加一个标记
+                            subjectDn += "CN=" + certInfo_CN;
                             log.Info("CN=" + certInfo_CN);
                         }
 
-                        rightSideText += Dn_C;
-                        flag = true;
+                        rightSideText += subjectDn;
+                        rightSideHasText = true;
                     }
                     else
                         log.Debug("Cert Info not exist");
@@ -675,7 +675,7 @@ namespace TalmeVio
 
                     if (m_timeTextVisisble)
                     {
-                        if (flag)
+                        if (rightSideHasText)
                             rightSideText += "\r\n";
 
                         rightSideText += "日期:" + m_timeText;
@@ -698,9 +698,9 @@ namespace TalmeVio
                     }
                     else
                     {
-                        float maxTextWidthrightSideText = 0;
-                        int tempMaxTextWidthrightSideText = 0;
-                        calculateText(fontLoad, m_backGroundRightSideTextFontSize, rightSideText, (int)(width * 0.5), (int)height, out listRow, out minFontHeightrightSideText, out maxTextWidthrightSideText, out tempMaxTextWidthrightSideText);    //加权处理
+                        float oneCharWidth = 0;
+                        int maxTextWidth = 0;
+                        calculateText(fontLoad, m_backGroundRightSideTextFontSize, rightSideText, (int)(width * 0.5), (int)height, out listRow, out minFontHeightrightSideText, out oneCharWidth, out maxTextWidth);    //加权处理
                         render_text(cs, fontLoad, m_backGroundRightSideTextFontSize, (int)(width * 0.5), height, minFontHeightrightSideText, listRow, width * 0.5f);
                     }
                 }
@@ -726,9 +726,9 @@ namespace TalmeVio
                     }
                     else
                     {
-                        float maxTextWidth = 0;
-                        int tempMaxTextWidth = 0;
-                        calculateText(fontLoad, m_backGroundRightSideTextFontSize, m_backGroundText, (int)textAreaWidth, (int)(height- fontLeftSideHeight), out listRow, out minFontHeight, out maxTextWidth, out tempMaxTextWidth);    //加权处理
+                        float oneCharWidth = 0;
+                        int maxTextWidth = 0;
+                        calculateText(fontLoad, m_backGroundRightSideTextFontSize, m_backGroundText, (int)textAreaWidth, (int)(height- fontLeftSideHeight), out listRow, out minFontHeight, out oneCharWidth, out maxTextWidth);    //加权处理
                         render_text(cs, fontLoad, m_backGroundRightSideTextFontSize, textAreaWidth, height- fontLeftSideHeight, minFontHeight, listRow, fontLeftSideWidth);
                     }
             }
@@ -779,12 +779,12 @@ namespace TalmeVio
             }
             listRow = GetTextRows(fontLoad, fontSize, text, (int)(width - tempCalcOneCharWidth), out maxTextWidth);   //加权处理
                                                                                                                       //行数是否容得下区域
-            float border_size_percent = fontHeight * m_border_size_ratio;
+            float rowGap = fontHeight * m_border_size_ratio;
             // Block height is all rows plus a gap of m_border_size_ratio row heights between each
             // pair of rows. Example: 3 rows of 10 with ratio 0.5 give 30 + 5 * 2 = 40. A taller
             // block falls back to a single unwrapped row and returns false.
-            float outputHeigth = (fontHeight) * listRow.Count + border_size_percent * (listRow.Count - 1);
-            if (outputHeigth > height)
+            float blockHeight = (fontHeight) * listRow.Count + rowGap * (listRow.Count - 1);
+            if (blockHeight > height)
             {
                 textRows.Add(text);
                 listRow = textRows;
