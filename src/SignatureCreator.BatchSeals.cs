@@ -608,10 +608,7 @@ namespace TalmeVio
                 return -1;
             }
 
-            int retRes = -1;
-            retRes = BatchSealAllPageSeal(savePath, startPage, endPage, signaturePage, xPos, yPos, width, height, image);
-
-            return retRes;
+            return BatchSealAllPageSeal(savePath, startPage, endPage, signaturePage, xPos, yPos, width, height, image);
         }
 
         public int BatchSeal(
@@ -669,8 +666,7 @@ namespace TalmeVio
                 m_BathPageSeallists = new List<CrossPageSealItem>();
                 
                 CrossPageSealItem perCrossPageSealItem = null;
-               
-                string bathGUID = System.Guid.NewGuid().ToString();
+
                 // 设置批量印章对象
                 int endPage = pages.Length;
                 for (int i = 0; i < endPage; i++)
@@ -731,7 +727,6 @@ namespace TalmeVio
             {
                 m_BathPageSeallists = new List<CrossPageSealItem>();
                 CrossPageSealItem perCrossPageSealItem = null;
-                string bathGUID = System.Guid.NewGuid().ToString();
 
                 #region  检查盖章位置是否落在页面上
                 string sRegKeyName = @"SOFTWARE\WELTANO\PDFReader";
