@@ -117,16 +117,16 @@ namespace TalmeVio
                 }
                 #region 骑缝章取每页印章缩略图
 
-                CrossPageSealItem perCrossPageSealItem = new CrossPageSealItem();
-                perCrossPageSealItem.m_pageNum = startPageNumber;
+                CrossPageSealItem firstCrossPageSealItem = new CrossPageSealItem();
+                firstCrossPageSealItem.m_pageNum = startPageNumber;
                 
                 int rotPageWidth = GetRolPageWidth(startPageNumber);
-                perCrossPageSealItem.m_xPos = rotPageWidth - (int)firstPageSealBase64_width;
-                perCrossPageSealItem.m_yPos = yPos;
-                perCrossPageSealItem.m_width = (int)firstPageSealBase64_width;
-                perCrossPageSealItem.m_height = originalSignatureHeight;
-                perCrossPageSealItem.m_QxImage = Convert.FromBase64String(firstPageSealBase64); 
-                m_CrossPageSeallists.Add(perCrossPageSealItem);
+                firstCrossPageSealItem.m_xPos = rotPageWidth - (int)firstPageSealBase64_width;
+                firstCrossPageSealItem.m_yPos = yPos;
+                firstCrossPageSealItem.m_width = (int)firstPageSealBase64_width;
+                firstCrossPageSealItem.m_height = originalSignatureHeight;
+                firstCrossPageSealItem.m_QxImage = Convert.FromBase64String(firstPageSealBase64); 
+                m_CrossPageSeallists.Add(firstCrossPageSealItem);
 
                 rotPageWidth = GetRolPageWidth(endPageNumber);
                 CrossPageSealItem endCrossPageSealItem = new CrossPageSealItem();
@@ -184,9 +184,9 @@ namespace TalmeVio
 
                 //获取前一页去批量签章
                 m_bCrossAllPageSeal = true;
-                int ret = SealPosition(savePath, perCrossPageSealItem.m_pageNum, 
-                    perCrossPageSealItem.m_xPos, perCrossPageSealItem.m_yPos, perCrossPageSealItem.m_width,
-                    perCrossPageSealItem.m_height, "", Convert.ToBase64String(perCrossPageSealItem.m_QxImage));
+                int ret = SealPosition(savePath, firstCrossPageSealItem.m_pageNum, 
+                    firstCrossPageSealItem.m_xPos, firstCrossPageSealItem.m_yPos, firstCrossPageSealItem.m_width,
+                    firstCrossPageSealItem.m_height, "", Convert.ToBase64String(firstCrossPageSealItem.m_QxImage));
                 m_bCrossAllPageSeal = false;
                 m_CrossPageSeallists.Clear();
                 if(ret !=0)
@@ -423,9 +423,9 @@ namespace TalmeVio
                     File.Delete(filetempname);
                 }
             }
-            catch(Exception tmpD)
+            catch(Exception ex)
             {
-                log.Error("骑缝章，删除临时文件出错,"+tmpD.Message);
+                log.Error("骑缝章，删除临时文件出错,"+ex.Message);
             }
             
             return 0;
@@ -668,8 +668,8 @@ namespace TalmeVio
                 CrossPageSealItem perCrossPageSealItem = null;
 
                 // 设置批量印章对象
-                int endPage = pages.Length;
-                for (int i = 0; i < endPage; i++)
+                int pageCount = pages.Length;
+                for (int i = 0; i < pageCount; i++)
                 {
                     perCrossPageSealItem = new CrossPageSealItem();
                     perCrossPageSealItem.m_width = width;
@@ -930,9 +930,9 @@ namespace TalmeVio
                     File.Delete(filetempname);
                 }
             }
-            catch (Exception tmpD)
+            catch (Exception ex)
             {
-                log.Error("多页签章，删除临时文件出错," + tmpD.Message);
+                log.Error("多页签章，删除临时文件出错," + ex.Message);
             }      
             log.Info("多页签章BatchSealOnePageSeal执行结束。");
             return 0;
@@ -1053,7 +1053,7 @@ namespace TalmeVio
 
                 #region 8.2或以下方法
                 PDImageXObject im = PDImageXObject.createFromByteArray(doc, imgData, fileName);
-                PDPageContentStream cos = new PDPageContentStream(doc, page, true, true, true);
+                PDPageContentStream contentStream = new PDPageContentStream(doc, page, true, true, true);
                 //pdfbox 依靠mediabox 属性可以区分bleedbox 页面，直接使用，这里取值矫正使用
                 float pageHeight = page.getMediaBox().getHeight();
 
@@ -1080,7 +1080,7 @@ namespace TalmeVio
                             break;
 
                     }
-                    cos.drawXObject(im, transform);
+                    contentStream.drawXObject(im, transform);
                 }
                 else
                 {
@@ -1098,13 +1098,13 @@ namespace TalmeVio
                         return null;
                     }
 
-                    cos.drawImage(im, x, pageYposi, w, h);
+                    contentStream.drawImage(im, x, pageYposi, w, h);
 
                 }
 
                 #endregion
 
-                cos.close();
+                contentStream.close();
 
                 java.io.ByteArrayOutputStream ous = new java.io.ByteArrayOutputStream();
                 doc.save(ous);
