@@ -7,9 +7,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 
-using javaio = global::java.nio;
-using d4 = global::java.io;
-using clx = global::java.awt.geom;
+using java.awt.geom;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.graphics.image;
 using System.Security.Cryptography;
@@ -100,7 +98,7 @@ namespace TalmeVio
                 }
 
                 int pageWidth = 0;
-                int roItem = 0;
+                int ret = 0;
 
                 pageWidth = GetRolPageWidth(startPageNumber);
 
@@ -123,7 +121,7 @@ namespace TalmeVio
                 item1.m_QxImage = System.Convert.FromBase64String(lastPage);
 
                 CrossPageSealItem item2 = null;
-                int roItem2 = 0;// 名称数组的下标序号
+                int imageRefIndex = 0;// 名称数组的下标序号
                 if (partCount > 2)
                 {
                     Image[] imageArray = GetImagePartition(partCount - 2, secondPage);
@@ -151,8 +149,8 @@ namespace TalmeVio
                         }
                         else
                         {
-                            roItem2 = ((i - 1) % (imageArray.Length)) + 1;
-                            item2.m_imageRefIndex = roItem2;
+                            imageRefIndex = ((i - 1) % (imageArray.Length)) + 1;
+                            item2.m_imageRefIndex = imageRefIndex;
                         }
                         m_CrossPageSeallists.Add(item2);
                         sArrayItem++;
@@ -165,13 +163,13 @@ namespace TalmeVio
 
                 //调用
                 m_bCrossAllPageSeal = true;//执行盖骑缝章
-                roItem = SealPosition(savePath, item.m_pageNum, item.m_xPos, item.m_yPos, item.m_width, item.m_height, "", System.Convert.ToBase64String(item.m_QxImage));
+                ret = SealPosition(savePath, item.m_pageNum, item.m_xPos, item.m_yPos, item.m_width, item.m_height, "", System.Convert.ToBase64String(item.m_QxImage));
                 m_bCrossAllPageSeal = false;
 
 
 
                 m_CrossPageSeallists.Clear();
-                if (roItem != 0)
+                if (ret != 0)
                 {
 
                     m_errorMsg = FormatErrorMsg.ErrorMsg("骑缝章失败," + m_errorMsg.Replace(FormatErrorMsg.GetErrorPrefix(),""));
@@ -408,16 +406,16 @@ namespace TalmeVio
                 throw new Exception("WELTANO:读取页面宽度，页码不可小于1。");
             }
             int rotation = m_doc.getPage(pageNum - 1).getRotation();
-            int roItem;
+            int pageWidth;
             if (rotation == 90 || rotation == 270)
             {
-                roItem = (int)GetPageHeight(pageNum);
+                pageWidth = (int)GetPageHeight(pageNum);
             }
             else
             {
-                roItem = (int)GetPageWidth(pageNum);
+                pageWidth = (int)GetPageWidth(pageNum);
             }
-            return roItem;
+            return pageWidth;
         }
         #endregion
 
@@ -637,10 +635,10 @@ namespace TalmeVio
 
                 //调用
                 m_bUseBatchSealAllPageSeal = true;//执行批量盖章
-                int roItem = SealPosition(savePath, signaturePage, xPos, yPos, width, height, "", image);
+                int ret = SealPosition(savePath, signaturePage, xPos, yPos, width, height, "", image);
                 m_bUseBatchSealAllPageSeal = false;
 
-                if (roItem != 0)
+                if (ret != 0)
                 {
                     m_errorMsg = FormatErrorMsg.ErrorMsg("多页签章失败," + m_errorMsg.Replace(FormatErrorMsg.GetErrorPrefix(), ""));
                     log.Error(m_errorMsg);
@@ -682,10 +680,10 @@ namespace TalmeVio
 
                 //调用
                 m_bUseBatchSealAllPageSeal = true;//执行批量盖章
-                int roItem = SealPosition(savePath, signaturePage, xPos, yPos, width, height, "", image);
+                int ret = SealPosition(savePath, signaturePage, xPos, yPos, width, height, "", image);
                 m_bUseBatchSealAllPageSeal = false;
 
-                if (roItem != 0)
+                if (ret != 0)
                 {
                     m_errorMsg = FormatErrorMsg.ErrorMsg("多页签章失败," + m_errorMsg.Replace(FormatErrorMsg.GetErrorPrefix(), ""));
                     log.Error(m_errorMsg);
@@ -919,7 +917,7 @@ namespace TalmeVio
                 
                 if (iRotation > 0)
                 {
-                    clx.AffineTransform imgTransform = new clx.AffineTransform(h, 0, 0, w, y+h, x);
+                    AffineTransform imgTransform = new AffineTransform(h, 0, 0, w, y+h, x);
 
                     switch (page.getRotation())
                     {
@@ -939,21 +937,21 @@ namespace TalmeVio
                 }
                 else
                 {
-                    float roItem = VerticalValue - (y + h);
-                    if (roItem < 0)
+                    float imageY = VerticalValue - (y + h);
+                    if (imageY < 0)
                     {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("addImage方法,Y坐标转换计算后小于0");
                         log.Error(m_errorMsg);
                         return null;
                     }
 
-                    if (roItem > VerticalValue)
+                    if (imageY > VerticalValue)
                     {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("addImage方法,Y坐标转换计算后大于页面高度");
                        log.Info(m_errorMsg);
                         return null;
                     }
-                    contentStream.drawImage(pdImage, x, roItem, w, h);
+                    contentStream.drawImage(pdImage, x, imageY, w, h);
                 }
                 contentStream.close();
 
