@@ -45,7 +45,7 @@ namespace TalmeVio
             log.Info("addImageFromBase64Ex，开始执行");
             // startPage must be at least 1 and endPage must not be negative. endPage may be below
             // startPage only when it is the 0 "last page" marker.
-            if (startPage < System.Convert.ToInt32(1) || endPage < System.Convert.ToInt32(0) || ((endPage < startPage) && (endPage != System.Convert.ToInt32(0))))
+            if (startPage < 1 || endPage < 0 || ((endPage < startPage) && (endPage != 0)))
             {
                 m_errorMsg = FormatErrorMsg.ErrorMsg("addImageFromBase64Ex方法,起始或结束页面设置错误");
                 return null;
@@ -276,7 +276,7 @@ namespace TalmeVio
             float startHeight = height - ((height - fontHeight * textRows.Count - fontBorderSize * (textRows.Count - 1))) / 2 - fontHeight;
             // When the block is taller than the box, the start would fall below 1, so it is pinned
             // at 2 to keep the first row on the visible area.
-            if (startHeight < Convert.ToInt32(1))
+            if (startHeight < 1)
             {
                 startHeight = 2;
             }
@@ -508,13 +508,13 @@ namespace TalmeVio
                     }
 
                     bool bRightHasText = false;
-                    string text1 = "";
+                    string rightSideText = "";
                     //数字签名者姓名
                     if (m_signerNameVisible)
                     {
-                        text1 += "数字签名者: " + signName;
+                        rightSideText += "数字签名者: " + signName;
                         bRightHasText = true;
-                        log.Info(text1);
+                        log.Info(rightSideText);
                     }
 
                     IntPtr ptrAttr = IntPtr.Zero;
@@ -526,14 +526,14 @@ namespace TalmeVio
                     string cnName = "";
                     string csSignerDN = "";
 
-                    int status = 0;
+                    int attrId = 0;
 
                     //country
-                    status = 17;
+                    attrId = 17;
 
                     // Each subject attribute is fetched by a numeric id. A return of 1 is success;
                     // any other value leaves the field empty and only logs it.
-                    int certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
+                    int certRet = WeltanoPKICertGetCertStringAttribute(certHandle, attrId, out ptrAttr);
                     if (certRet == CryptoSuccess)
                     {
                         // The native UTF-16 read is converted to bytes and decoded as UTF-8, and
@@ -545,12 +545,12 @@ namespace TalmeVio
                     }
                     else
                     {
-                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", status, certRet);
+                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", attrId, certRet);
                     }
 
                     //province
-                    status = 39;
-                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
+                    attrId = 39;
+                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, attrId, out ptrAttr);
 
                     if (certRet == CryptoSuccess)
                     {
@@ -560,12 +560,12 @@ namespace TalmeVio
                     }
                     else
                     {
-                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", status, certRet);
+                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", attrId, certRet);
                     }
 
                     //city
-                    status = 40;
-                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
+                    attrId = 40;
+                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, attrId, out ptrAttr);
 
                     if (certRet == CryptoSuccess)
                     {
@@ -575,12 +575,12 @@ namespace TalmeVio
                     }
                     else
                     {
-                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", status, certRet);
+                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", attrId, certRet);
                     }
 
                     //organization
-                    status = 18;
-                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
+                    attrId = 18;
+                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, attrId, out ptrAttr);
 
                     if (certRet == CryptoSuccess)
                     {
@@ -590,12 +590,12 @@ namespace TalmeVio
                     }
                     else
                     {
-                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", status, certRet);
+                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", attrId, certRet);
                     }
 
                     //orgunit
-                    status = 19;
-                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
+                    attrId = 19;
+                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, attrId, out ptrAttr);
 
                     if (certRet == CryptoSuccess)
                     {
@@ -605,12 +605,12 @@ namespace TalmeVio
                     }
                     else
                     {
-                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", status, certRet);
+                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", attrId, certRet);
                     }
 
                     //commone name
-                    status = 20;
-                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, status, out ptrAttr);
+                    attrId = 20;
+                    certRet = WeltanoPKICertGetCertStringAttribute(certHandle, attrId, out ptrAttr);
 
                     if (certRet == CryptoSuccess)
                     {
@@ -621,7 +621,7 @@ namespace TalmeVio
                     }
                     else
                     {
-                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", status, certRet);
+                        log.ErrorFormat("WeltanoPKICertGetCertStringAttribute fail, attrId={0:G}, rv={1:G}", attrId, certRet);
                     }
 
                     //证书DN
@@ -635,12 +635,12 @@ namespace TalmeVio
                         // CRLF separates the lines so GetTextRows breaks there.
                         if (bRightHasText)
                         {
-                            text1 += "\r\n";
+                            rightSideText += "\r\n";
                         }
                         // The "DN: " prefix is added whenever at least one chosen field is
                         // non-empty. Fields then follow in the fixed order C, ST, L, O, OU, CN,
                         // separated by ", ".
-                        text1 += "DN: ";
+                        rightSideText += "DN: ";
 
                         bool bDN = false;
                         if (m_certSubjectCVisisble && countryName.Length > 0)
@@ -698,7 +698,7 @@ namespace TalmeVio
                             csSignerDN += "CN=" + cnName;
                             log.Info("CN=" + cnName);
                         }
-                        text1 += csSignerDN;
+                        rightSideText += csSignerDN;
                         bRightHasText = true;
                     }
                     else
@@ -719,10 +719,10 @@ namespace TalmeVio
                         // it.
                         if (bRightHasText)
                         {
-                            text1 += "\r\n";
+                            rightSideText += "\r\n";
                         }
 
-                        text1 += "日期:" + m_timeText;
+                        rightSideText += "日期:" + m_timeText;
                         log.Info("日期=" + m_timeText);
                     }
                     //WELTANO LOGO 文本添加
@@ -731,7 +731,7 @@ namespace TalmeVio
                     {
                         // The right-hand text is laid out in half the width and drawn offset by
                         // width * 0.5.
-                        bool bAuto = calculateTextAutoFit(fontLoad, text1, (int)(width * 0.5), (int)height, out row0, out maxTextWidth, out calcOneCharWidth);
+                        bool bAuto = calculateTextAutoFit(fontLoad, rightSideText, (int)(width * 0.5), (int)height, out row0, out maxTextWidth, out calcOneCharWidth);
                         if (bAuto)
                         {
                             render_text(cs, fontLoad, maxTextWidth, (int)(width * 0.5), height, calcOneCharWidth, row0, (width * 0.5f));
@@ -742,7 +742,7 @@ namespace TalmeVio
                     {
                         float tmpMaxTextWidth;
                         int tmpMaxFontHeight;
-                        calculateText(fontLoad, m_backGroundRightSideTextFontSize, text1, (int)(width * 0.5), (int)height, out row0, out calcOneCharWidth, out tmpMaxTextWidth, out tmpMaxFontHeight);
+                        calculateText(fontLoad, m_backGroundRightSideTextFontSize, rightSideText, (int)(width * 0.5), (int)height, out row0, out calcOneCharWidth, out tmpMaxTextWidth, out tmpMaxFontHeight);
                         render_text(cs, fontLoad, m_backGroundRightSideTextFontSize, (int)(width * 0.5), height, calcOneCharWidth, row0, (width * 0.5f));
                     }
                 }
@@ -822,7 +822,7 @@ namespace TalmeVio
             tempCalcOneCharWidth = ((float)fontLoad.getStringWidth("宽") / 1000) * fontSize;
             // One wide character's width is reserved as slack. If the box is no wider than that,
             // wrapping is not attempted.
-            if ((int)(width - tempCalcOneCharWidth) <= Convert.ToInt32(0))
+            if ((int)(width - tempCalcOneCharWidth) <= 0)
             {
                 rows.Add(text);
                 listRow = rows;
