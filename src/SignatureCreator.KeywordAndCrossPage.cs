@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using java.io;
 using java.util;
 using org.apache.pdfbox.io;
@@ -9,21 +8,9 @@ using org.apache.pdfbox.pdmodel.interactive.digitalsignature;
 using org.apache.pdfbox.pdmodel.interactive.digitalsignature.visible;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel.common;
-using org.apache.pdfbox.pdmodel.graphics.image;
 using org.apache.pdfbox.pdmodel.interactive.form;
-using org.apache.pdfbox.pdmodel.font;
 using org.apache.pdfbox.pdmodel.interactive.annotation;
-using log4net;
-using System.Windows.Forms;
-using System.Collections;
-using System.Text;
-using Newtonsoft.Json.Linq;
-using org.apache.pdfbox;
-using org.apache.pdfbox.util;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-using static TalmeVio.SignatureCreator;
-using java.text;
 
 namespace TalmeVio
 {

@@ -1,25 +1,16 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 
-using java.awt;
 using java.io;
 using java.util;
 
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.io;
-using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.common;
-using org.apache.pdfbox.pdmodel.graphics.image;
 using org.apache.pdfbox.pdmodel.interactive.annotation;
 using org.apache.pdfbox.pdmodel.interactive.digitalsignature;
 using org.apache.pdfbox.pdmodel.interactive.digitalsignature.visible;
 using org.apache.pdfbox.pdmodel.interactive.form;
-using org.apache.pdfbox.util;
-using System.IO;
-using TalmeVio;
-using Newtonsoft.Json;
-using System.Security.Cryptography;
-using log4net;
 
 namespace TalmeVio
 {
