@@ -233,11 +233,10 @@ namespace TalmeVio
                     {
                         log.Info("SealPosition,调用背景文字绘制开始");
 
-                        PDRectangle rect = null;
                         java.awt.geom.Rectangle2D humanRect =
                             new java.awt.geom.Rectangle2D.Float(xPos, yPos,
                                     width, height);
-                        rect = createSignatureRectangle(m_doc, pageNum, humanRect);
+                        PDRectangle rect = createSignatureRectangle(m_doc, pageNum, humanRect);
 
                         signatureOptions.setVisualSignature(
                             createVisualSignatureTemplate(m_doc, pageNum, rect,
@@ -288,13 +287,13 @@ namespace TalmeVio
                         // 16384 + 500 × 3 = 17884 for three pages. The revocation/timestamp block
                         // below replaces this value, and the national-standard flag replaces both,
                         // so the last setPreferredSignatureSize call decides.
-                        signatureOptions.setPreferredSignatureSize((int)(16 * 1024) + (int)(500 * signatureCnt));
+                        signatureOptions.setPreferredSignatureSize(16 * 1024 + 500 * signatureCnt);
                     }
 
                     if (m_revInfoIsIncluded || !string.IsNullOrEmpty(m_tsaUrl))
                     {
                         //默认预留空间8K
-                        int preferredSignatureSize = (int)(8 * 1024);
+                        int preferredSignatureSize = 8 * 1024;
 
                         if (!string.IsNullOrEmpty(m_tsaUrl))
                         {
@@ -316,14 +315,14 @@ namespace TalmeVio
                                     return -2;
                                 }
                             }
-                            int temp = preferredSignatureSize;
+                            int sizeBeforeRevocation = preferredSignatureSize;
                             preferredSignatureSize = GeteEstimatedSize(preferredSignatureSize, m_signCertPtr);
 
                             log.Info("SealPosition,吊销预留空间计算结束,大小:" + preferredSignatureSize);
                             // A result equal to the size passed in counts as failure just like -1,
                             // because the estimate must grow the reserve to make room for
                             // revocation data.
-                            if (preferredSignatureSize == -1 || (temp == preferredSignatureSize))
+                            if (preferredSignatureSize == -1 || (sizeBeforeRevocation == preferredSignatureSize))
                             {
                                 // The message set by the estimate call is kept as the reason, so
                                 // it is prefixed rather than overwritten.
@@ -334,10 +333,10 @@ namespace TalmeVio
                         if (IsMergeSealSignModel())
                         {
 
-                            preferredSignatureSize = preferredSignatureSize + (int)(8 * 1024);
+                            preferredSignatureSize = preferredSignatureSize + 8 * 1024;
 
                             //添加骑缝或者多页盖章参数 
-                            preferredSignatureSize = preferredSignatureSize + (int)(500 * signatureCnt);
+                            preferredSignatureSize = preferredSignatureSize + 500 * signatureCnt;
                         }
 
                         signatureOptions.setPreferredSignatureSize(preferredSignatureSize);
@@ -347,7 +346,7 @@ namespace TalmeVio
                     {
                         // National-standard signatures always get a fixed 30720-byte reserve,
                         // whatever was computed above.
-                        signatureOptions.setPreferredSignatureSize((int)(30 * 1024));
+                        signatureOptions.setPreferredSignatureSize(30 * 1024);
                     }
 
                 }
@@ -383,10 +382,9 @@ namespace TalmeVio
                 //获取需要进行外部签名的数据块
                 /*****************************************************************/
                 ExternalSigningSupport externalSigningSupport;
-                ByteArrayOutputStream signedPDFOutput = null;
 
                 //如果是仅生成合并签章信息模式，不需要签名执行的操作，保留JAVA格式，方便如果需要的话直接查看
-                signedPDFOutput = new ByteArrayOutputStream();
+                ByteArrayOutputStream signedPDFOutput = new ByteArrayOutputStream();
 
                 //如果是合并签章信息生成模式，修改签名时间为用户的时间
                 if (IsMergeSealGenerateModel())
