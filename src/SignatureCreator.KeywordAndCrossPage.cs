@@ -96,10 +96,10 @@ namespace TalmeVio
 
                 // Signer name, algorithm OID and key type all come from m_signCertEncode. The
                 // signing itself later uses m_signCertPtr.
-                X509Certificate2 certificate_ = new X509Certificate2(Convert.FromBase64String(m_signCertEncode));
+                X509Certificate2 signCert = new X509Certificate2(Convert.FromBase64String(m_signCertEncode));
 
                 log.Info("SealField,findExistingSignature,查找" + fieldName);
-                org.apache.pdfbox.pdmodel.interactive.digitalsignature.PDSignature signature = findExistingSignature(m_doc, fieldName);
+                PDSignature signature = findExistingSignature(m_doc, fieldName);
 
                 if (signature == null)
                 {
@@ -108,7 +108,7 @@ namespace TalmeVio
                     return -1;
                 }
 
-                String sigAlgOid = certificate_.SignatureAlgorithm.Value;
+                String sigAlgOid = signCert.SignatureAlgorithm.Value;
                 // Only this exact OID selects the CNCA filter; every other algorithm gets
                 // Adobe.PPKLite. This tests the certificate's own signature algorithm, not its
                 // public key. The subfilter is always PKCS#7 detached.
@@ -142,11 +142,11 @@ namespace TalmeVio
                     // The designer is built for page 1, matching page(1) in the properties below.
                     visibleSignDesigner = new PDVisibleSignDesigner(m_doc, stream, 1);
                     visibleSignDesigner.adjustForRotation();
-                    string signerName_ = certificate_.GetNameInfo(X509NameType.SimpleName, false);
+                    string signerName = signCert.GetNameInfo(X509NameType.SimpleName, false);
 
                     signatureProperties = new PDVisibleSigProperties();
 
-                    signatureProperties.signerName(signerName_);
+                    signatureProperties.signerName(signerName);
                     // page(1) is one-based; the options take the field's own page further down.
                     signatureProperties.signerLocation(m_location).signatureReason(m_reason).page(1);
                     signatureProperties.visualSignEnabled(m_visible).setPdVisibleSignature(visibleSignDesigner);
@@ -163,13 +163,13 @@ namespace TalmeVio
                     // "TalmeVio" into the signature dictionary.
                     PDPropBuildDataDict propBuildDict = new PDPropBuildDataDict(dict);
                     propBuildDict.setName("TalmeVio");
-                    PDPropBuild prop_build_dict = new PDPropBuild();
-                    prop_build_dict.setPDPropBuildApp(propBuildDict);
-                    signature.setPropBuild(prop_build_dict);
+                    PDPropBuild propBuild = new PDPropBuild();
+                    propBuild.setPDPropBuildApp(propBuildDict);
+                    signature.setPropBuild(propBuild);
                 }
                 else
                 {
-                    signature.setName(certificate_.GetNameInfo(X509NameType.SimpleName, false));
+                    signature.setName(signCert.GetNameInfo(X509NameType.SimpleName, false));
                     signature.setLocation(m_location);
                     signature.setReason(m_reason);
 
@@ -177,9 +177,9 @@ namespace TalmeVio
                     COSDictionary dict = new COSDictionary();
                     PDPropBuildDataDict propBuildDict = new PDPropBuildDataDict(dict);
                     propBuildDict.setName("TalmeVio");
-                    PDPropBuild prop_build_dict = new PDPropBuild();
-                    prop_build_dict.setPDPropBuildApp(propBuildDict);
-                    signature.setPropBuild(prop_build_dict);
+                    PDPropBuild propBuild = new PDPropBuild();
+                    propBuild.setPDPropBuildApp(propBuildDict);
+                    signature.setPropBuild(propBuild);
                 }
 
 
@@ -218,8 +218,8 @@ namespace TalmeVio
                             if (field.getFullyQualifiedName() == fieldName)
                             {
                                 PDAnnotationWidget w = (PDAnnotationWidget)widgets.get(0);
-                                PDPage pdp = w.getPage();
-                                pagenumber = m_doc.getPages().indexOf(pdp);
+                                PDPage fieldPage = w.getPage();
+                                pagenumber = m_doc.getPages().indexOf(fieldPage);
 
                                 break;
                             }
@@ -286,10 +286,9 @@ namespace TalmeVio
                 m_doc.addSignature(signature, signatureOptions);
 
                 ExternalSigningSupport externalSigning;
-                ByteArrayOutputStream signedPDFOutput = null;
 
                 //Save the signed document to a new OutputStream in integrity ('Incremental') mode.
-                signedPDFOutput = new ByteArrayOutputStream();
+                ByteArrayOutputStream signedPDFOutput = new ByteArrayOutputStream();
 
 
                 // When writing to a file, signedPDFOutput stays empty and is only closed at the
@@ -324,8 +323,8 @@ namespace TalmeVio
 
                     // An explicit m_signHashAlgo wins. Otherwise an RSA public key uses
                     // m_defaultRSAHash and any other key type uses m_defaultSM2Hash.
-                    ExternalSignatureCreator ecs = new ExternalSignatureCreator(m_signCertPtr,
-                        (string.IsNullOrEmpty(m_signHashAlgo) ? (certificate_.PublicKey.Oid.FriendlyName == "RSA" ? m_defaultRSAHash : m_defaultSM2Hash) : m_signHashAlgo),
+                    ExternalSignatureCreator externalSigner = new ExternalSignatureCreator(m_signCertPtr,
+                        (string.IsNullOrEmpty(m_signHashAlgo) ? (signCert.PublicKey.Oid.FriendlyName == "RSA" ? m_defaultRSAHash : m_defaultSM2Hash) : m_signHashAlgo),
                         m_signCertPwd,
                         m_tsaUrl,
                         m_signCertCrlUrl,
@@ -342,16 +341,16 @@ namespace TalmeVio
                     //设置回调函数
                     if (m_signHashCallBack != null)
                     {
-                        ecs.SetSignHashCallBack(m_signHashCallBack, m_signHashCallBackContext);
+                        externalSigner.SetSignHashCallBack(m_signHashCallBack, m_signHashCallBackContext);
                     }
 
                     log.Info("SealField,签名开始");
                     //Get the document signature bytes
-                    byte[] PkcsSignture = ecs.sign(externalSigning.getContent());
+                    byte[] pkcsSignature = externalSigner.sign(externalSigning.getContent());
                     log.Info("SealField,签名结束");
 
                     //Inject the verifiable structure into the signature placeholder in the document.
-                    externalSigning.setSignature(PkcsSignture);
+                    externalSigning.setSignature(pkcsSignature);
 
 
                     if (!string.IsNullOrEmpty(savePath))
@@ -399,8 +398,8 @@ namespace TalmeVio
                         }
 
                         log.Info("SealField,输出base64开始");
-                        byte[] by = signedPDFOutput.toByteArray();
-                        if (by == null)
+                        byte[] fileBytes = signedPDFOutput.toByteArray();
+                        if (fileBytes == null)
                         {
                             m_errorMsg = FormatErrorMsg.ErrorMsg("签名失败,signedPDFOutput为空。");
                             log.Error(m_errorMsg);
@@ -409,7 +408,7 @@ namespace TalmeVio
 
                         // The cap is 200 * 1024 * 1024 = 209,715,200 bytes of PDF. The Base64
                         // string is about 4/3 of that.
-                        if (by.Length > 200 * 1024 * 1024)
+                        if (fileBytes.Length > 200 * 1024 * 1024)
                         {
                             m_errorMsg = FormatErrorMsg.ErrorMsg("签名失败,base64签章结果输出超过200M");
                             m_signedBase64 = "";
@@ -420,7 +419,7 @@ namespace TalmeVio
 
                         // Reload happens before conversion. If it fails, m_signedBase64 stays null
                         // even though signing succeeded.
-                        bool bResult = LoadDocumnetFromBytes(by, m_fileAccessPwd);
+                        bool bResult = LoadDocumnetFromBytes(fileBytes, m_fileAccessPwd);
                         if (bResult)
                         {
                             m_fileStatus = PdfFileStatus.Signed;
@@ -433,7 +432,7 @@ namespace TalmeVio
                             return -1;
                         }
 
-                        m_signedBase64 = Convert.ToBase64String(by);
+                        m_signedBase64 = Convert.ToBase64String(fileBytes);
                         log.Info("SealField,输出base64成功结束");
                     }
 
@@ -599,24 +598,24 @@ namespace TalmeVio
                 return -1;
             }
 
-            int tmpPaegEnd = endPage;
+            int resolvedEndPage = endPage;
 
             if (endPage < 0)
             {
                 // This substitution is used only for the range checks below. The loop later
                 // resolves negative pages itself.
-                tmpPaegEnd = GetPagesCount() - Math.Abs(endPage) + 1;
+                resolvedEndPage = GetPagesCount() - Math.Abs(endPage) + 1;
             }
 
 
-            if (startPage > tmpPaegEnd)
+            if (startPage > resolvedEndPage)
             {
                 m_errorMsg = FormatErrorMsg.ErrorMsg("关键字签章页码范围设置错误，结束页码必须大于等于开始页码!");
                 log.Error(m_errorMsg);
                 return -1;
             }
 
-            if (tmpPaegEnd > GetPagesCount())
+            if (resolvedEndPage > GetPagesCount())
             {
                 m_errorMsg = FormatErrorMsg.ErrorMsg("关键字签章，结束页码超出文档总页数。");
                 log.Error(m_errorMsg);
@@ -639,12 +638,12 @@ namespace TalmeVio
                     keyWordBuilder.append(keyWord);
 
                     // The search starts on page 1.
-                    PDFKeyWordSearch pDFKeyWrordSearch = new PDFKeyWordSearch(m_doc, keyWordBuilder, 1);
-                    IList<PdfPosition> keywordpositionList = pDFKeyWrordSearch.KeywordPositionList;
+                    PDFKeyWordSearch keyWordSearch = new PDFKeyWordSearch(m_doc, keyWordBuilder, 1);
+                    IList<PdfPosition> keywordpositionList = keyWordSearch.KeywordPositionList;
 
-                    int PageNumber_ = m_doc.getNumberOfPages();
+                    int pageCount = m_doc.getNumberOfPages();
 
-                    if (Math.Abs(startPage) > PageNumber_ || Math.Abs(endPage) > PageNumber_)
+                    if (Math.Abs(startPage) > pageCount || Math.Abs(endPage) > pageCount)
                     {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("关键字签章失败,设置的页面超出文件总页数。");
                         return -1;
@@ -653,20 +652,20 @@ namespace TalmeVio
                     // Counts from the end: with 10 pages, -1 becomes 10 and -3 becomes 8.
                     if (startPage < 0)
                     {
-                        startPage = PageNumber_ - Math.Abs(startPage) + 1;
+                        startPage = pageCount - Math.Abs(startPage) + 1;
                     }
 
                     if (endPage < 0)
                     {
-                        endPage = PageNumber_ - Math.Abs(endPage) + 1;
+                        endPage = pageCount - Math.Abs(endPage) + 1;
                     }
 
                     // Each pass re-reads the list after changing the page. Only the list read on
                     // the last pass is kept.
                     for (int i = startPage; i <= endPage; i++)
                     {
-                        pDFKeyWrordSearch.SetPageNumber(i);
-                        keywordpositionList = pDFKeyWrordSearch.KeywordPositionList;
+                        keyWordSearch.SetPageNumber(i);
+                        keywordpositionList = keyWordSearch.KeywordPositionList;
                     }
 
                     if (keywordpositionList.Count == 0)
@@ -681,10 +680,10 @@ namespace TalmeVio
 
                     CrossPageSealItem curPageKeyWordItem = null;
 
-                    // keywordpageNum is the page of the previous hit. pageNum is one more than the
-                    // hits collected so far on that page.
+                    // keywordpageNum is the page of the previous hit. hitIndexInPage is one more than
+                    // the hits collected so far on that page.
                     int keywordpageNum = 1; //关键字命中数，从1开始计算
-                    int pageNum = 1;		// logic start from 1
+                    int hitIndexInPage = 1;		// logic start from 1
 
                     //循环条数，从1开始计算
                     int loopCount = 0;
@@ -704,9 +703,9 @@ namespace TalmeVio
                         // okay on a new page
                         if (pdfPosition.PageNum != keywordpageNum)
                         {
-                            // Hits collected on the page just finished; pageNum started at 1,
-                            // hence the -1.
-                            int keyWordNumInCurPage = pageNum - 1;
+                            // Hits collected on the page just finished; hitIndexInPage started at
+                            // 1, hence the -1.
+                            int keyWordNumInCurPage = hitIndexInPage - 1;
 
                             //这一页签章信息处理,篇章生成
                             if (keywordpageNum >= startPage && keywordpageNum <= endPage)
@@ -735,19 +734,19 @@ namespace TalmeVio
                                     if (listX.Count >= sealIndex)
                                     {
                                         float xpos = (float)listX[sealIndex - 1];
-                                        float yPos = (float)listY[sealIndex - 1];
+                                        float ypos = (float)listY[sealIndex - 1];
 
-                                        int xPos_ = (int)xpos + offsetX;
+                                        int sealX = (int)xpos + offsetX;
 
                                         //转换悬浮窗和盖章坐标对应的原点，窗体sizeSign.Width, sizeSign.Height向上偏移,
-                                        int yPos_ = (int)yPos - (height / 2) + offsetY;
+                                        int sealY = (int)ypos - (height / 2) + offsetY;
 
                                         curPageKeyWordItem = new CrossPageSealItem();
                                         curPageKeyWordItem.m_width = width;
                                         curPageKeyWordItem.m_height = height;
-                                        curPageKeyWordItem.m_xPos = xPos_;
-                                        curPageKeyWordItem.m_yPos = yPos_;
-                                        curPageKeyWordItem.m_QxImage = (null);
+                                        curPageKeyWordItem.m_xPos = sealX;
+                                        curPageKeyWordItem.m_yPos = sealY;
+                                        curPageKeyWordItem.m_QxImage = null;
                                         curPageKeyWordItem.m_pageNum = keywordpageNum;
 
                                         m_BathPageSeallists.Add(curPageKeyWordItem);
@@ -766,7 +765,7 @@ namespace TalmeVio
                             listY.Clear();
 
                             // reset counters
-                            pageNum = 1;
+                            hitIndexInPage = 1;
                         }
 
                         // The last hit has no following page change to trigger evaluation, so its
@@ -774,7 +773,7 @@ namespace TalmeVio
                         // listX.
                         if (loopCount == keywordpositionList.Count)
                         {
-                            int keyWordNumInCurPage = pageNum;
+                            int keyWordNumInCurPage = hitIndexInPage;
 
                             // The last hit's page outside the range ends the loop without adding
                             // it.
@@ -813,18 +812,18 @@ namespace TalmeVio
                                     ypos = (int)pdfPosition.Y;
                                 }
 
-                                int xPos_ = (int)xpos + offsetX;
+                                int sealX = (int)xpos + offsetX;
 
                                 //转换悬浮窗和盖章坐标对应的原点，窗体sizeSign.Width, sizeSign.Height向上偏移
-                                int yPos_ = (int)ypos - (height / 2) + offsetY;
+                                int sealY = (int)ypos - (height / 2) + offsetY;
 
                                 curPageKeyWordItem = new CrossPageSealItem();
 
                                 curPageKeyWordItem.m_width = width;
                                 curPageKeyWordItem.m_height = height;
-                                curPageKeyWordItem.m_xPos = xPos_;
-                                curPageKeyWordItem.m_yPos = yPos_;
-                                curPageKeyWordItem.m_QxImage = (null);
+                                curPageKeyWordItem.m_xPos = sealX;
+                                curPageKeyWordItem.m_yPos = sealY;
+                                curPageKeyWordItem.m_QxImage = null;
                                 curPageKeyWordItem.m_pageNum = pdfPosition.PageNum;
 
                                 m_BathPageSeallists.Add(curPageKeyWordItem);
@@ -841,7 +840,7 @@ namespace TalmeVio
                         listY.Add(pdfPosition.Y);
 
                         keywordpageNum = pdfPosition.PageNum;
-                        pageNum++;
+                        hitIndexInPage++;
                     }
 
                     // Each page contributes at most one item. Empty means no page in range had the
@@ -1035,9 +1034,7 @@ namespace TalmeVio
                 endPageNumber = totalPageNumber;
             }
 
-            int ret = 0;
-
-            ret = AcrossPageAllPageSeal(savePath,
+            return AcrossPageAllPageSeal(savePath,
                     startPageNumber,
                     endPageNumber,
                     xPos,
@@ -1046,8 +1043,6 @@ namespace TalmeVio
                     sealImageBase64,
                     originalSignatureWidth,
                     originalSignatureHeight);
-
-            return ret;
         }
     }
 }
