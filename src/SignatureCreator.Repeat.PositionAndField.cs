@@ -66,8 +66,8 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
         if (!IsMergeSealGenerateModel()) {
             if (IsMergeSealSignModel()) {
                 m_MergesSealInfoObject = new SignatureMergeSealConst.MergerSealInfo();
-                m_MergesSealInfoObject.version = 1;
-            } else if (!(string.IsNullOrEmpty(savePath) )&& System.IO.File.Exists(savePath)) {
+                m_MergesSealInfoObject.version = (int)SignatureMergeSealConst.MergeSealVersion.MERGESEAL_VERSION;
+            } else if (!string.IsNullOrEmpty(savePath) && System.IO.File.Exists(savePath)) {
                 m_errorMsg = FormatErrorMsg.ErrorMsg("SealPosition,保存签名的文件已存在,路径" + savePath);
                 log.Error(m_errorMsg);
                 return -1;
@@ -315,8 +315,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
             }
 
             ExternalSigningSupport externalSigning;
-            ByteArrayOutputStream bTstream = null;
-            bTstream = new ByteArrayOutputStream();
+            ByteArrayOutputStream signedPDFOutput = new ByteArrayOutputStream();
 
             // 当预生成的时候 需要对签署时间进行特殊处理
             if (IsMergeSealGenerateModel()) {
@@ -334,7 +333,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                 externalSigning = m_doc.saveIncrementalForExternalSigning(new FileOutputStream(file));
             }
             else {
-                externalSigning = m_doc.saveIncrementalForExternalSigning(bTstream);
+                externalSigning = m_doc.saveIncrementalForExternalSigning(signedPDFOutput);
             }
 
             try {
@@ -365,17 +364,17 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
 
                 log.Info("SealPosition,调用sign签名开始");
 
-                byte[] certBytes = null;
+                byte[] signatureBytes = null;
                 // There are three sources for the signature value. Merge-seal sign signs
                 // m_MergeSealFileByte. Generate mode decodes the stored signValue. Otherwise the
                 // content from getContent is signed.
                 if (IsMergeSealSignModel()) {
-                    certBytes = externalSigner.mergeSealSignFile(m_MergeSealFileByte, m_doc, m_MergeSealSignAttrObject);
+                    signatureBytes = externalSigner.mergeSealSignFile(m_MergeSealFileByte, m_doc, m_MergeSealSignAttrObject);
                     m_MergesSealInfoObject.type = m_MergeSealSignAttrObject.type;
                     m_MergesSealInfoObject.certEncode = this.m_signCertEncode;
-                    m_MergesSealInfoObject.signValue = System.Convert.ToBase64String(certBytes);
+                    m_MergesSealInfoObject.signValue = System.Convert.ToBase64String(signatureBytes);
 
-                    if (m_MergesSealInfoObject.type == 1) {
+                    if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.Normal) {
                         m_MergesSealInfoObject.fieldName = fieldName;
                         m_MergesSealInfoObject.posX = xPos;
                         m_MergesSealInfoObject.posY = yPos;
@@ -384,10 +383,10 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                         m_MergesSealInfoObject.imageHeight = height;
                         m_MergesSealInfoObject.imageWidth = width;
                     }
-                    else if (m_MergesSealInfoObject.type == 2) {
+                    else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.MultiPage) {
                         AddMergerSealInfosByBatchSeal(pageNum, image, xPos, yPos, width, height);
                     }
-                    else if (m_MergesSealInfoObject.type == 3) {
+                    else if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.CrossPage) {
                         AddMergerSealInfosByAcrossPageSeal(pageNum, image, xPos, yPos, width, height);
                     }
 
@@ -408,10 +407,10 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                     m_MergesSealInfoObject.signDate = lsigDate;
                 }
                 else if (IsMergeSealGenerateModel()) {
-                    certBytes = System.Convert.FromBase64String(m_MergesSealInfoObject.signValue);
+                    signatureBytes = System.Convert.FromBase64String(m_MergesSealInfoObject.signValue);
                 }
                 else {
-                    certBytes = externalSigner.sign(externalSigning.getContent());
+                    signatureBytes = externalSigner.sign(externalSigning.getContent());
                 }
 
                 log.Info("SealPosition,调用sign签名结束");
@@ -419,12 +418,12 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                 // This writes the signature bytes into the Contents placeholder reserved by
                 // addSignature. A signature larger than the reserved size makes PDFBox throw, and
                 // the catch below returns -1.
-                externalSigning.setSignature(certBytes);
+                externalSigning.setSignature(signatureBytes);
                 // The byte range is read after the signature is written. It is passed to the
                 // merge-seal processing for both file and base64 output.
                 int[] byteRange = newPDSignature.getByteRange();
 
-                if (string.IsNullOrEmpty(savePath) && bTstream == null) {
+                if (string.IsNullOrEmpty(savePath) && signedPDFOutput == null) {
                     m_errorMsg = FormatErrorMsg.ErrorMsg("签章失败,signedPDFOutput输出为空");
                     log.Error(m_errorMsg);
                     return -1;
@@ -433,7 +432,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                     if (!System.IO.File.Exists(savePath)) {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("签章输出签名文件不存在,路径:" + savePath);
                         log.Error(m_errorMsg);
-                        bTstream = null;
+                        signedPDFOutput = null;
                         return -1;
                     }
                     // After reloading, merge-seal modes close the document again before rewriting
@@ -452,7 +451,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                                     m_errorMsg = FormatErrorMsg.ErrorMsg("处理签章信息失败");
                                     log.Error(m_errorMsg);
                                     m_signedBase64 = "";
-                                    bTstream = null;
+                                    signedPDFOutput = null;
                                     return -1;
                                 }
                             }
@@ -471,7 +470,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                             m_errorMsg = FormatErrorMsg.ErrorMsg("处理签章信息失败");
                             log.Error(m_errorMsg);
                             m_signedBase64 = "";
-                            bTstream = null;
+                            signedPDFOutput = null;
                             return -1;
                         }
                         log.Info("SealPosition，no IsReloadDocAfterSig");
@@ -481,51 +480,52 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
                 // For base64 output a failed reload is not an error. The status is simply left
                 // unchanged.
                 if (string.IsNullOrEmpty(savePath) || savePath == "") {
-                    byte[] base64PDFFile = bTstream.toByteArray();
-                    if (base64PDFFile == null) {
+                    byte[] fileBytes = signedPDFOutput.toByteArray();
+                    if (fileBytes == null) {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("签章失败,signedPDFOutput为空。");
                         return -1;
                     }
 
                     // 209715200 bytes is 200 × 1024 × 1024 = 200 MB.
-                    if (base64PDFFile.Length > 209715200) // 200M
+                    if (fileBytes.Length > 209715200) // 200M
                     {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("签章失败,base64签章结果输出超过200M");
                         log.Error(m_errorMsg);
                         m_signedBase64 = "";
-                        bTstream = null;
+                        signedPDFOutput = null;
                         return -1;
                     }
 
                     // 重新加载文档
-                    bool bLoadDocment = LoadDocumnetFromBytes(base64PDFFile, m_fileAccessPwd);
+                    bool bLoadDocment = LoadDocumnetFromBytes(fileBytes, m_fileAccessPwd);
                     if (bLoadDocment) {
                         m_fileStatus = PdfFileStatus.Signed;
                         log.Info("SealPosition，LoadDocumnetFromBytes，重新加载文档成功");
                     }
 
-                    bool blResult = ProcessMergeSeaIfNeedWithBytes(byteRange, ref base64PDFFile);
+                    bool blResult = ProcessMergeSeaIfNeedWithBytes(byteRange, ref fileBytes);
                     if (blResult == false) {
                         m_errorMsg = FormatErrorMsg.ErrorMsg("处理签章信息失败");
                         log.Error(m_errorMsg);
                         m_signedBase64 = "";
-                        bTstream = null;
+                        signedPDFOutput = null;
                         return -1;
                     }
 
-                    m_signedBase64 = Convert.ToBase64String(base64PDFFile);
+                    m_signedBase64 = Convert.ToBase64String(fileBytes);
                     log.Info("SealPosition，成功输出base64");
                 }
 
-                // bTstream is also closed in file mode, where it was created but never written.
-                bTstream.close();
-                bTstream = null;
+                // signedPDFOutput is also closed in file mode, where it was created but never
+                // written.
+                signedPDFOutput.close();
+                signedPDFOutput = null;
                 return 0;
             }
             catch (Exception exc) {
                 m_errorMsg = FormatErrorMsg.ErrorMsg(exc.Message);
-                bTstream.close();
-                bTstream = null;
+                signedPDFOutput.close();
+                signedPDFOutput = null;
 
                 System.GC.Collect();
                 log.Error(m_errorMsg);
@@ -618,7 +618,7 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
         PDRectangle rect = widget.getRectangle();
 
         // The widget size is truncated to whole units, so a width of 120.7 gives 120.
-        String imagePath = makeBankImage((int)rect.getWidth(), (int)rect.getHeight());
+        String imageBase64 = makeBankImage((int)rect.getWidth(), (int)rect.getHeight());
 
         // Empty text becomes a single space, so the custom text is never empty while SealField
         // runs. It is cleared again both after the call and in finally.
@@ -630,9 +630,9 @@ public partial class SignatureCreator : ISignatureCreator, IObjectSafety{
         }
 
         try {
-            // The actual signing is delegated to SealField with the generated blank image path.
+            // The actual signing is delegated to SealField with the generated blank image.
             // Its return code is passed through unchanged.
-            int iRet = SealField(savePath, fieldName, imagePath);
+            int iRet = SealField(savePath, fieldName, imageBase64);
             SetCustText("");
             return iRet;
         }
