@@ -209,7 +209,7 @@ namespace TalmeVio
 
                         int pageNumber = 0;
 
-                        foreach (PDField tempPDField in (System.Collections.IEnumerable)tempAcroForm.getFieldTree())
+                        foreach (PDField tempPDField in tempAcroForm.getFieldTree())
                         {
                             List widgets = tempPDField.getWidgets();
                             if (tempPDField.getFullyQualifiedName() == fieldName)//对相同的域名的字段（名字可能有重复，但是位置不同）进行查找
@@ -280,8 +280,7 @@ namespace TalmeVio
                     {
 
                         ExternalSigningSupport externalSigning;
-                        ByteArrayOutputStream signedPDF_BASE64;
-                        signedPDF_BASE64 = new ByteArrayOutputStream();
+                        ByteArrayOutputStream signedPDFOutput = new ByteArrayOutputStream();
 
                         if (!string.IsNullOrEmpty(savePath))
                         {
@@ -291,7 +290,7 @@ namespace TalmeVio
                         }
                         else
                         {
-                            externalSigning = m_doc.saveIncrementalForExternalSigning(signedPDF_BASE64);
+                            externalSigning = m_doc.saveIncrementalForExternalSigning(signedPDFOutput);
 
                         }
 
@@ -317,7 +316,7 @@ namespace TalmeVio
                                             // An explicit m_signHashAlgo always wins. Otherwise
                                             // the default depends on whether the public key
                                             // algorithm is RSA.
-                                            var extSigInterface = new ExternalSignatureCreator(m_signCertPtr,
+                                            var externalSigner = new ExternalSignatureCreator(m_signCertPtr,
                                                 string.IsNullOrEmpty(m_signHashAlgo) ? (cert.PublicKey.Oid.FriendlyName == "RSA" ? m_defaultRSAHash : m_defaultSM2Hash) : m_signHashAlgo,
                                                 m_signCertPwd,
                                                 m_tsaUrl,
@@ -332,7 +331,7 @@ namespace TalmeVio
                                             // signature's ByteRange. setSignature then fills the
                                             // reserved placeholder and finishes writing the
                                             // output.
-                                            byte[] cmsSignature = extSigInterface.sign(externalSigning.getContent());
+                                            byte[] cmsSignature = externalSigner.sign(externalSigning.getContent());
                                             log.Info("SealField,签名结束");
 
                                             externalSigning.setSignature(cmsSignature);
@@ -346,7 +345,7 @@ namespace TalmeVio
                                                     m_errorMsg = FormatErrorMsg.ErrorMsg("输出签名文件失败,路径:" + savePath);
                                                     log.Error(m_errorMsg);
 
-                                                    signedPDF_BASE64 = null;
+                                                    signedPDFOutput = null;
                                                     return -1;
 
                                                 }
@@ -385,7 +384,7 @@ namespace TalmeVio
                                                 || savePath == ""
                                                 )
                                             {
-                                                if (signedPDF_BASE64 == null)
+                                                if (signedPDFOutput == null)
                                                 {
                                                     m_errorMsg = FormatErrorMsg.ErrorMsg("签名失败,结果输出为空");
                                                     log.Error(m_errorMsg);
@@ -395,8 +394,8 @@ namespace TalmeVio
 
 
                                                 log.Info("SealField,输出base64开始");
-                                                byte[] signedPDFOutput = signedPDF_BASE64.toByteArray();
-                                                if (signedPDFOutput == null)
+                                                byte[] fileBytes = signedPDFOutput.toByteArray();
+                                                if (fileBytes == null)
                                                 {
                                                     m_errorMsg = FormatErrorMsg.ErrorMsg("签名失败,signedPDFOutput为空。");
                                                     log.Error(m_errorMsg);
@@ -405,17 +404,17 @@ namespace TalmeVio
 
                                                 // The limit is 200 * 1024 * 1024 = 209,715,200 bytes
                                                 // of signed PDF before base64 encoding.
-                                                if (signedPDFOutput.Length > 200 * 1024 * 1024)
+                                                if (fileBytes.Length > 200 * 1024 * 1024)
                                                 {
                                                     m_errorMsg = FormatErrorMsg.ErrorMsg("签名失败,base64签章结果输出超过200M");
                                                     m_signedBase64 = "";
-                                                    signedPDF_BASE64 = null;
+                                                    signedPDFOutput = null;
                                                     return -1;
                                                 }
 
 
                                                 //使用第三方工具二次验证public
-                                                bool isLoadSuccess = this.LoadDocumnetFromBytes(signedPDFOutput, m_fileAccessPwd);
+                                                bool isLoadSuccess = this.LoadDocumnetFromBytes(fileBytes, m_fileAccessPwd);
                                                 if (isLoadSuccess)
                                                 {
 
@@ -435,13 +434,13 @@ namespace TalmeVio
 
                                                 // m_signedBase64 is set only after a successful
                                                 // reload, so a failure above leaves it null.
-                                                m_signedBase64 = Convert.ToBase64String(signedPDFOutput);
+                                                m_signedBase64 = Convert.ToBase64String(fileBytes);
                                                 log.Info("SealField,输出base64成功结束");
                                             }
 
                                             //关闭输出流
-                                            signedPDF_BASE64.close();
-                                            signedPDF_BASE64 = null;
+                                            signedPDFOutput.close();
+                                            signedPDFOutput = null;
 
                                             return 0;
                                         }
@@ -628,8 +627,8 @@ namespace TalmeVio
                     java.lang.StringBuilder sb = new java.lang.StringBuilder();
                     sb.append(keyWord);
 
-                    PDFKeyWordSearch posi = new PDFKeyWordSearch(m_doc, sb, 1);
-                    IList<PdfPosition> positionList = posi.KeywordPositionList;
+                    PDFKeyWordSearch keyWordSearch = new PDFKeyWordSearch(m_doc, sb, 1);
+                    IList<PdfPosition> positionList = keyWordSearch.KeywordPositionList;
 
                     int totalPage = m_doc.getNumberOfPages();
 
@@ -662,8 +661,8 @@ namespace TalmeVio
                     // for the grouping below.
                     for (int pageNumber = startPage; pageNumber <= endPage; pageNumber++)
                     {
-                        posi.SetPageNumber(pageNumber);
-                        positionList = posi.KeywordPositionList;
+                        keyWordSearch.SetPageNumber(pageNumber);
+                        positionList = keyWordSearch.KeywordPositionList;
 
                     }
                     #endregion
@@ -681,7 +680,7 @@ namespace TalmeVio
                         CrossPageSealItem item = null;
                         int index = 1;
                         int key_index = 1;
-                        int cou = 0;
+                        int loopCount = 0;
                         System.Collections.ArrayList pagex = new System.Collections.ArrayList();
                         System.Collections.ArrayList pagey = new System.Collections.ArrayList();
                         pagex.Clear();
@@ -693,7 +692,7 @@ namespace TalmeVio
                         // hits on page 2 raise key_index from 1 to 4, so at the change num is 3.
                         foreach (PdfPosition pos in positionList)
                         {
-                            cou++;
+                            loopCount++;
                             if (pos.PageNum != index)
                             {
                                 // num is the number of hits collected for the page that just
@@ -711,7 +710,7 @@ namespace TalmeVio
                                     if (keyWordIndex < 0)
                                     {
                                         // 为负数的话：-1为获取最后一个  -2倒数第二个   -3倒数第三个
-                                        subscript = (int)(num + keyWordIndex) + 1;
+                                        subscript = num + keyWordIndex + 1;
                                     }
                                     else
                                     {
@@ -767,7 +766,7 @@ namespace TalmeVio
                             // The final position has not been added to pagex yet, so num =
                             // key_index already counts it. A subscript equal to num therefore
                             // falls through to pos itself below.
-                            if (cou == positionList.Count
+                            if (loopCount == positionList.Count
                                  && pos.PageNum <= endPage
                                  )
                             {
@@ -997,10 +996,7 @@ namespace TalmeVio
             }
 
 
-            int sigResult = 0;
-            sigResult = this.AcrossPageAllPageSeal(savePath, startPageNumber, endPageNumber, xPos, yPos, signaturePageNumber, sealImageBase64, originalSignatureWidth, originalSignatureHeight);
-
-            return sigResult;
+            return this.AcrossPageAllPageSeal(savePath, startPageNumber, endPageNumber, xPos, yPos, signaturePageNumber, sealImageBase64, originalSignatureWidth, originalSignatureHeight);
         }
         #endregion
 
