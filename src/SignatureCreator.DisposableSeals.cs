@@ -52,8 +52,8 @@ namespace TalmeVio
                 java.util.List locallist= new java.util.ArrayList(this.m_BathPageSeallists.Count + list.size());
                 locallist.addAll(list);
                 this.m_doc.getDocumentCatalog().getAcroForm().setFields(locallist);
-                PDSignatureField signField = (PDSignatureField)(object)locallist.get(index);
-                COSDictionary signatureValueDict_O = ((PDField)signField).getCOSObject();
+                PDSignatureField signField = (PDSignatureField)locallist.get(index);
+                COSDictionary signatureValueDict_O = signField.getCOSObject();
                 // The /V signature dictionary is shared by every new field below. All the stamped
                 // widgets therefore belong to one signature with one ByteRange and one Contents.
                 COSDictionary signatureValueDict = signatureValueDict_O.getCOSDictionary(COSName.V);
@@ -108,7 +108,7 @@ namespace TalmeVio
                     }
                     // Page numbers are 1-based. A value of 0 or one past the page count throws
                     // into the catch.
-                    curpage = this.m_doc.getPage((int)curpagenum - 1);
+                    curpage = this.m_doc.getPage(curpagenum - 1);
                     if (curpage == null)
                     {
                         this.m_errorMsg = FormatErrorMsg.ErrorMsg("DoCrossPageSealProcess ,curpage==null");
@@ -116,12 +116,12 @@ namespace TalmeVio
                         return false;
                     }
 
-                    acroFormNewFieldDict = ((PDField)(object)newField).getCOSObject();
+                    acroFormNewFieldDict = newField.getCOSObject();
                     // Pointing at the same /V object ties this widget to the first signature
                     // instead of making a second signature.
-                    acroFormNewFieldDict.setItem(COSName.V, (COSBase)signatureValueDict);
-                    float pageHeight = (float)curpage.getMediaBox().getHeight();
-                    float pageWidth = (float)curpage.getMediaBox().getWidth();
+                    acroFormNewFieldDict.setItem(COSName.V, signatureValueDict);
+                    float pageHeight = curpage.getMediaBox().getHeight();
+                    float pageWidth = curpage.getMediaBox().getWidth();
                     int rotation1 = curpage.getRotation();
                     //
                     byte[] matrix = new byte[] { 1, 0, 0, 1, 0, 0 };
@@ -184,31 +184,31 @@ namespace TalmeVio
 
 
 
-                    PDStream n1StreamForm = new PDStream((PDDocument)this.m_doc);
+                    PDStream n1StreamForm = new PDStream(this.m_doc);
                     PDResources n1StreamResources = new PDResources();
                     PDRectangle BBoxRect = new PDRectangle();
                     // The BBox keeps the item's unswapped width and height, while Rect uses the
                     // swapped pair. The form matrix bridges the two.
-                    BBoxRect.setUpperRightX((float)(itemWidth));
-                    BBoxRect.setUpperRightY((float)(itemHeight));
-                    BBoxRect.setLowerLeftY((float)(0));
-                    BBoxRect.setLowerLeftX((float)(0));
+                    BBoxRect.setUpperRightX(itemWidth);
+                    BBoxRect.setUpperRightY(itemHeight);
+                    BBoxRect.setLowerLeftY(0);
+                    BBoxRect.setLowerLeftX(0);
                     PDFormXObject n1XObjectForm = new PDFormXObject(n1StreamForm);
-                    ((COSBase)n1StreamResources.getCOSObject()).setDirect(true);
+                    n1StreamResources.getCOSObject().setDirect(true);
                     n1XObjectForm.setResources(n1StreamResources);
                     n1XObjectForm.setBBox(BBoxRect);
                     n1XObjectForm.setFormType(1);
 
                     PDAppearanceDictionary apDictAppearance = new PDAppearanceDictionary();
                     tempitem.m_ap_ref = apDictAppearance;
-                    ((COSBase)apDictAppearance.getCOSObject()).setDirect(true);
+                    apDictAppearance.getCOSObject().setDirect(true);
                     PDAppearanceStream n1AppearanceStream = new PDAppearanceStream(n1XObjectForm.getCOSObject());
                     apDictAppearance.setNormalAppearance(n1AppearanceStream);
-                    acroFormNewFieldDict.setItem(COSName.AP, (COSBase)apDictAppearance.getCOSObject());
+                    acroFormNewFieldDict.setItem(COSName.AP, apDictAppearance.getCOSObject());
                     
 
                     // n0StreamForm
-                    PDStream n0StreamForm = new PDStream((PDDocument)this.m_doc);
+                    PDStream n0StreamForm = new PDStream(this.m_doc);
                     PDResources n0StreamResources = new PDResources();
                     PDFormXObject n0XObjectForm = new PDFormXObject(n0StreamForm);
                     tempitem.m_innerForm=(n0XObjectForm);
@@ -216,19 +216,19 @@ namespace TalmeVio
                     n0XObjectForm.setResources(n0StreamResources);
                     n0XObjectForm.setBBox(BBoxRect);
                     n0XObjectForm.setFormType(1);
-                    ((COSBase)n0XObjectForm.getCOSObject()).setDirect(false);
+                    n0XObjectForm.getCOSObject().setDirect(false);
                     
 
                     //add n0XObjectForm into n1Resources and put name
 
-                    ((COSBase)n1StreamResources.getCOSObject()).setDirect(true);
+                    n1StreamResources.getCOSObject().setDirect(true);
 
                     COSName roleName1 = n1StreamResources.add(n0XObjectForm,"FRM");
                     
                     tempitem.m_innerFormName = roleName1;
                     // n2StreamForm
 
-                    PDStream n2StreamForm = new PDStream((PDDocument)this.m_doc);
+                    PDStream n2StreamForm = new PDStream(this.m_doc);
                     PDResources n2StreamResources = new PDResources();
 
                     var stream = new ByteArrayInputStream(System.Convert.FromBase64String(itemImage));
@@ -248,7 +248,7 @@ namespace TalmeVio
                     maskDictm.setName("BM", "Darken");
                     PDExtendedGraphicsState alpha = new PDExtendedGraphicsState(maskDictm);
                     n2StreamResources.add(alpha);
-                    ((COSBase)n2StreamResources.getCOSObject()).setDirect(true);
+                    n2StreamResources.getCOSObject().setDirect(true);
 
                     COSName roleName = COSName.getPDFName("n2");
                     n0StreamResources.put(roleName, n2XObjectForm);
@@ -268,11 +268,11 @@ namespace TalmeVio
                     array.add(COSName.getPDFName("ImageB"));
                     array.add(COSName.getPDFName("ImageC"));
                     array.add(COSName.getPDFName("ImageI"));
-                    n0XObjectForm.getResources().getCOSObject().setItem(COSName.PROC_SET, (COSBase)array);
-                    curpage.getCOSObject().setItem(COSName.PROC_SET, (COSBase)array);
-                    n0StreamResources.getCOSObject().setItem(COSName.PROC_SET, (COSBase)array);
-                    n2StreamResources.getCOSObject().setItem(COSName.PROC_SET, (COSBase)array);
-                    n1StreamResources.getCOSObject().setItem(COSName.PROC_SET, (COSBase)array);
+                    n0XObjectForm.getResources().getCOSObject().setItem(COSName.PROC_SET, array);
+                    curpage.getCOSObject().setItem(COSName.PROC_SET, array);
+                    n0StreamResources.getCOSObject().setItem(COSName.PROC_SET, array);
+                    n2StreamResources.getCOSObject().setItem(COSName.PROC_SET, array);
+                    n1StreamResources.getCOSObject().setItem(COSName.PROC_SET, array);
 
                     // An image XObject fills the unit square, so cm scales it to the seal size.
                     // Example: width 120 and height 60 give "120 0 0 60 0 0 cm". The literal /gs1
@@ -290,16 +290,16 @@ namespace TalmeVio
                     // A missing /DR, or a missing /XObject entry in DR, only skips the
                     // registration.
                     COSDictionary acroFormDR_COSDictionary = this.m_doc.getDocumentCatalog().getAcroForm().getCOSObject().getCOSDictionary(COSName.DR);
-                    COSDictionary XObjectDictionary = acroFormDR_COSDictionary == null ? null : (COSDictionary)(object)acroFormDR_COSDictionary.getItem(COSName.XOBJECT);
+                    COSDictionary XObjectDictionary = acroFormDR_COSDictionary == null ? null : (COSDictionary)acroFormDR_COSDictionary.getItem(COSName.XOBJECT);
                     if (XObjectDictionary != null)
                     {
-                        XObjectDictionary.setItem(tempitem.m_innerFormName, (COSBase)tempitem.m_innerForm.getCOSObject());
+                        XObjectDictionary.setItem(tempitem.m_innerFormName, tempitem.m_innerForm.getCOSObject());
                     }
  
 
                     // The signature field constructor merges the field with its single widget. The
                     // RECT and AP set on the field dictionary are therefore the widget's own.
-                    newWidget = (PDAnnotationWidget)(object)((PDField)newField).getWidgets().get(0);
+                    newWidget = (PDAnnotationWidget)newField.getWidgets().get(0);
                     if (newWidget == null)
                     {
                         this.m_errorMsg = FormatErrorMsg.ErrorMsg("DoBatchSealAllPageSealProcess ,aWidget==null");
@@ -312,14 +312,14 @@ namespace TalmeVio
                     // Setting the list back first makes later adds land in the page's /Annots,
                     // even when the page had none before.
                     curpage.setAnnotations(pageAnnotsList);
-                    pageAnnotsList.add((object)newWidget);
+                    pageAnnotsList.add(newWidget);
                     // An incremental save writes only objects flagged as updated. Without this
                     // flag the new annotation would not reach the file.
                     curpage.getCOSObject().setNeedToBeUpdated(true);
-                    ((PDAnnotation)newWidget).setPage(curpage);
+                    newWidget.setPage(curpage);
                     // New fields are collected here and written to the AcroForm once, after the
                     // loop.
-                    locallist.add((object)newField);
+                    locallist.add(newField);
 
                 }
                 this.m_doc.getDocumentCatalog().getAcroForm().setFields(locallist);
@@ -448,7 +448,7 @@ namespace TalmeVio
 
                     java.io.InputStream file = new ByteArrayInputStream(System.Convert.FromBase64String(firstimage));
                     visibleSignDesigner = new PDVisibleSignDesigner(this.m_doc, file, firstpageNum);
-                    visibleSignDesigner.xAxis((float)(firstxPos)).yAxis((float)(firstyPos)).width((float)firstwidth).height((float)firstheight).signatureFieldName(firstfieldName);
+                    visibleSignDesigner.xAxis(firstxPos).yAxis(firstyPos).width(firstwidth).height(firstheight).signatureFieldName(firstfieldName);
                     //Perform rotation on visible signature field
                     visibleSignDesigner.adjustForRotation();
                     string x = v_cert_temp.GetNameInfo(X509NameType.SimpleName, false);
@@ -601,12 +601,12 @@ namespace TalmeVio
 
                     // getContent yields only the bytes covered by ByteRange. The CMS result must
                     // fit in the reserved Contents gap.
-                    cmsSignature = external.sign((java.io.InputStream)(object)externalSigning.getContent());
+                    cmsSignature = external.sign(externalSigning.getContent());
 
                     log.Info("DisposableSealSign,调用sign签名结束");
 
                     // Writes the CMS into the reserved gap and completes the output.
-                    externalSigning.setSignature((byte[])(object)cmsSignature);
+                    externalSigning.setSignature(cmsSignature);
 
                     int[] byteRange = signature.getByteRange();
 
@@ -684,14 +684,14 @@ namespace TalmeVio
                         this.m_signedBase64 = System.Convert.ToBase64String(bytesdata);
                         log.Info("SealPosition，成功输出base64");
                     }
-                    ((OutputStream)signedPDFOutput).close();
+                    signedPDFOutput.close();
                     signedPDFOutput = null;
                     return 0;
                 }
                 catch (System.Exception ex)
                 {
                     this.m_errorMsg = FormatErrorMsg.ErrorMsg(ex.Message);
-                    ((OutputStream)signedPDFOutput).close();
+                    signedPDFOutput.close();
                     signedPDFOutput = null;
                     GC.Collect();
                     log.Error(this.m_errorMsg);
