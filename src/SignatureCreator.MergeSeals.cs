@@ -589,7 +589,7 @@ namespace TalmeVio
                         out data,
                         out dataLen);
 
-                if (err != 1)
+                if (err != (int)PKIConstants.NRET.NRET_OK)
                 {
                     data = IntPtr.Zero;
                     return null;
@@ -834,7 +834,7 @@ namespace TalmeVio
                 // The attribute identifier is passed as the UTF-8 bytes of the dotted OID text.
                 // The value is the encoded SET OF built above.
                 int addRet = WeltanoPKIMsgSignedDataAddSignedAttribute(hSignedData, 0, orgIDBytes, encodeSet, encodeSet.Length);
-                if (addRet != 1)
+                if (addRet != (int)PKIConstants.NRET.NRET_OK)
                 {
                     return false;
                 }
