@@ -262,7 +262,7 @@ namespace TalmeVio
                 // fails with the generic merge error.
                 if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.MultiPage)
                 {
-                    TalmeVio.SignatureCreator.log.Info("多页签章，合并");
+                    log.Info("多页签章，合并");
                     try
                     {
                         m_BathPageSeallists = new List<CrossPageSealItem>();
@@ -295,7 +295,7 @@ namespace TalmeVio
                                                 m_MergesSealInfoObject.seals[0].imageWidth,
                                                 m_MergesSealInfoObject.seals[0].imageHeight, "", m_MergesSealInfoObject.image);
                         m_bUseBatchSealAllPageSeal = false;
-                        TalmeVio.SignatureCreator.log.Info("合并多页签章，BatchSealAllPageSeal执行结束");
+                        log.Info("合并多页签章，BatchSealAllPageSeal执行结束");
                     }
                     finally
                     {
@@ -307,7 +307,7 @@ namespace TalmeVio
                 {
                     try
                     {
-                        TalmeVio.SignatureCreator.log.Info("骑缝签章，合并");
+                        log.Info("骑缝签章，合并");
                         m_CrossPageSeallists = new List<CrossPageSealItem>();
                         SignatureCreator.CrossPageSealItem temp = null;
                         SignatureMergeSealConst.MergerSealInfoItem mergetemp = null;
@@ -348,7 +348,7 @@ namespace TalmeVio
                                             m_MergesSealInfoObject.seals[0].imageHeight, "", m_MergesSealInfoObject.seals[0].image);
                         m_bCrossAllPageSeal = false;
                         m_CrossPageSeallists.Clear();
-                        TalmeVio.SignatureCreator.log.Info("合并骑缝签章，执行结束");
+                        log.Info("合并骑缝签章，执行结束");
                     }
                     finally
                     {
@@ -455,7 +455,7 @@ namespace TalmeVio
                 // The old range's second pair ends at the end of the signed data. Example: an old
                 // range of [0, 840, 1200, 300] gives 1500. The new range then covers bytes 0 to
                 // addLen and only the final 6 bytes up to 1500.
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 int[] byteRange = new int[4];
                 int addLen = m_MergeSealFileByte.Length;
                 byteRange[0] = 0;
@@ -494,7 +494,7 @@ namespace TalmeVio
                 int[] changeByteRange = new int[4];
                 changeByteRange[0] = m_MergesSealInfoObject.byteRange[0];
                 changeByteRange[1] = m_MergesSealInfoObject.byteRange[1];
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 changeByteRange[2] = endByteRangePos - 6;
                 changeByteRange[3] = 6;
 
@@ -515,7 +515,7 @@ namespace TalmeVio
             {
                 // The same range arithmetic as ProcessMergeSeaIfNeedWithFile, applied to an
                 // in-memory copy of the document instead of a file on disk.
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 int[] byteRange = new int[4];
                 int addLen = m_MergeSealFileByte.Length;
                 byteRange[0] = 0;
@@ -548,7 +548,7 @@ namespace TalmeVio
                 int[] changeByteRange = new int[4];
                 changeByteRange[0] = m_MergesSealInfoObject.byteRange[0];
                 changeByteRange[1] = m_MergesSealInfoObject.byteRange[1];
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 changeByteRange[2] = endByteRangePos - 6;
                 changeByteRange[3] = 6;
 
