@@ -646,14 +646,10 @@ namespace TalmeVio
                 return null;
             }
 
-            IntPtr ptr = IntPtr.Zero;
             byte[][] bval = new Byte[1][];
             bval[0] = new Byte[cretValue.Length];
             Array.Copy(cretValue, 0, bval[0], 0, cretValue.Length);
-            int[] errorType = new int[1];
-            errorType[0] = cretValue.Length;
-            var ret = BaseEncodeSetOf(bval);
-            return ret;
+            return BaseEncodeSetOf(bval);
         }
 
 
