@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using java.awt;
@@ -17,7 +16,6 @@ using org.apache.pdfbox.pdmodel.interactive.digitalsignature.visible;
 using org.apache.pdfbox.pdmodel.interactive.form;
 using javax.imageio;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
 using org.apache.pdfbox.io;
 
 

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.graphics.image;
@@ -10,13 +8,10 @@ using org.apache.pdfbox.pdmodel.interactive.form;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel.interactive.annotation;
 using org.apache.pdfbox.pdmodel.graphics.form;
-using java.util;
 using javax.imageio;
 using System.Collections.Generic;
 using log4net;
-using log4net.Config;
 using Newtonsoft.Json;
-using org.apache.pdfbox.util;
 
 namespace TalmeVio
 {

@@ -8,7 +8,6 @@ namespace TalmeVio
 	using System.Text;
 
 	using System.Windows.Forms;
-	using log4net;
 
 	using System.Collections.Generic;
 	using org.apache.pdfbox.cos;
