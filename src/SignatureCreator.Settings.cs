@@ -833,10 +833,10 @@ namespace TalmeVio
 
 			try
 			{
-				var pdfName = "";
+				var firstImage = "";
 				float firstWidth = 0f;
-				string sliceName = "";
-				string lastName = "";
+				string middleImage = "";
+				string lastImage = "";
 				float lastWidth = 0f;
 				int sliceWidth = 0;
 
@@ -858,18 +858,18 @@ namespace TalmeVio
 				// beyond 10.
 				if (pages == 2)
 				{
-					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.5f));
+					firstImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.5f));
 					firstWidth = width * 0.5f;
-					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.5f, 1f));
+					lastImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.5f, 1f));
 					lastWidth = width * 0.5f;
 					sliceWidth = (int)(width * 0.5f);
 				}
 				if (pages > 2 & pages <= 10)
 				{
-					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.3f));
+					firstImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.3f));
 					firstWidth = width * 0.3f;
-					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.3f, 0.7f));
-					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.7f, 1f));
+					middleImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.3f, 0.7f));
+					lastImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.7f, 1f));
 					lastWidth = width * 0.3f;
 					// The middle share is divided evenly among the inner pages. For example width
 					// 200 over 5 pages gives (int)80 / 3 = 26. The override and 5 px floor below
@@ -878,10 +878,10 @@ namespace TalmeVio
 				}
 				if (pages > 10)
 				{
-					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.2f));
+					firstImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.2f));
 					firstWidth = width * 0.2f;
-					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.8f));
-					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.8f, 1f));
+					middleImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.8f));
+					lastImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.8f, 1f));
 					lastWidth = width * 0.2f;
 					sliceWidth = (int)(width * 0.6f) / (pages - 2);
 				}
@@ -896,7 +896,7 @@ namespace TalmeVio
 				item.m_yPos = yPos;
 				item.m_width = (int)firstWidth;
 				item.m_height = height;
-				item.m_QxImage = Convert.FromBase64String(pdfName);
+				item.m_QxImage = Convert.FromBase64String(firstImage);
 				m_CrossPageSeallists.Add(item);
 
 				//最后一页
@@ -907,7 +907,7 @@ namespace TalmeVio
 				item2.m_yPos = yPos;
 				item2.m_width = (int)lastWidth;
 				item2.m_height = height;
-				item2.m_QxImage = Convert.FromBase64String(lastName);
+				item2.m_QxImage = Convert.FromBase64String(lastImage);
 
 				CrossPageSealItem item3 = null;
 				int imageIndex = 0;
@@ -915,7 +915,7 @@ namespace TalmeVio
 				{
 					//如果不是2页
 					//分割legth - 2个图片
-					Image[] imgs = GetImagePartition(pages - 2, sliceName);
+					Image[] imgs = GetImagePartition(pages - 2, middleImage);
 					if (m_acrossPageMinWidth > 5 && sliceWidth < m_acrossPageMinWidth)
 					{
 						sliceWidth = m_acrossPageMinWidth;
@@ -954,7 +954,7 @@ namespace TalmeVio
 
 				m_CrossPageSeallists.Add(item2);
 
-				var strResult = new List<CrossPageInfo>();
+				var crossPageInfos = new List<CrossPageInfo>();
 				foreach (var info in m_CrossPageSeallists)
 				{
 					var crossPageInfo = new CrossPageInfo();
@@ -976,10 +976,10 @@ namespace TalmeVio
 					crossPageInfo.m_width = info.m_width;
 					crossPageInfo.m_height = info.m_height;
 
-					strResult.Add(crossPageInfo);
+					crossPageInfos.Add(crossPageInfo);
 				}
 
-				return strResult.ToArray();
+				return crossPageInfos.ToArray();
 			}
 			catch (System.Exception e)
 			{
