@@ -120,7 +120,7 @@ namespace TalmeVio
                     acroFormNewFieldDict.setItem(COSName.V, signatureValueDict);
                     float pageHeight = curpage.getMediaBox().getHeight();
                     float pageWidth = curpage.getMediaBox().getWidth();
-                    int rotation1 = curpage.getRotation();
+                    int pageRotation = curpage.getRotation();
                     //
                     byte[] matrix = new byte[] { 1, 0, 0, 1, 0, 0 };
                     AffineTransform at = new AffineTransform((float)matrix[0], (float)matrix[1], (float)matrix[2], (float)matrix[3], (float)matrix[4], (float)matrix[5]);
@@ -128,7 +128,7 @@ namespace TalmeVio
                     float sealYPos = itemY;
                     float sealWidth = itemWidth;
                     float sealHeight = itemHeight;
-                    switch (rotation1)
+                    switch (pageRotation)
                     {
                         case 90:
                             float tempR = sealYPos;
@@ -402,7 +402,7 @@ namespace TalmeVio
                         return -2;
                     }
                 }
-                X509Certificate2 v_cert_temp = new X509Certificate2(System.Convert.FromBase64String(this.m_signCertEncode));
+                X509Certificate2 signCert = new X509Certificate2(System.Convert.FromBase64String(this.m_signCertEncode));
 
 
 
@@ -417,7 +417,7 @@ namespace TalmeVio
                 }
                 log.Info("SealPosition调用findExistingSignature结束," + firstfieldName);
                 signature = new PDSignature();
-                string sigAlg = v_cert_temp.SignatureAlgorithm.Value;
+                string sigAlg = signCert.SignatureAlgorithm.Value;
 
                 // Certificates whose signature algorithm OID equals this value get the CNCA
                 // DocVerify filter; all others get Adobe PPKLite.
@@ -449,10 +449,10 @@ namespace TalmeVio
                     visibleSignDesigner.xAxis(firstxPos).yAxis(firstyPos).width(firstwidth).height(firstheight).signatureFieldName(firstfieldName);
                     //Perform rotation on visible signature field
                     visibleSignDesigner.adjustForRotation();
-                    string x = v_cert_temp.GetNameInfo(X509NameType.SimpleName, false);
+                    string signerName = signCert.GetNameInfo(X509NameType.SimpleName, false);
 
                     visibleSigProperties = new PDVisibleSigProperties();
-                    visibleSigProperties.signerName(x);
+                    visibleSigProperties.signerName(signerName);
                     visibleSigProperties.signerLocation(this.m_location).signatureReason(this.m_reason).page(firstpageNum);
                     visibleSigProperties.visualSignEnabled(this.m_visible).setPdVisibleSignature(visibleSignDesigner);
                     visibleSigProperties.buildSignature();
@@ -469,7 +469,7 @@ namespace TalmeVio
                 }
                 else
                 {
-                    signature.setName(v_cert_temp.GetNameInfo(X509NameType.SimpleName, false));
+                    signature.setName(signCert.GetNameInfo(X509NameType.SimpleName, false));
                     signature.setLocation(this.m_location);
                     signature.setReason(this.m_reason);
                     COSDictionary propBuildDict = new COSDictionary();
@@ -593,7 +593,7 @@ namespace TalmeVio
                     }
                     // An explicit hash algorithm wins. Otherwise the default depends on whether
                     // the certificate's public key is RSA.
-                    external = new ExternalSignatureCreator(m_signCertPtr, string.IsNullOrEmpty(this.m_signHashAlgo) ? (v_cert_temp.PublicKey.Oid.FriendlyName == "RSA" ? this.m_defaultRSAHash : this.m_defaultSM2Hash) : this.m_signHashAlgo, m_signCertPwd, m_tsaUrl, m_signCertCrlUrl, m_caCertCrlUrl, m_signCertOcspUrl, m_caCertOcspUrl, m_revInfoIsIncluded, m_signHashCallBack, m_signDataCallBack, m_signTbsCallBack);
+                    external = new ExternalSignatureCreator(m_signCertPtr, string.IsNullOrEmpty(this.m_signHashAlgo) ? (signCert.PublicKey.Oid.FriendlyName == "RSA" ? this.m_defaultRSAHash : this.m_defaultSM2Hash) : this.m_signHashAlgo, m_signCertPwd, m_tsaUrl, m_signCertCrlUrl, m_caCertCrlUrl, m_signCertOcspUrl, m_caCertOcspUrl, m_revInfoIsIncluded, m_signHashCallBack, m_signDataCallBack, m_signTbsCallBack);
                     log.Info("DisposableSealSign,调用sign签名开始");
                     cmsSignature = null;
 
