@@ -901,15 +901,15 @@ namespace TalmeVio
 
 				//最后一页
 				rotPageWidth = GetRolPageWidth(endPage);
-				CrossPageSealItem item2 = new CrossPageSealItem();
-				item2.m_pageNum = endPage;
-				item2.m_xPos = rotPageWidth - (int)lastWidth;
-				item2.m_yPos = yPos;
-				item2.m_width = (int)lastWidth;
-				item2.m_height = height;
-				item2.m_QxImage = Convert.FromBase64String(lastImage);
+				CrossPageSealItem lastItem = new CrossPageSealItem();
+				lastItem.m_pageNum = endPage;
+				lastItem.m_xPos = rotPageWidth - (int)lastWidth;
+				lastItem.m_yPos = yPos;
+				lastItem.m_width = (int)lastWidth;
+				lastItem.m_height = height;
+				lastItem.m_QxImage = Convert.FromBase64String(lastImage);
 
-				CrossPageSealItem item3 = null;
+				CrossPageSealItem middleItem = null;
 				int imageIndex = 0;
 				if (pages > 2)
 				{
@@ -928,31 +928,31 @@ namespace TalmeVio
 					for (int i = startPage + 1; i < endPage; i++)
 					{
 						rotPageWidth = GetRolPageWidth(i);
-						item3 = new CrossPageSealItem();
-						item3.m_pageNum = i;
-						item3.m_xPos = rotPageWidth - sliceWidth;
-						item3.m_yPos = yPos;
-						item3.m_width = sliceWidth;
-						item3.m_height = height;
+						middleItem = new CrossPageSealItem();
+						middleItem.m_pageNum = i;
+						middleItem.m_xPos = rotPageWidth - sliceWidth;
+						middleItem.m_yPos = yPos;
+						middleItem.m_width = sliceWidth;
+						middleItem.m_height = height;
 						if (sliceIndex < imgs.Length)
 						{
-							item3.m_QxImage = BMPToByte((Bitmap)imgs[sliceIndex]);
+							middleItem.m_QxImage = BMPToByte((Bitmap)imgs[sliceIndex]);
 						}
 						else
 						{
 							// The result is always in 1..imgs.Length, so it points at a middle
 							// entry that owns image bytes and never at the first page's entry.
 							imageIndex = (i - 1) % imgs.Length + 1;
-							item3.m_imageRefIndex = imageIndex;
+							middleItem.m_imageRefIndex = imageIndex;
 						}
 
-						m_CrossPageSeallists.Add(item3);
+						m_CrossPageSeallists.Add(middleItem);
 						sliceIndex++;
 					}
 				}
 
 
-				m_CrossPageSeallists.Add(item2);
+				m_CrossPageSeallists.Add(lastItem);
 
 				var crossPageInfos = new List<CrossPageInfo>();
 				foreach (var info in m_CrossPageSeallists)
