@@ -753,15 +753,15 @@ namespace TalmeVio
 					StringBuilder sbKeyWord = new StringBuilder();
 					sbKeyWord.append(keyWord);
 
-					PDFKeyWordSearch keyWords = new PDFKeyWordSearch(m_doc, sbKeyWord, 1);
-					System.Collections.Generic.IList<PdfPosition> lstKeyWords = keyWords.KeywordPositionList;
+					PDFKeyWordSearch keyWordSearch = new PDFKeyWordSearch(m_doc, sbKeyWord, 1);
+					IList<PdfPosition> lstKeyWords = keyWordSearch.KeywordPositionList;
 
 					int endPage = m_doc.getNumberOfPages();
 					//索引numpage 1开始计数
 					for (int numpage = 1; numpage <= endPage; numpage++)
 					{
-						keyWords.SetPageNumber(numpage);
-						lstKeyWords = keyWords.KeywordPositionList;
+						keyWordSearch.SetPageNumber(numpage);
+						lstKeyWords = keyWordSearch.KeywordPositionList;
 					}
 
 					if (lstKeyWords.Count == 0)
@@ -775,19 +775,19 @@ namespace TalmeVio
 					// number changes, so a page that shows up again later gets a second group.
 					// Page numbers are 1-based, so the first position always opens a group.
 					List<KeyWordInPage> lstInPage = new List<KeyWordInPage>();
-					int pageIndex = 0;
+					int currentPage = 0;
 					List<KeyWord> keywords = new List<KeyWord>();
 					foreach (PdfPosition pos in lstKeyWords)
 					{
 						KeyWord keyword = new KeyWord();
-						if (pos.PageNum != pageIndex)
+						if (pos.PageNum != currentPage)
 						{
 							keywords = new List<KeyWord>();
 							KeyWordInPage pageItem = new KeyWordInPage();
 							pageItem.m_pageNum = pos.PageNum;
 							pageItem.m_keywords = keywords;
 							lstInPage.Add(pageItem);
-							pageIndex = pos.PageNum;
+							currentPage = pos.PageNum;
 						}
 						keyword.m_x = (int)pos.X;
 						keyword.m_y = (int)pos.Y;
