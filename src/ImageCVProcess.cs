@@ -70,18 +70,18 @@ namespace TalmeVio
 
             _dllWeltanoCVPDFUtilGetImageBitmapARGBStream func = (_dllWeltanoCVPDFUtilGetImageBitmapARGBStream)Marshal.GetDelegateForFunctionPointer(funcaddr, typeof(_dllWeltanoCVPDFUtilGetImageBitmapARGBStream));
 
-            IntPtr otherimage = IntPtr.Zero;
-            int otherimagelen;
+            IntPtr outMem = IntPtr.Zero;
+            int outDataLen;
 
-            int ret = func(image, image.Length, out otherimage, out otherimagelen);
+            int ret = func(image, image.Length, out outMem, out outDataLen);
 
             if (ret == 0)
                 return null;
 
             // The buffer belongs to the native library. It is released through that library's own
             // free export, and only after it has been read.
-            Byte[] ResultImage = Utils.GetByteArray(otherimage, otherimagelen);
-            DoWeltanoCVPDFUtilFreeMem(otherimage);
+            Byte[] ResultImage = Utils.GetByteArray(outMem, outDataLen);
+            DoWeltanoCVPDFUtilFreeMem(outMem);
 
             return ResultImage;
         }
