@@ -724,8 +724,8 @@ namespace TalmeVio
 				//所有页面使用相同的坐标位置
 				for (int i = 1; i < m_BathPageSeallists.Count; i++)
 				{
-					m_BathPageSeallists[i].m_xPos = (int)xPos;
-					m_BathPageSeallists[i].m_yPos = (int)yPos;
+					m_BathPageSeallists[i].m_xPos = xPos;
+					m_BathPageSeallists[i].m_yPos = yPos;
 				}
 			}
 			if (m_bCrossAllPageSeal && m_bCrossAllPageSeal)
@@ -734,7 +734,7 @@ namespace TalmeVio
 				for (int i = 1; i < m_CrossPageSeallists.Count; i++)
 				{
 					// Only y is set: each strip's x is at the right edge of its page, for its own width.
-					m_CrossPageSeallists[i].m_yPos = (int)yPos;
+					m_CrossPageSeallists[i].m_yPos = yPos;
 				}
 			}
 		}
