@@ -38,8 +38,7 @@ namespace TalmeVio
             get{
                 // ToArray copies the list so COM receives a fixed array; later list changes are
                 // not reflected in it.
-                IKeyWordInPage[] keywordInPageList = m_keywordInPage.ToArray();
-                return keywordInPageList;
+                return m_keywordInPage.ToArray();
             }
         }
     }
@@ -62,8 +61,7 @@ namespace TalmeVio
             {
                 // Same rule as the document level: m_keywords must be non-null, and each call
                 // builds a new array.
-                IKeyWord[] keywordList = m_keywords.ToArray();
-                return keywordList;
+                return m_keywords.ToArray();
             }
         }
     }
