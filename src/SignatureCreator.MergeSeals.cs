@@ -590,9 +590,7 @@ namespace TalmeVio
                     return null;
                 }
 
-                var ret = Utils.GetByteArray(data, dataLen);
-
-                return ret;
+                return Utils.GetByteArray(data, dataLen);
             }
             finally
             {

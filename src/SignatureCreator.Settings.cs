@@ -510,8 +510,7 @@ namespace TalmeVio
 					m_timeText = DateTime.Now.ToString("yyyy年MM月dd日");
 					break;
 				case 2:
-					DateTimeOffset curTime = DateTimeOffset.UtcNow.ToLocalTime();
-					m_timeText = curTime.ToString();
+					m_timeText = DateTimeOffset.UtcNow.ToLocalTime().ToString();
 					break;
 				default:
 					return;
@@ -1019,8 +1018,7 @@ namespace TalmeVio
 			//*** 计算印章图片的SHA256值
 			var sealBase64Bytes = Encoding.ASCII.GetBytes(sealImageBase64);
 			var shaHash = new System.Security.Cryptography.SHA256CryptoServiceProvider().ComputeHash(sealBase64Bytes);
-			var imageHexSha256 = Utils.HexEncode(false, shaHash);
-			return imageHexSha256;
+			return Utils.HexEncode(false, shaHash);
 		}
 
 		public void AddDisposablePageSealInfo(int page, int xPos, int yPos, int width, int height, String sealImageBase64)
