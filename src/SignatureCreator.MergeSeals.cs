@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using org.apache.pdfbox.pdmodel;
 using org.apache.pdfbox.pdmodel.graphics.image;
@@ -10,13 +8,10 @@ using org.apache.pdfbox.pdmodel.interactive.form;
 using org.apache.pdfbox.cos;
 using org.apache.pdfbox.pdmodel.interactive.annotation;
 using org.apache.pdfbox.pdmodel.graphics.form;
-using java.util;
 using javax.imageio;
 using System.Collections.Generic;
 using log4net;
-using log4net.Config;
 using Newtonsoft.Json;
-using org.apache.pdfbox.util;
 
 namespace TalmeVio
 {
@@ -262,7 +257,7 @@ namespace TalmeVio
                 // fails with the generic merge error.
                 if (m_MergesSealInfoObject.type == (int)SignatureMergeSealConst.MergerSealType.MultiPage)
                 {
-                    TalmeVio.SignatureCreator.log.Info("多页签章，合并");
+                    log.Info("多页签章，合并");
                     try
                     {
                         m_BathPageSeallists = new List<CrossPageSealItem>();
@@ -295,7 +290,7 @@ namespace TalmeVio
                                                 m_MergesSealInfoObject.seals[0].imageWidth,
                                                 m_MergesSealInfoObject.seals[0].imageHeight, "", m_MergesSealInfoObject.image);
                         m_bUseBatchSealAllPageSeal = false;
-                        TalmeVio.SignatureCreator.log.Info("合并多页签章，BatchSealAllPageSeal执行结束");
+                        log.Info("合并多页签章，BatchSealAllPageSeal执行结束");
                     }
                     finally
                     {
@@ -307,7 +302,7 @@ namespace TalmeVio
                 {
                     try
                     {
-                        TalmeVio.SignatureCreator.log.Info("骑缝签章，合并");
+                        log.Info("骑缝签章，合并");
                         m_CrossPageSeallists = new List<CrossPageSealItem>();
                         SignatureCreator.CrossPageSealItem temp = null;
                         SignatureMergeSealConst.MergerSealInfoItem mergetemp = null;
@@ -348,7 +343,7 @@ namespace TalmeVio
                                             m_MergesSealInfoObject.seals[0].imageHeight, "", m_MergesSealInfoObject.seals[0].image);
                         m_bCrossAllPageSeal = false;
                         m_CrossPageSeallists.Clear();
-                        TalmeVio.SignatureCreator.log.Info("合并骑缝签章，执行结束");
+                        log.Info("合并骑缝签章，执行结束");
                     }
                     finally
                     {
@@ -455,7 +450,7 @@ namespace TalmeVio
                 // The old range's second pair ends at the end of the signed data. Example: an old
                 // range of [0, 840, 1200, 300] gives 1500. The new range then covers bytes 0 to
                 // addLen and only the final 6 bytes up to 1500.
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 int[] byteRange = new int[4];
                 int addLen = m_MergeSealFileByte.Length;
                 byteRange[0] = 0;
@@ -494,7 +489,7 @@ namespace TalmeVio
                 int[] changeByteRange = new int[4];
                 changeByteRange[0] = m_MergesSealInfoObject.byteRange[0];
                 changeByteRange[1] = m_MergesSealInfoObject.byteRange[1];
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 changeByteRange[2] = endByteRangePos - 6;
                 changeByteRange[3] = 6;
 
@@ -515,7 +510,7 @@ namespace TalmeVio
             {
                 // The same range arithmetic as ProcessMergeSeaIfNeedWithFile, applied to an
                 // in-memory copy of the document instead of a file on disk.
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 int[] byteRange = new int[4];
                 int addLen = m_MergeSealFileByte.Length;
                 byteRange[0] = 0;
@@ -548,7 +543,7 @@ namespace TalmeVio
                 int[] changeByteRange = new int[4];
                 changeByteRange[0] = m_MergesSealInfoObject.byteRange[0];
                 changeByteRange[1] = m_MergesSealInfoObject.byteRange[1];
-                int endByteRangePos = (int)(oldByteRange[2] + oldByteRange[3]);
+                int endByteRangePos = oldByteRange[2] + oldByteRange[3];
                 changeByteRange[2] = endByteRangePos - 6;
                 changeByteRange[3] = 6;
 
@@ -589,15 +584,13 @@ namespace TalmeVio
                         out data,
                         out dataLen);
 
-                if (err != 1)
+                if (err != (int)PKIConstants.NRET.NRET_OK)
                 {
                     data = IntPtr.Zero;
                     return null;
                 }
 
-                var ret = Utils.GetByteArray(data, dataLen);
-
-                return ret;
+                return Utils.GetByteArray(data, dataLen);
             }
             finally
             {
@@ -646,14 +639,10 @@ namespace TalmeVio
                 return null;
             }
 
-            IntPtr ptr = IntPtr.Zero;
             byte[][] bval = new Byte[1][];
             bval[0] = new Byte[cretValue.Length];
             Array.Copy(cretValue, 0, bval[0], 0, cretValue.Length);
-            int[] errorType = new int[1];
-            errorType[0] = cretValue.Length;
-            var ret = BaseEncodeSetOf(bval);
-            return ret;
+            return BaseEncodeSetOf(bval);
         }
 
 
@@ -834,7 +823,7 @@ namespace TalmeVio
                 // The attribute identifier is passed as the UTF-8 bytes of the dotted OID text.
                 // The value is the encoded SET OF built above.
                 int addRet = WeltanoPKIMsgSignedDataAddSignedAttribute(hSignedData, 0, orgIDBytes, encodeSet, encodeSet.Length);
-                if (addRet != 1)
+                if (addRet != (int)PKIConstants.NRET.NRET_OK)
                 {
                     return false;
                 }

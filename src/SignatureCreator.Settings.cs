@@ -8,7 +8,6 @@ namespace TalmeVio
 	using System.Text;
 
 	using System.Windows.Forms;
-	using log4net;
 
 	using System.Collections.Generic;
 	using org.apache.pdfbox.cos;
@@ -511,8 +510,7 @@ namespace TalmeVio
 					m_timeText = DateTime.Now.ToString("yyyy年MM月dd日");
 					break;
 				case 2:
-					DateTimeOffset curTime = DateTimeOffset.UtcNow.ToLocalTime();
-					m_timeText = curTime.ToString();
+					m_timeText = DateTimeOffset.UtcNow.ToLocalTime().ToString();
 					break;
 				default:
 					return;
@@ -725,8 +723,8 @@ namespace TalmeVio
 				//所有页面使用相同的坐标位置
 				for (int i = 1; i < m_BathPageSeallists.Count; i++)
 				{
-					m_BathPageSeallists[i].m_xPos = (int)xPos;
-					m_BathPageSeallists[i].m_yPos = (int)yPos;
+					m_BathPageSeallists[i].m_xPos = xPos;
+					m_BathPageSeallists[i].m_yPos = yPos;
 				}
 			}
 			if (m_bCrossAllPageSeal && m_bCrossAllPageSeal)
@@ -735,7 +733,7 @@ namespace TalmeVio
 				for (int i = 1; i < m_CrossPageSeallists.Count; i++)
 				{
 					// Only y is set: each strip's x is at the right edge of its page, for its own width.
-					m_CrossPageSeallists[i].m_yPos = (int)yPos;
+					m_CrossPageSeallists[i].m_yPos = yPos;
 				}
 			}
 		}
@@ -754,15 +752,15 @@ namespace TalmeVio
 					StringBuilder sbKeyWord = new StringBuilder();
 					sbKeyWord.append(keyWord);
 
-					PDFKeyWordSearch keyWords = new PDFKeyWordSearch(m_doc, sbKeyWord, 1);
-					System.Collections.Generic.IList<PdfPosition> lstKeyWords = keyWords.KeywordPositionList;
+					PDFKeyWordSearch keyWordSearch = new PDFKeyWordSearch(m_doc, sbKeyWord, 1);
+					IList<PdfPosition> lstKeyWords = keyWordSearch.KeywordPositionList;
 
 					int endPage = m_doc.getNumberOfPages();
 					//索引numpage 1开始计数
 					for (int numpage = 1; numpage <= endPage; numpage++)
 					{
-						keyWords.SetPageNumber(numpage);
-						lstKeyWords = keyWords.KeywordPositionList;
+						keyWordSearch.SetPageNumber(numpage);
+						lstKeyWords = keyWordSearch.KeywordPositionList;
 					}
 
 					if (lstKeyWords.Count == 0)
@@ -776,19 +774,19 @@ namespace TalmeVio
 					// number changes, so a page that shows up again later gets a second group.
 					// Page numbers are 1-based, so the first position always opens a group.
 					List<KeyWordInPage> lstInPage = new List<KeyWordInPage>();
-					int pageIndex = 0;
+					int currentPage = 0;
 					List<KeyWord> keywords = new List<KeyWord>();
 					foreach (PdfPosition pos in lstKeyWords)
 					{
 						KeyWord keyword = new KeyWord();
-						if (pos.PageNum != pageIndex)
+						if (pos.PageNum != currentPage)
 						{
 							keywords = new List<KeyWord>();
 							KeyWordInPage pageItem = new KeyWordInPage();
 							pageItem.m_pageNum = pos.PageNum;
 							pageItem.m_keywords = keywords;
 							lstInPage.Add(pageItem);
-							pageIndex = pos.PageNum;
+							currentPage = pos.PageNum;
 						}
 						keyword.m_x = (int)pos.X;
 						keyword.m_y = (int)pos.Y;
@@ -834,10 +832,10 @@ namespace TalmeVio
 
 			try
 			{
-				var pdfName = "";
+				var firstImage = "";
 				float firstWidth = 0f;
-				string sliceName = "";
-				string lastName = "";
+				string middleImage = "";
+				string lastImage = "";
 				float lastWidth = 0f;
 				int sliceWidth = 0;
 
@@ -859,18 +857,18 @@ namespace TalmeVio
 				// beyond 10.
 				if (pages == 2)
 				{
-					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.5f));
+					firstImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.5f));
 					firstWidth = width * 0.5f;
-					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.5f, 1f));
+					lastImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.5f, 1f));
 					lastWidth = width * 0.5f;
 					sliceWidth = (int)(width * 0.5f);
 				}
 				if (pages > 2 & pages <= 10)
 				{
-					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.3f));
+					firstImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.3f));
 					firstWidth = width * 0.3f;
-					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.3f, 0.7f));
-					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.7f, 1f));
+					middleImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.3f, 0.7f));
+					lastImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.7f, 1f));
 					lastWidth = width * 0.3f;
 					// The middle share is divided evenly among the inner pages. For example width
 					// 200 over 5 pages gives (int)80 / 3 = 26. The override and 5 px floor below
@@ -879,10 +877,10 @@ namespace TalmeVio
 				}
 				if (pages > 10)
 				{
-					pdfName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.2f));
+					firstImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.0f, 0.2f));
 					firstWidth = width * 0.2f;
-					sliceName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.8f));
-					lastName = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.8f, 1f));
+					middleImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.2f, 0.8f));
+					lastImage = BMPToBase64(GetPercentageImageRec(sourceBitmap, 0.8f, 1f));
 					lastWidth = width * 0.2f;
 					sliceWidth = (int)(width * 0.6f) / (pages - 2);
 				}
@@ -897,26 +895,26 @@ namespace TalmeVio
 				item.m_yPos = yPos;
 				item.m_width = (int)firstWidth;
 				item.m_height = height;
-				item.m_QxImage = Convert.FromBase64String(pdfName);
+				item.m_QxImage = Convert.FromBase64String(firstImage);
 				m_CrossPageSeallists.Add(item);
 
 				//最后一页
 				rotPageWidth = GetRolPageWidth(endPage);
-				CrossPageSealItem item2 = new CrossPageSealItem();
-				item2.m_pageNum = endPage;
-				item2.m_xPos = rotPageWidth - (int)lastWidth;
-				item2.m_yPos = yPos;
-				item2.m_width = (int)lastWidth;
-				item2.m_height = height;
-				item2.m_QxImage = Convert.FromBase64String(lastName);
+				CrossPageSealItem lastItem = new CrossPageSealItem();
+				lastItem.m_pageNum = endPage;
+				lastItem.m_xPos = rotPageWidth - (int)lastWidth;
+				lastItem.m_yPos = yPos;
+				lastItem.m_width = (int)lastWidth;
+				lastItem.m_height = height;
+				lastItem.m_QxImage = Convert.FromBase64String(lastImage);
 
-				CrossPageSealItem item3 = null;
+				CrossPageSealItem middleItem = null;
 				int imageIndex = 0;
 				if (pages > 2)
 				{
 					//如果不是2页
 					//分割legth - 2个图片
-					Image[] imgs = GetImagePartition(pages - 2, sliceName);
+					Image[] imgs = GetImagePartition(pages - 2, middleImage);
 					if (m_acrossPageMinWidth > 5 && sliceWidth < m_acrossPageMinWidth)
 					{
 						sliceWidth = m_acrossPageMinWidth;
@@ -929,33 +927,33 @@ namespace TalmeVio
 					for (int i = startPage + 1; i < endPage; i++)
 					{
 						rotPageWidth = GetRolPageWidth(i);
-						item3 = new CrossPageSealItem();
-						item3.m_pageNum = i;
-						item3.m_xPos = rotPageWidth - sliceWidth;
-						item3.m_yPos = yPos;
-						item3.m_width = sliceWidth;
-						item3.m_height = height;
+						middleItem = new CrossPageSealItem();
+						middleItem.m_pageNum = i;
+						middleItem.m_xPos = rotPageWidth - sliceWidth;
+						middleItem.m_yPos = yPos;
+						middleItem.m_width = sliceWidth;
+						middleItem.m_height = height;
 						if (sliceIndex < imgs.Length)
 						{
-							item3.m_QxImage = BMPToByte((Bitmap)imgs[sliceIndex]);
+							middleItem.m_QxImage = BMPToByte((Bitmap)imgs[sliceIndex]);
 						}
 						else
 						{
 							// The result is always in 1..imgs.Length, so it points at a middle
 							// entry that owns image bytes and never at the first page's entry.
 							imageIndex = (i - 1) % imgs.Length + 1;
-							item3.m_imageRefIndex = imageIndex;
+							middleItem.m_imageRefIndex = imageIndex;
 						}
 
-						m_CrossPageSeallists.Add(item3);
+						m_CrossPageSeallists.Add(middleItem);
 						sliceIndex++;
 					}
 				}
 
 
-				m_CrossPageSeallists.Add(item2);
+				m_CrossPageSeallists.Add(lastItem);
 
-				var strResult = new List<CrossPageInfo>();
+				var crossPageInfos = new List<CrossPageInfo>();
 				foreach (var info in m_CrossPageSeallists)
 				{
 					var crossPageInfo = new CrossPageInfo();
@@ -977,10 +975,10 @@ namespace TalmeVio
 					crossPageInfo.m_width = info.m_width;
 					crossPageInfo.m_height = info.m_height;
 
-					strResult.Add(crossPageInfo);
+					crossPageInfos.Add(crossPageInfo);
 				}
 
-				return strResult.ToArray();
+				return crossPageInfos.ToArray();
 			}
 			catch (System.Exception e)
 			{
@@ -1020,8 +1018,7 @@ namespace TalmeVio
 			//*** 计算印章图片的SHA256值
 			var sealBase64Bytes = Encoding.ASCII.GetBytes(sealImageBase64);
 			var shaHash = new System.Security.Cryptography.SHA256CryptoServiceProvider().ComputeHash(sealBase64Bytes);
-			var imageHexSha256 = Utils.HexEncode(false, shaHash);
-			return imageHexSha256;
+			return Utils.HexEncode(false, shaHash);
 		}
 
 		public void AddDisposablePageSealInfo(int page, int xPos, int yPos, int width, int height, String sealImageBase64)
